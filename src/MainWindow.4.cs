@@ -1,0 +1,206 @@
+using System.IO;
+using System.Text.Json;
+using BriroLia.Helpers;
+using BriroLia.Middleware;
+using BriroLia.Models;
+using BriroLia.Runtimes;
+using Windows.Graphics.Imaging;
+using Windows.Storage;
+using Windows.Storage.Streams;
+namespace BriroLia;
+
+public sealed partial class MainWindow : Window
+{
+    private enum BulkSource
+    {
+        Designs = 0,
+        Template = 1,
+        AutoLayout = 2,
+    }
+
+    private enum PhaseState
+    {
+        Idle = 0,
+        Active = 1,
+        Done = 2,
+    }
+
+    private enum ResizeHandle
+    {
+        None = 0,
+        TL = 1,
+        TC = 2,
+        TR = 3,
+        ML = 4,
+        MR = 5,
+        BL = 6,
+        BC = 7,
+        BR = 8,
+        Rotate = 9,
+    }
+
+    private struct ConfettiChip
+    {
+        public int Index;
+        public float W;
+        public float H;
+        public float XSeed;
+        public float DriftAmp;
+        public float DriftRate;
+        public float FallRate;
+        public float SpinRate;
+        public float Phase;
+        public float Phase2;
+        public float Phase3;
+        public float JitterAmp;
+        public float JitterRate;
+        public float FlutterAmp;
+        public float FlutterRate;
+        public float YOffset;
+        public Windows.UI.Color Color;
+    }
+
+    /// <summary>
+    /// Sends the expanded placements to the native packer and applies the positions it returns. Placements
+    /// the packer did not place are stacked in a column to the right of the sheet. Returns false when the
+    /// packer returns nothing.
+    /// </summary>
+    async Task<bool> TryApplyPackingAsync()
+    {
+        // 2. Expand active placements into an individual pool
+        List<PlacementItem> allPlaced = ExpandedPackPlacements();
+
+        // 3. Serialize sheet & items to JSON handshake for standard packing layout
+        string input = JsonSerializer.Serialize(new
+        {
+            width = SheetView.Width,
+            height = SheetView.Height,
+            gapMm = MmToDip(State.StickerGapMm),
+            marginMm = MmToDip(State.SafetyMarginMm),
+            allowRotation = State.PackAllowsRotation,
+            maxStickerSizeMm = State.PackMaxStickerSizeMm <= 0 ? 0 : MmToDip(State.PackMaxStickerSizeMm),
+            groups = allPlaced.Select(p => new
+            {
+                placementId = p.Id,
+                stickerId = p.StickerId,
+                widthMm = MmToDip(p.WidthMm),
+                heightMm = MmToDip(p.HeightMm),
+                originX = p.X,
+                originY = p.Y,
+                customPathMm = (p.CustomCutOutline is null || p.CustomCutOutline.Count == 0) ? null : PathItemIo.FlattenSubpathsToPoints(p.CustomCutOutline, 8),
+                kind = (p.OutlineKind is OutlineKind.Rectangle or OutlineKind.Ellipse) ? 1 : 0,
+                rotationDeg = p.RotationDegrees
+            }).ToList()
+        });
+
+        // 4. Call native packer
+        string result = await RunPackCoreAsync(input);
+        // An empty or whitespace reply means the packer produced nothing, so no placement is moved
+        // and the caller can keep the current layout.
+        if (string.IsNullOrWhiteSpace(result)) return false;
+
+        // 5. Apply packed positions by placement id, falling back to an unpacked placement of the same sticker
+        var sourceStickerPool = allPlaced.ToDictionary(p => p.Id);
+        // Starts with every id and loses one per applied result, so whatever remains after the
+        // loop is what the packer left out.
+        var unpacked = new HashSet<Guid>(sourceStickerPool.Keys);
+        using var doc = JsonDocument.Parse(result);
+        foreach (var element in doc.RootElement.EnumerateArray())
+        {
+            // The packer may omit placementID, in which case the result is matched by sticker id
+            // instead.
+            PlacementItem? target = null;
+            if (element.TryGetProperty("placementID", out var pidElement))
+            {
+                Guid id = pidElement.GetGuid();
+                sourceStickerPool.TryGetValue(id, out target);
+            }
+            
+            if (target == null)
+            {
+                Guid sid = element.GetProperty("stickerID").GetGuid();
+                // Only unpacked copies are eligible, so two results for the same sticker fill two
+                // different copies instead of moving one twice.
+                target = allPlaced.FirstOrDefault(p => p.StickerId == sid && unpacked.Contains(p.Id));
+            }
+
+            if (target != null)
+            {
+                // The packer reports the origin of the shape's bounds; subtracting the relative
+                // minimum turns it back into the placement's own origin, e.g. originX 120 with
+                // relativeMinX 4 gives X 116.
+                target.X = element.GetProperty("originX").GetDouble() - element.GetProperty("relativeMinX").GetDouble();
+                target.Y = element.GetProperty("originY").GetDouble() - element.GetProperty("relativeMinY").GetDouble();
+                target.RotationDegrees = NormalizeSignedDeg(element.GetProperty("rotationDeg").GetDouble());
+                // Expanded placements each stand for one sticker, so quantity is reset to one once
+                // a position is assigned.
+                target.Quantity = 1;
+                unpacked.Remove(target.Id); //sticker packed, so it's not unpacked
+            }
+        }
+
+        // 6. Stack the remaining unpacked placements downward to the right of the sheet
+        double gapDip = MmToDip(State.StickerGapMm);
+        double marginDip = MmToDip(State.SafetyMarginMm);
+        
+        // Overflow column starts 32 DIPs past the sheet's right edge so it never overlaps the
+        // sheet.
+        double startX = SheetView.Width + 32;
+        double cursorY = marginDip;
+
+        foreach (var placement in allPlaced.Where(p => unpacked.Contains(p.Id)))
+        {
+            double rectW = MmToDip(placement.WidthMm);
+            double rectH = MmToDip(placement.HeightMm);
+
+            var cutBounds = CutBoundsLocalPt(placement, rectW, rectH);
+            var (cL, cT, cW, cH) = cutBounds ?? (0, 0, rectW, rectH);
+            // Stacking uses the rotated cut bounds so rotated or custom-shaped stickers do not
+            // overlap in the column; a missing cut outline falls back to the full rectangle.
+            var (aabbX, aabbY, _, aabbH) = RotatedCutAabb(cL, cT, cW, cH, rectW, rectH, placement.RotationDegrees);
+
+            // Offsetting by the bounds corner puts the visible cut edge, not the unrotated origin,
+            // on the column line.
+            placement.X = startX - aabbX;
+            placement.Y = cursorY - aabbY;
+            placement.Quantity = 1;
+
+            // Each next item starts one gap below the previous item's rotated height, e.g. a 50
+            // DIP item with a 4 DIP gap moves the cursor by 54.
+            cursorY += aabbH + gapDip;
+        }
+
+        // 7. Refresh layout state lists
+        State.Placements.Clear();
+        // Replacing the whole list means the layout always holds the expanded single-quantity
+        // placements after packing.
+        foreach (var finalItem in allPlaced) State.Placements.Add(finalItem);
+
+        return true;
+    }
+
+    /// <summary>Copies a <paramref name="w"/>×<paramref name="h"/> region starting at (<paramref name="x"/>,
+    /// <paramref name="y"/>) out of a BGRA8 pixel buffer (<paramref name="stride"/> in pixels) and writes it to
+    /// <paramref name="path"/> as a 300 dpi PNG.</summary>
+    static async Task WritePngRegionAsync(byte[] pixels, int stride, int x, int y, int w, int h, string path)
+    {
+        var region = new byte[w * h * 4];
+        for (int row = 0; row < h; row++)
+        {
+            // Source offset counts in pixels and multiplies by 4 bytes per BGRA pixel; the region
+            // must lie inside the buffer or BlockCopy throws.
+            Buffer.BlockCopy(pixels, ((y + row) * stride + x) * 4, region, row * w * 4, w * 4);
+        }
+
+        // Writing an empty file first makes sure the path exists, because
+        // StorageFile.GetFileFromPathAsync only opens files that already exist.
+        await File.WriteAllBytesAsync(path, Array.Empty<byte>());
+        StorageFile file = await StorageFile.GetFileFromPathAsync(path);
+        using IRandomAccessStream stream = await file.OpenAsync(FileAccessMode.ReadWrite);
+        BitmapEncoder encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream);
+        // Premultiplied alpha is declared, so the buffer's colour channels must already be
+        // multiplied by alpha or the saved colours will be off.
+        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)w, (uint)h, 300, 300, region);
+        await encoder.FlushAsync();
+    }
+}

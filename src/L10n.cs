@@ -38,27 +38,27 @@ public static class L10n
     /// </summary>
     private static readonly Lazy<IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>>> Values = new(Load);
 
-    public static readonly DependencyProperty TextKeyProperty =
+    public static DependencyProperty TextKeyProperty => field ??=
         DependencyProperty.RegisterAttached("TextKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnTextKeyChanged));
-    public static readonly DependencyProperty ContentKeyProperty =
+    public static DependencyProperty ContentKeyProperty => field ??=
         DependencyProperty.RegisterAttached("ContentKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnContentKeyChanged));
-    public static readonly DependencyProperty HeaderKeyProperty =
+    public static DependencyProperty HeaderKeyProperty => field ??=
         DependencyProperty.RegisterAttached("HeaderKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnHeaderKeyChanged));
-    public static readonly DependencyProperty PlaceholderKeyProperty =
+    public static DependencyProperty PlaceholderKeyProperty => field ??=
         DependencyProperty.RegisterAttached("PlaceholderKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnPlaceholderKeyChanged));
-    public static readonly DependencyProperty ToolTipKeyProperty =
+    public static DependencyProperty ToolTipKeyProperty => field ??=
         DependencyProperty.RegisterAttached("ToolTipKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnToolTipKeyChanged));
-    public static readonly DependencyProperty TitleKeyProperty =
+    public static DependencyProperty TitleKeyProperty => field ??=
         DependencyProperty.RegisterAttached("TitleKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnTitleKeyChanged));
-    public static readonly DependencyProperty SubtitleKeyProperty =
+    public static DependencyProperty SubtitleKeyProperty => field ??=
         DependencyProperty.RegisterAttached("SubtitleKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnSubtitleKeyChanged));
-    public static readonly DependencyProperty PrimaryButtonKeyProperty =
+    public static DependencyProperty PrimaryButtonKeyProperty => field ??=
         DependencyProperty.RegisterAttached("PrimaryButtonKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnPrimaryButtonKeyChanged));
-    public static readonly DependencyProperty SecondaryButtonKeyProperty =
+    public static DependencyProperty SecondaryButtonKeyProperty => field ??=
         DependencyProperty.RegisterAttached("SecondaryButtonKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnSecondaryButtonKeyChanged));
-    public static readonly DependencyProperty CloseButtonKeyProperty =
+    public static DependencyProperty CloseButtonKeyProperty => field ??=
         DependencyProperty.RegisterAttached("CloseButtonKey", typeof(string), typeof(L10n), new PropertyMetadata(null, OnCloseButtonKeyChanged));
-    public static readonly DependencyProperty CaseProperty =
+    public static DependencyProperty CaseProperty => field ??=
         DependencyProperty.RegisterAttached("Case", typeof(string), typeof(L10n), new PropertyMetadata(null, OnCaseChanged));
 
     public static string Text(string key, string defaultValue) => Text(key, defaultValue, ResolvedLocale());

@@ -66,7 +66,7 @@ internal sealed class JobController
                         debugCutSvg,
                         debugKissPressure,
                         debugPerfPressure,
-                        settingsJson: debugSettingsJson);
+                        effectiveSettingsJson: debugSettingsJson);
                     EmitLog(T("Print.debugSaved", "Print debug files saved to {path}.", ("path", savedDirectory)));
                 }
                 catch (Exception debugEx)
@@ -574,11 +574,11 @@ internal sealed class JobController
                 continue;
             }
 
-            var jobState = JsonHelpers.TryGetInt(info, "job-state");
-            var jobSubState = JsonHelpers.TryGetInt(info, "job-sub-state");
-            var cuttingProgress = JsonHelpers.TryGetInt(info, "cutting-progress");
-            var cutContours = JsonHelpers.TryGetInt(info, "cut-contours");
-            var transferStatus = JsonHelpers.TryGetNullableInt(info, "transfer-status");
+            var jobState = JsonDictionaryExtensions.TryGetInt(info, "job-state");
+            var jobSubState = JsonDictionaryExtensions.TryGetInt(info, "job-sub-state");
+            var cuttingProgress = JsonDictionaryExtensions.TryGetInt(info, "cutting-progress");
+            var cutContours = JsonDictionaryExtensions.TryGetInt(info, "cut-contours");
+            var transferStatus = JsonDictionaryExtensions.TryGetNullableInt(info, "transfer-status");
             var copyProgress = CopyProgress.FromInfo(info, requestedCopies);
 
             // CurrentPage only grows when the printer reports a later page. The first increase
@@ -941,12 +941,12 @@ internal sealed class JobController
                 return new CopyProgress(currentPage - 1, totalPages);
             }
 
-            var totalPagesFromInfo = JsonHelpers.TryGetInt(info, "total-pages");
-            var copiesFromInfo = JsonHelpers.TryGetInt(info, "copies");
+            var totalPagesFromInfo = JsonDictionaryExtensions.TryGetInt(info, "total-pages");
+            var copiesFromInfo = JsonDictionaryExtensions.TryGetInt(info, "copies");
             // Plain numbers are tried in this order: total-pages, then copies, then the requested
             // count. A missing or zero page number is treated as page 1.
             var fallback = Math.Max(1, totalPagesFromInfo > 0 ? totalPagesFromInfo : copiesFromInfo > 0 ? copiesFromInfo : fallbackCopies);
-            var printingPageNumber = JsonHelpers.TryGetInt(info, "printing-page-number");
+            var printingPageNumber = JsonDictionaryExtensions.TryGetInt(info, "printing-page-number");
             return new CopyProgress(Math.Max(1, printingPageNumber) - 1, fallback);
         }
 
@@ -1376,12 +1376,3 @@ internal sealed class JobController
     }
 }
 
-public sealed class JobException : Exception
-{
-    public JobException(string message) : base(message) { }
-}
-
-public sealed class JobCancelledException : Exception
-{
-    public JobCancelledException() : base(L10n.Text("Print.cancelled", "Print cancelled.")) { }
-}

@@ -620,7 +620,7 @@ public sealed partial class MainWindow
             if (jobDevice == null)
                 throw new JobException(T("Print.couldNotConnect", "Could not connect to the selected printer."));
             printDevice = jobDevice.Value.Device;
-            disposeAfterJob = jobDevice.Value.MustDispose;
+            disposeAfterJob = jobDevice.Value.OwnsDevice;
             // A dropped connection while waiting for readiness does not fail the job. The device
             // is reopened every 3 seconds until it succeeds or the job is cancelled.
             while (true)
@@ -643,7 +643,7 @@ public sealed partial class MainWindow
                         if (reconnected != null)
                         {
                             printDevice = reconnected.Value.Device;
-                            disposeAfterJob = reconnected.Value.MustDispose;
+                            disposeAfterJob = reconnected.Value.OwnsDevice;
                             break;
                         }
                         await Task.Delay(TimeSpan.FromSeconds(3), cts.Token);

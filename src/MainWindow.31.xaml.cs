@@ -217,7 +217,7 @@ namespace BriroLia
             var result = await UsbInterfaceSetup.RunElevatedAsync();
             // A successful fix, or the user refusing elevation, needs no follow-up message. Any
             // other result gets one.
-            if (result == UsbInterfaceSetup.Result.Fixed || result == UsbInterfaceSetup.Result.Declined)
+            if (result == UsbInterfaceSetup.Result.Done || result == UsbInterfaceSetup.Result.Declined)
                 return;
             var doneDialog = new ContentDialog
             {

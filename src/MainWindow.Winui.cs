@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
             device = opened.Value.Device;
-            disposeAfter = opened.Value.DisposeAfter;
+            disposeAfter = opened.Value.OwnsDevice;
             var snapshot = await BuildDiagnosticsSnapshotAsync(device, target);
             State.PrinterDiagnosticsSnapshot = snapshot;
             State.PrinterDiagnostics = BuildRawDiagnosticsText(snapshot);
@@ -341,7 +341,7 @@ public sealed partial class MainWindow : Window
             if (opened == null)
                 return (T("Diagnostics.openFailed", "Open failed."), false);
             device = opened.Value.Device;
-            disposeAfter = opened.Value.DisposeAfter;
+            disposeAfter = opened.Value.OwnsDevice;
 
             // The setting is written only when EnsurePrinterIdleAsync returns null. A non-null
             // result is returned as the failure message and nothing is sent.

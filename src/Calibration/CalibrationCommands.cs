@@ -120,7 +120,7 @@ public static class CalibrationCommands
             device = opened.Value.Device;
             // Only devices the manager marks as job-scoped are disposed here; others stay open for
             // their owner.
-            disposeAfter = opened.Value.DisposeAfterJob;
+            disposeAfter = opened.Value.OwnsDevice;
 
             await body(device);
         }

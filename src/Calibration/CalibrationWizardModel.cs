@@ -444,8 +444,8 @@ namespace BriroLia.Calibration
                         profile.PerfPressureModifier = ChosenPerfPressure - 53.0 - mediaPerfOffset;
                     }
                     var dash = CalibrationSheetLayout.PerfDashCalibration(ChosenPerfDashGapMm, ChosenPerfDashHorizontalGapMm);
-                    AppPreferences.DefaultPerfCutDashSpacingMm = dash.DefaultSpacingMm;
-                    profile.VerticalGapMultiplier = dash.VerticalMultiplier;
+                    AppPreferences.DefaultPerfCutDashSpacingMm = dash.Item1;
+                    profile.VerticalGapMultiplier = dash.Item2;
                     AppPreferences.SetPrinterProfile(_target.Id, profile);
                 }
                 Step = CalibrationStep.Done;

@@ -88,7 +88,7 @@ public sealed class DeviceManager : IAsyncDisposable
     public event Action<string>? DeviceLost;
 
     /// <summary>Raised on the UI thread when USB functions are still pending setup. Payload is the
-    /// list of pending function names.</summary>
+    /// instance IDs of the pending functions.</summary>
     public event Action<IReadOnlyList<string>>? UsbSetupNeeded;
 
     /// <summary>USB printers currently connected.</summary>
@@ -296,7 +296,7 @@ public sealed class DeviceManager : IAsyncDisposable
             BleDevice device = new(ble, target.Name, target.Serial);
             // This round trip checks that the printer responds before the device is handed out. On
             // any failure the transport is disposed here and null is returned.
-            await device.SendCommandAsync("get-prop", new[] { "model" }, cancellationToken: ct);
+            await device.SendCommandAsync("get-prop", new[] { "model" }, ct);
             return (device, true);
         }
         catch
@@ -367,7 +367,7 @@ public sealed class DeviceManager : IAsyncDisposable
         if (UsbSetupNeeded is not null)
         {
             List<string> pending = await Task.Run(
-                () => UsbInterfaceSetup.PendingFunctions().Select(p => p.FunctionName).ToList(), ct);
+                () => UsbInterfaceSetup.PendingFunctions().Select(p => p.DeviceId).ToList(), ct);
             if (pending.Count > 0)
                 _dispatcher.TryEnqueue(() => UsbSetupNeeded?.Invoke(pending));
         }
@@ -381,7 +381,7 @@ public sealed class DeviceManager : IAsyncDisposable
         try
         {
             if (device is not null)
-                await device.SendCommandAsync("get-prop", new[] { "model" }, cancellationToken: ct);
+                await device.SendCommandAsync("get-prop", new[] { "model" }, ct);
         }
         catch (OperationCanceledException)
         {
@@ -642,7 +642,7 @@ public sealed class DeviceManager : IAsyncDisposable
             string response = await transport.SendCommandAsync(
                 "get-prop",
                 new[] { "serial-number" },
-                cancellationToken: token);
+                token);
             UpdateBleSerial(address, ExtractSerialNumber(response));
         }
         catch (OperationCanceledException)

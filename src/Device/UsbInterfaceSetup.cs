@@ -36,7 +36,7 @@ internal static class UsbInterfaceSetup
     private const int ErrorSuccessRebootRequired = 3010;
 
     // USB device-ID prefixes of the supported printers.
-    private static readonly string[] PrinterPrefixes = { @"USB\VID_20D3&PID_2001&", @"USB\VID_302C&PID_3101&" };
+    internal static readonly string[] PrinterPrefixes = { @"USB\VID_20D3&PID_2001&", @"USB\VID_302C&PID_3101&" };
 
     /// <summary>Present printer Device IDs whose interface has no WinUSB
     /// registration yet — the exact set the elevated child will write.</summary>

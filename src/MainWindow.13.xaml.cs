@@ -447,7 +447,7 @@ public sealed partial class MainWindow
         State.UsedBinLengthMm = 0;
         workspacePanel.Children.Clear();
         State.Placements.Clear();
-        var candidates = State.StickerLibrary.ToList();
+        var candidates = State.Stickers.ToList();
         if (shuffle)
         {
             var rnd = new Random();
@@ -539,7 +539,7 @@ public sealed partial class MainWindow
             return;
         }
         var copies = Math.Max(1, State.PrintCopies);
-        var mediaIndex = State.SelectedMediaIndex;
+        var mediaIndex = State.MediaIndex;
         var customHeightInches = 0.0;
         // Media index 2 is custom length, which must pass the legal range before conversion to
         // inches.

@@ -424,7 +424,7 @@ public sealed partial class MainWindow : Window
     {
         var documentStateDir = GetDocumentStateDirectory()!;
         bool stickersInDocumentStorage = Directory.Exists(documentStateDir)
-            && State.StickerGroups.Where(g => g.IsPhysical)
+            && State.LibraryGroups.Where(g => g.IsPhysical)
             .SelectMany(g => State.StickersInGroup(g, StickerFilter.PrintMode)).All(s =>
             {
                 var full = Path.GetDirectoryName(Path.GetFullPath(s.FilePath))!;

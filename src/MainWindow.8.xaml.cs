@@ -732,7 +732,7 @@ public sealed partial class MainWindow : Window
         await _ioGate.WaitAsync();
         try
         {
-            await LibraryStore.SaveAsync(State.BuildLibrary(), file.Path);
+            await LibraryStore.SaveAsync(BuildLibraryPackage(), file.Path);
         }
         finally { _ioGate.Release(); }
         // The session copy is stamped only after the save completes and the gate has been

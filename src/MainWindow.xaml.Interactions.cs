@@ -382,7 +382,7 @@ public sealed partial class MainWindow
         // 只有被選中的節點才接受點到它的 in / out handle。
         if (sel is not null)
         {
-            var host = all.FirstOrDefault(x => x.AbsoluteIndex == sel.AbsoluteIndex);
+            var host = all.FirstOrDefault(x => x.SubpathIndex == sel.SubpathIndex && x.NodeIndex == sel.NodeIndex);
             if (host is not null)
             {
                 if (host.InX is double ix && host.InY is double iy && Near((left + ix * w, top + iy * h), nodeHit) && ResolveEditNode(host) is { } tIn) return (tIn, 1);

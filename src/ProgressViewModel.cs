@@ -87,6 +87,8 @@ public sealed class PrintQueueItem : INotifyPropertyChanged
     }
     internal byte[] PltBytes { get; private set; }
     internal string DebugCutSvg { get; set; }
+    /// <summary>What the cut encoder reported while this job's cut was built.</summary>
+    internal string FirmwareLog { get; set; }
     internal string DebugSettingsJson { get; set; }
     internal int DebugKissPressure { get; set; }
     internal int DebugPerfPressure { get; set; }

@@ -283,6 +283,13 @@ public sealed class CustomMediaTypeItem
     [JsonPropertyName("supportsCut")]
     public bool SupportsCut { get; set; } = true;
 
+    [JsonPropertyName("quantity")]
+    public int Quantity { get; set; } = 1;
+
+    /// <summary>The swatch colour shown beside the media in lists.</summary>
+    [JsonPropertyName("badgeColor")]
+    public string BadgeColor { get; set; } = "#FF6F00";
+
     /// <summary>
     /// Kept nullable so an absent modifier stays absent on save instead of being written as 0.
     /// </summary>
@@ -446,4 +453,32 @@ public sealed class PlacementItem
     public double RasterOffsetY { get; set; }
 
     public double RasterRotationDegrees { get; set; }
+
+    // Border and fill of this placement; null keeps the sticker's own.
+    public double? BorderWidthMm { get; set; }
+
+    public string? BorderColorHex { get; set; }
+
+    public string? BorderAlignment { get; set; }
+
+    public bool? BorderBleed { get; set; }
+
+    public string? BackgroundFillColorHex { get; set; }
+
+    public int? PixelWidth { get; set; }
+
+    public int? PixelHeight { get; set; }
+
+    /// <summary>The artwork bytes this placement shows.</summary>
+    public byte[]? RawBase64 { get; set; }
+
+    public double SpacingMm { get; set; }
+
+    /// <summary>The pack layout this placement was placed by.</summary>
+    public string? StickerLayoutId { get; set; }
+
+    /// <summary>Size in DIPs (96 per inch).</summary>
+    public double WidthDip => WidthMm / 25.4 * 96.0;
+
+    public double HeightDip => HeightMm / 25.4 * 96.0;
 }

@@ -228,4 +228,19 @@ public sealed class CutLayerDto : INotifyPropertyChanged
 
     [JsonPropertyName("shape")]
     public CutShapeDto? Shape { get; set; }
+
+    /// <summary>The line colour of a layer taken from coloured artwork.</summary>
+    [JsonPropertyName("color")]
+    public string? Color { get; set; }
+
+    /// <summary>The raster data (styles, hash) of a layer taken from coloured artwork.</summary>
+    [JsonPropertyName("raster")]
+    public JsonElement? Raster { get; set; }
+
+    /// <summary>The size asked for a new shape layer; not saved.</summary>
+    [JsonIgnore]
+    public double? WidthMM { get; set; }
+
+    [JsonIgnore]
+    public double? HeightMM { get; set; }
 }

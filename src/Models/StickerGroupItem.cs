@@ -64,6 +64,8 @@ public sealed class StickerGroupItem : INotifyPropertyChanged
 
     public string CountLabel => Stickers.Count.ToString();
 
+    public bool ContainsSticker(StickerItem sticker) => Stickers.Contains(sticker);
+
     public string ChevronGlyph => isExpanded ? "\uE484" : "\uE48A";
 
     public Visibility ContentVisibility => isExpanded ? Visibility.Visible : Visibility.Collapsed;

@@ -98,6 +98,32 @@ public sealed class StickerItem : INotifyPropertyChanged
 
     public double RasterAdjustHue { get; set; }
 
+    public void ConfigureRasterAdjustments(double saturation, double brightness, double contrast, double hue)
+    {
+        RasterAdjustSaturation = saturation;
+        RasterAdjustBrightness = brightness;
+        RasterAdjustContrast = contrast;
+        RasterAdjustHue = hue;
+    }
+
+    /// <summary>A bitmap sticker; an SVG sticker is a vector one.</summary>
+    public bool IsRaster => !System.IO.Path.GetExtension(FilePath).Equals(".svg", StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>How many copies library packing places.</summary>
+    public int Quantity { get; set; } = 1;
+
+    /// <summary>The name before any numbering added to keep names apart.</summary>
+    public string BaseName { get; set; } = "";
+
+    /// <summary>The placeholder sticker this one replaced, and the replaced artwork.</summary>
+    public Guid PlaceholderId { get; set; }
+
+    public string? OriginalAssetData { get; set; }
+
+    public int OriginalPixelWidth { get; set; }
+
+    public int OriginalPixelHeight { get; set; }
+
     /// <summary>
     /// Counts raw path subpaths only. EffectiveCutSubpathCount uses the merged outline where a
     /// layer asks for one.

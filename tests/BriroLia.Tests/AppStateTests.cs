@@ -1,0 +1,212 @@
+using System.Text.Json;
+using BriroLia.Device;
+using BriroLia.Models;
+
+namespace BriroLia.Tests;
+
+// One collection: the print tests point the queue store and the history log at a folder of their
+// own, and those settings are static.
+[Collection("AppState")]
+public class AppStateTests
+{
+    private static StickerItem Sticker(string name, double widthMm = 38, double heightMm = 38) =>
+        new() { Name = name, FilePath = $"/art/{name}.png", WidthMm = widthMm, HeightMm = heightMm };
+
+    private static CutLayerDto Layer(bool perf, int contours = 1) => new()
+    {
+        PerfCut = perf,
+        Path = JsonDocument.Parse($"{{\"subpaths\":[{string.Join(",", Enumerable.Repeat("[]", contours))}]}}").RootElement,
+    };
+
+    [Fact]
+    public void AddedStickersGoToTheirGroupsAndPlacementsAreSelected()
+    {
+        var state = new AppState();
+        var star = Sticker("star");
+        var moon = Sticker("moon");
+        state.AddSticker(star, "Shapes", StickerGroupRole.User);
+        state.AddSticker(moon);
+
+        Assert.Equal(new[] { star, moon }, state.Stickers);
+        Assert.Equal(2, state.LibraryStickerCount);
+        Assert.Contains(star, state.LibraryGroups.Single(g => g.Name == "Shapes").Stickers);
+        Assert.Contains(moon, state.LibraryGroups.Single(g => g.Role == StickerGroupRole.ImportedFiles).Stickers);
+
+        // A 4 x 7 in sheet (384 x 672 DIP) with a 10 DIP margin.
+        var first = state.AddPlacement(star, 384, 672, 10)!;
+        var second = state.AddPlacement(moon, 384, 672, 10)!;
+        Assert.Equal((192, 336), (second.X, second.Y));
+        Assert.Same(second, state.SelectedPlacement);
+        Assert.Same(moon, state.ActiveSticker);
+        Assert.False(state.IsPlacementSelected(first.Id));
+
+        state.SelectPlacement(first, additive: true);
+        Assert.Equal(2, state.SelectionCount);
+        Assert.True(state.IsPlacementSelected(second.Id));
+
+        state.RemoveSelectedPlacement();
+        Assert.Empty(state.Placements);
+        Assert.Null(state.SelectedPlacement);
+    }
+
+    [Fact]
+    public void APlacementIsShrunkToTheRoomInsideTheMarginOrRefusedWithoutRoom()
+    {
+        var state = new AppState();
+        var banner = Sticker("banner", widthMm: 200, heightMm: 50);
+
+        var placed = state.AddPlacement(banner, 384, 672, 0)!;
+        Assert.Equal(101.6, placed.WidthMm, 6);   // 384 DIP = 4 in
+        Assert.Equal(25.4, placed.HeightMm, 6);   // aspect kept
+
+        Assert.Null(state.AddPlacement(banner, 384, 672, 192));
+        Assert.Single(state.Placements);
+    }
+
+    [Fact]
+    public void ADocumentIsDirtyAfterAnEditAndCleanAfterMarkClean()
+    {
+        var state = new AppState();
+        state.MarkClean();
+        var changed = new List<string?>();
+        state.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+        state.CutMarginMm = state.CutMarginMm;
+        Assert.False(state.DocumentDirty);
+
+        state.CutMarginMm = 2.5;
+        Assert.True(state.DocumentDirty);
+        Assert.Contains(nameof(AppState.DocumentDirty), changed);
+
+        state.DocumentModified = true;
+        state.MarkClean();
+        Assert.False(state.DocumentDirty);
+        Assert.False(state.DocumentModified);
+
+        state.Placements.Add(new PlacementItem { StickerId = Guid.NewGuid(), Name = "p", FilePath = "/art/p.png" });
+        Assert.True(state.DocumentDirty);
+    }
+
+    [Fact]
+    public void APrintJobIsQueuedFinishedLoggedAndRemoved()
+    {
+        string dir = Directory.CreateTempSubdirectory("brirolia-queue").FullName;
+        PrintQueueStore.DirectoryOverride = Path.Combine(dir, "PrintQueue");
+        PrintHistoryLog.DirectoryOverride = dir;
+        try
+        {
+            var state = new AppState { PrintCopies = 2, DocumentDisplayName = "Party" };
+            var star = Sticker("star");
+            state.AddSticker(star);
+            state.AddPlacement(star, 384, 672, 10);
+
+            var job = state.BeginPrintJob(new PrintTarget("usb-1", "Desk printer", "usb", "SN1"));
+            Assert.Same(job, state.PrintQueue.Single());
+            Assert.Equal(("Queued", 2, "Party", 1), (job.Status, job.Copies, job.DocumentName, job.StickerCount));
+
+            job.SetPayload(new byte[] { 1, 2, 3 }, null!);
+            state.SavePrintJob(job);
+            state.ShowPrintJob(job);
+            job.Status = "Running";
+            state.UpdatePrintJob(job, "Print", 0.5, "Printing sheet 1");
+            Assert.Equal(("Print", 0.5), (state.JobPhase, state.JobProgress));
+
+            state.FinishPrintJob(job, "Done", "Complete");
+            Assert.Equal(("Done", 1.0, "done"), (job.Status, job.Progress, state.JobPhase));
+            Assert.Contains("[OK] Complete", state.JobLogText);
+            string history = File.ReadAllLines(PrintHistoryLog.LogPath).Last();
+            Assert.StartsWith("done\tParty\tDesk printer\tSN1\tUSB\t1\t2\t", history[20..]);
+            var stored = PrintQueueStore.LoadAll().Single();
+            Assert.Equal((job.Id, "Done", "Complete"), (stored.Id, stored.Status, stored.StatusText));
+
+            state.RemovePrintJob(job);
+            Assert.Empty(state.PrintQueue);
+            Assert.Null(state.VisiblePrintJob);
+            Assert.Empty(PrintQueueStore.LoadAll());
+        }
+        finally
+        {
+            PrintQueueStore.DirectoryOverride = null;
+            PrintHistoryLog.DirectoryOverride = null;
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void ClearingFinishedJobsKeepsTheActiveOnes()
+    {
+        string dir = Directory.CreateTempSubdirectory("brirolia-queue").FullName;
+        PrintQueueStore.DirectoryOverride = dir;
+        PrintHistoryLog.DirectoryOverride = dir;
+        try
+        {
+            var state = new AppState();
+            var target = new PrintTarget("ble-1", "Printer", "ble", null);
+            var done = state.BeginPrintJob(target);
+            var canceled = state.BeginPrintJob(target);
+            var waiting = state.BeginPrintJob(target);
+            state.FinishPrintJob(done, "Done", "Complete");
+            state.FinishPrintJob(canceled, "Canceled", "Print job canceled");
+
+            state.ClearFinishedPrintJobs();
+
+            Assert.Same(waiting, state.PrintQueue.Single());
+        }
+        finally
+        {
+            PrintQueueStore.DirectoryOverride = null;
+            PrintHistoryLog.DirectoryOverride = null;
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void AFreshStoreReportsATrialThatAllowsPrinting()
+    {
+        var state = new AppState();
+
+        state.RefreshLicenseStatus();
+
+        Assert.Equal("trial", state.LicenseStatus);
+        Assert.True(state.LicenseAllowsPrinting);
+    }
+
+    [Fact]
+    public void ADieCutWaitsForTheWindowsConfirmation()
+    {
+        var layer = Layer(perf: true);
+        var state = new AppState { SelectedCutLayer = layer };
+        Action? accept = null;
+        state.ConfirmDieCutChange = (yes, _) => accept = yes;
+
+        state.SelectedCutLayerDieCut = true;
+        Assert.False(layer.DieCut);
+
+        accept!();
+        Assert.True(layer.DieCut);
+        Assert.False(layer.PerfCut);
+        Assert.True(state.DocumentDirty);
+    }
+
+    [Fact]
+    public void APeelTabSitsOnItsLinkedLayerElseOnTheFirstSingleContourPerforation()
+    {
+        var kiss = Layer(perf: false);
+        var twoContours = Layer(perf: true, contours: 2);
+        var perforated = Layer(perf: true);
+        var placement = new PlacementItem { StickerId = Guid.NewGuid(), Name = "p", FilePath = "/art/p.png" };
+        placement.CutLayers.AddRange(new[] { kiss, twoContours, perforated });
+
+        Assert.Equal(perforated.Id, AppState.PeelTabTargetLayerId(placement));
+
+        placement.PeelTabEnabled = true;
+        placement.PeelTabLayerId = kiss.Id;
+        Assert.Equal(kiss.Id, AppState.PeelTabTargetLayerId(placement));
+
+        var state = new AppState();
+        state.Placements.Add(placement);
+        state.ClearPeelTabsOwnedByDeletedLayer(kiss.Id);
+        Assert.False(placement.PeelTabEnabled);
+        Assert.Equal(perforated.Id, AppState.PeelTabTargetLayerId(placement));
+    }
+}

@@ -253,18 +253,8 @@ internal static class ManagedLicense
     }
     private static LicenseState? VerifyToken(string token, string emailHash)
     {
-        string[] parts = token.Split('.');
-        if (parts.Length != 3) return null;
-        byte[] signature = Base64UrlDecode(parts[2]);
-        // Ed25519 public key, 32 bytes from hex.
-        var key = new Ed25519PublicKeyParameters(Convert.FromHexString(PublicKeyHex));
-        byte[] signed = Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]);
-        var verifier = new Ed25519Signer();
-        verifier.Init(false, key);
-        verifier.BlockUpdate(signed, 0, signed.Length);
-        // The signature covers the header and payload text joined by ".", exactly as received.
-        if (!verifier.VerifySignature(signature)) return null;
-        var payload = JsonSerializer.Deserialize<TokenPayload>(Encoding.UTF8.GetString(Base64UrlDecode(parts[1])), ApiJson);
+        if (VerifiedPayload(token) is not { } payloadText) return null;
+        var payload = JsonSerializer.Deserialize<TokenPayload>(payloadText, ApiJson);
         if (payload is null || payload.Iss != "register.license-service.example" || payload.Aud != "BriroLia" ||
             payload.TokenVersion != 1 || payload.EmailHash != emailHash) return null;
         // A sunset lifetime token unlocks without any expiry check, so it stays valid after Exp.
@@ -284,6 +274,25 @@ internal static class ManagedLicense
         if (payload.Status == "past_due")
             return new LicenseState("pastDue") { Until = expiry.ToUnixTimeSeconds() };
         return new LicenseState("valid") { LicenseType = type, ExpiresAt = type == "monthly" ? expiry.ToUnixTimeSeconds() : null };
+    }
+    /// <summary>
+    /// The payload text of a three-part token whose signature verifies with the public key; null
+    /// otherwise. The licence token and the signed announcement feed both go through it.
+    /// </summary>
+    internal static string? VerifiedPayload(string token)
+    {
+        string[] parts = token.Split('.');
+        if (parts.Length != 3) return null;
+        byte[] signature = Base64UrlDecode(parts[2]);
+        // Ed25519 public key, 32 bytes from hex.
+        var key = new Ed25519PublicKeyParameters(Convert.FromHexString(PublicKeyHex));
+        byte[] signed = Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]);
+        var verifier = new Ed25519Signer();
+        verifier.Init(false, key);
+        verifier.BlockUpdate(signed, 0, signed.Length);
+        // The signature covers the header and payload text joined by ".", exactly as received.
+        if (!verifier.VerifySignature(signature)) return null;
+        return Encoding.UTF8.GetString(Base64UrlDecode(parts[1]));
     }
     private static void SetTrialStatus()
     {

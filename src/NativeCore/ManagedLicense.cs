@@ -16,6 +16,12 @@ internal static class ManagedLicense
     internal const int DailyPrintLimit = 3;
     private const int RenewalThresholdDays = 30;
     private const string PublicKeyHex = "fc380a9d2d9fcc049b4ad475f2c01280ff4bbd490489c722f98c677fa14b6ebc";
+    /// <summary>
+    /// The licence service's base URL: the BRIROLIA_LICENSE_SERVICE environment variable when set
+    /// (read per request), else the service's own address.
+    /// </summary>
+    private static string ServiceBase() =>
+        Environment.GetEnvironmentVariable("BRIROLIA_LICENSE_SERVICE") is { Length: > 0 } url ? url.TrimEnd('/') : "https://register.license-service.example";
     private static readonly JsonSerializerOptions ApiJson = new() { PropertyNameCaseInsensitive = true };
     /// <summary>
     /// The starting state is a placeholder trial that Refresh replaces on first use. A
@@ -160,7 +166,7 @@ internal static class ManagedLicense
         string normalizedEmail = email.Trim().ToLowerInvariant();
         if (string.IsNullOrWhiteSpace(normalizedEmail) || !normalizedEmail.Contains('@')) throw new LicenseException("Enter a valid email address.");
         if (!IsValidKeyFormat(key)) throw new LicenseException("Enter a valid registration key.");
-        var response = Post<ActivationResponse>("https://register.license-service.example/activate", new Dictionary<string, string>
+        var response = Post<ActivationResponse>(ServiceBase() + "/activate", new Dictionary<string, string>
         {
             ["email"] = normalizedEmail,
             ["registration_key"] = key.ToUpperInvariant(),
@@ -190,7 +196,7 @@ internal static class ManagedLicense
         string? registrationKey = LicenseStore.Read(StoreKey.RegistrationKey);
         string? licenseId = LicenseStore.Read(StoreKey.LicenseId);
         if (email is null || registrationKey is null || licenseId is null) throw new LicenseException("Cancellation failed.");
-        var response = Post<CancelSubscriptionResponse>("https://register.license-service.example/cancel-subscription", new Dictionary<string, string>
+        var response = Post<CancelSubscriptionResponse>(ServiceBase() + "/cancel-subscription", new Dictionary<string, string>
         {
             ["email"] = email,
             ["registration_key"] = registrationKey,
@@ -207,7 +213,7 @@ internal static class ManagedLicense
     {
         try
         {
-            var response = Post<RenewalResponse>("https://register.license-service.example/renew", new Dictionary<string, string>
+            var response = Post<RenewalResponse>(ServiceBase() + "/renew", new Dictionary<string, string>
             {
                 ["email"] = email,
                 ["registration_key"] = registrationKey,

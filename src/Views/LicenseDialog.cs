@@ -73,7 +73,7 @@ public sealed partial class LicenseDialog : ContentDialog
 			using var doc = JsonDocument.Parse(json);
 			var root = doc.RootElement;
 			bool ok = root.TryGetProperty("ok", out var o) && o.ValueKind == JsonValueKind.True;
-			string? msg = root.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String
+			string? msg = root.TryGetProperty("error", out var m) && m.ValueKind == JsonValueKind.String
 				? m.GetString() : null;
 			return (ok, msg);
 		}

@@ -7,6 +7,7 @@ using BriroLia.NativeCore;
 
 namespace BriroLia.Tests;
 
+[Collection("LicenseStore")]
 public class AnnouncementTests
 {
     private static string Base64Url(string text) =>

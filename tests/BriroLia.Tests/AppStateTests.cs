@@ -161,17 +161,6 @@ public class AppStateTests
     }
 
     [Fact]
-    public void AFreshStoreReportsATrialThatAllowsPrinting()
-    {
-        var state = new AppState();
-
-        state.RefreshLicenseStatus();
-
-        Assert.Equal("trial", state.LicenseStatus);
-        Assert.True(state.LicenseAllowsPrinting);
-    }
-
-    [Fact]
     public void ADieCutWaitsForTheWindowsConfirmation()
     {
         var layer = Layer(perf: true);
@@ -208,5 +197,22 @@ public class AppStateTests
         state.ClearPeelTabsOwnedByDeletedLayer(kiss.Id);
         Assert.False(placement.PeelTabEnabled);
         Assert.Equal(perforated.Id, AppState.PeelTabTargetLayerId(placement));
+    }
+}
+
+/// <summary>The licence store is static and shared with the licensing tests, so this runs in their collection.</summary>
+[Collection("LicenseStore")]
+public class AppStateLicenceTests
+{
+    [Fact]
+    public void AFreshStoreReportsATrialThatAllowsPrinting()
+    {
+        foreach (var key in Enum.GetValues<BriroLia.NativeCore.StoreKey>()) BriroLia.NativeCore.LicenseStore.Delete(key);
+        var state = new AppState();
+
+        state.RefreshLicenseStatus();
+
+        Assert.Equal("trial", state.LicenseStatus);
+        Assert.True(state.LicenseAllowsPrinting);
     }
 }

@@ -3,4 +3,4 @@ namespace BriroLia.Device;
 /// <summary>
 /// Ties a USB device to the print target it serves.
 /// </summary>
-internal sealed record UsbEntry(string Key, string TargetId, UsbDevice Device);
+internal sealed record UsbEntry(string Key, string TargetId, IDevice Device);

@@ -1,7 +1,10 @@
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using BriroLia.Calibration;
 using BriroLia.Device;
+using BriroLia.Models;
+using BriroLia.Stubs.Printer;
 
 namespace BriroLia.Tests;
 
@@ -110,6 +113,9 @@ public class UsbInterfaceSetupTests
     }
 }
 
+// One collection: the calibration tests trust their printer in the shared store, which writes the
+// file these tests read.
+[Collection("KnownPrinters")]
 public class KnownPrinterStoreTests
 {
     private static string StorePath => Path.Combine(
@@ -158,5 +164,92 @@ public class KnownPrinterStoreTests
         using var saved = JsonDocument.Parse(File.ReadAllText(StorePath));
         Assert.Equal(new[] { "AB12", "CD34" }, saved.RootElement.GetProperty("trustedSerials").EnumerateArray().Select(e => e.GetString()).Order());
         Assert.True(saved.RootElement.GetProperty("trustedOnlyMode").GetBoolean());
+    }
+}
+
+[Collection("KnownPrinters")]
+public class CalibrationTests
+{
+    /// <summary>A DeviceManager holding the stand-in as the USB poll leaves a printer that answered
+    /// get-prop: an entry under its target id. The serial is trusted, so it is a print target.</summary>
+    private static (DeviceManager Manager, AppState State) Connected(PrinterStandIn printer)
+    {
+        var state = new AppState();
+        var manager = new DeviceManager(InlineDispatcherQueue.Instance, state);
+        var usb = (System.Collections.IDictionary)typeof(DeviceManager)
+            .GetField("_usbDevices", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(manager)!;
+        usb["port-1"] = new UsbEntry("port-1", DeviceManager.UsbTargetId(printer.Serial, "port-1"), printer);
+        KnownPrinterStore.Shared.Trust(printer.Serial!);
+        return (manager, state);
+    }
+
+    [Fact]
+    public async Task ResetSetAndCancelAlignmentReachTheDefaultPrinter()
+    {
+        var printer = new PrinterStandIn("usb", "GMN0001234");
+        var (manager, state) = Connected(printer);
+        await using var _ = manager;
+
+        var target = CalibrationCommands.ResolveDefaultTarget(manager, state)!;
+        await CalibrationCommands.ResetCalibrationAsync(manager, target);
+        await CalibrationCommands.SetCalibrationAsync(manager, target, new CalibrationParams(0.15, 0.9901, -0.2, 1.002));
+        await CalibrationCommands.CancelAlignmentAsync(manager, target);
+
+        Assert.Equal(("usb:GMN0001234", "StickerPix-1234"), (target.Id, target.Name));
+        Assert.Equal(new[] { "get-prop", "clean-cut-params", "get-prop", "set-cut-params", "cancel-alignment" }, printer.Methods);
+        Assert.Equal("calibration", (string)PrintRun.Request(printer, "clean-cut-params")["params"]!["type"]!);
+        Assert.Equal((0.15, 0.9901, -0.2, 1.002, 2030, false),
+            ((double)printer.Settings["carrier-offset-delta"]!, (double)printer.Settings["carrier-resolution-ratio"]!,
+             (double)printer.Settings["paper-offset-delta"]!, (double)printer.Settings["paper-resolution-ratio"]!,
+             (int)printer.Settings["media-type"]!, (bool)printer.Settings["paper-dynamic-offset-enable"]!));
+        Assert.Equal(2, (int)PrintRun.Request(printer, "cancel-alignment")["params"]!["alignment-type"]!);
+    }
+
+    [Theory]
+    [InlineData(40, 3018)]
+    [InlineData(30, 1001)]
+    public async Task SettingsChangeIsRefusedUnlessThePrinterIsIdle(int state, int subState)
+    {
+        var printer = new PrinterStandIn("usb", "GMN0001234") { IdleState = state, IdleSubState = subState };
+        var (manager, appState) = Connected(printer);
+        await using var _ = manager;
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            CalibrationCommands.ResetCalibrationAsync(manager, CalibrationCommands.ResolveDefaultTarget(manager, appState)!));
+
+        Assert.Contains("must be idle", error.Message);
+        Assert.Equal(new[] { "get-prop" }, printer.Methods);
+    }
+
+    [Fact]
+    public async Task WizardPrintsTheSheetThenSendsTheMeasuredCorrection()
+    {
+        var printer = new PrinterStandIn("usb", "GMN0001234");
+        var (manager, state) = Connected(printer);
+        await using var _ = manager;
+        var target = CalibrationCommands.ResolveDefaultTarget(manager, state)!;
+        var model = new CalibrationWizardModel(42, 53, manager, InlineDispatcherQueue.Instance, target,
+            Array.Empty<CustomMediaTypeItem>(), () => { }) { SkipPressureTests = true };
+        var printed = new TaskCompletionSource();
+        model.Changed += () => { if (model.Step != CalibrationStep.Printing) printed.TrySetResult(); };
+
+        model.StartPrintAndCut();
+        await printed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.Equal((CalibrationStep.AlignmentInput, null, 1.0), (model.Step, model.ErrorMessage, model.JobProgress));
+        Assert.Equal(new[] { "get-prop", "clean-cut-params", "get-prop" }, printer.Methods.Take(3)); // reset, then readiness
+        Assert.StartsWith("IN VER0.1.0 KP42", Encoding.ASCII.GetString(printer.Uploads[0].Data));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Assets", "calibration-sheet.jpg")), printer.Uploads[1].Data);
+
+        model.MeasuredBX = "5.3";
+        model.MeasuredDX = "5.3";
+        model.ComputeOffsets();
+        await model.ConfirmAndSendAsync();
+
+        Assert.Equal(CalibrationStep.Done, model.Step);
+        var sent = model.ComputedResult!.Value;
+        Assert.NotEqual(1.0, sent.CarrierResolutionRatio);
+        Assert.Equal(sent.CarrierResolutionRatio, (double)printer.Settings["carrier-resolution-ratio"]!);
+        Assert.Equal(sent.PaperOffsetDelta, AppPreferences.GetLastCalibration(target.Id)!.PaperOffsetDelta);
     }
 }

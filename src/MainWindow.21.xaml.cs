@@ -158,6 +158,5 @@ namespace BriroLia
         /// </summary>
         private sealed record PendingLicenseActivation(string Email, string Key);
 
-        private sealed partial record BulkImage(string Path, double PixelW, double PixelH, bool IsSvg);
     }
 }

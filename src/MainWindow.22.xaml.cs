@@ -53,18 +53,6 @@ public sealed partial class MainWindow : Window
     // Per-file import request.
     private readonly record struct ImportRequest(StorageFile File, string Group, StickerGroupRole Role);
 
-    // A queued import file with its print quantity.
-    private sealed class BulkPrintSelection
-    {
-        public required StorageFile File { get; init; }
-        public required SessionDto Document { get; init; }
-        /// <summary>
-        /// Defaults to one copy until the user edits it; unlike the init-only members it stays
-        /// mutable after creation.
-        /// </summary>
-        public int Quantity { get; set; } = 1;
-    }
-
     private sealed record BulkCapturedDocument(
         string Name,
         byte[] JpgBytes,

@@ -37,16 +37,10 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// A sheet built from a template or an auto-layout run. Copies is carried along, but
-    /// UpdateState counts each entry as one sheet.
-    /// </summary>
-    private sealed record BulkGeneratedSheet(string Title, SessionDto Document, int Copies);
-
-    /// <summary>
     /// The order must match the sourceBar items, because the selected index is cast straight to
     /// this enum.
     /// </summary>
-    private enum BulkSource { Designs, Template, AutoLayout }
+    private enum BulkSource { None = -1, Designs, Template, AutoLayout }
 
     private async Task ShowBulkPrintDialog()
     {

@@ -30,7 +30,6 @@ using Microsoft.Win32;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Svg;
-using OpenCvSharp;
 using Path = System.IO.Path;
 using Windows.Storage;
 using Windows.Storage.Pickers;
@@ -38,23 +37,10 @@ using Windows.Storage.Streams;
 using Windows.UI;
 using WinRT.Interop;
 using BriroLia.Controls;
-using BriroLia.Devices;
-using BriroLia.AI;
-using BriroLia.Design;
-using BriroLia.Dialogs;
-using BriroLia.Helpers;
-using BriroLia.Ink;
-using BriroLia.Licensing;
-using BriroLia.Localization;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Supplies;
-using BriroLia.Thumbnails;
-using BriroLia.RightPanel;
-using BriroLia.ViewModels;
 using BriroLia.Views;
-using BriroLia.Widgets;
-using PreferenceSettings = BriroLia.Models.AppPreferences;
+using PreferenceSettings = BriroLia.AppPreferences;
 using BriroLia.Device;
 using DependencyProperty = Microsoft.UI.Xaml.DependencyProperty;
 using Orientation = Microsoft.UI.Xaml.Controls.Orientation;
@@ -73,7 +59,7 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
-    private async void OnPrintFinished(PrintJob job)
+    private async void OnPrintFinished(PrintQueueItem? job)
     {
         // Re-entry guard: a second print request is ignored while a capture is running, because
         // both would share the print render mode and the single capture flag.

@@ -1,9 +1,7 @@
 using System.IO;
 using System.Text.Json;
-using BriroLia.Helpers;
-using BriroLia.Middleware;
 using BriroLia.Models;
-using BriroLia.Runtimes;
+using Microsoft.UI.Xaml;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.Streams;
@@ -11,16 +9,9 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
-    private enum BulkSource
-    {
-        Designs = 0,
-        Template = 1,
-        AutoLayout = 2,
-    }
-
     private enum PhaseState
     {
-        Idle = 0,
+        Pending = 0,
         Active = 1,
         Done = 2,
     }
@@ -37,27 +28,6 @@ public sealed partial class MainWindow : Window
         BC = 7,
         BR = 8,
         Rotate = 9,
-    }
-
-    private struct ConfettiChip
-    {
-        public int Index;
-        public float W;
-        public float H;
-        public float XSeed;
-        public float DriftAmp;
-        public float DriftRate;
-        public float FallRate;
-        public float SpinRate;
-        public float Phase;
-        public float Phase2;
-        public float Phase3;
-        public float JitterAmp;
-        public float JitterRate;
-        public float FlutterAmp;
-        public float FlutterRate;
-        public float YOffset;
-        public Windows.UI.Color Color;
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using BriroLia.Calibration;
 using BriroLia.Device;
-using BriroLia.Device.Multit;
 using BriroLia.Models;
 using System;
 using System.IO;

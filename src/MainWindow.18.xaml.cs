@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using BriroLia.Models;
-using BriroLia.Services;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI.Core;

@@ -12,8 +12,6 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
 using BriroLia.Models;
-using BriroLia.Native;
-using BriroLia.Services;
 using BriroLia.Views;
 
 namespace BriroLia;

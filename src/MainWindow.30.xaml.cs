@@ -11,8 +11,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Printing;
-using BriroLia.ViewModels;
 using BriroLia.Views;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Pickers;

@@ -27,11 +27,6 @@ using WinRT.Interop;
 using BriroLia.Device;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Services;
-using BriroLia.Views.Header;
-using BriroLia.Views.Dialogs;
-using BriroLia.Views.Panels;
-using BriroLia.Views.SheetPreview;
 
 namespace BriroLia
 {

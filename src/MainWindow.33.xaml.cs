@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.Web.WebView2.Core;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Services;
 using Windows.Graphics;
 using Windows.Storage;
 using Windows.Storage.Pickers;

@@ -27,9 +27,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using BriroLia.NativeCore;
-using BriroLia.Models.Session;
-using BriroLia.Sidecar;
-using BriroLia.ViewModels;
 using BriroLia.Views;
 
 namespace BriroLia;

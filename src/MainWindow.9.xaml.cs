@@ -16,8 +16,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Win32;
 using BriroLia.NativeCore;
 using BriroLia.Models;
-using BriroLia.Services;
-using BriroLia.Rendering;
 using BriroLia.Views;
 using Windows.Foundation;
 using Windows.Storage;

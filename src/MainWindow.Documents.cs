@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using BriroLia.Models;
-using BriroLia.Services;
 using BrushPoint = Windows.Foundation.Point;
 using BrushSize = Windows.Foundation.Size;
 

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using BriroLia.Models;
-using BriroLia.Services;
 using System.Text.Json;
 using Windows.Foundation;
 using Windows.Storage;

@@ -262,6 +262,10 @@ namespace BriroLia
             set => SetBool("disableCutLinesOnImport", value);
         }
 
+        // Imports of more dropped items, or more files beneath them, than these ask first.
+        public const int MaxDroppedImportItems = 100;
+        public const int MaxDroppedImportFiles = 250;
+
         // App shell: main window geometry, restored on next launch.
         public static double MainWindowWidth
         {

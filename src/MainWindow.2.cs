@@ -204,7 +204,7 @@ public sealed partial class MainWindow
         // The hash comes from the picked file before any preparation, so the stored source hash
         // matches what the user chose, not the processed copy.
         var originalHash = await FileHashAsync(file.Path);
-        var prepared = await PrepareImportedAssetAsync(file);
+        var prepared = await NormalizeImportedImagePathAsync(file);
         var sourceCopy = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "BriroLia",
@@ -221,7 +221,7 @@ public sealed partial class MainWindow
         if (!Path.GetExtension(copyPath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
         {
             var replaceFile = await StorageFile.GetFileFromPathAsync(copyPath);
-            (double wMm, double hMm, uint navW, uint navH) = await ReadImageSizeAsync(replaceFile);
+            (double wMm, double hMm, uint navW, uint navH) = await ReadRasterSizeAsync(replaceFile);
             newNaturalWidthPixels = (int)navW;
             newNaturalHeightPixels = (int)navH;
         }

@@ -24,7 +24,7 @@ namespace BriroLia
 
             var files = await picker.PickMultipleFilesAsync();
             var group = T("Library.importedFiles", "Imported Files");
-            await ImportFilesAsync(files.Select(file => new ImportRequest(file, group)).ToList());
+            await ImportFilesAsync(files.Select(file => new ImportRequest(file, group, StickerGroupRole.ImportedFiles)).ToList());
             SaveAutoLibrary();
         }
 
@@ -37,7 +37,7 @@ namespace BriroLia
                 return;
             }
 
-            var restored = await RestoreStickerAsync(package.Sticker);
+            var restored = await RebuildStickerFromAsync(package.Sticker);
             restored.PreviewPngData = string.IsNullOrWhiteSpace(package.PreviewPngData) ? package.Sticker.PreviewPngData : package.PreviewPngData;
             AddStickerDeduped(restored, groupName, groupRole);
             SaveAutoLibrary();
@@ -74,7 +74,7 @@ namespace BriroLia
             var group = T("Library.importedFiles", "Imported Files");
             var created = await ImportFilesAsync(items.OfType<global::Windows.Storage.StorageFile>()
                 .Where(file => IsSupportedImport(file.FileType))
-                .Select(file => new ImportRequest(file, group))
+                .Select(file => new ImportRequest(file, group, StickerGroupRole.ImportedFiles))
                 .ToList());
             foreach (var sticker in created.OfType<StickerItem>())
             {
@@ -107,7 +107,7 @@ namespace BriroLia
 
                 await ImportFilesAsync(items.OfType<global::Windows.Storage.StorageFile>()
                     .Where(file => IsSupportedImport(file.FileType))
-                    .Select(file => new ImportRequest(file, target.Name))
+                    .Select(file => new ImportRequest(file, target.Name, StickerGroupRole.User))
                     .ToList());
                 SaveAutoLibrary();
             }
@@ -143,7 +143,7 @@ namespace BriroLia
                     activeLibraryPath = configured;
                     UpdateLibraryLocationDisplay();
                     var file = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(configured);
-                    await LoadLibraryPackageAsync(file, preserveGroups: true, preserveDocument: preserveDocument);
+                    await LoadLibraryPackageAsync(file, replace: true, preserveDocument: preserveDocument);
                     return;
                 }
                 libraryLoadFailed = true;
@@ -164,7 +164,7 @@ namespace BriroLia
 
             UpdateLibraryLocationDisplay();
             var storageFile = await global::Windows.Storage.StorageFile.GetFileFromPathAsync(startupPath);
-            await LoadLibraryPackageAsync(storageFile, preserveGroups: true, preserveDocument: preserveDocument);
+            await LoadLibraryPackageAsync(storageFile, replace: true, preserveDocument: preserveDocument);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace BriroLia
         /// async void has no caller to observe failures, so every exception is caught and only
         /// logged.
         /// </summary>
-        private async void ApplyCutLayerKind(string kind)
+        public async void CmdSetCutLayerKind(string kind)
         {
             try
             {
@@ -100,7 +100,7 @@ namespace BriroLia
                             // An SVG that parses to blank path data leaves the layer unchanged.
                             if (!string.IsNullOrWhiteSpace(path))
                             {
-                                var imported = RuntimeCutLayer("SVG", "svg", path, 0);
+                                var imported = RuntimeCutLayer("SVG", "svg", path, 0, true);
                                 // The layer is replaced only if the size prompt returns true, so
                                 // cancelling it keeps the current layer.
                                 if (await PromptInitialLayerSizeAsync(imported, selected))

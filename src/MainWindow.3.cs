@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
             Math.Abs(sticker.RasterAdjustBrightness) > 0.001 ||
             Math.Abs(sticker.RasterAdjustContrast - 1d) > 0.001 ||
             Math.Abs(sticker.RasterAdjustHue) > 0.5)
-            await RefreshAdjustmentThumbnailAsync(sticker);
+            await GenerateThumbnailAsync(sticker);
 
         // An empty saved layer list keeps the layers built by sticker creation instead of wiping
         // them.

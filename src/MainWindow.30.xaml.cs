@@ -20,6 +20,10 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+    private bool _knifeWarnDialogOpen;
+    // Whether the last knife-pressure warning ended in "Nevermind" (the change was reverted).
+    private bool _lastKnifeWarnReverted;
+
     /// <summary>
     /// Splits the selected raster sticker into one new library sticker per separate piece of its
     /// visible cut outlines; each gets its own cropped PNG and cut layers re-expressed relative to
@@ -79,7 +83,7 @@ public sealed partial class MainWindow : Window
                 {
                     // Only the subpaths of this piece that came from layer li; layers contributing
                     // nothing to the piece are dropped rather than copied empty.
-                    var subpaths = pieces[index].Subpaths.Where(s => s.LayerIndex == li).Select(s => s.Subpath).ToList();
+                    var subpaths = pieces[index].Subpaths.Where(s => s.Layer == li).Select(s => s.Subpath).ToList();
                     if (subpaths.Count == 0) continue;
                     var layer = CloneCutLayer(visibleLayers[li]);
                     layer.Id = Guid.NewGuid();
@@ -230,15 +234,20 @@ public sealed partial class MainWindow : Window
 
     private async Task<bool> AddFilesFromPathsAsync(IReadOnlyList<string> paths)
     {
-        var result = await StickerImportFlow.ImportAsync(paths, this, Content.XamlRoot, chooserMode: ShowImportVectorFramingChooser());
-        return result.ImportedStickers > 0;
+        // The library's own import: supported files go to the Imported Files group.
+        var group = T("Library.importedFiles", "Imported Files");
+        var requests = new List<ImportRequest>();
+        foreach (var path in paths.Where(path => IsSupportedImport(Path.GetExtension(path))))
+            requests.Add(new ImportRequest(await Windows.Storage.StorageFile.GetFileFromPathAsync(path), group, StickerGroupRole.ImportedFiles));
+        var created = await ImportFilesAsync(requests);
+        return created.Any(sticker => sticker is not null);
     }
 
     /// <summary>
-    /// Returns true when closing may proceed: nothing unsaved, saved, or discarded. False means the
-    /// user cancelled or the Save As was abandoned.
+    /// Returns true when closing, or replacing the document, may proceed: nothing unsaved, saved, or
+    /// discarded. False means the user cancelled or the Save As was abandoned.
     /// </summary>
-    private async Task<bool> SaveChangesBeforeClosingAsync()
+    private async Task<bool> ConfirmDiscardAsync()
     {
         if (!State.DocumentDirty && !State.DocumentModified) return true;
 

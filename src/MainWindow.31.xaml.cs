@@ -32,35 +32,6 @@ namespace BriroLia
 {
     public sealed partial class MainWindow : Window
     {
-        private async Task<bool> ConfirmLargeImportAsync(IReadOnlyList<string> paths)
-        {
-            var totalBytes = 0L;
-            foreach (var path in paths)
-            {
-                // A file that can't be read adds nothing to the total, so the size shown can be
-                // lower than the real one.
-                try { totalBytes += new FileInfo(path).Length; } catch (IOException) { }
-            }
-            var size = new StringBuilder(32);
-            var unused = StrFormatByteSizeEx((ulong)totalBytes, 1, size, (uint)size.Capacity);
-            var dialog = new ContentDialog
-            {
-                XamlRoot = Content.XamlRoot,
-                Title = T("Library.largeImportTitle", "Large Import"),
-                Content = new TextBlock
-                {
-                    Text = L10n.Text("Library.largeImportMessage",
-                        "This folder contains {count} image files ({size}). Importing this many files may take a long time and use significant disk space. Consider importing a sub-folder instead.",
-                        ("count", paths.Count.ToString("N0", CultureInfo.CurrentCulture)), ("size", size.ToString())),
-                    TextWrapping = TextWrapping.Wrap,
-                },
-                PrimaryButtonText = T("Library.importAnyway", "Import Anyway"),
-                CloseButtonText = T("Common.cancel", "Cancel"),
-                DefaultButton = ContentDialogButton.Close,
-            };
-            return await dialog.ShowAsync() == ContentDialogResult.Primary;
-        }
-
         private async Task<StickerItem> CreateStickerFromFileAsync(
             StorageFile file,
             double? preferredWidth = null,
@@ -72,7 +43,7 @@ namespace BriroLia
         {
             var sourceFileName = file.Name;
             var fileHash = await FileHashAsync(file.Path);
-            var importPath = await PrepareImportedAssetAsync(file);
+            var importPath = await NormalizeImportedImagePathAsync(file);
             // The hash comes from the file the user picked, before any import substitution. From
             // here on the file may refer to the prepared import copy.
             if (!importPath.Equals(file.Path, StringComparison.OrdinalIgnoreCase))
@@ -132,7 +103,7 @@ namespace BriroLia
                     cutPath = await TraceImageCutPathAsync(file.Path);
                     cutSource = "imageTrace";
                 }
-                var (imageWidthMm, imageHeightMm, px, py) = await ReadImageSizeAsync(file);
+                var (imageWidthMm, imageHeightMm, px, py) = await ReadRasterSizeAsync(file);
                 // Pixel dimensions are only filled for raster files. SVG stickers keep 0×0.
                 pixelWidth = (int)px;
                 pixelHeight = (int)py;
@@ -175,9 +146,39 @@ namespace BriroLia
             {
                 // Tracing was asked for but gave no outline, so the sticker still gets a cut,
                 // following its bounds.
-                item.CutLayers.Add(CreateRectangleCutLayer(item));
+                item.CutLayers.Add(CreateRectangleCutLayer(item, "Cut"));
             }
             return item;
+        }
+
+        /// <summary>
+        /// CreateStickerFromFileAsync as its callers write it: id and name first, then the preferred
+        /// size. Callers restoring a sticker that has no stored cut path pass rawSvgOnly or
+        /// autoRemoveBackground, so the cut is derived from the file itself; autoRemoveBackground
+        /// first tries the background remover on a raster image, as Remove Background does, and
+        /// keeps the original image when that fails.
+        /// </summary>
+        private async Task<StickerItem> CreateStickerAsync(
+            StorageFile file,
+            Guid? id = null,
+            string? name = null,
+            double? preferredWidth = null,
+            double? preferredHeight = null,
+            bool traceCutPath = false,
+            bool createThumbnail = true,
+            bool rawSvgOnly = false,
+            bool autoRemoveBackground = false)
+        {
+            if (autoRemoveBackground && !IsSvg(file.Path))
+            {
+                string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BriroLia", "BackgroundRemoved");
+                Directory.CreateDirectory(folderPath);
+                string outputPath = Path.Combine(folderPath, $"{Path.GetFileNameWithoutExtension(file.Path)}-{id ?? Guid.NewGuid():N}.png");
+                if (await Task.Run(() => Tracer.TryRemoveBackgroundFile(file.Path, outputPath, 0.5)))
+                    file = await StorageFile.GetFileFromPathAsync(outputPath);
+            }
+            return await CreateStickerFromFileAsync(file, preferredWidth, preferredHeight, createThumbnail,
+                traceCutPath || rawSvgOnly || autoRemoveBackground, id, name);
         }
 
         private async void SurfaceUsbInterfaceFixAsync(IReadOnlyList<string> pendingInstanceIds)

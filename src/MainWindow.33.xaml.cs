@@ -20,10 +20,16 @@ namespace BriroLia
 {
     public sealed partial class MainWindow : Window
     {
+        // Upper bound on the copies one fill sends to the packer.
+        private const int FillSheetQuantityCap = 3200;
+        // Default height of the manual window (its width is fixed at 1100).
+        private const int DefaultSettingsHeightDip = 800;
+        private Window? _manualWindow;
+
         private async void FillSheetWithSticker(StickerItem sticker)
         {
-            // Packing is skipped entirely while another pack is running.
-            if (State.IsPacking)
+            // Packing is skipped entirely while the layout is locked or another pack is running.
+            if (State.LayoutLocked || State.IsPacking)
             {
                 return;
             }
@@ -50,8 +56,16 @@ namespace BriroLia
             // however small the sticker is.
             int quantity = Math.Min(FillSheetQuantityCap, Math.Max(1, estimate));
             List<PlacementItem> candidates = Enumerable.Range(0, quantity).Select(_ => CreatePackedPlacement(sticker)).ToList();
-            var request = new ab<double, double, double, double, bool, bool, List<ao<Guid, Guid, double, double, double, double, List<List<Pt>>, int, double>>>(
-                sheetWidth, sheetHeight, gapDip, marginDip, State.PackAllowsRotation, true, candidates.Select(p => ToPackItem(p)).ToList());
+            var request = new
+            {
+                sheetWidthPt = sheetWidth,
+                sheetHeightPt = sheetHeight,
+                gapPt = gapDip,
+                marginPt = marginDip,
+                allowsRotation = State.PackAllowsRotation,
+                preservesInputOrder = true,
+                items = candidates.Select(p => ToPackItem(p)).ToList()
+            };
             string result = await RunPackCoreAsync(JsonSerializer.Serialize(request));
             if (string.IsNullOrWhiteSpace(result))
             {
@@ -67,11 +81,11 @@ namespace BriroLia
                     // are skipped. Copies the packer could not fit simply never come back.
                     if (item2.TryGetProperty("placementID", out var value5) && dictionary.TryGetValue(value5.GetGuid(), out var value6))
                     {
-                        // The packer reports the origin of the rotated shape together with its
-                        // minimum corner relative to that origin. Subtracting the minimum corner
-                        // gives the top-left position stored on the placement.
-                        value6.X = item2.GetProperty("originX").GetDouble() - item2.GetProperty("relativeMinX").GetDouble();
-                        value6.Y = item2.GetProperty("originY").GetDouble() - item2.GetProperty("relativeMinY").GetDouble();
+                        // The packer reports the top-left of the rotated shape's box together
+                        // with that corner relative to the shape's centre. Subtracting the two
+                        // gives the centre, which is where the placement's X and Y sit.
+                        value6.X = item2.GetProperty("originX").GetDouble() - item2.GetProperty("relativeX").GetDouble();
+                        value6.Y = item2.GetProperty("originY").GetDouble() - item2.GetProperty("relativeY").GetDouble();
                         value6.RotationDegrees = MainWindow.NormalizeSignedDeg(item2.GetProperty("rotationDeg").GetDouble());
                         list.Add(value6);
                     }
@@ -104,6 +118,29 @@ namespace BriroLia
             State.SelectedPlacementIds.Clear();
             _autoPackedStickerIds.Clear();
             RenderPlacements();
+        }
+
+        /// <summary>
+        /// One packer item (SheetPackerCore's input) for a placement: its size in DIP, one copy, its
+        /// current rotation, and its cut contours in local DIP (the cut box when it has none).
+        /// </summary>
+        private object ToPackItem(PlacementItem placement)
+        {
+            double width = MmToDip(placement.WidthMm);
+            double height = MmToDip(placement.HeightMm);
+            var cutBounds = CutBoundsLocalPt(placement, width, height) ?? (0.0, 0.0, width, height);
+            return new
+            {
+                placementID = placement.Id,
+                stickerID = placement.StickerId,
+                widthPt = width,
+                heightPt = height,
+                placementWidthPt = width,
+                placementHeightPt = height,
+                cutContours = PackingContours(placement, width, height, cutBounds),
+                quantity = 1,
+                rotationDeg = placement.RotationDegrees
+            };
         }
 
         private async void OpenUserManual_Click(object sender, RoutedEventArgs e)
@@ -170,53 +207,6 @@ namespace BriroLia
         private async void OpenSupport_Click(object sender, RoutedEventArgs e)
         {
             await Launcher.LaunchUriAsync(new Uri("https://labelworks.example/support"));
-        }
-
-        private async Task ImportFolderPathAsync(string folderPath, string groupOverride)
-        {
-            // Files are sorted case-insensitively by full path, so the import order stays the same
-            // across runs.
-            List<string> files = Directory.EnumerateFiles(folderPath, "*", SearchOption.AllDirectories)
-                .Where((string path) => ImportExtensions.Contains(Path.GetExtension(path)))
-                .OrderBy((string path) => path, StringComparer.OrdinalIgnoreCase)
-                .ToList();
-            // Large imports go ahead only after the user confirms.
-            if (files.Count > LargeImportFileCount && !await ConfirmLargeImportAsync(files))
-            {
-                return;
-            }
-            List<ImportRequest> requests = new List<ImportRequest>(files.Count);
-            foreach (string file in files)
-            {
-                try
-                {
-                    // Unless a group is forced, each file's group comes from its subfolder
-                    // relative to the chosen root.
-                    string group = groupOverride ?? LibraryGroupName(folderPath, Path.GetDirectoryName(file) ?? folderPath);
-                    StorageFile storageFile = await StorageFile.GetFileFromPathAsync(file);
-                    requests.Add(new ImportRequest(storageFile, group, StickerGroupRole.User));
-                }
-                catch (Exception ex)
-                {
-                    MainWindow.Diag("[import-folder] " + file + ": " + ex.Message);
-                }
-            }
-            await ImportFilesAsync(requests);
-        }
-
-        private async void ImportFolder_Click(object sender, RoutedEventArgs e)
-        {
-            FolderPicker folderPicker = new FolderPicker();
-            InitializeWithWindow.Initialize(folderPicker, WindowNative.GetWindowHandle(this));
-            folderPicker.FileTypeFilter.Add("*");
-            StorageFolder result = await folderPicker.PickSingleFolderAsync();
-            if (result == null)
-            {
-                return;
-            }
-            await ImportFolderPathAsync(result.Path, null);
-            // The library is saved after a picker import.
-            SaveAutoLibrary();
         }
     }
 }

@@ -23,6 +23,7 @@ using BriroLia.Models;
 using WinRT.Interop;
 using Windows.System.Power;
 using Windows.UI;
+using Path = System.IO.Path;
 
 namespace BriroLia
 {
@@ -73,7 +74,7 @@ namespace BriroLia
             }
         }
 
-        private async Task ActivateFromCommandLineAsync(string path)
+        internal async Task ActivateFromCommandLineAsync(string path)
         {
             // The path is resolved before the existence check, and a missing file is ignored
             // without notice.

@@ -40,27 +40,16 @@ public sealed partial class MainWindow : Window
         List<PlacementItem> orderedPlacements = previewPlacements
             .OrderByDescending(placement => placement.WidthMm * placement.HeightMm)
             .ToList();
+        // The packer's request (SheetPackerCore); CreatePackedPlacement has already capped each
+        // sticker at PackMaxStickerSizeMm.
         object requestObject = new
         {
-            sheetWidth = SheetView.Width,
-            sheetHeight = SheetView.Height,
-            gap = MmToDip(State.StickerGapMm),
-            safety = MmToDip(State.SafetyMarginMm),
-            allowRotation = State.PackAllowsRotation,
-            maxSizeMm = State.PackMaxStickerSizeMm <= 0 ? 0 : MmToDip(State.PackMaxStickerSizeMm),
-            spiral = true,
-            stickers = orderedPlacements.Select(placement => new
-            {
-                width = placement.WidthDip,
-                height = placement.HeightDip,
-                stickerID = placement.StickerId,
-                placementID = placement.Id,
-                outlines = placement.OutlineSegments
-                    .Select(segment => segment
-                        .Select(point => new NativeCore.Pt(point.X, point.Y))
-                        .ToList())
-                    .ToList()
-            }).ToList()
+            sheetWidthPt = SheetView.Width,
+            sheetHeightPt = SheetView.Height,
+            gapPt = MmToDip(State.StickerGapMm),
+            marginPt = MmToDip(State.SafetyMarginMm),
+            allowsRotation = State.PackAllowsRotation,
+            items = orderedPlacements.Select(ToPackItem).ToList()
         };
 
         string input = JsonSerializer.Serialize(requestObject);
@@ -90,10 +79,10 @@ public sealed partial class MainWindow : Window
 
             if (placement != null)
             {
-                // The packer reports an origin plus the outline's minimum offset; subtracting the
-                // offset gives the placement's top-left position.
-                placement.X = item.GetProperty("originX").GetDouble() - item.GetProperty("relativeMinX").GetDouble();
-                placement.Y = item.GetProperty("originY").GetDouble() - item.GetProperty("relativeMinY").GetDouble();
+                // The packer reports the top-left of the outline's box plus that corner's offset
+                // from the centre; subtracting the offset gives the placement's centre.
+                placement.X = item.GetProperty("originX").GetDouble() - item.GetProperty("relativeX").GetDouble();
+                placement.Y = item.GetProperty("originY").GetDouble() - item.GetProperty("relativeY").GetDouble();
                 placement.RotationDegrees = NormalizeSignedDeg(item.GetProperty("rotationDeg").GetDouble());
                 packed.Add(placement);
             }
@@ -152,7 +141,34 @@ public sealed partial class MainWindow : Window
         RenderPlacements();
     }
 
-    private async Task<string?> NormalizeImportedImagePathAsync(StorageFile file)
+    /// <summary>
+    /// The corners of a sticker's cut box at its packed size (DIP), top row first, for the shelf
+    /// check below.
+    /// </summary>
+    private List<NativeCore.Pt> SortedVerticesForShelfPack(StickerItem sticker)
+    {
+        PlacementItem placement = CreatePackedPlacement(sticker);
+        double width = MmToDip(placement.WidthMm);
+        double height = MmToDip(placement.HeightMm);
+        var (x, y, w, h) = CutBoundsLocalPt(placement, width, height) ?? (0.0, 0.0, width, height);
+        return new List<NativeCore.Pt> { new(x, y), new(x + w, y), new(x, y + h), new(x + w, y + h) }
+            .OrderBy(point => point.Y).ThenBy(point => point.X).ToList();
+    }
+
+    /// <summary>
+    /// Whether the outline's box fits an empty bin by the rule the core's rectangle packer applies:
+    /// each side plus one gap within the bin, turned a quarter when rotation is allowed.
+    /// </summary>
+    private bool ShelfPackFits(IReadOnlyList<NativeCore.Pt> vertices, double gap, double binW, double binH)
+    {
+        if (vertices.Count == 0) return false;
+        double width = vertices.Max(point => point.X) - vertices.Min(point => point.X) + gap;
+        double height = vertices.Max(point => point.Y) - vertices.Min(point => point.Y) + gap;
+        return (width <= binW && height <= binH) ||
+               (State.PackAllowsRotation && height <= binW && width <= binH);
+    }
+
+    private static async Task<string?> NormalizeImportedImagePathAsync(StorageFile file)
     {
         // SVG files are vector images and are returned unchanged without decoding.
         if (Path.GetExtension(file.Path).ToLowerInvariant() == ".svg")

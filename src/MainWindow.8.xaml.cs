@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
@@ -11,6 +13,7 @@ using BriroLia.Models;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Search;
+using WinRT.Interop;
 using Windows.System.Threading;
 using Windows.UI.Text;
 using WinUI = Microsoft.UI;
@@ -33,6 +36,22 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+    private bool _adaptiveBarsPending;
+    private DispatcherTimer? _autoSaveTimer;
+    private bool _autoSaveInProgress;
+    // Set once a close has been confirmed, so the closing handler lets the next Close through.
+    private bool _forceClose;
+    private bool _closed;
+    // Library file writes and dropped-path import batches each run one at a time.
+    private readonly SemaphoreSlim _ioGate = new(1, 1);
+    private readonly SemaphoreSlim _navigationGate = new(1, 1);
+    private StickerItem? lastClickedLibrarySticker;
+    private DateTimeOffset lastLibraryStickerClickTime;
+    // The group being dragged to a new position in the library, if any.
+    private StickerGroupItem? reorderingGroup;
+    // Folders with at least this many files show the post-build progress.
+    private const int AutoPostBuildThreshold = 20;
+
     // ── Luminance of content under bars ──────────────────────
     private void ScheduleAdaptiveBars()
     {
@@ -252,23 +271,36 @@ public sealed partial class MainWindow : Window
         finally { Microsoft.UI.Xaml.Application.Current.Exit(); }
     }
 
+    private async Task<IReadOnlyList<StorageFile>> PickImageFilesAsync()
+    {
+        var picker = new FileOpenPicker();
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+        foreach (var ext in ImportExtensions) picker.FileTypeFilter.Add(ext);
+        return await picker.PickMultipleFilesAsync();
+    }
+
     private async void ImportImages_Click(object sender, RoutedEventArgs e)
     {
         if (await PickImageFilesAsync() is not { Count: > 0 } files) return;
-        var requests = files.Select(file => new ImportRequest(file, State.SelectedLibraryGroup?.Name)).ToList();
-        await ImportRequestsAsync(requests);
+        var requests = files.Select(file => new ImportRequest(file, State.SelectedLibraryGroup?.Name, StickerGroupRole.User)).ToList();
+        await ImportFilesAsync(requests);
     }
 
     private async void ImportFolder_Click(object sender, RoutedEventArgs e)
     {
         try
         {
-            if ((await PickImportFolderAsync()) is not { } folder) return;
+            FolderPicker folderPicker = new FolderPicker();
+            InitializeWithWindow.Initialize(folderPicker, WindowNative.GetWindowHandle(this));
+            folderPicker.FileTypeFilter.Add("*");
+            if ((await folderPicker.PickSingleFolderAsync()) is not { } folder) return;
             await ImportFolderPathAsync(folder.Path, State.SelectedLibraryGroup?.Name);
+            // The library is saved after a picker import.
+            SaveAutoLibrary();
         }
         catch (Exception ex)
         {
-            DebugLog.Log($"[ui] ImportFolder_Click failed: {ex}");
+            Diag($"[ui] ImportFolder_Click failed: {ex}");
             await ShowMessageAsync("Import folder failed", ex.Message);
         }
     }
@@ -435,21 +467,19 @@ public sealed partial class MainWindow : Window
         {
             State.IsPostBuildInProgress = false;
             bool traceCutPath = !AppPreferences.DisableCutLinesOnImport;
-            // Trailing separators are trimmed first so GetFileName returns the folder name. For
-            // example, "C:\art\" becomes "art" instead of "".
-            var dirName = Path.GetFileName(folderPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-            // An empty or null override falls back to the folder's own name as the group.
-            var groupName = !string.IsNullOrEmpty(groupOverride) ? groupOverride : dirName;
-            DebugLog.Log($"[folder] start scan {folderPath}");
+            // Unless a group is forced, each file's group comes from its subfolder relative to the
+            // chosen root (the folder's own name for files directly inside it).
+            var groupName = !string.IsNullOrEmpty(groupOverride) ? groupOverride : null;
+            Diag($"[folder] start scan {folderPath}");
             var folder = await StorageFolder.GetFolderFromPathAsync(folderPath);
-            var options = new QueryOptions(CommonFileQuery.OrderByName, ImportPatterns) { FolderDepth = FolderDepth.Deep };
+            var options = new QueryOptions(CommonFileQuery.OrderByName, ImportExtensions) { FolderDepth = FolderDepth.Deep };
             var queryResult = folder.CreateFileQueryWithOptions(options);
             var files = await queryResult.GetFilesAsync();
             var total = files.Count;
             // An empty folder skips the confirmation and simply finishes with nothing imported.
             if (total > 0 && !await ConfirmLargeImportAsync([.. files.Select(file => file.Path)])) { return; }
             bool postBuildActive = total >= AutoPostBuildThreshold;
-            DebugLog.Log($"[folder] scan done: {total} files in '{folderPath}' (deep)");
+            Diag($"[folder] scan done: {total} files in '{folderPath}' (deep)");
             // Post-build progress is shown only for large folders, and only when cut lines are
             // being traced.
             State.IsPostBuildInProgress = postBuildActive && traceCutPath;
@@ -463,12 +493,12 @@ public sealed partial class MainWindow : Window
 
                 try
                 {
-                    await ImportFileAsync(file, groupName);
-                    DebugLog.Log($"[folder]   [{folderIndex + 1}/{total}] ok {file.Name}");
+                    await ImportFileAsync(file, groupName ?? LibraryGroupName(folderPath, Path.GetDirectoryName(file.Path) ?? folderPath));
+                    Diag($"[folder]   [{folderIndex + 1}/{total}] ok {file.Name}");
                 }
                 catch (Exception fileEx)
                 {
-                    DebugLog.Log($"[folder]   [{folderIndex + 1}/{total}] FAILED {file.Name}: {fileEx.GetBaseException().Message}");
+                    Diag($"[folder]   [{folderIndex + 1}/{total}] FAILED {file.Name}: {fileEx.GetBaseException().Message}");
                     // One bad file is recorded as a warning and the loop moves on to the rest of
                     // the folder.
                     State.AddImportWarning($"{file.Name}: {fileEx.Message}");
@@ -477,7 +507,7 @@ public sealed partial class MainWindow : Window
                 folderIndex++;
                 State.ImportProgress = total > 0 ? (double)folderIndex / total * 100 : 0;
             }
-            DebugLog.Log($"[folder] done {folderPath}: imported {folderIndex} files");
+            Diag($"[folder] done {folderPath}: imported {folderIndex} files");
         }
         finally
         {
@@ -501,11 +531,76 @@ public sealed partial class MainWindow : Window
             return true;
         }
 
-        return await ShowConfirmAsync(
-            "Large import",
-            $"You selected {paths.Count} dropped items and found at least {fileCount} files. Importing too much at once can freeze or crash your computer.\n\nContinue with the import?",
-            "Import anyway",
-            "Cancel");
+        var totalBytes = 0L;
+        foreach (var path in paths)
+        {
+            // A file that can't be read adds nothing to the total, so the size shown can be
+            // lower than the real one.
+            try { totalBytes += new FileInfo(path).Length; } catch (IOException) { }
+        }
+        var size = new StringBuilder(32);
+        var unused = StrFormatByteSizeEx((ulong)totalBytes, 1, size, (uint)size.Capacity);
+        var dialog = new ContentDialog
+        {
+            XamlRoot = Content.XamlRoot,
+            Title = T("Library.largeImportTitle", "Large Import"),
+            Content = new TextBlock
+            {
+                Text = L10n.Text("Library.largeImportMessage",
+                    "This folder contains {count} image files ({size}). Importing this many files may take a long time and use significant disk space. Consider importing a sub-folder instead.",
+                    ("count", paths.Count.ToString("N0", CultureInfo.CurrentCulture)), ("size", size.ToString())),
+                TextWrapping = TextWrapping.Wrap,
+            },
+            PrimaryButtonText = T("Library.importAnyway", "Import Anyway"),
+            CloseButtonText = T("Common.cancel", "Cancel"),
+            DefaultButton = ContentDialogButton.Close,
+        };
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
+    /// <summary>
+    /// Files among the paths: a file counts once and a folder counts every file beneath it.
+    /// Counting stops once the total passes MaxDroppedImportFiles, which is all the check needs.
+    /// </summary>
+    private static int CountFiles(IReadOnlyList<string> paths)
+    {
+        int count = 0;
+        foreach (var path in paths)
+        {
+            if (count > AppPreferences.MaxDroppedImportFiles) break;
+            if (File.Exists(path)) { count++; continue; }
+            if (!Directory.Exists(path)) continue;
+            try
+            {
+                foreach (var _ in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+                {
+                    if (++count > AppPreferences.MaxDroppedImportFiles) break;
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+        return count;
+    }
+
+    // Formats a byte count for display ("1.5 GB"), as Explorer does.
+    [System.Runtime.InteropServices.DllImport("shlwapi.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern int StrFormatByteSizeEx(ulong ull, int flags, StringBuilder pszBuf, uint cchBuf);
+
+    /// <summary>
+    /// Imports one dropped or opened path into the library. Types the library can't import are
+    /// skipped, and a failure is logged as it is for a batch.
+    /// </summary>
+    private async Task ImportFilePathAsync(string path, string? groupName)
+    {
+        if (!IsSupportedImport(Path.GetExtension(path))) { return; }
+        try
+        {
+            await ImportFileAsync(await StorageFile.GetFileFromPathAsync(path), groupName);
+        }
+        catch (Exception ex)
+        {
+            Diag("[import] " + path + ": " + ex.Message);
+        }
     }
 
     private async Task<StickerItem?> ImportFileAsync(StorageFile file, string? groupName, StickerGroupRole groupRole = StickerGroupRole.User)
@@ -513,11 +608,11 @@ public sealed partial class MainWindow : Window
         switch (Path.GetExtension(file.Path).ToLowerInvariant())
         {
             case ".fenralin":
-                await ImportStickerPackageAsync(file, groupName, groupRole);
+                await AddFenralinToLibraryAsync(file, groupName, groupRole);
                 // Package imports may add several items, so no single sticker is returned.
                 return null;
             case ".stixlib":
-                await LoadLibraryPackageAsync(file, replace: false, navigateOnSuccess: false);
+                await LoadLibraryPackageAsync(file, replace: false);
                 return null;
             default:
                 bool traceCutPath = !AppPreferences.DisableCutLinesOnImport;
@@ -547,7 +642,7 @@ public sealed partial class MainWindow : Window
         // When AddPlacement returns null, nothing is placed, but the undo snapshot above has
         // already been pushed.
         if (placement is null) { return; }
-        _ = ApplyDefaultSingleOutlineAsync(sticker);
+        ApplyDefaultSingleOutlineAsync(sticker);
         // On a landscape canvas the placement starts rotated -90°, before the drop
         // point is clamped, so the clamp below uses the rotated bounds.
         if (State.CanvasLandscape)
@@ -698,15 +793,23 @@ public sealed partial class MainWindow : Window
         return DesignShapesCore.FitToRect(path, (1 - sx) / 2, (1 - sy) / 2, sx, sy);
     }
 
+    private async Task<StorageFile?> PickLibraryPackageAsync()
+    {
+        var picker = new FileOpenPicker();
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+        picker.FileTypeFilter.Add(".stixlib");
+        return await picker.PickSingleFileAsync();
+    }
+
     private async void LoadLibrary_Click(object sender, RoutedEventArgs e)
     {
         if ((await PickLibraryPackageAsync()) is not { } file) return;
-        await LoadLibraryPackageAsync(file);
+        await LoadLibraryPackageAsync(file, replace: true, preserveDocument: true);
     }
 
     private async void NewGroup_Click(object sender, RoutedEventArgs e)
     {
-        var name = await PromptTextAsync(T("Library.newGroup", "New Group"), T("Library.newGroup", "New Group"));
+        var name = await PromptTextValueAsync(T("Library.newGroup", "New Group"), T("Library.newGroup", "New Group"));
         if (string.IsNullOrWhiteSpace(name)) return;
         var group = State.LibraryGroups.FirstOrDefault(g => g.Name == name.Trim());
         if (group is null)
@@ -719,17 +822,38 @@ public sealed partial class MainWindow : Window
         State.SelectedLibraryGroup = group;
     }
 
+    private async Task<StorageFile?> SaveLibraryFileAsync()
+    {
+        var picker = new FileSavePicker();
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+        picker.FileTypeChoices.Add(T("Library.briroLiaLibrary", "BriroLia Library"), new List<string> { ".stixlib" });
+        picker.SuggestedFileName = activeLibraryPath is null ? T("Library.briroLiaLibrary", "BriroLia Library") : Path.GetFileNameWithoutExtension(activeLibraryPath);
+        return await picker.PickSaveFileAsync();
+    }
+
+    /// <summary>
+    /// The saved file becomes the session's library: later changes are saved to it and it is
+    /// opened at the next launch, in place of the default library.
+    /// </summary>
+    private void StampSessionLibraryCopy(string path)
+    {
+        activeLibraryPath = path;
+        SaveActiveLibraryPath();
+        if (File.Exists(AutoLibraryPath())) File.Delete(AutoLibraryPath());
+        UpdateLibraryLocationDisplay();
+    }
+
     private async void SaveLibrary_Click(object sender, RoutedEventArgs e)
     {
         var file = await SaveLibraryFileAsync();
         if (file is null) return;
         // A read-only target is rejected before the I/O gate is taken.
-        if ((File.GetAttributes(file.Path) & FileAttributes.ReadOnly) != 0)
+        if ((File.GetAttributes(file.Path) & System.IO.FileAttributes.ReadOnly) != 0)
         { await ShowMessageAsync("Read-only library file", "This library file is read-only and can't be updated."); return; }
         await _ioGate.WaitAsync();
         try
         {
-            await LibraryStore.SaveAsync(State.BuildLibrary(), file.Path);
+            await AtomicFile.WriteAllTextAsync(file.Path, JsonSerializer.Serialize(BuildLibraryPackage(), JsonOptions()));
         }
         finally { _ioGate.Release(); }
         // The session copy is stamped only after the save completes and the gate has been
@@ -741,7 +865,7 @@ public sealed partial class MainWindow : Window
     private async void SaveStickerPackage_Click(object sender, RoutedEventArgs e)
     {
         if (State.SelectedSticker is null) return;
-        await SaveStickerPackageAsync(State.SelectedSticker);
+        await ExportStickerAsync(State.SelectedSticker);
     }
 
     private void SelectLibraryGroup_Click(object sender, RoutedEventArgs e)

@@ -29,8 +29,6 @@ namespace BriroLia;
 public sealed partial class MainWindow : Window
 {
     private string? activeLibraryPath;
-    private readonly Stack<PlacementSnapshot> undoStack = [];
-    private readonly Stack<PlacementSnapshot> redoStack = [];
 
     /// <summary>
     /// Matches only an object whose "subpaths" array exists and is empty. A missing or non-array
@@ -112,10 +110,10 @@ public sealed partial class MainWindow : Window
                 {
                     var point = PointElement(node, name);
                     if (point is not null &&
-                        (!double.IsFinite(point.Value.x) ||
-                         !double.IsFinite(point.Value.y) ||
-                         Math.Abs(point.Value.x) > 100.0 ||
-                         Math.Abs(point.Value.y) > 100.0))
+                        (!double.IsFinite(point.Value.X) ||
+                         !double.IsFinite(point.Value.Y) ||
+                         Math.Abs(point.Value.X) > 100.0 ||
+                         Math.Abs(point.Value.Y) > 100.0))
                     {
                         return false;
                     }
@@ -211,7 +209,7 @@ public sealed partial class MainWindow : Window
     private async void RenameSticker_Click(object sender, RoutedEventArgs e)
     {
         if (State.SelectedSticker is null) return;
-        var name = await PromptTextAsync(L10n.Text("Library.renameSticker", "Rename {item}", ("item", State.VocabStickerLower)), State.SelectedSticker.Name);
+        var name = await PromptTextValueAsync(L10n.Text("Library.renameSticker", "Rename {item}", ("item", State.VocabStickerLower)), State.SelectedSticker.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         State.SelectedSticker.Name = name.Trim();
         SaveAutoLibrary();
@@ -221,7 +219,7 @@ public sealed partial class MainWindow : Window
     private async void RenameGroup_Click(object sender, RoutedEventArgs e)
     {
         if (State.SelectedLibraryGroup is null) return;
-        var name = await PromptTextAsync(T("Library.renameGroup", "Rename group"), State.SelectedLibraryGroup.Name);
+        var name = await PromptTextValueAsync(T("Library.renameGroup", "Rename group"), State.SelectedLibraryGroup.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         State.SelectedLibraryGroup.Name = name.Trim();
         SaveAutoLibrary();
@@ -324,7 +322,7 @@ public sealed partial class MainWindow : Window
     private async void RenameGroupContext_Click(object sender, RoutedEventArgs e)
     {
         if (State.SelectedLibraryGroup is not { } group) return;
-        var name = await PromptTextAsync(T("Library.renameGroup", "Rename group"), group.Name);
+        var name = await PromptTextValueAsync(T("Library.renameGroup", "Rename group"), group.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         group.Name = name.Trim();
         SaveAutoLibrary();
@@ -409,7 +407,7 @@ public sealed partial class MainWindow : Window
         var sticker = State.SelectedSticker;
         if (sticker is null) return;
 
-        var name = await PromptTextAsync(L10n.Text("Library.renameSticker", "Rename {item}", ("item", State.VocabStickerLower)), sticker.Name);
+        var name = await PromptTextValueAsync(L10n.Text("Library.renameSticker", "Rename {item}", ("item", State.VocabStickerLower)), sticker.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
         sticker.Name = name.Trim();
         SaveAutoLibrary();
@@ -420,7 +418,7 @@ public sealed partial class MainWindow : Window
     {
         if (State.SelectedSticker is { } sticker)
         {
-            await SaveStickerPackageAsync(sticker);
+            await ExportStickerAsync(sticker);
         }
     }
 
@@ -600,7 +598,7 @@ public sealed partial class MainWindow : Window
     {
         if (State.SelectedSticker is { } sticker)
         {
-            await RemoveBackgroundForSticker(sticker);
+            await RemoveStickerBackgroundAsync(sticker);
         }
     }
 

@@ -6,6 +6,8 @@ namespace BriroLia;
 
 public sealed partial class MainWindow
 {
+    private const double MmPerInch = 25.4;
+
     private (double W, double H) SheetMaxSizeMm()
     {
         // Media index 2 is the custom size. Every other index uses a 4 x 7 inch sheet, which is
@@ -26,7 +28,7 @@ public sealed partial class MainWindow
             string? json;
             if (IsSvg(path))
             {
-                var rendered = await RasterizeSvgForTraceAsync(path);
+                var rendered = await RasterizeSvgForTracingAsync(path);
                 json = rendered is null ? null : await Task.Run(() => NativeCore.Tracer.TryTraceBytes(rendered, 0.55, 0.5));
             }
             else
@@ -85,7 +87,7 @@ public sealed partial class MainWindow
     {
         try
         {
-            AddStickerDeduped(await RestoreStickerAsync(asset), groupName, groupRole);
+            AddStickerDeduped(await RebuildStickerFromAsync(asset), groupName, groupRole);
         }
         catch (Exception ex)
         {

@@ -15,6 +15,9 @@ namespace BriroLia;
 
 public sealed partial class MainWindow
 {
+    // Set when the library file could not be read, so the auto-save never overwrites it.
+    private bool libraryLoadFailed;
+
     private static bool IsSupportedImport(string fileType)
         => fileType.Equals(".png", StringComparison.OrdinalIgnoreCase)
          || fileType.Equals(".jpg", StringComparison.OrdinalIgnoreCase)
@@ -217,16 +220,16 @@ public sealed partial class MainWindow
     {
         // With no stored legacy offset, the modifier is taken from the 42 / 53 baselines alone.
         // Example: a raw kiss pressure of 34 with a kiss offset of 0 becomes a modifier of -8.
-        var legacyOffset = AppPreferences.LegacyGlobalOffset() ?? (Kiss: 0.0, Perf: 0.0);
+        var legacyOffset = AppPreferences.LegacyGlobalOffset() ?? (KissOffset: 0.0, PerfOffset: 0.0);
         // Only fills a modifier that is still null, so running the migration again on an
         // already-migrated profile changes nothing.
         if (item.KissPressureModifierRaw is null && item.LegacyDefaultKissPressure is double rawKiss)
         {
-            item.KissPressureModifierRaw = rawKiss - 42.0 - legacyOffset.Kiss;
+            item.KissPressureModifierRaw = rawKiss - 42.0 - legacyOffset.KissOffset;
         }
         if (item.PerfPressureModifierRaw is null && item.LegacyDefaultPerfPressure is double rawPerf)
         {
-            item.PerfPressureModifierRaw = rawPerf - 53.0 - legacyOffset.Perf;
+            item.PerfPressureModifierRaw = rawPerf - 53.0 - legacyOffset.PerfOffset;
         }
     }
 
@@ -516,7 +519,7 @@ public sealed partial class MainWindow
         // in turn, so Path stays null only if all three conversions fail.
         if (layer.Path is null && !string.IsNullOrWhiteSpace(pathData))
         {
-            var imported = SvgPathToMacCutPath(pathData, normalizeToUnitBounds: NormalizeCutPathToBounds(layer.Kind));
+            var imported = SvgPathToMacCutPath(pathData, normalizeToBounds: NormalizeCutPathToBounds(layer.Kind));
             layer.Path = imported ?? GeometryToMacCutPath(pathData) ?? BoundsToMacCutPath(pathData);
         }
         // Covers the case where Path was only just built from imported geometry, so PathData ends
@@ -569,7 +572,7 @@ public sealed partial class MainWindow
             if (list.Count == 0) continue;
             var start = PointElement(list[0], "p");
             if (start == null) continue;
-            commands.Add("M " + Fmt(start.Value.x) + " " + Fmt(start.Value.y));
+            commands.Add("M " + Fmt(start.Value.X) + " " + Fmt(start.Value.Y));
             for (var i = 1; i < list.Count; i++)
             {
                 var prev = list[i - 1];
@@ -586,7 +589,7 @@ public sealed partial class MainWindow
                 // target, giving a straight segment written as a C command.
                 var c1 = PointElement(prev, "o") ?? p0;
                 var c2 = PointElement(node, "i") ?? target.Value;
-                commands.Add($"C {Fmt(c1.x)} {Fmt(c1.y)} {Fmt(c2.x)} {Fmt(c2.y)} {Fmt(target.Value.x)} {Fmt(target.Value.y)}");
+                commands.Add($"C {Fmt(c1.X)} {Fmt(c1.Y)} {Fmt(c2.X)} {Fmt(c2.Y)} {Fmt(target.Value.X)} {Fmt(target.Value.Y)}");
             }
             // A subpath with no "c" property is treated as closed; only an explicit false leaves
             // it open. A non-boolean "c" makes GetBoolean throw.

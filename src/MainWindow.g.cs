@@ -14,6 +14,10 @@ namespace BriroLia
 {
     public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
     {
+        // Gaps in a merged (single) outline narrower than twice this fraction of the union
+        // bitmap's longer side are bridged when the pieces are traced as one.
+        private const double MergeBridgeFraction = 0.01;
+
         private static async Task<byte[]> RasterizeSvgForTracingAsync(string path)
         {
             try
@@ -92,7 +96,7 @@ namespace BriroLia
                 using (CanvasRenderTarget renderTarget = new CanvasRenderTarget(canvasDevice, width, height, 96f))
                 {
                     using (CanvasDrawingSession drawingSession = renderTarget.CreateDrawingSession())
-                    using (ICanvasImage adjustedImage = AdjustedImageSource(bitmap, sticker.RasterAdjustSaturation, sticker.RasterAdjustBrightness, sticker.RasterAdjustContrast, sticker.RasterAdjustHue))
+                    using (ICanvasImage adjustedImage = PrintRasterCore.Adjusted(bitmap, new PrintRasterCore.Adjustments(sticker.RasterAdjustSaturation, sticker.RasterAdjustBrightness, sticker.RasterAdjustContrast, sticker.RasterAdjustHue)))
                     {
                         drawingSession.Clear(Windows.UI.Color.FromArgb(0, 0, 0, 0));
                         drawingSession.DrawImage(adjustedImage, new Windows.Foundation.Rect(0, 0, width, height), bitmap.Bounds);

@@ -535,6 +535,9 @@ public sealed partial class MainWindow
             image.Source = null;
     }
 
+    // Decoded library thumbnails kept at once (each decoded 192 pixels wide).
+    private const int LibraryThumbnailCacheLimit = 256;
+
     /// <summary>
     /// This is an LRU cache: a hit moves the key to the tail, and when over the limit the oldest
     /// keys are evicted from the head.

@@ -107,7 +107,7 @@ namespace BriroLia
 
                 await ImportFilesAsync(items.OfType<global::Windows.Storage.StorageFile>()
                     .Where(file => IsSupportedImport(file.FileType))
-                    .Select(file => new ImportRequest(file, target.Name, StickerGroupRole.User))
+                    .Select(file => new ImportRequest(file, target.Name, target.Role))
                     .ToList());
                 SaveAutoLibrary();
             }

@@ -347,7 +347,7 @@ public sealed partial class MainWindow
     {
         if (State.LayoutLocked || State.IsPacking) return;
         PushUndoSnapshot();
-        workspacePanel.Children.Clear();
+        PlacementLayer.Children.Clear();
         State.Placements.Clear();
 
         double gap =
@@ -445,7 +445,7 @@ public sealed partial class MainWindow
         // Library packing restarts from an empty sheet. Stickers with zero or negative quantity
         // are left out.
         State.UsedBinLengthMm = 0;
-        workspacePanel.Children.Clear();
+        PlacementLayer.Children.Clear();
         State.Placements.Clear();
         var candidates = State.StickerLibrary.ToList();
         if (shuffle)

@@ -273,6 +273,7 @@ public sealed partial class MainWindow : Window
         case 66:
             {
                 global::Microsoft.UI.Xaml.Controls.Grid element66 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Grid>(target);
+                this.EditRoot = element66;
                 ((global::Microsoft.UI.Xaml.FrameworkElement)element66).SizeChanged += this.CanvasHost_SizeChanged;
                 ((global::Microsoft.UI.Xaml.UIElement)element66).DragOver += this.Import_DragOver;
                 ((global::Microsoft.UI.Xaml.UIElement)element66).Drop += this.Import_Drop;
@@ -286,7 +287,7 @@ public sealed partial class MainWindow : Window
             break;
         case 68:
             {
-                this.LibraryResizeGrip = global::WinRT.CastExtensions.As<global::ResizeGrip>(target);
+                this.LibraryResizeGrip = global::WinRT.CastExtensions.As<global::BriroLia.ResizeGrip>(target);
                 global::Microsoft.UI.Xaml.UIElement element68 = (global::Microsoft.UI.Xaml.UIElement)this.LibraryResizeGrip;
                 element68.PointerEntered += this.LibraryGrip_PointerEntered;
                 element68.PointerExited += this.LibraryGrip_PointerExited;
@@ -297,7 +298,7 @@ public sealed partial class MainWindow : Window
             break;
         case 69:
             {
-                this.InspectorResizeGrip = global::WinRT.CastExtensions.As<global::ResizeGrip>(target);
+                this.InspectorResizeGrip = global::WinRT.CastExtensions.As<global::BriroLia.ResizeGrip>(target);
                 global::Microsoft.UI.Xaml.UIElement element69 = (global::Microsoft.UI.Xaml.UIElement)this.InspectorResizeGrip;
                 element69.PointerEntered += this.InspectorGrip_PointerEntered;
                 element69.PointerExited += this.InspectorGrip_PointerExited;

@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using BriroLia.Models;
-using BriroLia.Services;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI.Core;
@@ -535,6 +534,9 @@ public sealed partial class MainWindow
         if (sender is Image image)
             image.Source = null;
     }
+
+    // Decoded library thumbnails kept at once (each decoded 192 pixels wide).
+    private const int LibraryThumbnailCacheLimit = 256;
 
     /// <summary>
     /// This is an LRU cache: a hit moves the key to the tail, and when over the limit the oldest

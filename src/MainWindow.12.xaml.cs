@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
                 });
             SetPrintRenderMode(true);
             await Task.Yield();
-            var jpg = await RenderSheetJpegAsync(detail: false);
+            var jpg = await RenderSheetJpegAsync(drawCutPaths: false);
             var cutSvg = State.PrintOnly ? null : CutSvgBuilder.Build(State.Placements, SheetView.Width, SheetView.Height, State.CutMarginMm);
             return new BulkCapturedDocument(
                 Path.GetFileNameWithoutExtension(name),
@@ -235,13 +235,14 @@ public sealed partial class MainWindow : Window
         var pressure = AppPreferences.ResolvedPressure(target.Id, customMedia);
         var vgm = AppPreferences.GetPrinterProfile(target.Id).VerticalGapMultiplier;
         var perfCut = settings.PerfCut ?? new PerfCutSettingsDto();
+        // The keys are the ones PltEncoderCore reads.
         var settingsJson = JsonSerializer.Serialize(new
         {
-            pressureX = (int)Math.Round(pressure.X),
-            pressureY = (int)Math.Round(pressure.Y),
-            dashLengthMM = perfCut.DashLengthMM,
-            dashSpacingMM = perfCut.DashSpacingMM,
-            preferTopDownPerfCut = settings.PreferTopDownPerfCutting,
+            knifePressure = (int)Math.Round(pressure.Kiss),
+            perfKnifePressure = (int)Math.Round(pressure.Perf),
+            perfDashMM = perfCut.DashLengthMM,
+            perfGapMM = perfCut.DashSpacingMM,
+            normalizePerfCutDirection = settings.PreferTopDownPerfCutting,
             overcutExteriorCorners = settings.OvercutExteriorCorners,
             overcutExtensionMM = settings.OvercutExtensionMM,
             kissCutExtensionMM = AppPreferences.DefaultKissCutExtensionMm,
@@ -251,8 +252,8 @@ public sealed partial class MainWindow : Window
         {
             captureSettings(JsonSerializer.Serialize(new
             {
-                widthMM = BulkSheetSizePt(settings).W / DipPerInch * MmPerInch,
-                heightMM = BulkSheetSizePt(settings).H / DipPerInch * MmPerInch,
+                widthMM = BulkSheetSizePt(settings).Width / DipPerInch * MmPerInch,
+                heightMM = BulkSheetSizePt(settings).Height / DipPerInch * MmPerInch,
                 sheetMarginMM = settings.CutMarginMM,
                 svgSettings = JsonSerializer.Deserialize<JsonElement>(settingsJson),
             }));
@@ -267,10 +268,10 @@ public sealed partial class MainWindow : Window
     {
         foreach (var path in openPaths)
         {
-            try { await OpenPathAsync(path); }
+            try { await ActivateFromCommandLineAsync(path); }
             catch (Exception ex) { Diag($"[startup-open] {ex}"); }
         }
-        try { await LoadAutoLibraryAsync(prompt: true); }
+        try { await LoadInitialLibraryAsync(preserveDocument: openPaths.Count > 0); }
         catch (Exception ex) { Diag($"[startup-lib] {ex}"); }
     }
 
@@ -339,7 +340,7 @@ public sealed partial class MainWindow : Window
         {
             var captured = path;
             var item = new MenuFlyoutItem { Text = Path.GetFileNameWithoutExtension(path) };
-            item.Click += async (_, _) => await OpenPathAsync(captured);
+            item.Click += async (_, _) => await ActivateFromCommandLineAsync(captured);
             OpenRecentMenu.Items.Add(item);
         }
         OpenRecentMenu.Items.Add(new MenuFlyoutSeparator());
@@ -357,7 +358,7 @@ public sealed partial class MainWindow : Window
     private async Task<SessionDto> BuildSessionDtoAsync()
     {
         var state = State;
-        var previewPng = await RenderPreviewPngBase64Async();
+        var previewPng = await RenderSheetPreviewAsync();
         return BuildSessionDto(state, previewPng, SaveBackground());
     }
 

@@ -28,7 +28,7 @@ public sealed partial class MainWindow
         PushUndoSnapshot();
         // The native core is tried first, and the simple left-to-right row layout below is used
         // only when it declines or fails.
-        if (await TryPackWithCoreAsync())
+        if (await TryApplyPackingAsync())
         {
             RenderPlacements();
             return;
@@ -185,127 +185,6 @@ public sealed partial class MainWindow
         return normalized > 180.0 ? normalized - 360.0 : normalized;
     }
 
-    /// <summary>
-    /// This returns true only when the native core produced a usable layout. On false, placements
-    /// keep whatever coordinates they already had.
-    /// </summary>
-    private async Task<bool> TryPackWithCoreAsync()
-    {
-        if (!Core.IsAvailable || State.Placements.Count == 0) return false;
-        // Quantity is expanded into separate items, so the core receives one sticker per copy,
-        // each with quantity 1.
-        var placements = ExpandedPackPlacements();
-        const double dipPerInch = 96.0;
-        var payload = new
-        {
-            sheetWidthMm = State.SheetWidthMm,
-            sheetLengthMm = State.SheetLengthMm,
-            gapMm = State.StickerGapMm,
-            marginMm = State.SafetyMarginMm,
-            cutMarginMm = State.CutMarginMm,
-            packMaxStickerSizeMm = State.PackMaxStickerSizeMm,
-            scalePxPerMm = 96.0 / 25.4,
-            bins = new[]
-            {
-                new
-                {
-                    // A single bin with id 0 is sent, sized to the whole sheet.
-                    id = 0,
-                    widthMm = State.SheetWidthMm,
-                    lengthMm = State.SheetLengthMm,
-                },
-            },
-            stickers = placements.Select((p, index) =>
-            {
-                double w = MmToDip(p.WidthMm);
-                double h = MmToDip(p.HeightMm);
-                // In print-only mode the cut bounds are skipped and the full placement rectangle
-                // is packed.
-                var cb = State.PrintOnly ? null : CutBoundsLocalPt(p, w, h);
-                var (cbX, cbY, cbW, cbH) = cb ?? (0.0, 0.0, w, h);
-                var contours = PackingContours(p, w, h, (cbX, cbY, cbW, cbH));
-                return new
-                {
-                    id = index,
-                    widthMm = p.WidthMm,
-                    heightMm = p.HeightMm,
-                    quantity = 1,
-                    bounds = new { minX = cbX, minY = cbY, maxX = cbX + cbW, maxY = cbY + cbH },
-                    contours = contours.Select(c => c.Select(pt => new { x = pt.X, y = pt.Y }).ToList()).ToList(),
-                };
-            }).ToList(),
-        };
-        var result = await RunPackCoreAsync(JsonSerializer.Serialize(payload));
-        if (string.IsNullOrWhiteSpace(result)) return false;
-
-        try
-        {
-            // Every packed item is stamped with the first non-blank layout id found. This is null
-            // when none exists, even though the non-null assertion hides that.
-            string layoutId = placements.FirstOrDefault(p =>
-                p != null &&
-                !string.IsNullOrWhiteSpace(p.StickerLayoutId)
-            )?.StickerLayoutId!;
-
-            using var json = JsonDocument.Parse(result);
-
-            // A missing or false "success", or a missing "placements" array, counts as a failed
-            // pack so the caller can fall back. Malformed JSON lands in the catch for the same
-            // reason.
-            if (!json.RootElement.TryGetProperty("success", out var ok) ||
-                !ok.GetBoolean() ||
-                !json.RootElement.TryGetProperty("placements", out var corePlacements))
-                return false;
-
-            // Only the first min(sent, returned) placements are updated. Any extra items keep
-            // their previous X, Y and rotation.
-            for (int i = 0; i < Math.Min(placements.Count, corePlacements.GetArrayLength()); i++)
-            {
-                var cp = corePlacements[i];
-
-                // The core returns millimetres, which become DIP at 96 per inch, so 25.4 mm
-                // becomes 96 DIP. The result is the placement origin, not the cut-box corner.
-                double x = cp.GetProperty("x").GetDouble() * dipPerInch / 25.4;
-                double y = cp.GetProperty("y").GetDouble() * dipPerInch / 25.4;
-
-                double rotation =
-                    cp.TryGetProperty("rotation", out var rp) &&
-                    rp.ValueKind == JsonValueKind.Number
-                        ? rp.GetDouble()
-                        : 0.0;
-
-                var item = placements[i];
-                item.X = x;
-                item.Y = y;
-                item.RotationDegrees = rotation;
-                item.StickerLayoutId = layoutId;
-            }
-
-            // Legacy/fallback: when the core returns only floating-point rotations (no explicit overlap/off-page flags)
-            // and the coordinates coincide, nudge them slightly to ensure an easily recognizable outline.
-            for (int i = 0; i < placements.Count; i++)
-            {
-                var a = placements[i];
-                for (int j = i + 1; j < placements.Count; j++)
-                {
-                    var b = placements[j];
-                    const double epsPt = 0.2;
-                    if (Math.Abs(a.X - b.X) < epsPt && Math.Abs(a.Y - b.Y) < epsPt)
-                    {
-                        b.X += epsPt;
-                        b.Y += epsPt;
-                    }
-                }
-            }
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
     private List<PlacementItem> ExpandedPackPlacements()
     {
         var result = new List<PlacementItem>();
@@ -343,11 +222,9 @@ public sealed partial class MainWindow
 
     private async void PackLibrary(bool shuffle)
     {
-        if (State.ActiveBin is null) return;
         PushUndoSnapshot();
         // Library packing restarts from an empty sheet. Stickers with zero or negative quantity
         // are left out.
-        State.UsedBinLengthMm = 0;
         PlacementLayer.Children.Clear();
         State.Placements.Clear();
         var candidates = State.Stickers.ToList();
@@ -367,7 +244,7 @@ public sealed partial class MainWindow
             State.Placements.Add(pl);
         }
 
-        if (!await TryPackWithCoreAsync())
+        if (!await TryApplyPackingAsync())
         {
             await ShowToastAsync(
                 "Could not pack the library into the sheet size.",
@@ -430,63 +307,12 @@ public sealed partial class MainWindow
         placement.HeightMm *= scale;
     }
 
-    private async void Print_Click(object sender, RoutedEventArgs e)
+    // The wired Print button (InspectorView → CmdStartPrint) takes the full print path, which
+    // passes the licence gate and records the print.
+    private void Print_Click(object sender, RoutedEventArgs e)
     {
-        if (State.ActiveBin is null) return;
-        var target = SelectPrintTargetForNextJob();
-        if (target == null)
-        {
-            await ShowToastAsync(
-                T("Toast.selectPrinterTitle", "Select a printer"),
-                T("Toast.selectPrinterMessage", "Connect and choose a printer before printing."));
-            return;
-        }
-        var copies = Math.Max(1, State.PrintCopies);
-        var mediaIndex = State.MediaIndex;
-        var customHeightInches = 0.0;
-        // Media index 2 is custom length, which must pass the legal range before conversion to
-        // inches.
-        if (mediaIndex == 2)
-        {
-            var customLengthMm = State.CustomMediaLengthMm;
-            if (!PrintLegalLimits.IsValidCustomLengthMm(customLengthMm))
-            {
-                await ShowToastAsync(
-                    T("Toast.invalidMediaTitle", "Invalid custom media"),
-                    PrintLegalLimits.FormatCustomLengthRangeMessage());
-                return;
-            }
-            customHeightInches = mmToInches(customLengthMm);
-        }
-        var ok = await BuildOutputStreamsAsync();
-        if (!ok) return;
-        SetPreferredPrintTarget(target);
-        // The job is queued only after the output streams build, and the preferred printer is
-        // remembered even when the queue limit then rejects it.
-        if (!State.TryAddPrintJob(new PrintQueueItem
-        {
-            Target = target,
-            PrinterName = target.Name,
-            Transport = target.Transport,
-            JpgBytes = ok.Jpg,
-            PltBytes = ok.Plt,
-            Copies = copies,
-            MediaIndex = mediaIndex,
-            CustomHeightInches = customHeightInches,
-            SourceFile = State.ActiveBin.Source,
-            DebugCutSvg = ok.DebugCutSvg,
-            DebugKissPressure = ok.DebugKissPressure,
-            DebugPerfPressure = ok.DebugPerfPressure,
-            DebugSettingsJson = ok.DebugSettingsJson,
-        }, out var jobLimitMessage))
-        {
-            await ShowToastAsync(
-                T("Toast.printJobLimitTitle", "Print job limit reached"),
-                jobLimitMessage);
-            return;
-        }
+        OnPrintFinished(null);
         State.ShowQueue = true;
-        StartNextPrintJob(target.Id);
     }
 
     private void StartNextPrintJob(string targetId)
@@ -523,7 +349,7 @@ public sealed partial class MainWindow
             if (jobDevice == null)
                 throw new JobException(T("Print.couldNotConnect", "Could not connect to the selected printer."));
             printDevice = jobDevice.Value.Device;
-            disposeAfterJob = jobDevice.Value.MustDispose;
+            disposeAfterJob = jobDevice.Value.OwnsDevice;
             // A dropped connection while waiting for readiness does not fail the job. The device
             // is reopened every 3 seconds until it succeeds or the job is cancelled.
             while (true)
@@ -546,7 +372,7 @@ public sealed partial class MainWindow
                         if (reconnected != null)
                         {
                             printDevice = reconnected.Value.Device;
-                            disposeAfterJob = reconnected.Value.MustDispose;
+                            disposeAfterJob = reconnected.Value.OwnsDevice;
                             break;
                         }
                         await Task.Delay(TimeSpan.FromSeconds(3), cts.Token);
@@ -613,6 +439,9 @@ public sealed partial class MainWindow
             StartNextPrintJob(job.Target.Id);
         }
     }
+
+    // Cancels the pending hide of the output reminder banner when a newer reminder replaces it.
+    private CancellationTokenSource? _outputReminderCts;
 
     private void ShowOutputReminder(int completedSheet, int totalSheets)
     {

@@ -13,6 +13,9 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+    // Whether the "tracing unavailable" dialog has been shown in this window.
+    private bool _tracingWarningShown;
+
     private async Task<bool> EnsureTracingAvailableAsync()
     {
         if (Tracer.IsTracingAvailable())
@@ -158,7 +161,7 @@ public sealed partial class MainWindow : Window
         try
         {
             SetPrintRenderMode(true);
-            await RenderSheetPngAsync(file);
+            await ExportSheetPngHighResolutionAsync(file);
             State.JobStatus = L10n.Text("Export.exportedFile", "Exported {file}.", ("file", (object)file.Name));
         }
         finally

@@ -38,6 +38,10 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+// The print prep mini-sheet preview of the job on screen, and the job it was loaded for.
+private CanvasBitmap? _miniSheetPreview;
+private Guid _miniSheetPreviewJobId;
+
 static async Task<CanvasBitmap?> LoadBitmapFileAsync(string path, ICanvasResourceCreator rc)
 {
 try
@@ -111,7 +115,7 @@ async Task LoadLibraryPackageAsync(StorageFile file, bool replace, bool preserve
 StickerLibraryDto stickerLibraryDto;
 try
 {
-stickerLibraryDto = await Task.Run(() => JsonSerializer.Deserialize<StickerLibraryDto>(File.ReadAllBytes(file.Path), JsonPackageOptions.Default));
+stickerLibraryDto = await Task.Run(() => JsonSerializer.Deserialize<StickerLibraryDto>(File.ReadAllBytes(file.Path), JsonOptions()));
 }
 catch (Exception e)
 {

@@ -59,6 +59,9 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+    // Set while a print job's sheet is being captured; a second print request is ignored meanwhile.
+    private bool _capturingPrintJob;
+
     private async void OnPrintFinished(PrintQueueItem? job)
     {
         // Re-entry guard: a second print request is ignored while a capture is running, because
@@ -172,7 +175,7 @@ public sealed partial class MainWindow : Window
             // is not awaited.
             if (State.VisiblePrintJob?.Id == queued.Id)
             {
-                _ = LoadMiniSheetPreviewAsync(queued);
+                _ = LoadMiniSheetPreview(queued);
             }
         }
         catch (Exception ex)
@@ -217,7 +220,7 @@ public sealed partial class MainWindow : Window
 
         // In Auto the app's resolved unit is used; otherwise the unit is picked from the sticker
         // width converted to inches.
-        var unit = State.DisplayUnitsPreference == DisplayUnitsChoice.Auto
+        var unit = State.DisplayUnitsPreference == DisplayUnits.Automatic
             ? State.ResolvedDimensionUnit
             : UnitDisplay.TransformUnit(stickerWidthMm / MmPerInch, State.DisplayUnitsPreference);
         // Box values are in display units. Multiplying by this factor gives millimetres, since
@@ -299,6 +302,10 @@ public sealed partial class MainWindow : Window
         layer.SvgPathData = svgPath;
         return true;
     }
+
+    /// <summary>The job's encoder log with one more entry on its own line.</summary>
+    private static string AppendFirmwareLog(string? log, string entry) =>
+        string.IsNullOrEmpty(log) ? entry : log + Environment.NewLine + entry;
 
     private async Task<string?> PromptTextValueAsync(string title, string currentValue)
     {

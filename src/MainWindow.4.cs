@@ -40,27 +40,15 @@ public sealed partial class MainWindow : Window
         // 2. Expand active placements into an individual pool
         List<PlacementItem> allPlaced = ExpandedPackPlacements();
 
-        // 3. Serialize sheet & items to JSON handshake for standard packing layout
+        // 3. Serialize sheet & items in SheetPackerCore's request form (sizes in DIPs)
         string input = JsonSerializer.Serialize(new
         {
-            width = SheetView.Width,
-            height = SheetView.Height,
-            gapMm = MmToDip(State.StickerGapMm),
-            marginMm = MmToDip(State.SafetyMarginMm),
-            allowRotation = State.PackAllowsRotation,
-            maxStickerSizeMm = State.PackMaxStickerSizeMm <= 0 ? 0 : MmToDip(State.PackMaxStickerSizeMm),
-            groups = allPlaced.Select(p => new
-            {
-                placementId = p.Id,
-                stickerId = p.StickerId,
-                widthMm = MmToDip(p.WidthMm),
-                heightMm = MmToDip(p.HeightMm),
-                originX = p.X,
-                originY = p.Y,
-                customPathMm = (p.CustomCutOutline is null || p.CustomCutOutline.Count == 0) ? null : PathItemIo.FlattenSubpathsToPoints(p.CustomCutOutline, 8),
-                kind = (p.OutlineKind is OutlineKind.Rectangle or OutlineKind.Ellipse) ? 1 : 0,
-                rotationDeg = p.RotationDegrees
-            }).ToList()
+            sheetWidthPt = SheetView.Width,
+            sheetHeightPt = SheetView.Height,
+            gapPt = MmToDip(State.StickerGapMm),
+            marginPt = MmToDip(State.SafetyMarginMm),
+            allowsRotation = State.PackAllowsRotation,
+            items = allPlaced.Select(ToPackItem).ToList()
         });
 
         // 4. Call native packer
@@ -69,7 +57,9 @@ public sealed partial class MainWindow : Window
         // and the caller can keep the current layout.
         if (string.IsNullOrWhiteSpace(result)) return false;
 
-        // 5. Apply packed positions by placement id, falling back to an unpacked placement of the same sticker
+        // 5. Apply packed positions by placement id, falling back to an unpacked placement of the same sticker.
+        // Every packed item is stamped with the first layout id among the placements, if any.
+        string? layoutId = allPlaced.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p.StickerLayoutId))?.StickerLayoutId;
         var sourceStickerPool = allPlaced.ToDictionary(p => p.Id);
         // Starts with every id and loses one per applied result, so whatever remains after the
         // loop is what the packer left out.
@@ -96,15 +86,16 @@ public sealed partial class MainWindow : Window
 
             if (target != null)
             {
-                // The packer reports the origin of the shape's bounds; subtracting the relative
-                // minimum turns it back into the placement's own origin, e.g. originX 120 with
-                // relativeMinX 4 gives X 116.
-                target.X = element.GetProperty("originX").GetDouble() - element.GetProperty("relativeMinX").GetDouble();
-                target.Y = element.GetProperty("originY").GetDouble() - element.GetProperty("relativeMinY").GetDouble();
+                // The packer reports the origin of the shape's bounds; subtracting the bounds'
+                // corner relative to the centre turns it back into the placement's centre, e.g.
+                // originX 120 with relativeX -4 gives X 124.
+                target.X = element.GetProperty("originX").GetDouble() - element.GetProperty("relativeX").GetDouble();
+                target.Y = element.GetProperty("originY").GetDouble() - element.GetProperty("relativeY").GetDouble();
                 target.RotationDegrees = NormalizeSignedDeg(element.GetProperty("rotationDeg").GetDouble());
                 // Expanded placements each stand for one sticker, so quantity is reset to one once
                 // a position is assigned.
                 target.Quantity = 1;
+                target.StickerLayoutId = layoutId;
                 unpacked.Remove(target.Id); //sticker packed, so it's not unpacked
             }
         }
@@ -159,7 +150,7 @@ public sealed partial class MainWindow : Window
         {
             // Source offset counts in pixels and multiplies by 4 bytes per BGRA pixel; the region
             // must lie inside the buffer or BlockCopy throws.
-            Buffer.BlockCopy(pixels, ((y + row) * stride + x) * 4, region, row * w * 4, w * 4);
+            System.Buffer.BlockCopy(pixels, ((y + row) * stride + x) * 4, region, row * w * 4, w * 4);
         }
 
         // Writing an empty file first makes sure the path exists, because

@@ -330,7 +330,7 @@ public sealed partial class MainWindow : Window
         // Copies h rows of w BGRA pixels (4 bytes each) from the source starting at (x, y); stride
         // is the byte width of a source row. The crop rectangle has to lie inside the source
         // buffer.
-        for (int row = 0; row < h; row++) Buffer.BlockCopy(pixels, (y + row) * stride + x * 4, cropped, row * w * 4, w * 4);
+        for (int row = 0; row < h; row++) System.Buffer.BlockCopy(pixels, (y + row) * stride + x * 4, cropped, row * w * 4, w * 4);
         using var stream = new InMemoryRandomAccessStream();
         var encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId, stream);
         encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, (uint)w, (uint)h, 96, 96, cropped);

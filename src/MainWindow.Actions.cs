@@ -13,6 +13,9 @@ namespace BriroLia;
 
 public sealed partial class MainWindow
 {
+    // Whether the progress view shows the job log instead of the sheet preview.
+    private bool _progressLogVisible;
+
     /// <summary>
     /// Serializes the cut SVG and the current cut settings and hands them to the native encoder.
     /// The result is the plotter bytes for the job. Throws JobException when the encoder returns
@@ -25,17 +28,18 @@ public sealed partial class MainWindow
         var pressure = State.ResolvedCutPressure;
         var printer = AppPreferences.GetPrinterProfile(State.PreferredPrinterId ?? "");
         // The settings are serialized once, and this same string goes both to the encoder and to
-        // the captured snapshot, so the two cannot drift apart.
+        // the captured snapshot, so the two cannot drift apart. The keys are the ones
+        // PltEncoderCore reads.
         var settingsJson = JsonSerializer.Serialize(new
         {
-            scale = (int)Math.Round(pressure.Item1),
-            g = (int)Math.Round(pressure.Item2),
-            dashLength = State.PerfDashLengthMm,
-            dashSpacing = State.PerfDashSpacingMm,
-            preferTopDown = AppPreferences.DefaultPreferTopDownPerfCutting,
-            overcut = State.OvercutExteriorCorners,
-            overcutExtMm = State.OvercutExtensionMm,
-            kissCutExtMm = AppPreferences.DefaultKissCutExtensionMm,
+            knifePressure = (int)Math.Round(pressure.Kiss),
+            perfKnifePressure = (int)Math.Round(pressure.Perf),
+            perfDashMM = State.PerfDashLengthMm,
+            perfGapMM = State.PerfDashSpacingMm,
+            normalizePerfCutDirection = AppPreferences.DefaultPreferTopDownPerfCutting,
+            overcutExteriorCorners = State.OvercutExteriorCorners,
+            overcutExtensionMM = State.OvercutExtensionMm,
+            kissCutExtensionMM = AppPreferences.DefaultKissCutExtensionMm,
             verticalGapMultiplier = printer.VerticalGapMultiplier
         });
         // The snapshot embeds the settings as a parsed JsonElement, so they appear as a nested

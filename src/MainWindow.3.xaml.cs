@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
 
         // An empty result leaves content as the plain image, so the PNG is written uncropped
         // rather than fully transparent.
-        var pathData = MainWindowCore.swiftSvgToPath(cutJson);
+        var pathData = MacCutPathToSvg(JsonSerializer.Deserialize<JsonElement>(cutJson));
         using var target = new CanvasRenderTarget(device, width, height, 96);
         ICanvasImage content = image;
         CanvasRenderTarget mask = null;
@@ -81,8 +81,9 @@ public sealed partial class MainWindow : Window
         {
             if (!string.IsNullOrEmpty(pathData))
             {
-                // The cut line is filled opaque into a mask; only artwork inside it is kept.
-                var markup = $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{width}\" height=\"{height}\" viewBox=\"0 0 {width} {height}\">" +
+                // The cut line is filled opaque into a mask; only artwork inside it is kept. The cut
+                // path is in the sticker's 0..1 box, so the unit viewBox is stretched over the image.
+                var markup = $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{width}\" height=\"{height}\" viewBox=\"0 0 1 1\" preserveAspectRatio=\"none\">" +
                              $"<path d=\"{SecurityElement.Escape(pathData)}\" fill=\"#000000\"/></svg>";
                 using var maskSvg = CanvasSvgDocument.LoadFromXml(device, markup);
                 mask = new CanvasRenderTarget(device, width, height, 96);
@@ -275,94 +276,9 @@ public sealed partial class MainWindow : Window
         a.RasterOffsetX == b.RasterOffsetX && a.RasterOffsetY == b.RasterOffsetY &&
         a.RasterRotationDegrees == b.RasterRotationDegrees && a.RasterStretch == b.RasterStretch;
 
-    private async Task BakeStylingAsync(PlacementItem placement)
-    {
-        if (placement.StickerId is not { } stickerId) return;
-        int index = State.Placements.IndexOf(placement);
-        var sticker = StickerForPlacement(placement);
-        if (index < 0 || sticker == null) return;
-
-        var resolvedPlacement = sticker.ItemType == "Image"
-            ? ResolvedPlacementMatchingFraming(ResolvedPlacementWithoutLayoutBorder(placement), sticker)
-            : ResolvedPlacementWithoutLayoutBorder(placement);
-        var originalPlacement = State.Placements.ElementAtOrDefault(index);
-        // The resolved placement is used only when its size actually differs and the same sticker
-        // still holds this index; otherwise the placement as given is baked.
-        if (originalPlacement?.StickerId != stickerId ||
-            (resolvedPlacement.WidthMm == placement.WidthMm &&
-             resolvedPlacement.HeightMm == placement.HeightMm))
-        {
-            resolvedPlacement = placement;
-        }
-        if (!CanBakeStyling(resolvedPlacement, sticker)) return;
-
-        // Recorded before rendering, while the sticker still points at its current file; only
-        // files under the processed root are candidates for later deletion.
-        string? previous = sticker.FilePath.StartsWith(ProcessedRoot, StringComparison.OrdinalIgnoreCase) ? sticker.FilePath : null;
-        var outputPath = ProcessedOutputPath(sticker);
-        await Task.Run(() => RenderPrintableBitmap(resolvedPlacement, sticker, outputPath));
-
-        // A hard crop to the cut line is baked into the artwork itself.
-        if (resolvedPlacement.CropRasterToCutLine && ResolveStickerCutJson(sticker) is { } cutJson)
-        {
-            // Input and output are the same file: the rendered PNG is cropped in place, so the cut
-            // line applies to the already-styled, already-framed pixels and no second temporary
-            // file is left behind.
-            await CropToPngAsync(outputPath, outputPath, cutJson);
-        }
-
-        // With identity framing the baked sticker keeps neutral framing values; otherwise the
-        // resolved framing values are passed on with the new file.
-        var styled = ReplaceFilePath(sticker, outputPath,
-            HasIdentityFraming(resolvedPlacement) ? 1 : resolvedPlacement.RasterScale,
-            HasIdentityFraming(resolvedPlacement) ? 1 : resolvedPlacement.RasterScaleY,
-            HasIdentityFraming(resolvedPlacement) ? 0 : resolvedPlacement.RasterOffsetX,
-            HasIdentityFraming(resolvedPlacement) ? 0 : resolvedPlacement.RasterOffsetY,
-            HasIdentityFraming(resolvedPlacement) ? 0 : resolvedPlacement.RasterRotationDegrees,
-            HasIdentityFraming(resolvedPlacement) ? false : resolvedPlacement.RasterStretch);
-        // A null result means the sticker could not be rebuilt, so the freshly rendered file would
-        // be orphaned and is removed.
-        if (styled is null)
-        {
-            TryDeleteFile(outputPath);
-            return;
-        }
-
-        // The placement is looked up again by index after the awaits; if another placement now
-        // holds that slot or its sticker changed, the new PNG would be attached to the wrong item,
-        // so the bake is dropped.
-        var current = State.Placements.ElementAtOrDefault(index);
-        if (current?.StickerId != stickerId)
-        {
-            // The placement changed during the async render: drop the bake.
-            TryDeleteFile(outputPath);
-            return;
-        }
-
-        // Framing is now baked into the PNG, so the live placement is reset to identity; keeping
-        // the old scale, offset or rotation would apply them a second time on top of the baked
-        // pixels.
-        ApplyPlacementToMutableFields(resolvedPlacement);
-        placement.RasterScale = 1;
-        placement.RasterScaleY = 1;
-        placement.RasterOffsetX = 0;
-        placement.RasterOffsetY = 0;
-        placement.RasterRotationDegrees = 0;
-        placement.RasterStretch = false;
-        placement.StickerId = styled.Id;
-
-        ReplaceSticker(sticker, styled);
-        CategorizeStickers();
-
-        if (State.SelectedSticker?.Id == stickerId)
-        {
-            State.SelectedSticker = styled;
-        }
-        // The previous processed file is deleted only after the swap succeeds and only if it lies
-        // under the processed root, so a user's own source file is never removed and a failed bake
-        // keeps the old one.
-        if (previous is not null) TryDeleteFile(previous);
-    }
+    // Baking styling is ForkPlacementStickerAsync's job (BakeStylingCore): it renders the
+    // placement's fill, border, crop and adjustments into a new PNG and moves the placement onto it.
+    private Task BakeStylingAsync(PlacementItem placement) => ForkPlacementStickerAsync(placement);
 
     private List<BulkImage> ListBulkImages(string folder, List<string> unreadable)
     {
@@ -391,7 +307,7 @@ public sealed partial class MainWindow : Window
                 // Sync-over-async: this method blocks the calling thread for each raster file it
                 // reads.
                 var file = StorageFile.GetFileFromPathAsync(entry).GetAwaiter().GetResult();
-                var (width, height, pixelW, pixelH) = ReadImageSizeAsync(file).GetAwaiter().GetResult();
+                var (width, height, pixelW, pixelH) = ReadRasterSizeAsync(file).GetAwaiter().GetResult();
                 // Rasters are listed by pixel size, while SVGs carry millimetres. A raster with no
                 // readable size is reported as unreadable.
                 if (pixelW > 0 && pixelH > 0)
@@ -583,5 +499,205 @@ public sealed partial class MainWindow : Window
             result.Add(sheet);
         }
         return result;
+    }
+
+    /// <summary>
+    /// Lays images out on sheets of the given settings. Each image keeps its print size (rasters
+    /// at 300 dpi, SVGs at their physical size) within the sheet and <paramref name="maxStickerMm"/>,
+    /// and is cut along its traced outline, or its rectangle when tracing finds none (those are
+    /// listed in Untraced). Without <paramref name="fillEach"/> the images go onto as few sheets as
+    /// the packer manages, in order; with it each image fills a sheet of its own with copies.
+    /// </summary>
+    private async Task<List<BulkGeneratedSheet>> BuildBulkAutoLayoutSheetsAsync(
+        List<BulkImage> files,
+        SheetSettingsDto settings,
+        double maxStickerMm,
+        bool fillEach,
+        int copies)
+    {
+        const double PrintDpi = 300;
+        // As on import, an SVG without a physical size plots its longest edge at 45 mm.
+        const double SvgDefaultEdgeMm = 45;
+        var (sheetW, sheetH) = BulkSheetSizePt(settings);
+        double gapPt = MmToDip(settings.StickerGapMM);
+        double marginPt = MmToDip(settings.SafetyMarginMM);
+        int media = MediaIndex(settings);
+        // Print-only sheets have no cut, so nothing is traced for them.
+        bool printOnly = settings.PrintOnly || media == 1 || (media == 2 && !settings.CustomSupportsCut);
+        var items = new List<(BulkImage File, StickerItem Sticker, StickerDto Asset, bool Traced)>();
+        foreach (var file in files)
+        {
+            if (await BulkEmbeddedImageAsync(file) is not (var data, var ext, var bytes))
+                throw new InvalidDataException(L10n.Text("BulkPrint.couldNotRead", "Could not read: {files}", ("files", file.Name)));
+            // SVGs are listed with their size in mm, rasters with their size in pixels.
+            double unitsW = file.PixelW, unitsH = file.PixelH;
+            if (file.IsSvg && (unitsW <= 0 || unitsH <= 0))
+            {
+                TryReadSvgSize(await File.ReadAllTextAsync(file.Path), out var svgW, out var svgH);
+                double longest = Math.Max(svgW, svgH);
+                (unitsW, unitsH) = longest > 0
+                    ? (svgW * SvgDefaultEdgeMm / longest, svgH * SvgDefaultEdgeMm / longest)
+                    : (SvgDefaultEdgeMm, SvgDefaultEdgeMm);
+            }
+            var (w, h) = BulkPlannerCore.LayoutSize(unitsW, unitsH, sheetW, sheetH,
+                file.IsSvg ? MmPerInch : PrintDpi, DipPerInch, maxStickerMm);
+            string? cutPath = printOnly ? null : await TraceImageCutPathAsync(file.Path);
+            var sticker = new StickerItem
+            {
+                Id = Guid.NewGuid(),
+                Name = Path.GetFileNameWithoutExtension(file.Name),
+                FilePath = file.Path,
+                WidthMm = DisplayMetrics.DipToMm(w),
+                HeightMm = DisplayMetrics.DipToMm(h),
+                SourceFileName = file.Name,
+            };
+            sticker.CutLayers.Add(cutPath is null
+                ? RuntimeCutLayer("Cut", "rectangle", CreateRectanglePath(), 0, false, AppPreferences.DefaultPerfCut)
+                : RuntimeCutLayer("Cut", "imageTrace", cutPath, DefaultCutMarginForKind("imageTrace"), true, AppPreferences.DefaultPerfCut));
+            // The sheet embeds the same image data a template sheet would.
+            var asset = BuildStickerDto(sticker);
+            asset.OriginalFileName = file.Name;
+            asset.SourceHash = BulkSha256(bytes);
+            asset.ImageFileExtension = ext;
+            asset.ImageData = data;
+            items.Add((file, sticker, asset, printOnly || cutPath is not null));
+        }
+
+        PlacementItem Place(StickerItem sticker)
+        {
+            var placement = new PlacementItem
+            {
+                StickerId = sticker.Id,
+                Name = sticker.Name,
+                FilePath = sticker.FilePath,
+                WidthMm = sticker.WidthMm,
+                HeightMm = sticker.HeightMm,
+                PerfCut = sticker.CutLayers.Any(l => l.Visible && l.PerfCut),
+            };
+            placement.CutLayers.AddRange(sticker.CutLayers);
+            AppState.ApplyDefaultPeelTab(placement);
+            return placement;
+        }
+        InvalidDataException DoesNotFit(BulkImage file) =>
+            new(L10n.Text("BulkPrint.imageDoesNotFit", "{file} does not fit on the sheet.", ("file", file.Name)));
+
+        var result = new List<BulkGeneratedSheet>();
+        if (fillEach)
+        {
+            double usableArea = Math.Max(sheetW - 2 * marginPt, 0) * Math.Max(sheetH - 2 * marginPt, 0);
+            foreach (var item in items)
+            {
+                // As when filling a sheet with one sticker: half again as many copies as the cut
+                // bounds suggest fit, at most FillSheetQuantityCap.
+                var probe = Place(item.Sticker);
+                double w = MmToDip(probe.WidthMm), h = MmToDip(probe.HeightMm);
+                var bounds = CutBoundsLocalPt(probe, w, h) ?? (0.0, 0.0, w, h);
+                int quantity = Math.Min(FillSheetQuantityCap,
+                    Math.Max(1, (int)(usableArea / (Math.Max(bounds.W, 1) * Math.Max(bounds.H, 1)) * 1.5)));
+                var candidates = Enumerable.Range(0, quantity).Select(_ => Place(item.Sticker)).ToList();
+                var placed = await PackBulkSheetAsync(candidates, sheetW, sheetH, gapPt, marginPt, settings.PackAllowsRotation);
+                if (placed.Count == 0) throw DoesNotFit(item.File);
+                result.Add(BulkAutoLayoutSheet(placed.Select(p => (p, item.Asset, item.File, item.Traced)).ToList(),
+                    settings, result.Count + 1, copies, sheetW, sheetH));
+            }
+            return result;
+        }
+
+        var pending = items.Select(item => (Placement: Place(item.Sticker), Item: item)).ToList();
+        while (pending.Count > 0)
+        {
+            var placed = (await PackBulkSheetAsync(pending.Select(p => p.Placement).ToList(), sheetW, sheetH, gapPt, marginPt,
+                settings.PackAllowsRotation)).ToHashSet();
+            // An image the packer can't place on an empty sheet would never fit.
+            if (placed.Count == 0) throw DoesNotFit(pending[0].Item.File);
+            result.Add(BulkAutoLayoutSheet(pending.Where(p => placed.Contains(p.Placement))
+                    .Select(p => (p.Placement, p.Item.Asset, p.Item.File, p.Item.Traced)).ToList(),
+                settings, result.Count + 1, copies, sheetW, sheetH));
+            pending.RemoveAll(p => placed.Contains(p.Placement));
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// Packs the placements onto one empty sheet (SheetPackerCore), in their order, and returns the
+    /// ones it placed, with their centre and rotation set.
+    /// </summary>
+    private async Task<List<PlacementItem>> PackBulkSheetAsync(List<PlacementItem> placements, double sheetW, double sheetH,
+        double gapPt, double marginPt, bool allowsRotation)
+    {
+        string request = JsonSerializer.Serialize(new
+        {
+            sheetWidthPt = sheetW,
+            sheetHeightPt = sheetH,
+            gapPt,
+            marginPt,
+            allowsRotation,
+            preservesInputOrder = true,
+            items = placements.Select(ToPackItem).ToList()
+        });
+        string? reply = await Task.Run(() => Core.TryPackSheet(request));
+        var placed = new List<PlacementItem>();
+        if (string.IsNullOrWhiteSpace(reply)) return placed;
+        var byId = placements.ToDictionary(p => p.Id);
+        using var json = JsonDocument.Parse(reply);
+        foreach (var element in json.RootElement.EnumerateArray())
+        {
+            if (!element.TryGetProperty("placementID", out var id) || !byId.TryGetValue(id.GetGuid(), out var placement))
+                continue;
+            // The packer reports the top-left of the rotated shape's box and that corner relative
+            // to the shape's centre; their difference is the centre, where X and Y sit.
+            placement.X = element.GetProperty("originX").GetDouble() - element.GetProperty("relativeX").GetDouble();
+            placement.Y = element.GetProperty("originY").GetDouble() - element.GetProperty("relativeY").GetDouble();
+            placement.RotationDegrees = NormalizeSignedDeg(element.GetProperty("rotationDeg").GetDouble());
+            placed.Add(placement);
+        }
+        return placed;
+    }
+
+    /// <summary>One auto-laid-out sheet: a document of the placed images, with their slots.</summary>
+    private static BulkGeneratedSheet BulkAutoLayoutSheet(
+        List<(PlacementItem Placement, StickerDto Asset, BulkImage File, bool Traced)> placed,
+        SheetSettingsDto settings, int number, int copies, double sheetW, double sheetH)
+    {
+        var doc = new SessionDto
+        {
+            DocumentId = Guid.NewGuid(),
+            IsTemplate = false,
+            LayoutLocked = false,
+            Settings = BulkClone(settings),
+            Stickers = placed.Select(p => p.Asset).DistinctBy(a => a.Id).ToList(),
+        };
+        var sheet = new BulkGeneratedSheet
+        {
+            Title = L10n.Text("BulkPrint.sheetTitle", "Sheet {number}", ("number", number)),
+            Document = doc,
+            Copies = copies,
+            SheetWidthPt = sheetW,
+            SheetHeightPt = sheetH,
+        };
+        foreach (var (placement, _, file, traced) in placed)
+        {
+            double w = MmToDip(placement.WidthMm), h = MmToDip(placement.HeightMm);
+            doc.Placements.Add(new PlacementDto
+            {
+                Id = placement.Id,
+                StickerID = placement.StickerId,
+                PositionX = placement.X,
+                PositionY = placement.Y,
+                SizeWidth = w,
+                SizeHeight = h,
+                RotationDegrees = placement.RotationDegrees,
+                Quantity = 1,
+                Visible = true,
+                PerfCut = placement.PerfCut,
+                PeelTab = placement.PeelTabEnabled ? placement.PeelTab ?? new PeelTabDto { Enabled = true } : null,
+                PeelTabLayerID = placement.PeelTabEnabled ? placement.PeelTabLayerId : null,
+                RasterScale = 1,
+                RasterScaleY = 1,
+            });
+            sheet.Slots.Add((placement.X - w / 2, placement.Y - h / 2, w, h, (sheet.Slots.Count + 1).ToString(), file.Name));
+            if (!traced) sheet.Untraced.Add(file.Name);
+        }
+        return sheet;
     }
 }

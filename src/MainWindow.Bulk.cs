@@ -1,5 +1,10 @@
 using System.Text.Json;
 using BriroLia.NativeCore;
+using BriroLia.Views;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 
@@ -7,15 +12,29 @@ namespace BriroLia;
 
 public sealed partial class MainWindow
 {
+    /// <summary>
+    /// The prints the licence still allows today, or null when it doesn't count them. A failed
+    /// check allows none.
+    /// </summary>
+    private static int? TryFreePrintsRemaining()
+    {
+        try { return Core.LicenseFreePrintsRemaining(); }
+        catch (Exception ex)
+        {
+            Diag($"[licence] free prints: {ex.Message}");
+            return 0;
+        }
+    }
+
     public async Task CmdBulkTemplatePrintAsync()
     {
         // License status is refreshed first so that the free-print count read after the dialog
         // closes is current.
         State.RefreshLicenseStatus();
         var xamlRoot = Content.XamlRoot;
-        var feature = new BulkPrintFeature
+        var feature = new BulkPrintSession
         {
-            owner = this,
+            window = this,
             source = BulkSource.Designs,
             selections = new(),
             readErrors = new(),
@@ -160,7 +179,7 @@ public sealed partial class MainWindow
             feature.BuildAndBind();
         };
         feature.layoutBox.SelectionChanged += (_, _) => { feature.layout = feature.layoutBox.SelectedIndex == 1 ? BulkPlannerCore.Layout.Repeat : BulkPlannerCore.Layout.Sequential; feature.BuildAndBind(); };
-        feature.fitBox.SelectionChanged += (_, _) => { feature.fit = feature.fitBox.SelectedIndex == 1 ? BulkPlannerCore.Fit.Fit : BulkPlannerCore.Fit.Fill; feature.BuildAndBind(); };
+        feature.fitBox.SelectionChanged += (_, _) => { feature.fit = feature.fitBox.SelectedIndex == 1 ? BulkPlannerCore.Fit.FitWhole : BulkPlannerCore.Fit.Fill; feature.BuildAndBind(); };
         feature.fillEachBox.Toggled += (_, _) => { feature.fillEach = feature.fillEachBox.IsOn; feature.BuildAndBind(); };
         // A cleared field falls back to 0; values are rounded and held to 0 to 300 mm.
         maxStickerSize.ValueChanged += (_, args) => { feature.maxStickerMm = double.IsNaN(args.NewValue) ? 0 : Math.Clamp(Math.Round(args.NewValue), 0, 300); feature.BuildAndBind(); };
@@ -170,7 +189,7 @@ public sealed partial class MainWindow
         // The panels are set up to match the default source before the first build, so only the
         // designs panel is visible when the dialog opens.
         feature.RefreshSourceSelection();
-        feature.NotifyChanged();
+        feature.UpdateView();
 
         if (await feature.dialog.ShowAsync() != ContentDialogResult.Primary)
         {
@@ -193,15 +212,16 @@ public sealed partial class MainWindow
         // copies uses three prints.
         var allowance = BulkPlannerCore.FreeTierAllowance(TryFreePrintsRemaining(), expandedSaves.Count);
         // When no prints are allowed, the license screen opens instead of queueing anything.
-        if (allowance.Allowed == 0)
+        // Charged chunks are the ones the allowance covers; the Free ones are left over.
+        if (allowance.Charged == 0)
         {
             CmdShowLicense();
             return;
         }
-        var partial = allowance.Denied > 0;
+        var partial = allowance.Free > 0;
         // Chunks beyond the allowance are dropped in order, so a partial run keeps the earliest
         // designs and leaves out the trailing ones.
-        saves = expandedSaves.Take(allowance.Allowed).ToList();
+        saves = expandedSaves.Take(allowance.Charged).ToList();
 
         var targets = deviceManager.GetAvailablePrintTargets().ToList();
         if (targets.Count == 0)

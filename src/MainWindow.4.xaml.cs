@@ -19,6 +19,20 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+    // When the progress view's animations started; the stripes, dots and sweep run from it.
+    private DateTime _progressStart = DateTime.Now;
+    // Redraws the dot grid until DotGridPauseSeconds have passed.
+    private DispatcherTimer? _dotGridTimer;
+    // Seconds the dot grid's colour wave runs before it holds still.
+    private const double DotGridPauseSeconds = 6;
+    // How far the colour wave moves per dot column, as a fraction of its cycle.
+    private const double DotGridXSpread = 0.035;
+    // Height in pixels of the fading trail above the CRT sweep line.
+    private const float CrtTrailHeight = 72f;
+    // When the confetti started falling, and its particles, built once.
+    private DateTime? _confettiStart;
+    private ConfettiChip[]? _confettiChips;
+
     /// <summary>
     /// Per-particle parameters for the confetti animation, all fixed at creation; only elapsed time
     /// varies between frames.
@@ -294,7 +308,7 @@ public sealed partial class MainWindow : Window
         return _confettiChips = chips;
     }
 
-    public async void CmdSplitSelectedSticker()
+    public void CmdSplitSelectedSticker()
     {
         // Splitting needs at least two cut layers; with fewer there is nothing to separate.
         if (State.SelectedPlacement is not { } placement) return;
@@ -305,23 +319,8 @@ public sealed partial class MainWindow : Window
             }.ShowAt(EditRoot);
             return;
         }
-        // The placement is first moved onto its own sticker copy, so changing its cut layers does
-        // not touch other placements that share the source sticker.
-        var copy = ForkPlacementSticker(placement, placement.Sticker);
-        placement.SpacingMm = 0;
-        // IndexOf is used to find each layer's position, so each layer keeps the subpath that
-        // matches that position.
-        foreach (var layer in placement.CutLayers) layer.Path = SvgPathString.Subpath(layer.Path, placement.CutLayers.IndexOf(layer));
-        copy.Name = StickerName(T("Sticker.copyName", "{0} Copy"), copy.Name);
-        copy.CutLayers = placement.CutLayers.Select(CloneCutLayer).ToList();
-        copy.SvgPathData = SvgPathString.FromCutLayers(copy.CutLayers);
-        // When there are at least two layers, the placement's full cut path becomes the subpath at
-        // index 1, falling back to the copy's path when the placement has none.
-        if (copy.CutLayers.Count >= 2) placement.FullCutPathData = SvgPathString.Subpath(placement.FullCutPathData ?? copy.FullCutPathData, 1);
-        copy.FullCutPathData = SvgPathString.FromCutLayers(copy.CutLayers);
-        copy.MergeSingleOutline = false;
-        banana();
-        StatusText = string.Format(T("Sticker.split", "Split \"{0}\" into separate stickers."), placement.Name);
+        // The selected sticker is cut into one sticker per separate piece of its outline.
+        SplitToIndividualStickers();
     }
 
     private static async Task WriteCroppedPngAsync(byte[] pixels, int stride, int x, int y, int w, int h, string path)
@@ -361,7 +360,7 @@ public sealed partial class MainWindow : Window
     {
         // Fire and forget: the handler cannot await, so the returned bool and any exception are
         // not observed here.
-        _ = SaveAsTemplateAsync();
+        _ = SaveTemplateAsync();
     }
 
     /// <summary>
@@ -417,35 +416,32 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Saves in place only when every sticker in a physical group already lives under the document
-    /// folder; otherwise Save As is used so the assets can be gathered.
+    /// A grey crossed-out circle on white, as a PNG of the given size in base64, standing in for
+    /// a template's image.
     /// </summary>
-    private async Task<bool> SaveAsTemplateAsync()
-    {
-        var documentStateDir = GetDocumentStateDirectory()!;
-        bool stickersInDocumentStorage = Directory.Exists(documentStateDir)
-            && State.LibraryGroups.Where(g => g.IsPhysical)
-            .SelectMany(g => State.StickersInGroup(g, StickerFilter.PrintMode)).All(s =>
-            {
-                var full = Path.GetDirectoryName(Path.GetFullPath(s.FilePath))!;
-                // The separator is appended before the prefix test so a sibling folder such as
-                // "Doc2" does not count as being inside "Doc".
-                return full.Equals(documentStateDir, StringComparison.OrdinalIgnoreCase)
-                    || full.StartsWith(documentStateDir + Path.DirectorySeparatorChar,
-                        StringComparison.OrdinalIgnoreCase);
-            });
-        bool saved = await SaveDocumentAsync(saveAs: !stickersInDocumentStorage);
-        return saved;
-    }
-
     private static async Task<string> RenderPlaceholderBase64Async(int pixelWidth, int pixelHeight)
     {
-        return
+        var markup =
             $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{pixelWidth}\" height=\"{pixelHeight}\" viewBox=\"0 0 {pixelWidth} {pixelHeight}\">"
             + $"<rect width=\"{pixelWidth}\" height=\"{pixelHeight}\" fill=\"#fff\"/>"
             + $"<circle cx=\"{pixelWidth / 2.0}\" cy=\"{pixelHeight / 2.0}\" r=\"{Math.Max(pixelWidth, pixelHeight) / 2.0}\" fill=\"none\" stroke=\"#bbb\" stroke-width=\"{Math.Max(pixelWidth, pixelHeight) / 12.0}\"/>"
             +
             $"<path d=\"M {pixelWidth * 0.2} {pixelHeight * 0.2} L {pixelWidth * 0.8} {pixelHeight * 0.8} M {pixelWidth * 0.8} {pixelHeight * 0.2} L {pixelWidth * 0.2} {pixelHeight * 0.8}\" fill=\"none\" stroke=\"#bbb\" stroke-width=\"{Math.Max(pixelWidth, pixelHeight) / 12.0}\"/></svg>";
+        // The markup is drawn into a PNG, which the template stores as the image.
+        var device = CanvasDevice.GetSharedDevice();
+        using var svg = Microsoft.Graphics.Canvas.Svg.CanvasSvgDocument.LoadFromXml(device, markup);
+        using var target = new CanvasRenderTarget(device, pixelWidth, pixelHeight, 96);
+        using (var ds = target.CreateDrawingSession())
+        {
+            ds.Clear(Colors.Transparent);
+            ds.DrawSvg(svg, new Size(pixelWidth, pixelHeight));
+        }
+        using var stream = new InMemoryRandomAccessStream();
+        await target.SaveAsync(stream, CanvasBitmapFileFormat.Png);
+        stream.Seek(0);
+        using var png = new MemoryStream();
+        await stream.AsStreamForRead().CopyToAsync(png);
+        return Convert.ToBase64String(png.ToArray());
     }
 
     /// <summary>
@@ -459,7 +455,7 @@ public sealed partial class MainWindow : Window
         string signature = CutGeometrySignature(placement, MmToDip(placement.WidthMm), MmToDip(placement.HeightMm),
             includePeelTab);
         var cache = includePeelTab ? cutPathCache : cutPathSelectionCache;
-        if (cache.TryGetValue(placement.Id, out var entry) && entry.Signature == signature) return entry.Paths;
+        if (cache.TryGetValue(placement.Id, out var entry) && entry.Fingerprint == signature) return entry.Paths;
         var paths = ResolvePlacementCutPaths(placement, includePeelTab);
         cache[placement.Id] = (signature, paths);
         return paths;
@@ -470,7 +466,7 @@ public sealed partial class MainWindow : Window
     {
         string signature = CutGeometrySignature(placement, MmToDip(placement.WidthMm), MmToDip(placement.HeightMm),
             includePeelTab);
-        if (cutPathSourceCache.TryGetValue(placement.Id, out var entry) && entry.Signature == signature)
+        if (cutPathSourceCache.TryGetValue(placement.Id, out var entry) && entry.Fingerprint == signature)
             return entry.Paths;
         var paths = ResolvePlacementCutPathsWithSource(placement, includePeelTab);
         cutPathSourceCache[placement.Id] = (signature, paths);
@@ -511,7 +507,7 @@ public sealed partial class MainWindow : Window
     {
         if (!placement.CropRasterToCutLine || State.PrintOnly) return null;
         string signature = CutGeometrySignature(placement, width, height, true);
-        if (_cropGeometryCache.TryGetValue(placement.Id, out var cached) && cached.Signature == signature)
+        if (_cropGeometryCache.TryGetValue(placement.Id, out var cached) && cached.Key == signature)
             return cached.Geometry;
         var geometry = RasterCropGeometry(rc, placement, width, height, 0, 0);
         _cropGeometryCache[placement.Id] = (signature, geometry);
@@ -530,258 +526,13 @@ public sealed partial class MainWindow : Window
         return crop.FillContainsPoint(new Vector2((float)localPoint.X, (float)localPoint.Y));
     }
 
-    private async Task ReplaceImageForSticker(StickerItem sticker, PlacementItem placement = null)
-    {
-        // Every sticker field changed below, plus the placement fields, is captured first so the
-        // catch block can restore the earlier state if any step throws.
-        if (sticker.IsPlaceholder) return;
-        var previousPlaceholderId = sticker.PlaceholderId;
-        var previousOriginalAsset = sticker.OriginalAssetData;
-        var previousOriginalPixelWidth = sticker.OriginalPixelWidth;
-        var previousOriginalPixelHeight = sticker.OriginalPixelHeight;
-        var previousIsPlaceholder = sticker.IsPlaceholder;
-        var previousFilePath = sticker.FilePath;
-        var previousName = sticker.BaseName;
-        var previousRawBase64 = placement?.RawBase64;
-        var previousPlacementPath = placement?.FilePath;
-        var previousStickerName = placement?.Name;
-        var previousPlacementWidth = placement?.WidthMm;
-        var previousPlacementHeight = placement?.HeightMm;
-        var previousStickerWidth = sticker.WidthMm;
-        var previousStickerHeight = sticker.HeightMm;
-        var previousPixelWidth = placement?.PixelWidth;
-        var previousPixelHeight = placement?.PixelHeight;
-        var previousWidth = sticker.PixelWidth;
-        var previousHeight = sticker.PixelHeight;
-        var previousThumbnail = sticker.Thumbnail;
-        var previousLayers = placement?.CutLayers.Select(CloneCutLayer).ToList();
-        var previousFullCut = placement?.FullCutPathData;
-        var previousPath = sticker.SvgPathData;
-        var previousStickerAlignment = sticker.BorderAlignment;
-        var previousPlacementAlignment = placement?.BorderAlignment;
-        var previousStickerBleed = sticker.BorderBleed;
-        var previousPlacementBleed = placement?.BorderBleed;
-        var previousStickerWidthMm = sticker.BorderWidthMm;
-        var previousPlacementWidthMm = placement?.BorderWidthMm;
-        var previousStickerColor = sticker.BorderColorHex;
-        var previousPlacementColor = placement?.BorderColorHex;
-        var previousStickerFill = sticker.BackgroundFillColorHex;
-        var previousPlacementFill = placement?.BackgroundFillColorHex;
-        PicturePreviewDialog dialog = null;
-        try
-        {
-            var files = await BriroLia.Services.StickerPicker.PickImageFilesAsync(HwndOf(),
-                commandProgress: message => dialog?.ReportProgress(message));
-            // Cancelling the picker returns before the dialog exists, so there is nothing to
-            // restore.
-            if (files.Count == 0) return;
-            dialog = new PicturePreviewDialog(async progress =>
-            {
-                var replacements = new List<
-                    (StickerItem Sticker, PlacementItem Placement, byte[] RawBase64, ProcessedStickerFile Processed)>();
-                for (int i = 0; i < files.Count; i++)
-                {
-                    progress.Report((i + 1.0) / files.Count,
-                        StringTable.Format(T("Sticker.processingFile", "Processing {0}..."), files[i].fileName));
-                    var (processed, rawBytes) = await BriroLia.Services.StickerPicker.ProcessStickerFileAsync(files[i].path, files[i].fileName,
-                        State.CutMarginMm);
-                    // The first file replaces the chosen sticker in place; each further file is
-                    // added as a new sticker, grouped by its folder name when the file exists.
-                    var replacement = i == 0
-                        ? sticker
-                        : State.AddSticker(
-                            processed.Sticker,
-                            File.Exists(processed.Sticker.FilePath)
-                                ? Path.GetFileName(Path.GetDirectoryName(processed.Sticker.FilePath))
-                                : sticker.GroupName ?? Path.GetFileName(sticker.StorageDirectory)
-                                    ?? sticker.GroupId.ToString("N"));
-                    replacements.Add((replacement, i == 0 ? placement : null, rawBytes, processed));
-                }
+    // Replacing an image is PickAndReplaceImageAsync's job: it picks the file, forks the sticker
+    // when other placements share it, and carries the cut layers over.
+    private Task ReplaceImageForSticker(StickerItem sticker, PlacementItem placement = null) =>
+        PickAndReplaceImageAsync(sticker, placement);
 
-                progress.Report(0.88, T("Picture.drawing", "Drawing..."));
-                return replacements;
-            }) { XamlRoot = Content.XamlRoot };
-            // A cancelled or closed dialog does not yield the list, so nothing is applied.
-            if (await dialog.ShowAsync()
-                    is not List<(StickerItem Sticker, PlacementItem Placement, byte[] RawBase64, ProcessedStickerFile
-                        Processed)> replacements) return;
-            // The placeholder files are deleted before the fields are overwritten; that deletion
-            // is outside what the catch can restore.
-            BriroLia.Services.StickerPicker.DeletePlaceholderFiles(sticker);
-            foreach (var (item, plac, rawBytes, processed) in replacements)
-            {
-                // The border is reset because the old border width and bleed were sized for the
-                // previous artwork.
-                item.BorderWidthMm = 0;
-                item.BorderBleed = false;
-                item.FilePath = processed.Sticker.FilePath;
-                item.SourceFileName = processed.Sticker.SourceFileName;
-                item.SourceHash = processed.Sticker.SourceHash;
-                item.Name = processed.Sticker.Name;
-                item.PixelWidth = processed.Sticker.PixelWidth;
-                item.PixelHeight = processed.Sticker.PixelHeight;
-                item.WidthMm = processed.Sticker.WidthMm;
-                item.HeightMm = processed.Sticker.HeightMm;
-                item.SvgPathData = processed.Sticker.SvgPathData;
-                item.PreviewPngData = processed.Sticker.PreviewPngData;
-                item.CutLayers = processed.Sticker.CutLayers.Select(CloneCutLayer).ToList();
-                item.Thumbnail = processed.Sticker.Thumbnail;
-                item.ConfigureRasterAdjustments(
-                    processed.Sticker.RasterAdjustSaturation,
-                    processed.Sticker.RasterAdjustBrightness,
-                    processed.Sticker.RasterAdjustContrast,
-                    processed.Sticker.RasterAdjustHue);
-                item.IsPlaceholder = false;
-                if (plac is not null)
-                {
-                    plac.StickerId = item.Id;
-                    plac.FilePath = item.FilePath;
-                    plac.RawBase64 = rawBytes;
-                    plac.Name = processed.Sticker.Name;
-                    plac.PixelWidth = item.PixelWidth;
-                    plac.PixelHeight = item.PixelHeight;
-                    plac.WidthMm = item.WidthMm;
-                    plac.HeightMm = item.HeightMm;
-                    plac.SvgPathData = item.SvgPathData;
-                    plac.CutLayers = item.CutLayers.Select(CloneCutLayer).ToList();
-                    State.SelectedPlacement = plac;
-                }
-
-                State.SelectedSticker = item;
-                _pendingReplaceFolder = null;
-                if (placement is not null) ApplySupplySizeToStickerPlacements(placement);
-            }
-
-            State.PrintItems.Clear();
-            banana();
-            StatusText = T("Sticker.added", "Sticker added.");
-        }
-        catch (Exception ex)
-        {
-            sticker.PlaceholderId = previousPlaceholderId;
-            sticker.OriginalAssetData = previousOriginalAsset;
-            sticker.OriginalPixelWidth = previousOriginalPixelWidth;
-            sticker.OriginalPixelHeight = previousOriginalPixelHeight;
-            sticker.IsPlaceholder = previousIsPlaceholder;
-            sticker.FilePath = previousFilePath;
-            sticker.BaseName = previousName;
-            sticker.PixelWidth = previousWidth;
-            sticker.PixelHeight = previousHeight;
-            sticker.WidthMm = previousStickerWidth;
-            sticker.HeightMm = previousStickerHeight;
-            sticker.Thumbnail = previousThumbnail;
-            // The sticker's cut layers are restored from the placement's saved layers; without a
-            // placement they become an empty list.
-            sticker.CutLayers = previousLayers?.Select(CloneCutLayer).ToList() ?? [];
-            sticker.SvgPathData = previousPath;
-            sticker.BorderAlignment = previousStickerAlignment;
-            sticker.BorderBleed = previousStickerBleed;
-            sticker.BorderWidthMm = previousStickerWidthMm;
-            sticker.BorderColorHex = previousStickerColor;
-            sticker.BackgroundFillColorHex = previousStickerFill;
-            if (placement is not null)
-            {
-                // With a placement, the sticker is removed from the list and the placement is
-                // pointed back at the earlier placeholder id.
-                State.Stickers.Remove(sticker);
-                placement.StickerId = previousPlaceholderId;
-                placement.FilePath = previousPlacementPath;
-                placement.Name = previousStickerName;
-                placement.RawBase64 = previousRawBase64;
-                // The forced unwrap holds here because these values were captured whenever
-                // placement was non-null.
-                placement.WidthMm = previousPlacementWidth!.Value;
-                placement.HeightMm = previousPlacementHeight!.Value;
-                placement.PixelWidth = previousPixelWidth;
-                placement.PixelHeight = previousPixelHeight;
-                placement.CutLayers = previousLayers?.Select(CloneCutLayer).ToList() ?? [];
-                placement.FullCutPathData = previousFullCut;
-                placement.BorderAlignment = previousPlacementAlignment;
-                placement.BorderBleed = previousPlacementBleed;
-                placement.BorderWidthMm = previousPlacementWidthMm;
-                placement.BorderColorHex = previousPlacementColor;
-                placement.BackgroundFillColorHex = previousPlacementFill;
-                State.SelectedPlacement = placement;
-            }
-
-            banana();
-            // The error dialog is not awaited, so the catch block does not wait for the user.
-            _ = new BriroLia.Views.Controls.AccessibleDialog
-            { Title = T("Error.title", StringTable.FallbackTitle), PrimaryButtonText = T("Common.ok", StringTable.FallbackOk),
-                Content = new TextBlock { Text = ex.Message, TextWrapping = TextWrapping.Wrap }, XamlRoot = Content.XamlRoot }
-                .ShowAsync();
-        }
-    }
-
-    private async Task<List<CutLayerDto>> ApplyReplacedSvgCutLayerAsync(string svgFilePath,
-        List<CutLayerDto> layers)
-    {
-        // Layers are only revised for multi-layer stickers whose source SVG still exists on disk.
-        if (layers.Count < 2) return layers;
-        if (!File.Exists(svgFilePath)) return layers;
-        var svg = System.Xml.Linq.XDocument.Parse(File.ReadAllText(svgFilePath));
-        var transforms = SvgTransform.Collect(svg);
-        var width = (double)svg.Root.Attribute("width");
-        var height = (double)svg.Root.Attribute("height");
-        // The width and height casts throw when the attributes are missing or not numeric; sizes
-        // of zero or less leave the layers unchanged.
-        if (width <= 0 || height <= 0) return layers;
-        bool changed = false;
-
-        foreach (var layer in layers)
-        {
-            if (!layer.Raster.HasValue) continue;
-            if (layer.Path is not { ValueKind: JsonValueKind.String }) continue;
-
-            if (layer.Raster.Value.TryGetProperty("stylesBase64", out var styleProp) &&
-                styleProp.GetString() is { Length: > 0 } stylesB64)
-            {
-                var format = layer.Raster.Value.TryGetProperty("format", out var f) ? f.GetString() ?? "png" : "png";
-                // The layer's raster file is found by its normalised colour without the '#', e.g.
-                // "#FF0000" with format png gives layer_FF0000.png.
-                var fileName = $"layer_{NormalizeCutLineColor(layer.Color, "#000000").TrimStart('#')}.{format}";
-                var filePath = Path.Combine(GetPreviewLayerDirectory(svgFilePath), fileName);
-                if (!File.Exists(filePath)) continue;
-                var transform = transforms.FirstOrDefault(t => t.Fill is not null &&
-                    (NormalizeCutLineColor(t.Fill, t.Fill) == NormalizeCutLineColor(layer.Color, "#000000") ||
-                     t.Path == layer.Color));
-                var styles = Convert.FromBase64String(stylesB64);
-                var base64 = await BriroLia.Services.StickerPicker.ConvertSvgToPngIfNeededAsync(filePath, fileName);
-                await State.NativeEngine.BakeSvgStylesAsync(
-                    base64,
-                    styles,
-                    Math.Max(1, (int)Math.Ceiling(width)),
-                    Math.Max(1, (int)Math.Ceiling(height)));
-                // When the baked output matches the input styles the raster is left unchanged.
-                if (base64 == Convert.ToBase64String(styles)) continue;
-                var data = JsonNode.Parse(layer.Raster.Value.GetRawText())!.AsObject();
-                data["styles"] = Convert.ToBase64String(styles);
-                data["hash"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Convert.FromBase64String(base64))).ToLowerInvariant();
-                if (transform is not null)
-                {
-                    var point = transform.Apply(0, 0);
-                    // Whole-number offsets are stored as ints so the JSON holds 12 rather than
-                    // 12.0; fractional values stay as doubles.
-                    data["offsetXDip"] =
-                        Convert.ToInt32(point.X, System.Globalization.CultureInfo.InvariantCulture) ==
-                            point.X
-                            ? (int)point.X
-                            : point.X;
-                    data["offsetYDip"] = Convert.ToInt32(point.Y, System.Globalization.CultureInfo.InvariantCulture) ==
-                                         point.Y
-                        ? (int)point.Y
-                        : point.Y;
-                    data["scale"] = transform.Scale;
-                }
-                data["pngBase64"] = base64;
-                layer.Raster = JsonSerializer.SerializeToElement(data);
-                changed = true;
-                continue;
-            }
-        }
-
-        // A new list is returned only when a layer changed, so callers can tell by reference
-        // whether anything changed.
-        return changed ? layers.ToList() : layers;
-    }
+    // A replacement SVG's cut goes into the sticker's SVG cut layer, as when an SVG cut file is
+    // applied (ApplySvgCutFileAsync).
+    private Task<List<CutLayerDto>> ApplyReplacedSvgCutLayerAsync(string svgFilePath,
+        List<CutLayerDto> layers) => ApplySvgCutFileAsync(svgFilePath, layers);
 }

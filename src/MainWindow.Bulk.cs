@@ -279,7 +279,7 @@ public sealed partial class MainWindow
                     document.StickerCount);
                 printJob.DebugCutSvg = document.CutSvg;
                 printJob.DebugSettingsJson = debugSettingsJson
-                    ?? JsonSerializer.Serialize(new { widthMm = BulkSheetSizePt(document.Settings).width / DipPerInch * MmPerInch, heightMm = BulkSheetSizePt(document.Settings).height / DipPerInch * MmPerInch, material = document.MediaIndex });
+                    ?? JsonSerializer.Serialize(new { widthMm = BulkSheetSizePt(document.Settings).Width / DipPerInch * MmPerInch, heightMm = BulkSheetSizePt(document.Settings).Height / DipPerInch * MmPerInch, material = document.MediaIndex });
                 var pressureArt = target.Id;
                 var mediaId = document.Settings.CustomMediaTypeID;
                 // Custom media is looked up by id; when the id is unset or no longer exists,

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -26,7 +26,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using BriroLia.Models;
-using BriroLia.ViewModels;
 using BriroLia.Views;
 
 namespace BriroLia;

@@ -9,20 +9,8 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Shapes;
-using BriroLia.ViewModels;
-using BriroLia.Services;
-using BriroLia.Utils;
 using Windows.Graphics;
 using WinRT.Interop;
-using BriroLia.Views.GetStickersLicense;
-using BriroLia.Views.Settings;
-using BriroLia.Views.LicenseDialog;
-using BriroLia.Views.ProofCreationDialog;
-using BriroLia.Views.LicenseAgreement;
-using BriroLia.Views.LicenseContactRequired;
-using BriroLia.Views.ApproveSizing;
-using BriroLia.Views.InspectorView;
-using BriroLia.Views.Registration;
 
 namespace BriroLia
 {

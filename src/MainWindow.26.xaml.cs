@@ -42,7 +42,6 @@ using BriroLia.Device;
 using BriroLia.Licensing;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Services;
 
 namespace BriroLia;
 

@@ -143,6 +143,61 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
     private readonly LinkedList<string> libraryThumbnailLru = new();
     // Decoded image cache — avoid re-loading from file on every redraw.
     private readonly Dictionary<string, ImageSource> _imageCache = new();
+
+    /// <summary>96 DIPs make one inch; 25.4 mm make one inch.</summary>
+    internal const double DipPerInch = 96.0;
+    internal const double MmPerInch = 25.4;
+    // One value serves the unselected node diameter, the CRT sweep period in seconds, the peel
+    // marker font size, the largest peel-tab radius in mm and the spacing of settings stacks.
+    private const double CrtSweepDuration = 8;
+    // Pack previews take at most this many library stickers; it is also the green channel of the
+    // near-black (#0E0E14) ink used on light chrome.
+    private const byte LibraryPackCandidateLimit = 14;
+    private const int MinimumWindowWidth = 960;
+    private const int MinimumWindowHeight = 640;
+    private DispatcherQueue dispatcher = null!;
+    private BriroLia.Device.DeviceManager deviceManager = null!;
+    private bool _restoringWindowPlacement;
+    private DispatcherTimer? _windowPlacementSaveTimer;
+    private SolidColorBrush? _topBarGlass;
+    private SolidColorBrush? _zoomBarGlass;
+    private Window? _settingsWindow;
+    private StorageFile? _currentSessionFile;
+    private StorageFile? _currentTemplateFile;
+    // Canvas pointer state: panning, placement drags, marquee selection and raster panning.
+    private bool spacePanHeld;
+    private bool panMode;
+    private double panX;
+    private double panY;
+    private bool isPanning;
+    private bool isDragging;
+    private bool isMarqueeSelecting;
+    private bool placementDragMoved;
+    private Point dragStart;
+    private double dragStartX;
+    private double dragStartY;
+    private double sheetStartLeft;
+    private double sheetStartTop;
+    private PlacementItem? draggedPlacement;
+    private PlacementItem? _pendingClickCollapse;
+    private Point marqueeStart;
+    private Microsoft.UI.Xaml.Shapes.Rectangle? marqueeRect;
+    private bool rasterPanning;
+    private bool rasterPanMoved;
+    private double rasterPanStartX;
+    private double rasterPanStartY;
+    // Path-edit pointer state: the node being dragged, freehand drawing and the node marquee.
+    private CutPathNodeItem? _editNode;
+    private int _editPart;
+    private (double X, double Y) _editDragOrigin;
+    private (double X, double Y, double? InX, double? InY, double? OutX, double? OutY) _editNodeStart;
+    private bool _editDragMoved;
+    private bool _editUndoCaptured;
+    private bool _editMarquee;
+    private Point _editMarqueeStart;
+    private Point _editMarqueeCur;
+    private bool _freehandDrawing;
+    private Point _freehandLastPoint;
     public MainWindow()
     {
         {
@@ -212,7 +267,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
             // The device manager raises events through the dispatcher, so it is created after the
             // dispatcher is captured, then started.
             deviceManager = new BriroLia.Device.DeviceManager(dispatcher, State);
-            deviceManager.UsbSetupNeeded += DeviceManager_UsbSetupNeeded;
+            deviceManager.UsbSetupNeeded += SurfaceUsbInterfaceFixAsync;
             deviceManager.Start();
             RestorePersistedPrintQueue();
             base.Closed += MainWindow_Closed;
@@ -362,11 +417,11 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
             State.MarkClean();
             State.ConfirmKnifePressureChange = delegate (System.Action revert)
             {
-                ConfirmKnifePressureChange(base.Content.XamlRoot, revert);
+                ConfirmKnifePressureWarningAsync(revert, base.Content.XamlRoot);
             };
             State.ConfirmDieCutChange = delegate (System.Action accept, System.Action revert)
             {
-                ConfirmDieCutChange(base.Content.XamlRoot, accept, revert);
+                PickDieCutWarningAsync(base.Content.XamlRoot, accept, revert);
             };
             State.SetSingleOutline = delegate (BriroLia.Models.CutLayerDto layer, bool enabled)
             {
@@ -588,5 +643,91 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
         _zoomBarGlass = new SolidColorBrush(tint);
         TopToolbarBar.Background  = _topBarGlass;
         ZoomToolbarBar.Background = _zoomBarGlass;
+    }
+
+    /// <summary>
+    /// Holding Space turns a left drag on the canvas into a pan; the arrow keys nudge the
+    /// selection by 1 DIP, or 10 with Shift. Keys typed into a text field are left alone.
+    /// </summary>
+    private void Root_KeyDown(object sender, KeyRoutedEventArgs e)
+    {
+        if (IsTextInputFocused()) return;
+        if (e.Key == Windows.System.VirtualKey.Space)
+        {
+            spacePanHeld = true;
+            return;
+        }
+        // A focused control that used the arrow key (a slider, a list) keeps it.
+        if (e.Handled) return;
+        bool shift = InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Shift)
+            .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+        double step = shift ? 10 : 1;
+        (double dx, double dy) = e.Key switch
+        {
+            Windows.System.VirtualKey.Left => (-step, 0d),
+            Windows.System.VirtualKey.Right => (step, 0d),
+            Windows.System.VirtualKey.Up => (0d, -step),
+            Windows.System.VirtualKey.Down => (0d, step),
+            _ => (0d, 0d),
+        };
+        if (dx == 0 && dy == 0) return;
+        NudgeSelection(dx, dy);
+        e.Handled = true;
+    }
+
+    private void Root_KeyUp(object sender, KeyRoutedEventArgs e)
+    {
+        if (e.Key == Windows.System.VirtualKey.Space)
+            spacePanHeld = false;
+    }
+
+    /// <summary>
+    /// Writes the inspector's image adjustment values onto the selected sticker (or the sticker of
+    /// the selected placement) and redraws.
+    /// </summary>
+    private void CommitImageAdjustments()
+    {
+        StickerItem? sticker = State.SelectedSticker;
+        if (sticker is null && State.SelectedPlacement is PlacementItem placement)
+            sticker = State.Stickers.FirstOrDefault(s => s.Id == placement.StickerId);
+        if (sticker is null) return;
+        sticker.RasterAdjustSaturation = State.ImageAdjustSaturation;
+        sticker.RasterAdjustBrightness = State.ImageAdjustBrightness;
+        sticker.RasterAdjustContrast = State.ImageAdjustContrast;
+        sticker.RasterAdjustHue = State.ImageAdjustHue;
+        State.MarkDirty();
+        RenderPlacements();
+    }
+
+    private DispatcherTimer? _progressAnimationTimer;
+
+    /// <summary>
+    /// While the progress view is shown its canvases are redrawn about 30 times a second and the
+    /// elapsed time is kept current; the animation stops when it is hidden.
+    /// </summary>
+    private void OnProgressVisibilityChanged()
+    {
+        if (!State.ShowProgress)
+        {
+            _progressAnimationTimer?.Stop();
+            return;
+        }
+        _progressStart = DateTime.Now;
+        _confettiStart = null;
+        ApplyProgressLogVisibility();
+        if (_progressAnimationTimer is null)
+        {
+            _progressAnimationTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
+            _progressAnimationTimer.Tick += delegate
+            {
+                ProgressElapsed.Text = (DateTime.Now - _progressStart).ToString(@"m\:ss");
+                JobBarCanvas?.Invalidate();
+                ProgressDotGrid?.Invalidate();
+                ProgressCrt?.Invalidate();
+                ProgressConfetti?.Invalidate();
+                CompletionCrt?.Invalidate();
+            };
+        }
+        _progressAnimationTimer.Start();
     }
 }

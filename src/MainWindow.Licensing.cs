@@ -187,8 +187,8 @@ public sealed partial class MainWindow
                             T("License.cancelSubscription", "Cancel Subscription"),
                             T("License.cancelSubscriptionConfirmBody", "Are you sure you want to cancel your subscription?"),
                             this.Content.XamlRoot, primary: $"\uE32C   {T("License.yesCancel", "Yes, Cancel")}", secondary: T("Common.no", "No"),
-                            primaryStyle: Res("FenralinButtonRed") as Style,
-                            secondaryStyle: Res("FenralinButton") as Style);
+                            primaryStyle: StyleRes("FenralinButtonRed"),
+                            secondaryStyle: StyleRes("FenralinButton"));
                         var r = await ShowContentDialogAsync(dlg);
                         // The sweep is disposed before the result is checked, so it ends whether
                         // the user confirms or backs out.
@@ -244,8 +244,8 @@ public sealed partial class MainWindow
                                 ? T("License.deactivateConfirmSubscriptionBody", "This removes the license from this Mac. Make sure your subscription is canceled or you will keep being billed.")
                                 : T("License.deactivateConfirmBody", "This removes the license from this Mac."),
                         this.Content.XamlRoot, primary: T("Common.deactivate", "Deactivate"), secondary: T("Common.cancel", "Cancel"),
-                        primaryStyle: Res("FenralinButtonRed") as Style,
-                        secondaryStyle: Res("FenralinButtonProminent") as Style);
+                        primaryStyle: StyleRes("FenralinButtonRed"),
+                        secondaryStyle: StyleRes("FenralinButtonProminent"));
                     var r = await ShowContentDialogAsync(dlg);
                     trimSession?.Dispose();
                     // Deactivation proceeds only on the primary button; closing the dialog any

@@ -15,8 +15,6 @@ using Windows.UI;
 using EUC = Microsoft.UI.Xaml.Controls;
 using VB = Microsoft.UI.Xaml.VerticalAlignment;
 using HB = Microsoft.UI.Xaml.HorizontalAlignment;
-using BriroLia.Core;
-using BriroLia.UI;
 
 namespace BriroLia;
 

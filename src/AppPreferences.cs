@@ -737,6 +737,18 @@ namespace BriroLia
             }
         }
 
+        /// <summary>Removes every printer's pressure offsets; the rest of each profile stays.</summary>
+        internal static void ClearPrinterPressureOffsets()
+        {
+            lock (Gate)
+            {
+                var keys = Cache.Keys.Where(k => k.StartsWith("printerProfile.", StringComparison.Ordinal)
+                    && (k.EndsWith(".KissPressureModifier", StringComparison.Ordinal) || k.EndsWith(".PerfPressureModifier", StringComparison.Ordinal))).ToList();
+                foreach (var key in keys) Cache.Remove(key);
+                if (keys.Count > 0) Save();
+            }
+        }
+
         internal static void RemoveKey(string key)
         {
             lock (Gate)

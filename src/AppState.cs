@@ -867,6 +867,10 @@ public sealed class AppState : INotifyPropertyChanged
         }
     }
 
+    /// <summary>Per-printer knife pressures as the settings edit them; a change re-resolves the job's pressure.</summary>
+    public PrinterPressureStore PrinterPressureStore => printerPressureStore ??= new(() => Notify(nameof(ResolvedCutPressure)));
+    private PrinterPressureStore? printerPressureStore;
+
     private string preferredPrinterName = "";
     public string PreferredPrinterName { get => preferredPrinterName; set => Set(ref preferredPrinterName, value); }
 

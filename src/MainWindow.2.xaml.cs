@@ -497,6 +497,9 @@ public sealed partial class MainWindow
         if (wasOpen) RebuildSettingsContent();
     }
 
+    // An activation link's email and key, waiting for the license tab to pre-fill them.
+    private PendingLicenseActivation? pendingLicenseActivation;
+
     /// <summary>
     /// Hands over the pending activation at most once. The field is cleared before returning, so a
     /// later rebuild of the tabs does not pre-fill again.
@@ -553,7 +556,7 @@ public sealed partial class MainWindow
                 filePath: outputPath,
                 widthMm: sticker.WidthMm,
                 heightMm: sticker.HeightMm,
-                cutLayers: cutLayers);
+                layers: cutLayers);
             ReplaceSticker(sticker, newSticker);
             // Every placement of this sticker is pointed at the new file and cut data. Cached cut
             // paths are dropped so they are rebuilt from the new layers.

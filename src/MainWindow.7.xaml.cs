@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
             RestoreWindowPlacement();
             base.ExtendsContentIntoTitleBar = true;
             SetTitleBar(AppTitleBar);
-            SetWindowIcon(this, small: true);
+            SetWindowIcon(this, force: true);
             UIElement root = base.Content;
             if (root is FrameworkElement rootEl)
             {

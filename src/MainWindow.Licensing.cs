@@ -197,19 +197,14 @@ public sealed partial class MainWindow
 
                         try
                         {
-                            // The payload carries the product ID and key captured when the card
-                            // was built, not values re-read at click time.
-                            var response = await _http.PostAsync($"{FenralinApi.Base}/license/cancel", new StringContent(FenralinApi.LicensePayload(info.ProductID, info.Key)));
-                            string json = await response.Content.ReadAsStringAsync();
+                            // The licence core cancels the subscription with the licence service.
+                            string json = await Task.Run(() => NativeCore.Core.TryCancelSubscription() ?? "");
                             // ParseOkMessage returns ok only when the body holds JSON "ok": true,
                             // so a non-success status code with an empty or non-JSON body is
                             // treated as a failure, not an exception.
                             var (ok, message) = ParseOkMessage(json);
                             if (ok)
                             {
-                                // The core source is recorded before onChanged, so any rebuild
-                                // triggered by onChanged sees the updated source.
-                                CoreWitness.RecordLicenseCoreSource(BriroLia.CoreRPC.StxCoreServices.License);
                                 // onChanged is expected to rebuild the view from fresh license
                                 // state. The card itself is not updated in place.
                                 onChanged();
@@ -253,13 +248,10 @@ public sealed partial class MainWindow
                     if (r != ContentDialogResult.Primary) return;
                     try
                     {
-                        var response = await _http.PostAsync($"{FenralinApi.Base}/license/deactivate", new StringContent(FenralinApi.LicensePayload(info.ProductID, info.Key)));
-                        string json = await response.Content.ReadAsStringAsync();
-                        // As with cancel, success requires a literal JSON true in "ok".
-                        var (ok, message) = ParseOkMessage(json);
+                        // Deactivation is local: the licence core clears the stored licence.
+                        bool ok = NativeCore.Core.TryDeactivateLicense();
                         if (ok)
                         {
-                            CoreWitness.RecordLicenseCoreSource(BriroLia.CoreRPC.StxCoreServices.License);
                             // The parent rebuilds through onChanged; this card is discarded, not
                             // refreshed.
                             onChanged();
@@ -382,36 +374,24 @@ public sealed partial class MainWindow
             activate.IsEnabled = false;
             try
             {
-                var response = await _http.PostAsync($"{FenralinApi.Base}/license/activate", new StringContent(JsonSerializer.Serialize(new
-                {
-                    email = emailBox.Text.Trim(),
-                    key = keyBox.Text.Trim().ToUpperInvariant()
-                })));
-                string json = await response.Content.ReadAsStringAsync();
+                // The licence core activates with the licence service, off the UI thread.
+                string email = emailBox.Text.Trim();
+                string key = keyBox.Text.Trim().ToUpperInvariant();
+                string json = await Task.Run(() => NativeCore.Core.TryActivateLicense(email, key) ?? "");
                 // The server's message is ignored here; only the ok flag is used.
                 var (ok, _) = ParseOkMessage(json);
                 // Local license info is re-read after every response, success or not, because
                 // success needs both the server's ok and a locally "valid" status.
-                var info = LicenseManager.ReadLicenseInfo();
+                var info = ReadLicenseStatus();
                 // An ok response whose local status is not "valid" still counts as a failure and
                 // reaches the error branch.
                 if (ok && info.Status == "valid")
                 {
-                    CoreWitness.RecordLicenseCoreSource(BriroLia.CoreRPC.StxCoreServices.License);
-                    // The unlock record is stored only after the local status has been confirmed
-                    // "valid".
-                    ProofUnlockRecord.Store(info);
                     message.Severity = InfoBarSeverity.Success;
-                    // When the witness reports the license core source as unsupported, the
-                    // relaunch text gets an added note about desktop compatibility.
-                    string sourceMessage = CoreWitness.WitnessSource == RpcWitness.LicenseCoreSourceUnsupported
-                        ? LocalizationManager.Format("License.activatedCompat", "{message} Licensing is using desktop compatibility.", ("message", RelaunchMessage))
-                        : RelaunchMessage;
-                    string licenseMessage = LocalizationManager.Format("License.licenseAppliedBody", "{message}\nLicense type: {type}", ("message", sourceMessage), ("type", info.LicenseType));
+                    string sourceMessage = RelaunchMessage;
+                    string licenseMessage = L10n.Text("License.licenseAppliedBody", "{message}\nLicense type: {type}", ("message", sourceMessage), ("type", info.LicenseType));
                     NativeCore.Core.AnalyticsEvent("license.activated",
                         new { tier = info.Status, type = info.LicenseType });
-                    // A successful activation clears the billing banner's payment flag.
-                    FenralinWorkspace.Shell.BillingBanner.SetPayment(false);
                     // The cached license is replaced before onChanged runs, so a rebuild reads the
                     // new state.
                     _currentLicense = info;
@@ -419,10 +399,10 @@ public sealed partial class MainWindow
                     message.Title = T("License.activated", "License Activated");
                     message.Message = licenseMessage;
                     message.IsOpen = true;
-                    Toast.Notify(T("License.activated", "License Activated"), licenseMessage,
-                        toastType: ToastType.Success,
+                    _ = ShowToastAsync(T("License.activated", "License Activated"), licenseMessage,
+                        InfoBarSeverity.Success,
                         actionText: T("License.viewLicense", "View License"),
-                        onAction: () => { try { ContentFrame.Navigate(typeof(LicenseSettingsPage), info); } catch { } });
+                        onAction: () => ShowSettings(4));
                     onChanged();
                 }
                 else
@@ -486,6 +466,87 @@ public sealed partial class MainWindow
     }
 
     // ---------------------------------------------------------------- helpers
+    // The license read after the last successful activation.
+    private LicenseInfo? _currentLicense;
+
+    private static string RelaunchMessage => T("License.relaunchToApply", "Relaunch BriroLia to finish applying your license.");
+
+    private static string FormatDate(DateTimeOffset date) => date.LocalDateTime.ToString("MMM d, yyyy");
+
+    /// <summary>
+    /// Why an activation failed: the service refused the email and key, or it accepted them but the
+    /// license could not be applied on this device.
+    /// </summary>
+    private static string LicenseActivationErrorMessage(bool serviceAccepted, string status) => serviceAccepted
+        ? L10n.Text("License.acceptedNotApplied", "The key was accepted, but the license could not be applied on this device (status: {status}).", ("status", status))
+        : T("License.activationRefused", "The email and license key could not be activated. Check them and try again.");
+
+    /// <summary>Update Billing: billing is handled by a service that is not in the tree, so it is refused.</summary>
+    private async void Billing_Click(object sender, RoutedEventArgs e) =>
+        await ShowLicenseErrorAsync(_settingsWindow?.Content?.XamlRoot ?? Content.XamlRoot,
+            T("License.billingUnavailable", "The billing service is not available."));
+
+    private static async Task<ContentDialogResult> ShowContentDialogAsync(ContentDialog dialog) => await dialog.ShowAsync();
+
+    /// <summary>
+    /// Gives a button style the cyan CRT-sweep look (spark-cyan text and border). Styles already in
+    /// use are sealed and are left as they are.
+    /// </summary>
+    private static void SetCrtSweepButtonStyle(Style? style)
+    {
+        if (style is null || style.IsSealed) return;
+        style.Setters.Add(new Setter(Control.ForegroundProperty, Res("AhCyanSparkBrush")));
+        style.Setters.Add(new Setter(Control.BorderBrushProperty, Res("AhCyanSparkBrush")));
+    }
+
+    /// <summary>
+    /// While a license confirmation is open, a thin cyan scan line sweeps down the window behind
+    /// it. Disposing the returned session stops it and removes it.
+    /// </summary>
+    private IDisposable? RevealWindowSweep()
+    {
+        if (Content is not Grid root) return null;
+        var line = new Rectangle
+        {
+            Height = 2,
+            Fill = Res("AhCyanSparkBrush"),
+            Opacity = 0.35,
+            IsHitTestVisible = false,
+            VerticalAlignment = VerticalAlignment.Top,
+            RenderTransform = new TranslateTransform(),
+        };
+        Grid.SetRowSpan(line, Math.Max(1, root.RowDefinitions.Count));
+        Grid.SetColumnSpan(line, Math.Max(1, root.ColumnDefinitions.Count));
+        root.Children.Add(line);
+        var sweep = new DoubleAnimation
+        {
+            From = 0,
+            To = Math.Max(0, root.ActualHeight - 2),
+            Duration = new Duration(TimeSpan.FromSeconds(CrtSweepDuration)),
+            RepeatBehavior = RepeatBehavior.Forever,
+        };
+        var storyboard = new Storyboard();
+        Storyboard.SetTarget(sweep, line.RenderTransform);
+        Storyboard.SetTargetProperty(sweep, "Y");
+        storyboard.Children.Add(sweep);
+        storyboard.Begin();
+        return new SweepSession(() =>
+        {
+            storyboard.Stop();
+            root.Children.Remove(line);
+        });
+    }
+
+    private sealed class SweepSession(Action end) : IDisposable
+    {
+        private Action? _end = end;
+
+        public void Dispose()
+        {
+            _end?.Invoke();
+            _end = null;
+        }
+    }
     private static async Task ShowLicenseErrorAsync(XamlRoot root, string message)
     {
         var dialog = new ContentDialog

@@ -479,8 +479,8 @@ public sealed partial class MainWindow
         var fallback = new LicenseInfo(
             Status: "unavailable",
             Email: "",
-            DaysRemaining: 0,
-            PrintsRemaining: 0,
+            Days: 0,
+            Prints: 0,
             LicenseType: "lifetime",
             RenewsAt: null,
             Until: null,
@@ -496,8 +496,8 @@ public sealed partial class MainWindow
             return new LicenseInfo(
                 Status: Str("status", "unavailable"),
                 Email: Str("email", ""),
-                DaysRemaining: Int("daysRemaining"),
-                PrintsRemaining: Int("printsRemaining"),
+                Days: Int("daysRemaining"),
+                Prints: Int("printsRemaining"),
                 LicenseType: Str("licenseType", "lifetime"),
                 RenewsAt: When("renewsAt"),
                 Until: When("until"),
@@ -528,6 +528,9 @@ public sealed partial class MainWindow
             {
                 if (!root.TryGetProperty(key, out var v))
                     return null;
+                // The core writes its dates as Unix seconds.
+                if (v.ValueKind == System.Text.Json.JsonValueKind.Number && v.TryGetDouble(out var unix))
+                    return DateTimeOffset.FromUnixTimeSeconds((long)unix);
                 if (v.ValueKind != System.Text.Json.JsonValueKind.String
                     || v.GetString() is not { Length: > 0 } s)
                     return null;
@@ -563,13 +566,13 @@ public sealed partial class MainWindow
             panel.Children.Add(SettingsHeader(L10n.Text("Settings.licenseTab", "License"),
                  T("Settings.licenseStatus", "License status"),
                  L10n.Text("Settings.licenseDescriptionDetail",
-                           "Manage this copy of BriroLia. {Offline key activation} | {Restore purchase}",
+                           "Manage this copy of BriroLia. {offline} | {restore}",
                            ("offline", T("License.offlineActivationKey", "Offline key activation")),
                            ("restore", T("Windows.Settings.restorePurchase", "Restore purchase")))));
 
             var body = new StackPanel { Spacing = 20, Margin = new Thickness(0, 18, 0, 0) };
 
-        body.Children.Add(LicenseStatusCard(snap));
+        body.Children.Add(LicenseStatusCard(snap, Rebuild));
         body.Children.Add(LicenseOfflineSection());
 
         // Action row, contextualised on whichever state we're in.
@@ -598,7 +601,7 @@ public sealed partial class MainWindow
                     NativeCore.Core.CompleteGraceOnline("");
                     try
                     {
-                        var dev = DeviceManager.Get().CurrentDevice();
+                        var dev = ResolveDiagnosticsTarget()!;
                         var existing = BriroLia.Licensing.CredentialsStore.ReadDevice(dev.Serial);
                         // Enrollment only runs when this printer has no stored credentials and its
                         // serial is 16 characters long. The result is only kept when the enrolled
@@ -611,7 +614,7 @@ public sealed partial class MainWindow
                                 dev.Serial, enrolled.DeviceID, enrolled.DeviceKey);
                             // The printer is marked trusted only after its credentials are
                             // written.
-                            DeviceManager.Get().SetTrusted(dev.Serial, true);
+                            deviceManager.TrustSerial(dev.Serial);
                         }
                     }
                     catch { }
@@ -628,10 +631,8 @@ public sealed partial class MainWindow
                 var reenterBtn = FenralinBtn(T("Windows.Settings.reenterLicenseKey", "Re-enter license key"), null, "FenralinButtonMagentaProminent", "\uE8D2");
                 reenterBtn.Click += (_, ev) =>
                 {
-                    // The license dialog only opens when the window content is a TriageStateHost;
-                    // otherwise the click does nothing.
-                    if (Content is TriageStateHost sheetHost)
-                        ShowLicenseDialog(sheetHost);
+                    // The license key dialog takes the key again.
+                    OpenLicenseDialog();
                 };
                 actions.Children.Add(reenterBtn);
                 break;
@@ -661,6 +662,57 @@ public sealed partial class MainWindow
         Rebuild();
         return panel;
     }
+
+    /// <summary>
+    /// Copies a picked background into the persistent backgrounds folder and returns the copy's
+    /// full path. The copy keeps its file name in a folder named after its content, so picking the
+    /// same image again gives the same path; a file already under that folder is used where it is.
+    /// </summary>
+    private static string CopyBackgroundIntoPersistentDir(string sourcePath)
+    {
+        var full = System.IO.Path.GetFullPath(sourcePath);
+        if (IsInPersistentBackgroundsDir(full)) return full;
+        var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(full)))[..16].ToLowerInvariant();
+        var dir = System.IO.Path.Combine(PersistentBackgroundsDir(), hash);
+        Directory.CreateDirectory(dir);
+        var dest = System.IO.Path.GetFullPath(System.IO.Path.Combine(dir, System.IO.Path.GetFileName(full)));
+        if (!File.Exists(dest)) File.Copy(full, dest);
+        return dest;
+    }
+
+    /// <summary>Offline key activation: the email and key form.</summary>
+    private UIElement LicenseOfflineSection()
+    {
+        var section = new StackPanel { Spacing = 10 };
+        section.Children.Add(SectionHeader(T("License.offlineActivationKey", "Offline key activation"), "\uE8D2"));
+        section.Children.Add(LicenseActivationCard(RebuildSettingsContent));
+        return section;
+    }
+
+    /// <summary>Lets the licence core check its licence again (renewing it when due), then shows the result.</summary>
+    private async Task RefreshCounterAsync()
+    {
+        await Task.Run(NativeCore.Core.TryLicenseCheckIfNeeded);
+        State.RefreshLicenseStatus();
+        RebuildSettingsContent();
+    }
+
+    /// <summary>Subscriptions are managed on the billing service, which is not in the tree: refused.</summary>
+    private async Task ManageSubscriptionAsync() =>
+        await ShowLicenseErrorAsync(_settingsWindow?.Content?.XamlRoot ?? Content.XamlRoot,
+            T("License.billingUnavailable", "The billing service is not available."));
+
+    /// <summary>Purchases are restored by the licence service, which is not in the tree: refused.</summary>
+    private async Task RestorePurchaseAsync() =>
+        await ShowLicenseErrorAsync(_settingsWindow?.Content?.XamlRoot ?? Content.XamlRoot,
+            T("License.noPurchaseRestored", "No purchase could be restored."));
+
+    /// <summary>
+    /// Opens the store page in the browser, where both plans ("subscribe" and "access") are sold;
+    /// the app takes no part in the payment.
+    /// </summary>
+    private static async Task LaunchBuyPageAsync(string plan) =>
+        await Windows.System.Launcher.LaunchUriAsync(new Uri("https://brirolia.example/store"));
 
     /// <summary>
     /// Lists the same statuses as the first case in LicenseSettingsPanel.

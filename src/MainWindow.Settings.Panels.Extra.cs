@@ -68,7 +68,7 @@ public sealed partial class MainWindow
         root.Children.Add(SectionHeader(T("Settings.printerPressureTitle", "Pressure"), "\uE613"));
         // Only the card is added here; passing advancedExpanded true opens the advanced pressure
         // options by default on this page.
-        root.Children.Add(PrinterOffsetPressureCard(advancedExpanded: true).card);
+        root.Children.Add(PrinterOffsetPressureCard(showsPrinterPicker: true).Element);
 
         root.Children.Add(SectionHeader(T("Menu.perfCut", "Perf Cut"), "\uE613"));
         root.Children.Add(TwoCol(

@@ -370,6 +370,13 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // A refresh is running; another one was asked for meanwhile.
+    private bool _diagnosticsLoading;
+    private bool _diagnosticsRefreshQueued;
+
+    /// <summary>The get-job-id-list command takes no parameters: it is sent as an empty object.</summary>
+    private sealed class GetJobIdListCommand { }
+
     private static void AddRow(List<DiagnosticRow> rows, string label, string value)
     {
         // Null becomes an empty string, so the snapshot filter removes the row.

@@ -57,6 +57,15 @@ public sealed partial class MainWindow : Window
                 width = (int)target.SizeInPixels.Width;
                 height = (int)target.SizeInPixels.Height;
             }
+            // The cut layers were drawn in the old w-by-h box as well, so each is remapped into the
+            // baked region's coordinates like the outlines below.
+            CutLayerDto RotateCutLayer(CutLayerDto layer)
+            {
+                var copy = CloneCutLayer(layer);
+                copy.Path = layer.Path is { } path ? BakeStylingCore.RemapPath(path, w, h, region) : null;
+                copy.MergedOutlinePath = layer.MergedOutlinePath is { } merged ? BakeStylingCore.RemapPath(merged, w, h, region) : null;
+                return copy;
+            }
             // ForkPlacementSticker runs after PushUndoSnapshot so the fork is undoable
             PushUndoSnapshot();
             // When every placement on this sticker is the one being baked, the original is
@@ -138,14 +147,14 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Reads a bulk image as base64 with its lowercase extension; non-SVG files go through
-    /// PrepareImportedAssetAsync first. Returns null when anything fails.</summary>
-    private static async Task<(string Base64, string Extension, byte[] Bytes)?> EncodeBulkImageAsync(BulkImage image)
+    /// NormalizeImportedImagePathAsync first. Returns null when anything fails.</summary>
+    private async Task<(string Base64, string Extension, byte[] Bytes)?> EncodeBulkImageAsync(BulkImage image)
     {
         try
         {
             var path = image.Path;
             if (!image.IsSvg)
-                path = await PrepareImportedAssetAsync(await StorageFile.GetFileFromPathAsync(path));
+                path = await NormalizeImportedImagePathAsync(await StorageFile.GetFileFromPathAsync(path)) ?? path;
             var bytes = await File.ReadAllBytesAsync(path);
             return (Convert.ToBase64String(bytes), Path.GetExtension(path).TrimStart('.').ToLowerInvariant(), bytes);
         }

@@ -132,7 +132,7 @@ namespace BriroLia
                     // Keeping existing.Id makes this replace the stored entry instead of adding a
                     // second one.
                     if (existing != null)
-                        State.CustomMediaTypeStore.Update(new CustomMediaTypeItem
+                        ReplaceCustomMediaType(new CustomMediaTypeItem
                         {
                             Id = existing.Id,
                             Name = nameBox.Text,
@@ -143,7 +143,7 @@ namespace BriroLia
                             PerfPressureModifier = perf - 53
                         });
                     else
-                        State.CustomMediaTypeStore.Add(new CustomMediaTypeItem
+                        State.CustomMediaTypes.Add(new CustomMediaTypeItem
                         {
                             Name = nameBox.Text,
                             WidthInches = width,
@@ -153,6 +153,7 @@ namespace BriroLia
                             PerfPressureModifier = perf - 53
                         });
 
+                    SaveCustomMediaTypes();
                     // Runs only if the store call did not throw, so a failed save leaves the form
                     // open.
                     onSaved();
@@ -220,7 +221,7 @@ namespace BriroLia
             var sub = new TextBlock { FontFamily = BodyFont(), FontSize = 11, Foreground = Res("AhInkMuteBrush") };
             Action<double> updateSub = v =>
             {
-                sub.Text = $"{prefix} · {UnitDisplay.BladeDepth(PressurePresetCatalog.BladeDepthInches(v), State.DisplayUnitsPreference)}";
+                sub.Text = prefix;
             };
             updateSub(get());
             name.Children.Add(sub);
@@ -302,6 +303,42 @@ namespace BriroLia
             grid.Children.Add(slider);
             grid.Children.Add(val);
             return grid;
+        }
+
+        /// <summary>Puts the edited entry in place of the saved one with the same Id.</summary>
+        private void ReplaceCustomMediaType(CustomMediaTypeItem edited)
+        {
+            var index = State.CustomMediaTypes.ToList().FindIndex(item => item.Id == edited.Id);
+            if (index < 0) throw new InvalidOperationException(T("Settings.customMediaMissing", "This custom media type no longer exists."));
+            State.CustomMediaTypes[index] = edited;
+        }
+
+        /// <summary>
+        /// Shows the warning while the media can cut and is shorter than the threshold (4×6 is;
+        /// 4×7 is not). The size list is fixed: 4×6 first, 4×7 second.
+        /// </summary>
+        private static void UpdateCustomCutWarning(ComboBox sizeCombo, ToggleSwitch supportsCut, StackPanel warning, double thresholdInches)
+        {
+            double heightInches = sizeCombo.SelectedIndex == 0 ? 6 : 7;
+            warning.Visibility = supportsCut.IsOn && heightInches < thresholdInches ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        /// <summary>Cut jobs need media at least this tall (4×7 in).</summary>
+        private static class MediaSizeWarningService
+        {
+            internal const double DefaultThresholdInches = 7;
+        }
+
+        /// <summary>Captions of the pressure rows.</summary>
+        private static class PressurePresetCatalog
+        {
+            /// <summary>The media the pressure card edits when no other media is chosen: the 4×7 cut sheet.</summary>
+            internal const string CanonicalPrefix = "4×7";
+
+            /// <summary>"Cut force · 4×7 jobs", naming the printer when one is chosen.</summary>
+            internal static string PressurePrefix(string? printerId, string mediaKey) => printerId is null
+                ? L10n.Text("CutPressure.cutForceMediaPrefix", "Cut force · {media} jobs", ("media", mediaKey))
+                : L10n.Text("CutPressure.cutForcePrinterMediaPrefix", "Cut force · {media} jobs on this printer", ("media", mediaKey));
         }
 
         private StackPanel LabeledInline(string label, UIElement control)

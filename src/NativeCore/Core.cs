@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace BriroLia.NativeCore;
 
-internal static class Core
+internal static partial class Core
 {
     /// <summary>
     /// Handles start at 1 and only grow, so 0 is never a valid handle and the negative codes -1 and

@@ -346,7 +346,7 @@ public sealed partial class MainWindow
             });
 
         var emailBox = new TextBox { PlaceholderText = T("License.emailPlaceholder", "Email address used to purchase") };
-        var keyBox = new TextBox { PlaceholderText = T("License.keyPlaceholder", "FENRALIN-XXXX-XXXX-XXXX-XXXX-XXXX"), FontFamily = MonoFont() };
+        var keyBox = new TextBox { PlaceholderText = T("License.keyPlaceholder", "FENRALIN-XXXX-XXXX-XXXX-XXXX"), FontFamily = MonoFont() };
         panel.Children.Add(emailBox);
         panel.Children.Add(keyBox);
 

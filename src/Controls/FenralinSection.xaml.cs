@@ -38,6 +38,26 @@ namespace BriroLia.Controls
         public static readonly DependencyProperty IsExpandedProperty = DependencyProperty.Register(nameof(IsExpanded), typeof(bool),
                 typeof(FenralinSection), new PropertyMetadata(true, OnExpandedChanged));
 
+        // Set by the inspector's XAML (a short category word, and a key naming the panel's first
+        // section); nothing reads them yet.
+        public static readonly DependencyProperty EyebrowProperty = DependencyProperty.Register(nameof(Eyebrow), typeof(string),
+                typeof(FenralinSection), new PropertyMetadata(""));
+
+        public static readonly DependencyProperty SampleKeyProperty = DependencyProperty.Register(nameof(SampleKey), typeof(string),
+                typeof(FenralinSection), new PropertyMetadata(""));
+
+        public string Eyebrow
+        {
+            get => (string)GetValue(EyebrowProperty);
+            set => SetValue(EyebrowProperty, value);
+        }
+
+        public string SampleKey
+        {
+            get => (string)GetValue(SampleKeyProperty);
+            set => SetValue(SampleKeyProperty, value);
+        }
+
         /// <summary>
         /// Shared by every section and loaded from disk at most once per process; later loads and
         /// saves go through this one dictionary while holding SectionStateLock.

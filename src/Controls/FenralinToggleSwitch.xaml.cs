@@ -17,6 +17,10 @@ namespace BriroLia.Controls
         public static readonly DependencyProperty IsOnProperty = DependencyProperty.Register(nameof(IsOn), typeof(bool),
                 typeof(FenralinToggleSwitch), new PropertyMetadata(false, OnIsOnChanged));
 
+        // Shown above the switch, as ToggleSwitch.Header is; hidden while empty.
+        public static readonly DependencyProperty HeaderProperty = DependencyProperty.Register(nameof(Header), typeof(string),
+                typeof(FenralinToggleSwitch), new PropertyMetadata("", OnHeaderChanged));
+
 
         /// <summary>
         /// The knob is 16 wide with a 4 left margin in a 44-wide track, so moving 20 leaves the
@@ -47,6 +51,19 @@ namespace BriroLia.Controls
         }
 
         public event RoutedEventHandler? Toggled;
+
+        public string Header
+        {
+            get => (string)GetValue(HeaderProperty);
+            set => SetValue(HeaderProperty, value);
+        }
+
+        private static void OnHeaderChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var sw = (FenralinToggleSwitch)d;
+            sw.HeaderLabel.Text = (string?)e.NewValue ?? "";
+            sw.HeaderLabel.Visibility = string.IsNullOrEmpty(sw.HeaderLabel.Text) ? Visibility.Collapsed : Visibility.Visible;
+        }
 
         private static void OnIsOnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {

@@ -24,8 +24,8 @@ internal sealed class DesignShapeDialog
     {
         this.printable = printable;
         // Text shapes take their width from the outline's aspect ratio, scaled to the default
-        // height. Example: WorldWidth 3.2 at a 20 mm height gives 64 mm.
-        var size = DesignShapeConfig.DefaultSize(config.Kind);
+        // height. Example: Aspect 3.2 at a 20 mm height gives 64 mm.
+        (double WidthMm, double HeightMm) size = DesignShapeConfig.DefaultSize(config.Kind);
         if (config.Kind == DesignShapeKind.Text)
         {
             var outline = TextGeometryCore.BuildOutline(
@@ -34,7 +34,7 @@ internal sealed class DesignShapeDialog
                 config.TextArcDegrees,
                 700);
             if (outline is not null)
-                size = (outline.Value.WorldWidth * size.HeightMm, size.HeightMm);
+                size = (outline.Value.Aspect * size.HeightMm, size.HeightMm);
         }
         // Only positive sizes passed in override the defaults. Null, zero or negative values fall
         // back to the kind's default.
@@ -117,7 +117,7 @@ internal sealed class DesignShapeDialog
                 // current size when the kind changes.
                 if (printable)
                 {
-                    var size = DesignShapeConfig.DefaultSize(k);
+                    (double WidthMm, double HeightMm) size = DesignShapeConfig.DefaultSize(k);
                     if (k == DesignShapeKind.Text)
                     {
                         var outline = TextGeometryCore.BuildOutline(
@@ -126,7 +126,7 @@ internal sealed class DesignShapeDialog
                             config.TextArcDegrees,
                             700);
                         if (outline is not null)
-                            size = (outline.Value.WorldWidth * size.HeightMm, size.HeightMm);
+                            size = (outline.Value.Aspect * size.HeightMm, size.HeightMm);
                     }
                     config.WidthMm = size.WidthMm;
                     config.HeightMm = size.HeightMm;
@@ -187,7 +187,7 @@ internal sealed class DesignShapeDialog
         };
         resetButton.Click += (_, _) =>
         {
-            var size = DesignShapeConfig.DefaultSize(config.Kind);
+            (double WidthMm, double HeightMm) size = DesignShapeConfig.DefaultSize(config.Kind);
             if (config.Kind == DesignShapeKind.Text)
             {
                 var outline = TextGeometryCore.BuildOutline(
@@ -196,7 +196,7 @@ internal sealed class DesignShapeDialog
                     config.TextArcDegrees,
                     700);
                 if (outline is not null)
-                    size = (outline.Value.WorldWidth * size.HeightMm, size.HeightMm);
+                    size = (outline.Value.Aspect * size.HeightMm, size.HeightMm);
             }
             config.WidthMm = size.WidthMm;
             config.HeightMm = size.HeightMm;
@@ -625,9 +625,9 @@ internal sealed class DesignShapeDialog
     private void RefreshPreview()
     {
         sizeReadout.Text = SizeReadout();
-        var asset = DesignShapesCore.MakeAsset(
+        (CutPathCore CutterPath, string Svg, double CornerRadius)? asset = DesignShapesCore.MakeAsset(
             config,
-            canvasHeightPx: 720);
+            pixelSize: 720);
         // When no asset can be built, for example for text that yields no outline, the preview is
         // cleared and the readout stays updated.
         if (asset is null) { previewHost.Child = null; return; }

@@ -24,7 +24,7 @@ public sealed partial class DevicePickerDialog : ContentDialog
     private readonly ObservableCollection<DiscoveredDeviceItem> _items = new();
 
     private static string T(string key, string fallback) =>
-        BriroLia.Services.L10n.Text(key, fallback);
+        L10n.Text(key, fallback);
 
     public DevicePickerDialog(DeviceManager deviceManager, DispatcherQueue dispatcher)
     {
@@ -248,7 +248,8 @@ public sealed partial class DevicePickerDialog : ContentDialog
     }
 }
 
-internal sealed class DiscoveredDeviceItem
+[Microsoft.UI.Xaml.Data.Bindable]
+public sealed class DiscoveredDeviceItem
 {
     private static readonly Windows.UI.Color Magenta = Windows.UI.Color.FromArgb(255, 246, 0, 195);
     private static readonly Windows.UI.Color Gray = Windows.UI.Color.FromArgb(255, 167, 161, 176);

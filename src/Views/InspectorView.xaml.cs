@@ -14,7 +14,28 @@ namespace BriroLia.Views;
 
 public sealed partial class InspectorView : UserControl
 {
+    public InspectorView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// The app's one state hub, built by App.
+    /// </summary>
+    public AppState State => ((App)Application.Current).State;
+
     private MainWindow? Owner => (Application.Current as App)?.MainWindow;
+
+    private static string T(string key, string fallback) => L10n.Text(key, fallback);
+
+    private static Brush Brush(string key) => (Brush)Application.Current.Resources[key];
+
+    // Set while the code clears LayerList's selection, so Layer_SelectionChanged ignores it.
+    private bool _syncingLayerSelection;
+
+    // The placement row and the inspector section being dragged, between drag start and drop.
+    private PlacementItem? _reorderItem;
+    private FenralinSection? _reorderSection;
 
     private static ImageSource? CreateLibraryPreviewSource(string path)
     {
@@ -453,6 +474,35 @@ public sealed partial class InspectorView : UserControl
     {
         State.SelectedCutLayerDieCut = true;
         SyncCutControls();
+    }
+
+    /// <summary>
+    /// Highlights the cut-type button that matches the selected cut layer (die over perf over
+    /// kiss, as the three handlers set them) and shows the peel-tab options as PeelTab_Toggled does.
+    /// </summary>
+    private void SyncCutControls()
+    {
+        var active = State.SelectedCutLayerDieCut ? DieCutButton
+            : State.SelectedCutLayerPerfCut ? PerfCutButton
+            : KissCutButton;
+        foreach (var button in new[] { KissCutButton, PerfCutButton, DieCutButton })
+        {
+            var isActive = ReferenceEquals(button, active);
+            button.Background = isActive ? Brush("AhMagentaBrush") : new SolidColorBrush(Colors.Transparent);
+            button.Foreground = isActive ? new SolidColorBrush(Colors.White) : Brush("AhInkSoftBrush");
+        }
+
+        PeelTab_Toggled(PeelTabToggle, new RoutedEventArgs());
+    }
+
+    /// <summary>
+    /// The edit-path button reads "Done" while the path editor is open and "Edit path" otherwise.
+    /// </summary>
+    private void SyncEditPathControls()
+    {
+        var editing = State.IsPathEditing;
+        EditPathLabel.Text = editing ? T("Inspector.donePath", "Done") : T("Inspector.editPath", "Edit path");
+        EditPathIcon.Glyph = editing ? "\uE73E" : "\uE70F";
     }
 
     private void PeelTab_Toggled(object sender, RoutedEventArgs e)

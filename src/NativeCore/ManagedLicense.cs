@@ -16,6 +16,12 @@ internal static class ManagedLicense
     internal const int DailyPrintLimit = 3;
     private const int RenewalThresholdDays = 30;
     private const string PublicKeyHex = "fc380a9d2d9fcc049b4ad475f2c01280ff4bbd490489c722f98c677fa14b6ebc";
+    /// <summary>
+    /// The licence service's base URL: the BRIROLIA_LICENSE_SERVICE environment variable when set
+    /// (read per request), else the service's own address.
+    /// </summary>
+    private static string ServiceBase() =>
+        Environment.GetEnvironmentVariable("BRIROLIA_LICENSE_SERVICE") is { Length: > 0 } url ? url.TrimEnd('/') : "https://register.license-service.example";
     private static readonly JsonSerializerOptions ApiJson = new() { PropertyNameCaseInsensitive = true };
     /// <summary>
     /// The starting state is a placeholder trial that Refresh replaces on first use. A
@@ -160,7 +166,7 @@ internal static class ManagedLicense
         string normalizedEmail = email.Trim().ToLowerInvariant();
         if (string.IsNullOrWhiteSpace(normalizedEmail) || !normalizedEmail.Contains('@')) throw new LicenseException("Enter a valid email address.");
         if (!IsValidKeyFormat(key)) throw new LicenseException("Enter a valid registration key.");
-        var response = Post<ActivationResponse>("https://register.license-service.example/activate", new Dictionary<string, string>
+        var response = Post<ActivationResponse>(ServiceBase() + "/activate", new Dictionary<string, string>
         {
             ["email"] = normalizedEmail,
             ["registration_key"] = key.ToUpperInvariant(),
@@ -190,7 +196,7 @@ internal static class ManagedLicense
         string? registrationKey = LicenseStore.Read(StoreKey.RegistrationKey);
         string? licenseId = LicenseStore.Read(StoreKey.LicenseId);
         if (email is null || registrationKey is null || licenseId is null) throw new LicenseException("Cancellation failed.");
-        var response = Post<CancelSubscriptionResponse>("https://register.license-service.example/cancel-subscription", new Dictionary<string, string>
+        var response = Post<CancelSubscriptionResponse>(ServiceBase() + "/cancel-subscription", new Dictionary<string, string>
         {
             ["email"] = email,
             ["registration_key"] = registrationKey,
@@ -207,7 +213,7 @@ internal static class ManagedLicense
     {
         try
         {
-            var response = Post<RenewalResponse>("https://register.license-service.example/renew", new Dictionary<string, string>
+            var response = Post<RenewalResponse>(ServiceBase() + "/renew", new Dictionary<string, string>
             {
                 ["email"] = email,
                 ["registration_key"] = registrationKey,
@@ -253,18 +259,8 @@ internal static class ManagedLicense
     }
     private static LicenseState? VerifyToken(string token, string emailHash)
     {
-        string[] parts = token.Split('.');
-        if (parts.Length != 3) return null;
-        byte[] signature = Base64UrlDecode(parts[2]);
-        // Ed25519 public key, 32 bytes from hex.
-        var key = new Ed25519PublicKeyParameters(Convert.FromHexString(PublicKeyHex));
-        byte[] signed = Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]);
-        var verifier = new Ed25519Signer();
-        verifier.Init(false, key);
-        verifier.BlockUpdate(signed, 0, signed.Length);
-        // The signature covers the header and payload text joined by ".", exactly as received.
-        if (!verifier.VerifySignature(signature)) return null;
-        var payload = JsonSerializer.Deserialize<TokenPayload>(Encoding.UTF8.GetString(Base64UrlDecode(parts[1])), ApiJson);
+        if (VerifiedPayload(token) is not { } payloadText) return null;
+        var payload = JsonSerializer.Deserialize<TokenPayload>(payloadText, ApiJson);
         if (payload is null || payload.Iss != "register.license-service.example" || payload.Aud != "BriroLia" ||
             payload.TokenVersion != 1 || payload.EmailHash != emailHash) return null;
         // A sunset lifetime token unlocks without any expiry check, so it stays valid after Exp.
@@ -284,6 +280,25 @@ internal static class ManagedLicense
         if (payload.Status == "past_due")
             return new LicenseState("pastDue") { Until = expiry.ToUnixTimeSeconds() };
         return new LicenseState("valid") { LicenseType = type, ExpiresAt = type == "monthly" ? expiry.ToUnixTimeSeconds() : null };
+    }
+    /// <summary>
+    /// The payload text of a three-part token whose signature verifies with the public key; null
+    /// otherwise. The licence token and the signed announcement feed both go through it.
+    /// </summary>
+    internal static string? VerifiedPayload(string token)
+    {
+        string[] parts = token.Split('.');
+        if (parts.Length != 3) return null;
+        byte[] signature = Base64UrlDecode(parts[2]);
+        // Ed25519 public key, 32 bytes from hex.
+        var key = new Ed25519PublicKeyParameters(Convert.FromHexString(PublicKeyHex));
+        byte[] signed = Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]);
+        var verifier = new Ed25519Signer();
+        verifier.Init(false, key);
+        verifier.BlockUpdate(signed, 0, signed.Length);
+        // The signature covers the header and payload text joined by ".", exactly as received.
+        if (!verifier.VerifySignature(signature)) return null;
+        return Encoding.UTF8.GetString(Base64UrlDecode(parts[1]));
     }
     private static void SetTrialStatus()
     {

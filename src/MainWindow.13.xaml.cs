@@ -343,101 +343,6 @@ public sealed partial class MainWindow
             FillSheetWithSticker(sticker);
     }
 
-    private async void FillSheetWithSticker(StickerItem sticker)
-    {
-        if (State.LayoutLocked || State.IsPacking) return;
-        PushUndoSnapshot();
-        workspacePanel.Children.Clear();
-        State.Placements.Clear();
-
-        double gap =
-            MmToDip(State.StickerGapMm);
-
-        // Cut contours already include CutMarginMM +
-        // offset direction from CoreLogic.
-
-        int candidateCount = Math.Max(
-            3200,
-            (int)Math.Ceiling(
-                SheetView.Width *
-                SheetView.Height /
-                Math.Max(
-                    150.0,
-                    MmToDip(sticker.WidthMm) *
-                    MmToDip(sticker.HeightMm)
-                ) /
-                1.8
-            )
-        );
-
-        for (int i = 0; i < candidateCount; i++)
-        {
-            var pl = CreatePackedPlacement(sticker);
-            State.Placements.Add(pl);
-        }
-
-        if (!await TryPackWithCoreAsync())
-        {
-            State.Placements.Clear();
-
-            await ShowToastAsync(
-                "Could not fill the sheet from the current cut contour.",
-                "Check sticker size, sheet bounds, or SVG path.");
-
-            return;
-        }
-
-        for (int i = State.Placements.Count - 1; i >= 0; i--)
-        {
-            var pl = State.Placements[i];
-
-            double w = MmToDip(pl.WidthMm);
-            double h = MmToDip(pl.HeightMm);
-
-            // CutBoundsLocalPt already applies CutMarginMM +
-            // CutMarginDirection; do not apply margin again here.
-
-            var cb = CutBoundsLocalPt(pl, w, h);
-
-            var (minX, minY, maxX, maxY) =
-                cb ?? (
-                    0.0,
-                    0.0,
-                    w,
-                    h
-                );
-
-            var (_, _, rw, rh) =
-                RotatedCutAabb(
-                    minX,
-                    minY,
-                    maxX,
-                    maxY,
-                    w,
-                    h,
-                    pl.RotationDegrees
-                );
-
-            // Each item's X and Y are clamped so it starts no closer to the sheet edge than the
-            // safety margin and does not extend past the sheet.
-            pl.X = Math.Max(
-                MmToDip(State.SafetyMarginMm),
-                Math.Min(
-                    SheetView.Width - rw,
-                    pl.X
-                )
-            );
-
-            pl.Y = Math.Max(
-                MmToDip(State.SafetyMarginMm),
-                Math.Min(
-                    SheetView.Height - rh,
-                    pl.Y
-                )
-            );
-        }
-    }
-
     private async void PackLibrary(bool shuffle)
     {
         if (State.ActiveBin is null) return;
@@ -445,9 +350,9 @@ public sealed partial class MainWindow
         // Library packing restarts from an empty sheet. Stickers with zero or negative quantity
         // are left out.
         State.UsedBinLengthMm = 0;
-        workspacePanel.Children.Clear();
+        PlacementLayer.Children.Clear();
         State.Placements.Clear();
-        var candidates = State.StickerLibrary.ToList();
+        var candidates = State.Stickers.ToList();
         if (shuffle)
         {
             var rnd = new Random();
@@ -539,7 +444,7 @@ public sealed partial class MainWindow
             return;
         }
         var copies = Math.Max(1, State.PrintCopies);
-        var mediaIndex = State.SelectedMediaIndex;
+        var mediaIndex = State.MediaIndex;
         var customHeightInches = 0.0;
         // Media index 2 is custom length, which must pass the legal range before conversion to
         // inches.

@@ -144,9 +144,8 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
     // Decoded image cache — avoid re-loading from file on every redraw.
     private readonly Dictionary<string, ImageSource> _imageCache = new();
 
-    /// <summary>96 DIPs make one inch; 25.4 mm make one inch.</summary>
+    /// <summary>96 DIPs make one inch (MmPerInch is in MainWindow.Assets.cs).</summary>
     internal const double DipPerInch = 96.0;
-    internal const double MmPerInch = 25.4;
     // One value serves the unselected node diameter, the CRT sweep period in seconds, the peel
     // marker font size, the largest peel-tab radius in mm and the spacing of settings stacks.
     private const double CrtSweepDuration = 8;

@@ -698,6 +698,13 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
         RenderPlacements();
     }
 
+    /// <summary>The inspector's reset: neutral adjustments (saturation and contrast 1, brightness and hue 0), committed.</summary>
+    internal void CmdResetImageAdjustments()
+    {
+        State.LoadImageAdjustments(1.0, 0.0, 1.0, 0.0);
+        CommitImageAdjustments();
+    }
+
     private DispatcherTimer? _progressAnimationTimer;
 
     /// <summary>

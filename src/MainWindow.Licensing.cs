@@ -199,9 +199,9 @@ public sealed partial class MainWindow
                         {
                             // The licence core cancels the subscription with the licence service.
                             string json = await Task.Run(() => NativeCore.Core.TryCancelSubscription() ?? "");
-                            // ParseOkMessage returns ok only when the body holds JSON "ok": true,
-                            // so a non-success status code with an empty or non-JSON body is
-                            // treated as a failure, not an exception.
+                            // ParseOkMessage returns ok only when the reply holds JSON "ok": true,
+                            // so an empty reply (the core failed) is treated as a failure, not an
+                            // exception.
                             var (ok, message) = ParseOkMessage(json);
                             if (ok)
                             {

@@ -1,14 +1,9 @@
 namespace BriroLia;
 
-/// <summary>
-/// Converts between millimetres and the DIPs the sheet is laid out in (96 per inch).
-/// </summary>
+/// <summary>Converts between device-independent pixels (96 per inch) and millimetres (25.4 per inch).</summary>
 internal static class DisplayMetrics
 {
-    internal const double DipPerInch = 96.0;
-    internal const double MmPerInch = 25.4;
+    internal static double MmToDip(double mm) => mm / 25.4 * 96.0;
 
-    public static double DipToMm(double dip) => dip / DipPerInch * MmPerInch;
-
-    public static double MmToDip(double mm) => mm / MmPerInch * DipPerInch;
+    internal static double DipToMm(double dip) => dip / 96.0 * 25.4;
 }

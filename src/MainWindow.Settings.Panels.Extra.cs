@@ -15,8 +15,6 @@ using Windows.UI;
 using EUC = Microsoft.UI.Xaml.Controls;
 using VB = Microsoft.UI.Xaml.VerticalAlignment;
 using HB = Microsoft.UI.Xaml.HorizontalAlignment;
-using BriroLia.Core;
-using BriroLia.UI;
 
 namespace BriroLia;
 
@@ -70,7 +68,7 @@ public sealed partial class MainWindow
         root.Children.Add(SectionHeader(T("Settings.printerPressureTitle", "Pressure"), "\uE613"));
         // Only the card is added here; passing advancedExpanded true opens the advanced pressure
         // options by default on this page.
-        root.Children.Add(PrinterOffsetPressureCard(advancedExpanded: true).card);
+        root.Children.Add(PrinterOffsetPressureCard(showsPrinterPicker: true).Element);
 
         root.Children.Add(SectionHeader(T("Menu.perfCut", "Perf Cut"), "\uE613"));
         root.Children.Add(TwoCol(

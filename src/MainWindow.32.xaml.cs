@@ -57,6 +57,12 @@ public sealed partial class MainWindow : Window
         return false;
     }
 
+    // The export menu items and the progress view's log button run the exports below.
+    private void ExportPng_Click(object sender, RoutedEventArgs e) => ExportPng();
+    private void ExportPdf_Click(object sender, RoutedEventArgs e) => ExportPdf();
+    private void ExportDebug_Click(object sender, RoutedEventArgs e) => ExportDebugArtifacts();
+    private void ExportProgressLog_Click(object sender, RoutedEventArgs e) => SaveJobLog();
+
     private async void ExportDebugArtifacts()
     {
         FolderPicker folderPicker = new FolderPicker();

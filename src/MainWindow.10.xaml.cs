@@ -8,18 +8,13 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using BriroLia.Device;
-using BriroLia.Dialogs;
-using BriroLia.Logging;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Rulers;
-using BriroLia.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
-using BriroLia.Shapes;
 using System.Globalization;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.Cryptography;
@@ -29,6 +24,15 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
+    // Bridge radius for merged and unified outlines, as a fraction of the union bitmap's longer side
+    // (about 30 px on the 3072 px frame), so nearby pieces join into one outline.
+    private const double MergeBridgeFraction = 0.01;
+    // Run counters: a trace that finishes after a newer run started is dropped.
+    private int _unifiedRegenSeq;
+    private int _mergeRegenSeq;
+    // The device picker is offered at most once per launch.
+    private bool _launchPickerShown;
+
     public async void CmdUnionVisibleCutLayers()
     {
         EnsureStickerForSelectedPlacement();
@@ -49,7 +53,7 @@ public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Marku
 
         // 3072 overrides the default 1536 cap so the union trace is done at higher resolution.
         var renderFrame = BuildUnionFrame(pathData, width, height, 3072);
-        byte[]? png = await RasterizeCutPathsForUnionAsync(pathData, renderFrame);
+        byte[]? png = await RenderUnionFramePngAsync(pathData, renderFrame);
         var unionJson = png is not null
             ? Tracer.TryUnionBytes(png, 0.55, 0.5, 0.0)
             : null;
@@ -187,7 +191,7 @@ public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Marku
         // dropped by the check below.
         var seq = ++_unifiedRegenSeq;
         var renderFrame = BuildUnionFrame(svgParts, width, height, 3072);
-        byte[]? png = await RasterizeCutPathsForUnionAsync(svgParts, renderFrame);
+        byte[]? png = await RenderUnionFramePngAsync(svgParts, renderFrame);
         var unionJson = png is not null
             ? Tracer.TryUnionBytes(png, 0.55, 0.5, MergeBridgeFraction)
             : null;
@@ -220,10 +224,10 @@ public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Marku
             var effective = CutSvgBuilder.EffectiveCutLayer(layer);
             var placement = new
             {
-                stickerId = Guid.Empty,
-                placementId = sticker.Id,
-                x = widthMm,
-                y = heightMm,
+                stickerID = Guid.Empty,
+                placementID = sticker.Id,
+                widthMM = widthMm,
+                heightMM = heightMm,
                 cutLayers = new[]
                 {
                     new
@@ -369,7 +373,7 @@ public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Marku
             return null;
 
         var renderFrame = BuildUnionFrame(pathData, width, height, 3072);
-        byte[]? png = await RasterizeCutPathsForUnionAsync(pathData, renderFrame);
+        byte[]? png = await RenderUnionFramePngAsync(pathData, renderFrame);
         var unionJson = png is not null
             ? Tracer.TryUnionBytes(png, 0.55, 0.5, MergeBridgeFraction)
             : null;

@@ -15,7 +15,6 @@ using Microsoft.Graphics.Canvas;
 using Windows.Foundation;
 using Windows.UI;
 using BriroLia.Models;
-using BriroLia.Services;
 using Microsoft.UI.Input;
 using Microsoft.Graphics.Canvas.Text;
 using Microsoft.UI.Dispatching;
@@ -31,6 +30,50 @@ namespace BriroLia
 {
     public sealed partial class MainWindow : Window
     {
+        // Placement resize/rotate handle drag (Handle_PointerPressed .. release).
+        private ResizeHandle _activeResizeHandle;
+        private PlacementItem? _resizePlacement;
+        private Point _resizePointerStart;
+        private double _resizeStartWidthMm;
+        private double _resizeStartHeightMm;
+        private double _resizeStartX;
+        private double _resizeStartY;
+        private Point _rotatePlacementCenter;
+        private double _rotateStartAngle;
+
+        // Image (raster inside its placement) resize/rotate handle drag.
+        private ResizeHandle _activeImageHandle;
+        private PlacementItem? _imageResizePlacement;
+        private Point _imageResizePointerStart;
+        private double _imageResizeStartScale;
+        private double _imageResizeStartScaleY;
+        private double _imageResizeStartWidth;
+        private double _imageResizeStartHeight;
+        private double _imageResizeStartOffsetX;
+        private double _imageResizeStartOffsetY;
+        private Point _imageRotateCenter;
+        private double _imageRotateStartAngle;
+
+        // Image move (raster pan inside the placement).
+        private bool imageMoveActive;
+        private PlacementItem? imageMovePlacement;
+        private Point imageMoveDragStart;
+        private double imageMoveStartOffsetX;
+        private double imageMoveStartOffsetY;
+        private bool imageMoveMoved;
+
+        // Node dot drag on the node editor layer.
+        private CutPathNodeItem? _draggingNode;
+        private Ellipse? _draggingNodeDot;
+        private Point _nodeDragStart;
+        private double _nodeDragStartX;
+        private double _nodeDragStartY;
+
+        // Library / inspector panel resize grips.
+        private bool _isResizingLibrary;
+        private double _gripDragStartX;
+        private double _gripDragStartWidth;
+
         private void CanvasHost_PointerMoved(object sender, PointerRoutedEventArgs e)
         {
             // Path editing takes every move first, and only one sub-gesture runs per move, in this
@@ -193,8 +236,8 @@ namespace BriroLia
                 foreach (var p in State.Placements.Where(p => dragStartPositions.ContainsKey(p.Id)))
                 {
                     var start = dragStartPositions[p.Id];
-                    p.X = start.x + deltaX;
-                    p.Y = start.y + deltaY;
+                    p.X = start.X + deltaX;
+                    p.Y = start.Y + deltaY;
                 }
             }
             else
@@ -524,8 +567,8 @@ namespace BriroLia
             _imageResizeStartScale = placement.RasterScale <= 0 ? 1.0 : placement.RasterScale;
             _imageResizeStartScaleY = placement.RasterScaleY <= 0 ? _imageResizeStartScale : placement.RasterScaleY;
             var effSize = ImageEffectiveSize(placement);
-            _imageResizeStartWidth = effSize.Width;
-            _imageResizeStartHeight = effSize.Height;
+            _imageResizeStartWidth = effSize.w;
+            _imageResizeStartHeight = effSize.h;
             _imageResizeStartOffsetX = placement.RasterOffsetX;
             _imageResizeStartOffsetY = placement.RasterOffsetY;
             if (handle == ResizeHandle.Rotate)
@@ -841,6 +884,205 @@ namespace BriroLia
 
             // Redraw from the (updated) model so the node and its trailing lines stay in sync.
             RenderNodeEditor();
+        }
+
+        // View limits: the rest of the canvas code floors zoom at 0.1 for its screen-constant sizes.
+        private const double MinZoom = 0.1;
+        private const double MaxZoom = 8.0;
+        // Set while the zoom slider is moved to follow the zoom, so its ValueChanged is not a user zoom.
+        private bool _syncingZoomSlider;
+        // Inspector resize grip drag.
+        private bool _isResizingInspector;
+        private double _inspectorGripStartX;
+        private double _inspectorGripStartWidth;
+
+        private Point CanvasHostCenter => new(CanvasHost.ActualWidth / 2, CanvasHost.ActualHeight / 2);
+
+        /// <summary>
+        /// Zooms to newZoom (clamped to 10 %–800 %) about an anchor in CanvasHost pixels: the sheet
+        /// point under the anchor stays under it.
+        /// </summary>
+        private void SetZoom(double newZoom, Point anchor)
+        {
+            newZoom = Math.Clamp(newZoom, MinZoom, MaxZoom);
+            panX = anchor.X - (anchor.X - panX) * newZoom / zoom;
+            panY = anchor.Y - (anchor.Y - panY) * newZoom / zoom;
+            zoom = newZoom;
+            OnViewChanged();
+        }
+
+        private void OnViewChanged()
+        {
+            SyncZoomControls();
+            SheetCanvasControl?.Invalidate();
+            UpdateRulers();
+        }
+
+        /// <summary>The zoom label shows the zoom in percent; the slider's value is that percent.</summary>
+        private void SyncZoomControls()
+        {
+            if (ZoomLabelText is not null)
+                ZoomLabelText.Text = $"{Math.Round(zoom * 100)}%";
+            if (ZoomSlider is not null && Math.Abs(ZoomSlider.Value - zoom * 100) > 0.5)
+            {
+                _syncingZoomSlider = true;
+                ZoomSlider.Value = zoom * 100;
+                _syncingZoomSlider = false;
+            }
+        }
+
+        private void ZoomIn_Click(object sender, RoutedEventArgs e) => SetZoom(zoom * 1.25, CanvasHostCenter);
+
+        private void ZoomOut_Click(object sender, RoutedEventArgs e) => SetZoom(zoom / 1.25, CanvasHostCenter);
+
+        /// <summary>100 %: one sheet DIP per screen DIP, so the sheet shows at its printed size.</summary>
+        private void ActualSize_Click(object sender, RoutedEventArgs e) => SetZoom(1.0, CanvasHostCenter);
+
+        private void ZoomSlider_ValueChanged(object sender, RangeBaseValueChangedEventArgs e)
+        {
+            if (_syncingZoomSlider || CanvasHost is null) return;
+            SetZoom(e.NewValue / 100.0, CanvasHostCenter);
+        }
+
+        /// <summary>
+        /// Fits the whole sheet in the canvas, leaving the toolbar inset above and below and 24 DIP
+        /// at the sides, and centres it.
+        /// </summary>
+        private void Fit_Click(object sender, RoutedEventArgs e)
+        {
+            if (CanvasHost is null || SheetView is null) return;
+            double availableWidth = CanvasHost.ActualWidth - 48;
+            double availableHeight = CanvasHost.ActualHeight - 2 * FitToolbarInset;
+            if (availableWidth <= 0 || availableHeight <= 0 || !(ViewSheetWidth > 0) || !(ViewSheetHeight > 0)) return;
+            zoom = Math.Clamp(Math.Min(availableWidth / ViewSheetWidth, availableHeight / ViewSheetHeight), MinZoom, MaxZoom);
+            CenterSheet();
+            SyncZoomControls();
+        }
+
+        /// <summary>
+        /// Fits the selected placements' outlines (as shown, rotation included) in the canvas and
+        /// centres them; with nothing selected it fits the sheet.
+        /// </summary>
+        private void FitSelection_Click(object sender, RoutedEventArgs e)
+        {
+            var selected = SelectedPlacements().ToList();
+            if (selected.Count == 0 || CanvasHost is null)
+            {
+                Fit_Click(sender, e);
+                return;
+            }
+            double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+            foreach (var placement in selected)
+            {
+                Rect box = SelectionBoundsLocal(placement);
+                foreach (var corner in new[] { new Point(box.Left, box.Top), new Point(box.Right, box.Top), new Point(box.Right, box.Bottom), new Point(box.Left, box.Bottom) })
+                {
+                    var world = PlacementPointToWorld(placement, corner);
+                    var view = SheetToView(world.X, world.Y);
+                    minX = Math.Min(minX, view.X); minY = Math.Min(minY, view.Y);
+                    maxX = Math.Max(maxX, view.X); maxY = Math.Max(maxY, view.Y);
+                }
+            }
+            double availableWidth = CanvasHost.ActualWidth - 48;
+            double availableHeight = CanvasHost.ActualHeight - 2 * FitToolbarInset;
+            if (availableWidth <= 0 || availableHeight <= 0) return;
+            // A zero-size selection (a point) keeps the zoom and is only centred.
+            double width = maxX - minX, height = maxY - minY;
+            if (width > 0 && height > 0)
+                zoom = Math.Clamp(Math.Min(availableWidth / width, availableHeight / height), MinZoom, MaxZoom);
+            panX = CanvasHost.ActualWidth / 2 - (minX + width / 2) * zoom;
+            panY = CanvasHost.ActualHeight / 2 - (minY + height / 2) * zoom;
+            OnViewChanged();
+        }
+
+        /// <summary>
+        /// Ctrl+wheel (and a touchpad pinch) zooms about the pointer; the wheel pans vertically,
+        /// Shift+wheel and a horizontal wheel pan sideways.
+        /// </summary>
+        private void CanvasHost_PointerWheelChanged(object sender, PointerRoutedEventArgs e)
+        {
+            var point = e.GetCurrentPoint((UIElement)CanvasHost);
+            int delta = point.Properties.MouseWheelDelta;
+            if (delta == 0) return;
+            e.Handled = true;
+            if (e.KeyModifiers.HasFlag(Windows.System.VirtualKeyModifiers.Control))
+            {
+                // One 120-unit notch zooms by 25 %.
+                SetZoom(zoom * Math.Pow(1.25, delta / 120.0), point.Position);
+                return;
+            }
+            if (point.Properties.IsHorizontalMouseWheel)
+                panX -= delta;
+            else if (e.KeyModifiers.HasFlag(Windows.System.VirtualKeyModifiers.Shift))
+                panX += delta;
+            else
+                panY += delta;
+            OnViewChanged();
+        }
+
+        // The toolbar toggles carry their own checked state (bound to State both ways); the canvas
+        // context menu's plain items flip the current value.
+        private static bool ToggledValue(object sender, bool current) => sender switch
+        {
+            ToggleButton button => button.IsChecked == true,
+            ToggleMenuFlyoutItem item => item.IsChecked,
+            _ => !current,
+        };
+
+        private void PanToggle_Click(object sender, RoutedEventArgs e) => panMode = ToggledValue(sender, panMode);
+
+        private void CutToggle_Click(object sender, RoutedEventArgs e) =>
+            State.ShowCutOverlays = ToggledValue(sender, State.ShowCutOverlays);
+
+        private void BgToggle_Click(object sender, RoutedEventArgs e) =>
+            State.ShowSheetBackground = ToggledValue(sender, State.ShowSheetBackground);
+
+        private void PrintColorsToggle_Click(object sender, RoutedEventArgs e) =>
+            State.ShowPrintColors = ToggledValue(sender, State.ShowPrintColors);
+
+        private void ToggleRulers_Click(object sender, RoutedEventArgs e) =>
+            State.ShowRulers = ToggledValue(sender, State.ShowRulers);
+
+        /// <summary>The canvas turns a quarter; State's change refits the sheet.</summary>
+        private void LandscapeToggle_Click(object sender, RoutedEventArgs e) =>
+            State.CanvasLandscape = ToggledValue(sender, State.CanvasLandscape);
+
+        // Inspector resize grip (drag to set the Inspector panel width), like the library grip; the
+        // inspector sits on the right, so dragging left widens it.
+        private void InspectorGrip_PointerEntered(object sender, PointerRoutedEventArgs e)
+        {
+            InspectorResizeGrip.SetCursor(_resizeCursor);
+        }
+
+        private void InspectorGrip_PointerExited(object sender, PointerRoutedEventArgs e)
+        {
+            if (!_isResizingInspector)
+                InspectorResizeGrip.SetCursor(_defaultCursor);
+        }
+
+        private void InspectorGrip_PointerPressed(object sender, PointerRoutedEventArgs e)
+        {
+            _isResizingInspector = true;
+            _inspectorGripStartX = e.GetCurrentPoint(null).Position.X;
+            _inspectorGripStartWidth = InspectorColumn.ActualWidth;
+            ((UIElement)sender).CapturePointer(e.Pointer);
+        }
+
+        private void InspectorGrip_PointerMoved(object sender, PointerRoutedEventArgs e)
+        {
+            if (!_isResizingInspector) return;
+            double x = e.GetCurrentPoint(null).Position.X;
+            // The width stays within the column's own limits, as at start-up.
+            double newWidth = Math.Clamp(_inspectorGripStartWidth - (x - _inspectorGripStartX),
+                InspectorColumn.MinWidth, InspectorColumn.MaxWidth);
+            InspectorColumn.Width = new GridLength(newWidth);
+        }
+
+        private void InspectorGrip_PointerReleased(object sender, PointerRoutedEventArgs e)
+        {
+            _isResizingInspector = false;
+            ((UIElement)sender).ReleasePointerCapture(e.Pointer);
+            AppPreferences.InspectorColumnWidth = InspectorColumn.ActualWidth;
         }
 
         // Library resize grip (drag to set the Library panel width).

@@ -3,9 +3,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Xml.Linq;
-using Cinnamon;
 using BriroLia.Models;
-using BriroLia.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics.Imaging;
@@ -678,6 +676,13 @@ public sealed partial class MainWindow : Window
             subpaths = Array.Empty<object>()
         }, JsonOptions());
     }
+
+    /// <summary>
+    /// The theme's "{name}FillColorDefaultBrush" (Accent gives AccentFillColorDefaultBrush); null
+    /// when the theme has none, which leaves the element's default.
+    /// </summary>
+    private static Brush? GetBrush(string name) =>
+        Application.Current.Resources.TryGetValue($"{name}FillColorDefaultBrush", out var value) ? value as Brush : null;
 
     /// Opens the sticker's own size so the prompt matches the preview: siblings
     /// keep the width-to-height ratio, so only the typed dimension can differ.

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Windows.ApplicationModel.DataTransfer;
+using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Xaml;

@@ -36,6 +36,10 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+    // The print pass animation's loop time in seconds, also the thin stroke of unselected cut
+    // previews and edit handles (selected ones are 2).
+    private const double PassDuration = 1.5;
+
     private void RenderEditBoundingBox(double ox, double oy, double w, double h, IReadOnlyCollection<CutPathNodeItem> nodes)
     {
         // With no nodes the box falls back to the whole unit square, so it frames the full
@@ -268,10 +272,10 @@ public sealed partial class MainWindow : Window
                     ref i,
                     out var point))
                 {
-                    minX = Math.Min(minX, point.X);
-                    minY = Math.Min(minY, point.Y);
-                    maxX = Math.Max(maxX, point.X);
-                    maxY = Math.Max(maxY, point.Y);
+                    minX = Math.Min(minX, point.x);
+                    minY = Math.Min(minY, point.y);
+                    maxX = Math.Max(maxX, point.x);
+                    maxY = Math.Max(maxY, point.y);
                 }
             }
         }
@@ -402,12 +406,12 @@ public sealed partial class MainWindow : Window
         var list = new List<(Geometry, bool)>();
         try
         {
-            var sig = CutGeometrySignature(placement, w, h, includeNonSelected: true);
+            var sig = CutGeometrySignature(placement, w, h, includePeelTab: true);
             // The signature covers the placement and the target size, so the cached path JSON is
             // rebuilt only when either changes.
-            if (!cutPathCache.TryGetValue(placement.Id, out var cacheEntry) || cacheEntry.Signature != sig)
+            if (!cutPathCache.TryGetValue(placement.Id, out var cacheEntry) || cacheEntry.Fingerprint != sig)
             {
-                cacheEntry = (sig, ResolvePlacementCutPaths(placement, includeNonSelected: true));
+                cacheEntry = (sig, ResolvePlacementCutPaths(placement, includePeelTab: true));
                 cutPathCache[placement.Id] = cacheEntry;
             }
             foreach (var (json, isPerf) in cacheEntry.Paths)

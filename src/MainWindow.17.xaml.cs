@@ -95,11 +95,11 @@ public sealed partial class MainWindow : Window
             // margin, as it does in the signature.
             var input = new
             {
-                placementId = placement.Id,
-                stickerId = placement.StickerId,
+                placementID = placement.Id,
+                stickerID = placement.StickerId,
                 widthMM = placement.WidthMm,
                 heightMM = placement.HeightMm,
-                layers = effectiveLayers.Select(layer => new
+                cutLayers = effectiveLayers.Select(layer => new
                 {
                     id = layer.Id,
                     name = layer.Name,
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
                     kind = layer.Kind is "imageTrace" or "svg" or "rectangle" or "ellipse" or "shape" or "path" ? layer.Kind : "imageTrace",
                 }),
                 peelTab = (includePeelTab && placement.PeelTabEnabled) ? placement.PeelTab ?? new PeelTabDto { Enabled = true } : null,
-                peelTabLayerId = includePeelTab && placement.PeelTabEnabled ? placement.PeelTabLayerId : null,
+                peelTabLayerID = includePeelTab && placement.PeelTabEnabled ? placement.PeelTabLayerId : null,
             };
             var json = System.Text.Json.JsonSerializer.Serialize(input, CoreCutJsonOptions);
             var coreJson = NativeCore.Core.TryResolvePlacementCuts(json);
@@ -203,7 +203,7 @@ public sealed partial class MainWindow : Window
                 || closedElement.GetBoolean();
             var figure = new Microsoft.UI.Xaml.Media.PathFigure
             {
-                StartPoint = new Windows.Foundation.Point(firstPoint.Value.x * w, firstPoint.Value.y * h),
+                StartPoint = new Windows.Foundation.Point(firstPoint.Value.X * w, firstPoint.Value.Y * h),
                 IsClosed = isClosed,
             };
 
@@ -226,9 +226,9 @@ public sealed partial class MainWindow : Window
                 var after = PointElement(nextNode, "i") ?? nextPoint.Value;
                 figure.Segments.Add(new Microsoft.UI.Xaml.Media.BezierSegment
                 {
-                    Point1 = new Windows.Foundation.Point(before.x * w, before.y * h),
-                    Point2 = new Windows.Foundation.Point(after.x * w, after.y * h),
-                    Point3 = new Windows.Foundation.Point(nextPoint.Value.x * w, nextPoint.Value.y * h),
+                    Point1 = new Windows.Foundation.Point(before.X * w, before.Y * h),
+                    Point2 = new Windows.Foundation.Point(after.X * w, after.Y * h),
+                    Point3 = new Windows.Foundation.Point(nextPoint.Value.X * w, nextPoint.Value.Y * h),
                 });
             }
 
@@ -464,6 +464,10 @@ public sealed partial class MainWindow : Window
         MenuUndo.IsEnabled = undoStack.Count > 0;
         MenuRedo.IsEnabled = redoStack.Count > 0;
     }
+
+    // The last border edit that pushed or joined an undo step, and when.
+    private string? _borderUndoKey;
+    private DateTime _borderUndoAt;
 
     private void OnStickerBorderEditing(string key)
     {

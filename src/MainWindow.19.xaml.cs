@@ -25,10 +25,8 @@ using Windows.UI;
 using WinRT.Interop;
 using CoreDrawing = System.Drawing;
 using Rect = Windows.Foundation.Rect;
-using BriroLia.Services;
 using BriroLia.Models;
 using BriroLia.Views;
-using BriroLia.Views.LicenseDialog;
 
 namespace BriroLia;
 

@@ -12,17 +12,11 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using System.Collections.Concurrent;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using System.ComponentModel;
-using BriroLia.Locators;
 using BriroLia.Models;
-using BriroLia.RiperSupport;
-using BriroLia.ViewModels;
-using BriroLia.Services;
 using BriroLia.Views;
 using WinRT.Interop;
 using System.Numerics;
-using AppLicense = BriroLia.License.License;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Net.Http.Headers;
@@ -42,13 +36,11 @@ namespace BriroLia;
 
 public sealed partial class MainWindow
 {
-    readonly partial record struct MacPoint;
-
     /// <summary>
     /// Cubic-style cut node: p is the anchor, i and o are optional handles; a null handle means
     /// that side of the segment has no control point.
     /// </summary>
-    readonly record struct MacCutNode(
+    record struct MacCutNode(
         MacPoint p,
         MacPoint? i = null,
         MacPoint? o = null)
@@ -99,6 +91,11 @@ public sealed partial class MainWindow
         List<StickerImageState> Stickers,
         HashSet<Guid> AutoPackedStickerIds);
 
+    /// <summary>
+    /// Snapshot of one sticker's full per-sticker state: cut layers, merged and unified outlines,
+    /// colour adjustments, border and background fill. Outline paths are kept as raw JSON elements
+    /// and stay null when absent.
+    /// </summary>
     sealed record StickerImageState(
         Guid Id,
         string FilePath,

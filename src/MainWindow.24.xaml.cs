@@ -16,13 +16,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using BriroLia.Models;
-using BriroLia.Rendering;
-using BriroLia.Services;
-using BriroLia.Utilities;
-using BriroLia.ViewModels;
-using BriroLia.Views.BackgroundLibrary;
-using BriroLia.Views.CutConditionEditor;
-using BriroLia.Views.LicenseDialog;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using Windows.Storage;
@@ -32,34 +25,6 @@ using Windows.Storage.Pickers;
 namespace BriroLia;
 public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// Snapshot of one sticker's full per-sticker state: cut layers, merged and unified outlines,
-    /// colour adjustments, border and background fill. Outline paths are kept as raw JSON elements
-    /// and stay null when absent.
-    /// </summary>
-    private sealed record StickerImageState(
-        Guid Id,
-        string FilePath,
-        double WidthMm,
-        double HeightMm,
-        string SvgPathData,
-        ImageSource Thumbnail,
-        List<CutLayerDto> CutLayers,
-        bool MergeSingleOutline,
-        JsonElement? MergedOutlinePath,
-        bool UnifiedOutline,
-        JsonElement? UnifiedOutlinePath,
-        bool CropRasterToCutLine,
-        double RasterAdjustSaturation,
-        double RasterAdjustBrightness,
-        double RasterAdjustContrast,
-        double RasterAdjustHue,
-        double BorderWidthMm,
-        string BorderColorHex,
-        string BorderAlignment,
-        bool BorderBleed,
-        string BackgroundFillColorHex);
-
     /// <summary>背景ライブラリ永続化（設定ファイル）。</summary>
     private sealed class BackgroundLibraryPackage
     {

@@ -25,12 +25,8 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
 using BriroLia.Models;
-using BriroLia.Services;
 using PointerUpdateKind = Microsoft.UI.Input.PointerUpdateKind;
 using WinRT.Interop;
-using SvgData = BriroLia.Services.SvgPathService.SvgData;
-using PathData = BriroLia.Services.SvgPathService.PathData;
-using NodePoint = BriroLia.Services.SvgPathService.NodePoint;
 
 namespace BriroLia;
 
@@ -47,13 +43,15 @@ public sealed partial class MainWindow : Window
         ds.Transform = Matrix3x2.CreateRotation((float)(placement.RotationDegrees * Math.PI / 180),
             new Vector2((float)placement.X, (float)placement.Y)) * canvasTransform;
         var rotatedTransform = ds.Transform;
-        // A sticker matches if its template is the placement's own file or any of its sources. The
-        // first match wins.
-        var matchingSticker = State.Stickers.FirstOrDefault(s => s.TemplateImagePath == placement.FilePath
-            || placement.Sources.Any(src => src.FilePath == s.TemplateImagePath));
-        if (matchingSticker?.BackgroundFillColorHex != null)
+        // The placement's own sticker matches; failing that, the first sticker drawn from the
+        // placement's file.
+        var matchingSticker = State.Stickers.FirstOrDefault(s => s.Id == placement.StickerId)
+            ?? State.Stickers.FirstOrDefault(s => s.FilePath == placement.FilePath);
+        if (matchingSticker?.BackgroundFillColorHex != null
+            || matchingSticker is { BorderAlignment: "artwork", BorderWidthMm: > 0 })
         {
-            // The fill is drawn before the artwork so the artwork paints over it. The translation
+            // The fill, and an artwork-hugging border ring, are drawn before the artwork so the
+            // artwork paints over them. The translation
             // makes (0,0) the placement's top-left corner in rotated local space.
             ds.Transform = Matrix3x2.CreateTranslation((float)left, (float)top) * rotatedTransform;
             DrawStickerBorder(sender, ds, placement, matchingSticker, w, h, isFill: true);
@@ -209,7 +207,7 @@ public sealed partial class MainWindow : Window
                 State.CutMarginMm, State.SafetyMarginMm) != null;
             Guid? perSelectedLayerId = selected && !pathEditing && IsCutLayerTransformTarget(placement)
                 ? State.SelectedCutLayer?.Id : null;
-            foreach (var (cachePathData, isPerforation, sourceLayerId) in ResolveCutPathsWithSourceCached(placement, includeHidden: true))
+            foreach (var (cachePathData, isPerforation, sourceLayerId) in ResolveCutPathsWithSourceCached(placement, includePeelTab: true))
             {
                 var isDieCutLayer = sourceLayerId != null && placement.CutLayers.Any(l => l.Id == sourceLayerId && l.DieCut);
                 var isSelectedCutLayer = perSelectedLayerId != null && sourceLayerId == perSelectedLayerId;
@@ -349,7 +347,7 @@ public sealed partial class MainWindow : Window
         // layer, which may be null.
         if (State.SelectedCutPathNodes.Count > 0)
             return State.SelectedCutPathNodes.ToList();
-        return BuildCutPathNodeItems(ResolveEditableCutLayer(includeHidden: false));
+        return BuildCutPathNodeItems(ResolveEditableCutLayer(updateSelection: false));
     }
 
     /// <summary>
@@ -399,6 +397,19 @@ public sealed partial class MainWindow : Window
         var area2 = Area(px, py);
         // Positive shoelace area is clockwise in screen coordinates.
         var sign = area2 > 0 ? -1.0 : 1.0;
+
+        // An edge shifted by the margin towards the inside: the edge's left-hand normal, turned
+        // by the winding sign, scaled to the margin and added to both end points.
+        (double ox, double oy, double nx, double ny) Inward(double x1, double y1, double x2, double y2)
+        {
+            var ex = x2 - x1;
+            var ey = y2 - y1;
+            var len = Math.Sqrt(ex * ex + ey * ey);
+            if (len < 1e-12) return (x1, y1, x2, y2);
+            var ux = -ey / len * sign * marginMm;
+            var uy = ex / len * sign * marginMm;
+            return (x1 + ux, y1 + uy, x2 + ux, y2 + uy);
+        }
 
         // This caps the miter at four times the margin, so sharp spikes cannot shoot far out. For
         // example, a 1 mm margin limits any anchor's move to 4 mm. With a zero margin the cap is
@@ -451,11 +462,11 @@ public sealed partial class MainWindow : Window
         double w, double h, double left, double top)
     {
         var nodes = EditDisplayNodes();
-        var editLayer = ResolveEditableCutLayer(includeHidden: false);
+        var editLayer = ResolveEditableCutLayer(updateSelection: false);
         var editColor = editLayer?.DieCut == true ? Colors.Red : (editLayer?.PerfCut == true ? CutPerfColor : CutKissColor);
         float invZoom = (float)(1.0 / Math.Max(0.1, zoom));
 
-        if (ResolveEditableCutLayer(includeHidden: false) is { Path: var origPath } drawl && origPath != null)
+        if (ResolveEditableCutLayer(updateSelection: false) is { Path: var origPath } drawl && origPath != null)
         {
             var modPath = ModifiedPathForLayer(drawl, placement.WidthMm, placement.HeightMm);
             // The modified path is drawn only when it differs from the original, which avoids a
@@ -595,5 +606,296 @@ public sealed partial class MainWindow : Window
             ds.FillCircle((float)mx, (float)my, centerR, Colors.White);
             ds.DrawCircle((float)mx, (float)my, centerR, color, 1.25f * s);
         }
+    }
+    // Row spread of the dot grid's colour wave (a fraction of the CMY cycle per row), and the
+    // shortest handle a node made smooth gets (a fraction of the sticker side).
+    private const double DotGridYSpread = 0.01;
+
+    /// <summary>
+    /// The workspace dot grid behind the sheet: a 20-pixel grid whose CMY colour wave runs on the
+    /// launch clock; once the clock stops, the last pass stays.
+    /// </summary>
+    private void DotGridCanvas_Draw(CanvasControl sender, CanvasDrawEventArgs args)
+    {
+        var ds = args.DrawingSession;
+        float w = (float)sender.ActualWidth, h = (float)sender.ActualHeight;
+        if (w <= 0 || h <= 0) return;
+
+        double t = _dotGridClock.Elapsed.TotalSeconds * 0.5;
+        for (int row = 0; row * 20f < h; row++)
+        for (int col = 0; col * 20f < w; col++)
+        {
+            var c = CmySample(col * DotGridXSpread + row * DotGridYSpread + t);
+            ds.FillCircle(col * 20f, row * 20f, 1.8f, Color.FromArgb(90, c.R, c.G, c.B));
+        }
+    }
+
+    /// <summary>
+    /// The sheet canvas: the sheet (background colour or image, or a checkerboard when the
+    /// background is hidden), every placement's artwork, then their cut lines, handles and path
+    /// editor, the node marquee and the rulers. Drawing is in sheet DIP through the view transform
+    /// (landscape quarter turn, zoom, pan), the inverse of ScreenToWorld.
+    /// </summary>
+    private void SheetCanvasControl_Draw(CanvasControl sender, CanvasDrawEventArgs args)
+    {
+        var ds = args.DrawingSession;
+        if (SheetView is null) return;
+        double sw = SheetView.Width, sh = SheetView.Height;
+        if (!(sw > 0) || !(sh > 0)) return;
+
+        var view = State.CanvasLandscape
+            ? new Matrix3x2(0, 1, -1, 0, (float)sh, 0)
+            : Matrix3x2.Identity;
+        ds.Transform = view * Matrix3x2.CreateScale((float)zoom) * Matrix3x2.CreateTranslation((float)panX, (float)panY);
+        float invZoom = (float)(1.0 / Math.Max(0.1, zoom));
+        var sheetRect = new Rect(0, 0, sw, sh);
+
+        DrawSheetBackground(sender, ds, sheetRect);
+        ds.DrawRectangle(0, 0, (float)sw, (float)sh, Color.FromArgb(64, 0, 0, 0), 1f * invZoom);
+
+        foreach (var placement in State.Placements.ToList())
+        {
+            try { DrawPlacementRaster(sender, ds, placement); }
+            catch (Exception ex) { Diag($"[draw-raster] {ex}"); }
+        }
+        foreach (var placement in State.Placements.ToList())
+        {
+            try { DrawPlacementOverlay(sender, ds, placement); }
+            catch (Exception ex) { Diag($"[draw-overlay] {ex}"); }
+        }
+        DrawEditMarquee(ds);
+
+        ds.Transform = Matrix3x2.Identity;
+        if (State.ShowRulers)
+            DrawRulers(ds, (float)sender.ActualWidth, (float)sender.ActualHeight);
+    }
+
+    private void DrawSheetBackground(CanvasControl sender, CanvasDrawingSession ds, Rect sheetRect)
+    {
+        if (!State.ShowSheetBackground)
+        {
+            // Transparent preview: an 8-DIP checkerboard.
+            const double cell = 8;
+            ds.FillRectangle(sheetRect, Colors.White);
+            var dark = Color.FromArgb(255, 224, 224, 224);
+            for (int row = 0; row * cell < sheetRect.Height; row++)
+            for (int col = row % 2; col * cell < sheetRect.Width; col += 2)
+            {
+                ds.FillRectangle((float)(col * cell), (float)(row * cell),
+                    (float)Math.Min(cell, sheetRect.Width - col * cell), (float)Math.Min(cell, sheetRect.Height - row * cell), dark);
+            }
+            return;
+        }
+
+        // Same order as the print render: the background image (aspect-filled and clipped to the
+        // sheet), else the SVG scene, else the sheet colour. A file still loading shows the colour.
+        ds.FillRectangle(sheetRect, ParseColor(State.SheetBackgroundColor));
+        var backgroundPath = ResolveEffectiveBackgroundPath();
+        if (string.IsNullOrWhiteSpace(backgroundPath)) return;
+        if (Path.GetExtension(backgroundPath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
+        {
+            if (GetCanvasSvgDocument(sender, backgroundPath) is { } svg)
+                ds.DrawSvg(svg, new Size(sheetRect.Width, sheetRect.Height));
+        }
+        else if (GetCanvasBitmap(sender, backgroundPath) is { } bitmap)
+        {
+            var dest = AspectFillRect(bitmap.Bounds.Width, bitmap.Bounds.Height, sheetRect);
+            using var clip = CanvasGeometry.CreateRectangle(sender, sheetRect);
+            using (ds.CreateLayer(1f, clip))
+                ds.DrawImage(bitmap, dest, bitmap.Bounds);
+        }
+    }
+
+    /// <summary>
+    /// Rulers along the top and left of the canvas, in screen pixels, measuring the sheet as shown
+    /// from its top-left corner in the document's unit: inches with quarter-inch ticks, or
+    /// millimetres with 1 mm ticks (5 mm when they would crowd).
+    /// </summary>
+    private void DrawRulers(CanvasDrawingSession ds, float width, float height)
+    {
+        if (width <= 0 || height <= 0) return;
+        const float band = 18f;
+        bool isDark = Content is FrameworkElement { ActualTheme: ElementTheme.Dark };
+        var ink = isDark ? Colors.White : Colors.Black;
+        var paper = isDark ? Color.FromArgb(255, 32, 32, 32) : Color.FromArgb(255, 248, 248, 248);
+        ds.FillRectangle(0, 0, width, band, WithRulerAlpha(paper, 0.92));
+        ds.FillRectangle(0, 0, band, height, WithRulerAlpha(paper, 0.92));
+
+        bool metric = State.ResolvedDimensionUnit == DimensionUnit.Millimeters;
+        double unitDip = metric ? DipPerInch / MmPerInch : DipPerInch;
+        double minorUnits = metric ? (unitDip * zoom >= 4 ? 1 : 5) : 0.25;
+        int majorEvery = metric ? (int)Math.Round(10 / minorUnits) : 4;
+        double stepPx = minorUnits * unitDip * zoom;
+        if (stepPx <= 0.5) return;
+
+        using var format = new CanvasTextFormat
+        {
+            FontFamily = "Segoe UI",
+            FontSize = 9,
+            HorizontalAlignment = CanvasHorizontalAlignment.Left,
+            VerticalAlignment = CanvasVerticalAlignment.Top,
+            WordWrapping = CanvasWordWrapping.NoWrap,
+        };
+        var tick = WithRulerAlpha(ink, 0.55);
+        var label = WithRulerAlpha(ink, 0.8);
+
+        void Axis(double origin, float length, bool horizontal)
+        {
+            int first = (int)Math.Ceiling((band - origin) / stepPx);
+            int last = (int)Math.Floor((length - origin) / stepPx);
+            for (int i = Math.Max(first, int.MinValue + 1); i <= last; i++)
+            {
+                float p = (float)(origin + i * stepPx);
+                bool major = i % majorEvery == 0;
+                float tickLen = major ? band * 0.6f : band * 0.3f;
+                if (horizontal) ds.DrawLine(p, band - tickLen, p, band, tick, 1f);
+                else ds.DrawLine(band - tickLen, p, band, p, tick, 1f);
+                if (!major) continue;
+                string text = (i * minorUnits).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture);
+                if (horizontal) ds.DrawText(text, new Rect(p + 2, 1, 40, band), label, format);
+                else ds.DrawText(text, new Rect(1, p + 1, band, band), label, format);
+            }
+        }
+
+        Axis(panX, width, horizontal: true);
+        Axis(panY, height, horizontal: false);
+        ds.FillRectangle(0, 0, band, band, WithRulerAlpha(paper, 1));
+    }
+
+    /// <summary>
+    /// The print-prep and completion mini sheets: the job's sheet thumbnail, fitted and centred.
+    /// Nothing is drawn while no thumbnail is loaded.
+    /// </summary>
+    private void MiniSheetCanvas_Draw(CanvasControl sender, CanvasDrawEventArgs args)
+    {
+        var ds = args.DrawingSession;
+        double w = sender.ActualWidth, h = sender.ActualHeight;
+        if (_miniSheetPreview is not CanvasBitmap preview || w <= 0 || h <= 0) return;
+        var bounds = preview.Bounds;
+        if (bounds.Width <= 0 || bounds.Height <= 0) return;
+        double scale = Math.Min(w / bounds.Width, h / bounds.Height);
+        double dw = bounds.Width * scale, dh = bounds.Height * scale;
+        ds.DrawImage(preview, new Rect((w - dw) / 2, (h - dh) / 2, dw, dh), bounds);
+    }
+
+    /// <summary>
+    /// The placement's bitmap as the canvas shows it: as loaded, or with the CMY print-colour
+    /// simulation when print colours are previewed. Null while the file is still loading.
+    /// </summary>
+    private CanvasBitmap? GetCanvasBitmapForDisplay(CanvasControl sender, string path)
+    {
+        var bitmap = GetCanvasBitmap(sender, path);
+        if (bitmap is null || !State.ShowPrintColors) return bitmap;
+        if (_printColorBitmaps.TryGetValue(path, out var printColors)) return printColors;
+        try
+        {
+            var pixels = bitmap.GetPixelBytes();
+            CMYPrintColors.ApplyInPlace(pixels);
+            var size = bitmap.SizeInPixels;
+            float dpi = bitmap.Bounds.Width > 0 ? (float)(size.Width * 96.0 / bitmap.Bounds.Width) : 96f;
+            printColors = CanvasBitmap.CreateFromBytes(sender, pixels, (int)size.Width, (int)size.Height,
+                Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized, dpi, CanvasAlphaMode.Premultiplied);
+            _printColorBitmaps[path] = printColors;
+            return printColors;
+        }
+        catch (Exception ex)
+        {
+            Diag($"[print-colors] {ex}");
+            return bitmap;
+        }
+    }
+
+    /// <summary>
+    /// Where the artwork of a source of the given size lands in dest under the placement's framing
+    /// (scale, offset, stretch), as the print render places it.
+    /// </summary>
+    private static Rect RasterDestRect(PlacementItem placement, double sourceWidth, double sourceHeight, Rect dest)
+    {
+        var art = BriroLia.NativeCore.PrintRasterCore.ArtRect(ArtFraming(placement), sourceWidth, sourceHeight, dest.Width, dest.Height);
+        return new Rect(dest.X + art.X, dest.Y + art.Y, art.Width, art.Height);
+    }
+
+    /// <summary>
+    /// Draws the bitmap into destRect, turned by the placement's raster rotation about the rect's
+    /// centre, with its sticker's colour adjustments applied.
+    /// </summary>
+    private void DrawRasterWithPlacementFilters(CanvasDrawingSession ds, PlacementItem placement, CanvasBitmap bitmap, Rect destRect)
+    {
+        var sticker = State.Stickers.FirstOrDefault(s => s.Id == placement.StickerId);
+        var adjust = sticker is null
+            ? BriroLia.NativeCore.PrintRasterCore.Adjustments.None
+            : new BriroLia.NativeCore.PrintRasterCore.Adjustments(sticker.RasterAdjustSaturation,
+                sticker.RasterAdjustBrightness, sticker.RasterAdjustContrast, sticker.RasterAdjustHue);
+        var saved = ds.Transform;
+        ds.Transform = Matrix3x2.CreateRotation((float)(placement.RasterRotationDegrees * Math.PI / 180),
+            new Vector2((float)(destRect.X + destRect.Width / 2), (float)(destRect.Y + destRect.Height / 2))) * saved;
+        if (adjust.IsIdentity)
+        {
+            ds.DrawImage(bitmap, destRect, bitmap.Bounds);
+        }
+        else
+        {
+            using var filtered = BriroLia.NativeCore.PrintRasterCore.Adjusted(bitmap, adjust);
+            ds.DrawImage(filtered, destRect, bitmap.Bounds);
+        }
+        ds.Transform = saved;
+    }
+
+    /// <summary>
+    /// The sticker's background fill (isFill) or border, drawn on the placement's cut outline as
+    /// the print render draws it; the session's origin is the placement's top-left corner. An
+    /// "artwork" border follows the picture's silhouette and is cached per placement.
+    /// </summary>
+    private void DrawStickerBorder(CanvasControl sender, CanvasDrawingSession ds, PlacementItem placement,
+        StickerItem sticker, double w, double h, bool isFill)
+    {
+        var cutPaths = ResolveCutPathsCached(placement, false).Select(cut => cut.Data).ToList();
+        double borderWidth = MmToDip(sticker.BorderWidthMm);
+        bool artworkBorder = sticker.BorderAlignment == "artwork";
+        if (isFill && sticker.BackgroundFillColorHex is { } fill)
+        {
+            BriroLia.NativeCore.PrintRasterCore.DrawShapes(sender, ds, cutPaths, w, h,
+                BriroLia.NativeCore.PrintRasterCore.ParseHex(fill), true);
+        }
+        if (borderWidth <= 0) return;
+        // A cut-line border goes over the artwork; an artwork ring covers the silhouette, so it
+        // goes under the artwork, in the fill pass.
+        if (!isFill && !artworkBorder)
+        {
+            BriroLia.NativeCore.PrintRasterCore.DrawShapes(sender, ds, cutPaths, w, h,
+                BriroLia.NativeCore.PrintRasterCore.ParseHex(sticker.BorderColorHex), false, borderWidth, sticker.BorderAlignment);
+            return;
+        }
+        if (!isFill || !artworkBorder) return;
+
+        // Only bitmap artwork has a silhouette to ring, as in the print render.
+        if (Path.GetExtension(placement.FilePath).Equals(".svg", StringComparison.OrdinalIgnoreCase)) return;
+        if (GetCanvasBitmap(sender, placement.FilePath) is not { } bitmap) return;
+        var fit = RasterDestRect(placement, bitmap.Bounds.Width, bitmap.Bounds.Height, new Rect(0, 0, w, h));
+        var adjust = new BriroLia.NativeCore.PrintRasterCore.Adjustments(sticker.RasterAdjustSaturation,
+            sticker.RasterAdjustBrightness, sticker.RasterAdjustContrast, sticker.RasterAdjustHue);
+        string fingerprint = $"{placement.FilePath}|{bitmap.SizeInPixels.Width}x{bitmap.SizeInPixels.Height}";
+        string key = $"{borderWidth:0.###}|{fit.Width:0.#}|{sticker.BorderColorHex}|{sticker.BorderBleed}|{adjust}";
+        BriroLia.NativeCore.ArtworkBorderCore.Halo? halo;
+        if (_artworkHaloCache.TryGetValue(placement.Id, out var cached) && cached.Fingerprint == fingerprint && cached.Key == key)
+        {
+            halo = cached.Halo;
+        }
+        else
+        {
+            if (_artworkHaloCache.TryGetValue(placement.Id, out var stale)) stale.Halo?.Dispose();
+            _artworkHaloCache.Remove(placement.Id);
+            halo = BriroLia.NativeCore.ArtworkBorderCore.Build(sender, bitmap,
+                BriroLia.NativeCore.ArtworkBorderCore.RadiusFraction(borderWidth, fit.Width),
+                BriroLia.NativeCore.PrintRasterCore.ParseHex(sticker.BorderColorHex),
+                bleed: sticker.BorderBleed, adjust: adjust);
+            if (halo is null) return;
+            _artworkHaloCache[placement.Id] = (fingerprint, key, halo);
+        }
+        var saved = ds.Transform;
+        ds.Transform = Matrix3x2.CreateRotation((float)(placement.RasterRotationDegrees * Math.PI / 180),
+            new Vector2((float)(fit.X + fit.Width / 2), (float)(fit.Y + fit.Height / 2))) * saved;
+        ds.DrawImage(halo.Image, halo.RectFor(fit), halo.Image.Bounds);
+        ds.Transform = saved;
     }
 }

@@ -24,13 +24,8 @@ using Windows.Storage.Pickers;
 using Windows.UI;
 using Windows.Graphics.Imaging;
 using BriroLia.Models;
-using BriroLia.VectorEngines;
 using WinUI = Microsoft.UI.Colors;
 using WinRT.Interop;
-using BriroLia.Job;
-using BriroLia.Library;
-using BriroLia.Mac;
-using BriroLia.Printer;
 
 namespace BriroLia;
 
@@ -405,6 +400,10 @@ public sealed partial class MainWindow : Window
         }
     }
 
+    // Arrow-key nudges of cut-path nodes: one undo snapshot per burst, committed by the flush timer.
+    private bool _nudgeUndoCaptured;
+    private DispatcherTimer? _nudgeFlushTimer;
+
     private void NudgeSelectedPathNodes(double dx, double dy)
     {
         // Only the multi-selected cut-path nodes.
@@ -704,6 +703,10 @@ public sealed partial class MainWindow : Window
         var top = placement.Y - h / 2;
         return ((pt.X - left) / w, (pt.Y - top) / h);
     }
+
+    // Multi-node drag: the normalized press point and each selected node as it was, by (subpath, node).
+    private (double X, double Y) _groupOrigin;
+    private Dictionary<(int, int), (double X, double Y, double? InX, double? InY, double? OutX, double? OutY)>? _groupSnap;
 
     private void BeginGroupDrag(Point pt)
     {

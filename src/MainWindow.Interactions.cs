@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using BriroLia.Models;
-using BriroLia.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -67,6 +66,16 @@ public sealed partial class MainWindow
     }
 
     // --- bounding box / transform --------------------------------------
+    // Bounding-box drag state (BeginBBoxDrag .. release), in placement-local DIP.
+    private Vector2 _bboxCenter;
+    private Point _bboxStartPointer;
+    private Point _bboxStartHandle;
+    private Point _bboxAnchor;
+    private double _bboxStartDist;
+    private double _bboxStartAngle;
+    // The selected nodes as they were when the drag began; null when no box drag runs.
+    private List<(CutPathNodeItem Node, double X, double Y, double? InX, double? InY, double? OutX, double? OutY)>? _bboxSnap;
+
     // The handle set is in the selected object's local (rotation-corrected) frame.
     private bool TryEditBoundsLocal(BriroLia.Models.PlacementItem placement,
         out double l, out double t, out double r, out double b)
@@ -381,6 +390,15 @@ public sealed partial class MainWindow
             * Matrix3x2.CreateRotation((float)ang)
             * Matrix3x2.CreateTranslation((float)cx, (float)cy);
         SheetCanvasControl?.Invalidate();
+
+        // A normalized node point through the same transform as _bboxLiveTransform: to local DIP,
+        // scale about (px, py), rotate, and back to the placement's 0..1 box.
+        (double X, double Y) XP(double x, double y, double px, double py, double sx, double sy, double cos, double sin)
+        {
+            double dx = (left + x * w - px) * sx;
+            double dy = (top + y * h - py) * sy;
+            return ((px + dx * cos - dy * sin - left) / w, (py + dx * sin + dy * cos - top) / h);
+        }
     }
 
     private static double ScaleRatio(double current, double start)

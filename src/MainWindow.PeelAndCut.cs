@@ -68,6 +68,9 @@ public sealed partial class MainWindow : Window
         State.NotifyLibraryChanged();
     }
 
+    // The library sticker being dragged (to the sheet, another group or a position), null when none.
+    private StickerItem? draggedLibrarySticker;
+
     private void LibrarySticker_Drop(object sender, DragEventArgs e)
     {
         if (draggedLibrarySticker == null || sender is not ListView { Tag: StickerGroupItem target }) return;
@@ -113,7 +116,7 @@ public sealed partial class MainWindow : Window
     private async void RenameCutLayer_Click(object sender, RoutedEventArgs e)
     {
         if (State.SelectedCutLayer is null) return;
-        string? name = await PromptTextAsync(T("Library.renameCutLayer", "Rename cut layer"), State.SelectedCutLayer.Name);
+        string? name = await PromptTextValueAsync(T("Library.renameCutLayer", "Rename cut layer"), State.SelectedCutLayer.Name);
         // A cancelled prompt or a blank name leaves the layer unchanged.
         if (string.IsNullOrWhiteSpace(name)) return;
         State.SelectedCutLayer.Name = name.Trim();

@@ -26,11 +26,8 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.Win32;
-using BriroLia.Assets;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Services;
-using BriroLia.Services.Abstractions;
 using BriroLia.Views;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
@@ -42,6 +39,13 @@ namespace BriroLia;
 
 public sealed partial class MainWindow
 {
+    // Stickers from the document being printed, by id; set while a bulk sheet renders so its
+    // placements draw with their own border and fill, null otherwise.
+    private Dictionary<Guid, StickerItem>? _printStickerOverride;
+    // Peel icon SVG (Assets/peel.svg), read once; a missing file is remembered too.
+    private string? _peelSvgXml;
+    private bool _peelSvgMissing;
+
     private async Task<(byte[] Bgra, int Width, int Height)> RenderSheetPixelsWin2DAsync(
         double targetDpi,
         bool drawCutPaths = false)
@@ -322,6 +326,80 @@ public sealed partial class MainWindow
         return await SheetRenderer.EncodeWithMarginsAsync(bgra, tw, th);
     }
 
+    /// <summary>
+    /// Loads a placement or background bitmap at full resolution for an off-screen render. Null
+    /// when the file cannot be read or decoded.
+    /// </summary>
+    private static async Task<CanvasBitmap?> LoadExportBitmapAsync(ICanvasResourceCreator rc, string path)
+    {
+        try
+        {
+            using var stream = File.OpenRead(path);
+            return await CanvasBitmap.LoadAsync(rc, stream.AsRandomAccessStream());
+        }
+        catch (Exception ex)
+        {
+            Diag($"[export-bitmap] {ex}");
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The source scaled to cover the frame, keeping its aspect, and centred: a 200×100 source in a
+    /// 100×100 frame gives 200×100 at x = −50. A source with no size fills the frame.
+    /// </summary>
+    private static Rect AspectFillRect(double sourceWidth, double sourceHeight, Rect frame)
+    {
+        if (sourceWidth <= 0 || sourceHeight <= 0) return frame;
+        double scale = Math.Max(frame.Width / sourceWidth, frame.Height / sourceHeight);
+        double w = sourceWidth * scale, h = sourceHeight * scale;
+        return new Rect(frame.X + (frame.Width - w) / 2, frame.Y + (frame.Height - h) / 2, w, h);
+    }
+
+    /// <summary>
+    /// Draws the peel icon on the placement's peel tab: centred on the tab's content box, sized to
+    /// its shorter side and turned to the tab's outward direction. The session is expected in the
+    /// placement's rotated frame, with the placement's top-left corner at (left, top). Nothing is
+    /// drawn when the tab cannot be resolved or the icon asset is missing.
+    /// </summary>
+    private void DrawPeelIcon(ICanvasResourceCreator rc, CanvasDrawingSession ds, PlacementItem placement,
+        double w, double h, double left, double top)
+    {
+        if (ResolvePeelInfo(placement) is not { } info) return;
+        if (GetPeelSvgXml() is not { } xml) return;
+        double cx = left + info.Cx * w;
+        double cy = top + info.Cy * h;
+        double size = Math.Max(1, Math.Min(MmToDip(info.BoxWmm), MmToDip(info.BoxHmm)));
+        var saved = ds.Transform;
+        try
+        {
+            using var svg = CanvasSvgDocument.LoadFromXml(rc, xml);
+            ds.Transform = Matrix3x2.CreateRotation((float)info.OutwardAngle, new Vector2((float)cx, (float)cy)) * saved;
+            ds.DrawSvg(svg, new Size(size, size), new Vector2((float)(cx - size / 2), (float)(cy - size / 2)));
+        }
+        catch (Exception ex)
+        {
+            Diag($"[peel-icon] {ex}");
+        }
+        finally
+        {
+            ds.Transform = saved;
+        }
+    }
+
+    /// <summary>
+    /// The resolved perforation outline (margin and corners applied, no tab) of the layer the peel
+    /// tab sits on, as cut-path JSON; the layer's own path when the core resolves none.
+    /// </summary>
+    private string? ResolvePerfPathForPeelIcon(PlacementItem placement, CutLayerDto cutLayer)
+    {
+        foreach (var (d, _, sourceLayerId) in ResolvePlacementCutPathsWithSource(placement, includePeelTab: false))
+        {
+            if (sourceLayerId == cutLayer.Id) return d;
+        }
+        return cutLayer.Path?.GetRawText();
+    }
+
     private string GetPeelSvgXml()
     {
         // The result is cached after the first read. A missing or unreadable file is also
@@ -507,13 +585,13 @@ public sealed partial class MainWindow
                     // The core may return extra path handles. They are recorded only so the
                     // finally block can free them, and all three are released even when parsing
                     // throws.
-                    if (doc.RootElement.TryGetProperty("perfPathHandle", out var p)) perfHandle = p.GetInt64();
-                    if (doc.RootElement.TryGetProperty("kissChordHandle", out var k)) kissHandle = k.GetInt64();
+                    if (doc.RootElement.TryGetProperty("perfPath", out var p)) perfHandle = p.GetInt64();
+                    if (doc.RootElement.TryGetProperty("kissChord", out var k)) kissHandle = k.GetInt64();
                     info = new PeelInfo(
-                        doc.RootElement.GetProperty("contentCenterX").GetDouble(),
-                        doc.RootElement.GetProperty("contentCenterY").GetDouble(),
-                        doc.RootElement.GetProperty("contentBoxWidthMM").GetDouble(),
-                        doc.RootElement.GetProperty("contentBoxHeightMM").GetDouble(),
+                        doc.RootElement.GetProperty("contentCenterNormalizedX").GetDouble(),
+                        doc.RootElement.GetProperty("contentCenterNormalizedY").GetDouble(),
+                        doc.RootElement.GetProperty("contentBoxSizeMmWidth").GetDouble(),
+                        doc.RootElement.GetProperty("contentBoxSizeMmHeight").GetDouble(),
                         doc.RootElement.GetProperty("outwardAngle").GetDouble());
                 }
             }

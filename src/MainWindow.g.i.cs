@@ -34,9 +34,9 @@ namespace BriroLia
                 return;
             }
 
-            if (HitTestEditNode(p) is { } hit && hit.Flags == 0)
+            if (HitTestEditNode(p) is { } hit && hit.part == 0)
             {
-                State.SelectedCutPathNode = hit.Node;
+                State.SelectedCutPathNode = hit.node;
                 ToggleCutPathNodeSmooth_Click(this, new global::Microsoft.UI.Xaml.RoutedEventArgs());
             }
             else if (CloseOpenDrawPath())
@@ -116,9 +116,9 @@ namespace BriroLia
             var p = ScreenToWorld(raw);
             if (State.IsPathEditing)
             {
-                if (HitTestEditNode(p) is { } hit && hit.Flags == 0)
+                if (HitTestEditNode(p) is { } hit && hit.part == 0)
                 {
-                    ShowPathNodeContextMenu(hit.Node, raw);
+                    ShowPathNodeContextMenu(hit.node, raw);
                     e.Handled = true;
                     return;
                 }
@@ -258,11 +258,11 @@ namespace BriroLia
                 T("Menu.bakeStylingHelp", "Flattens color adjustments, background fill, stroke, crop, and image framing into a new image."));
             flyout.Items.Add(bakeItem);
             flyout.Items.Add(new global::Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator());
-            flyout.Items.Add(ContextMenuItem(T("Menu.saveAsFenralin", "Save as .fenralin..."), async (_, _) => await SaveStickerPackageAsync(sticker), sticker is not null, "\uE0ED"));
+            flyout.Items.Add(ContextMenuItem(T("Menu.saveAsFenralin", "Save as .fenralin..."), async (_, _) => await ExportStickerAsync(sticker!), sticker is not null, "\uE0ED"));
             if (sticker is not null && !string.IsNullOrEmpty(sticker.FilePath) &&
                 !System.IO.Path.GetExtension(sticker.FilePath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
             {
-                flyout.Items.Add(ContextMenuItem(T("Menu.removeBackground", "Remove Background"), async (_, _) => await RemoveBackgroundForSticker(sticker), true, "\uF4BB"));
+                flyout.Items.Add(ContextMenuItem(T("Menu.removeBackground", "Remove Background"), async (_, _) => await RemoveStickerBackgroundAsync(sticker), true, "\uF4BB"));
                 var fillMenu = new global::Microsoft.UI.Xaml.Controls.MenuFlyoutSubItem { Text = T("Menu.fillBackground", "Fill Background"), Icon = MenuGlyph("\uECEA") };
                 fillMenu.Items.Add(ContextMenuItem(T("Menu.fillBlack", "Black"), (_, _) => FillBackgroundBlack_Click(sticker)));
                 fillMenu.Items.Add(ContextMenuItem(T("Menu.fillWhite", "White"), (_, _) => FillBackgroundWhite_Click(sticker)));
@@ -295,34 +295,21 @@ namespace BriroLia
             var flyout = new global::Microsoft.UI.Xaml.Controls.MenuFlyout();
             flyout.Items.Add(ContextMenuItem(T("Menu.rename", "Rename"), RenameCutLayer_Click, true, "\uE82D"));
             var changeType = new global::Microsoft.UI.Xaml.Controls.MenuFlyoutSubItem { Text = T("Menu.changeCutType", "Change Cut Type"), Icon = MenuGlyph("\uE613") };
-            changeType.Items.Add(ContextMenuItem(T("CutKind.imageTrace", "Image Trace"), (_, _) => ApplyCutKind(BriroLia.Models.CutLayerKind.FromImage.ToString()), true, "\uF517"));
-            changeType.Items.Add(ContextMenuItem(T("CutKind.loadSVG", "Load SVG"), LoadSVG_Click, true, "\uE6E5"));
-            changeType.Items.Add(ContextMenuItem(T("CutKind.rectangle", "Rectangle"), (_, _) => ApplyCutKind(BriroLia.Models.CutLayerKind.Rectangle.ToString()), true, "\uEF0D"));
-            changeType.Items.Add(ContextMenuItem(T("CutKind.ellipse", "Ellipse"), (_, _) => ApplyCutKind(BriroLia.Models.CutLayerKind.Ellipse.ToString()), true, "\uECD2"));
-            changeType.Items.Add(ContextMenuItem(T("Menu.designShape", "Design Shape"), (_, _) =>
-            {
-                var kind = ShapeKind.RightTriangle;
-                var size = Math.Min(CutTracerService.DefaultTraceSizeInches, Math.Min(State.SheetWidthInches, State.SheetHeightInches));
-                var tab = BorderDesignLibrary.Tabs.FirstOrDefault(t => t.Id == CustomShapeBorder);
-                if (tab?.Presets.FirstOrDefault() is { } first)
-                {
-                    kind = ShapeKind.Custom;
-                    size = first.Size;
-                    CustomShapeBorder = first.Text;
-                    ShapeCornerRadiusInches = first.Border.CornerRadiusInches;
-                }
-
-                AddPlacement(BriroLia.Models.CutLayerKind.Rectangle, customSize: size, shapeKind: kind);
-            }, true, "\uEF0D"));
-            changeType.Items.Add(ContextMenuItem(T("CutKind.drawPath", "Draw Path"), (_, _) => BeginDrawPathSession(), true, "\uED35"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.imageTrace", "Image Trace"), (_, _) => ApplyCutLayerKind("trace"), true, "\uF517"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.loadSVG", "Load SVG"), (_, _) => ApplyCutLayerKind("svg"), true, "\uE6E5"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.rectangle", "Rectangle"), (_, _) => ApplyCutLayerKind("rect"), true, "\uEF0D"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.ellipse", "Ellipse"), (_, _) => ApplyCutLayerKind("ellipse"), true, "\uECD2"));
+            // The layer's geometry becomes a design shape, as the inspector's Shape path type does.
+            changeType.Items.Add(ContextMenuItem(T("Menu.designShape", "Design Shape"), (_, _) => CmdReplaceWithDesignShape(), true, "\uEF0D"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.drawPath", "Draw Path"), (_, _) => ApplyCutLayerKind("draw"), true, "\uED35"));
             flyout.Items.Add(changeType);
             var cutModeMenu = new global::Microsoft.UI.Xaml.Controls.MenuFlyoutSubItem { Text = T("Menu.cutMode", "Cut Mode"), Icon = MenuGlyph("\uE613") };
-            cutModeMenu.Items.Add(ContextMenuItem(T("Menu.kissCut", "Kiss Cut"), (_, _) => _ = SetCutModeForSelectedPlacementsAsync(CutMode.Kiss), true, "\uE613"));
-            cutModeMenu.Items.Add(ContextMenuItem(T("Menu.perfCut", "Perf Cut"), (_, _) => _ = SetCutModeForSelectedPlacementsAsync(CutMode.Perf), true, "\uE613"));
-            cutModeMenu.Items.Add(ContextMenuItem(T("Menu.dieCut", "Die-cut"), (_, _) => _ = SetCutModeForSelectedPlacementsAsync(CutMode.Die), true, "\uE613"));
+            cutModeMenu.Items.Add(ContextMenuItem(T("Menu.kissCut", "Kiss Cut"), (_, _) => State.SelectedCutLayerPerfCut = false, true, "\uE613"));
+            cutModeMenu.Items.Add(ContextMenuItem(T("Menu.perfCut", "Perf Cut"), (_, _) => State.SelectedCutLayerPerfCut = true, true, "\uE613"));
+            cutModeMenu.Items.Add(ContextMenuItem(T("Menu.dieCut", "Die-cut"), (_, _) => State.SelectedCutLayerDieCut = true, true, "\uE613"));
             flyout.Items.Add(cutModeMenu);
-            flyout.Items.Add(ContextMenuItem(T("Menu.editPath", "Edit Path"), EditLayerPath_Click, true, "\uED35"));
-            flyout.Items.Add(ContextMenuItem(T("Menu.drawNewPath", "Draw New Path"), AddPathToSelectedLayer_Click, true, "\uED35"));
+            flyout.Items.Add(ContextMenuItem(T("Menu.editPath", "Edit Path"), (_, _) => { if (State.SelectedPlacement is { } editPlacement) EnterPathEditing(editPlacement); }, true, "\uED35"));
+            flyout.Items.Add(ContextMenuItem(T("Menu.drawNewPath", "Draw New Path"), (_, _) => CmdDrawNewSubpath(), true, "\uED35"));
             if (sticker is not null && !string.IsNullOrEmpty(sticker.FilePath) &&
                 !System.IO.Path.GetExtension(sticker.FilePath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
             {
@@ -341,7 +328,7 @@ namespace BriroLia
             }
 
             flyout.Items.Add(new global::Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator());
-            flyout.Items.Add(ContextMenuItem(layer.Visible ? T("Menu.hide", "Hide") : T("Menu.show", "Show"), ToggleCutLayer_Click, true, layer.Visible ? "\uE87F" : "\uE879"));
+            flyout.Items.Add(ContextMenuItem(layer.Visible ? T("Menu.hide", "Hide") : T("Menu.show", "Show"), (_, _) => CmdToggleCutLayerVisible(layer), true, layer.Visible ? "\uE87F" : "\uE879"));
             flyout.Items.Add(new global::Microsoft.UI.Xaml.Controls.MenuFlyoutSeparator());
             flyout.Items.Add(ContextMenuItem(T("Common.delete", "Delete"), DeleteCutLayer_Click, true, "\uE667"));
             flyout.ShowAt(target, new global::Microsoft.UI.Xaml.Controls.Primitives.FlyoutShowOptions { Position = at });

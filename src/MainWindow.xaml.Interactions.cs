@@ -254,8 +254,6 @@ public sealed partial class MainWindow
         finally { _canvasBitmapsLoading.Remove(path); }
     }
 
-    private enum ResizeHandle { TL, TR, BL, BR }
-
     private IEnumerable<(ResizeHandle Handle, double X, double Y)> HandlePositions(double minX, double minY, double maxX, double maxY)
     {
         yield return (ResizeHandle.TL, minX, minY);
@@ -273,7 +271,7 @@ public sealed partial class MainWindow
         {
             foreach (var item in ResolveCutPathsCached(placement))
             {
-                var json = item.Json;
+                var json = item.Data;
                 try
                 {
                     using var document = JsonDocument.Parse(json);
@@ -286,7 +284,7 @@ public sealed partial class MainWindow
                             {
                                 var point = PointElement(node, key);
                                 if (point is null) continue;
-                                double ax = left + point.Value.x * w, ay = top + point.Value.y * h;
+                                double ax = left + point.Value.X * w, ay = top + point.Value.Y * h;
                                 minX = Math.Min(minX ?? ax, ax);
                                 minY = Math.Min(minY ?? ay, ay);
                                 maxX = Math.Max(maxX ?? ax, ax);
@@ -399,6 +397,13 @@ public sealed partial class MainWindow
         }
         return default;
     }
+    /// <summary>
+    /// The base node a displayed node stands for (same subpath and index), so hits edit the base
+    /// path; null when the base path no longer has it.
+    /// </summary>
+    private CutPathNodeItem? ResolveEditNode(CutPathNodeItem displayed) =>
+        EditBaseNodes().FirstOrDefault(n => n.SubpathIndex == displayed.SubpathIndex && n.NodeIndex == displayed.NodeIndex);
+
     // 編輯節點的正規化座標 → 畫布座標（DIP）。
     private Point EditNormalizedToWorld(double nx, double ny)
     {

@@ -54,9 +54,9 @@ public sealed partial class MainWindow
                 var i = PointElement(node, "i"); var o = PointElement(node, "o");
                 // A handle that lies within 1e-9 of its anchor point is treated as absent, so that
                 // segment edge stays a straight corner.
-                if (i.HasValue && Math.Abs(i.Value.x - p.Value.x) < 0.000000001 && Math.Abs(i.Value.y - p.Value.y) < 0.000000001) i = null;
-                if (o.HasValue && Math.Abs(o.Value.x - p.Value.x) < 0.000000001 && Math.Abs(o.Value.y - p.Value.y) < 0.000000001) o = null;
-                editable.Nodes.Add(new EditableCutNode { P = new PathPoint(p.Value.x, p.Value.y), I = i == null ? null : new PathPoint(i.Value.x, i.Value.y), O = o == null ? null : new PathPoint(o.Value.x, o.Value.y) });
+                if (i.HasValue && Math.Abs(i.Value.X - p.Value.X) < 0.000000001 && Math.Abs(i.Value.Y - p.Value.Y) < 0.000000001) i = null;
+                if (o.HasValue && Math.Abs(o.Value.X - p.Value.X) < 0.000000001 && Math.Abs(o.Value.Y - p.Value.Y) < 0.000000001) o = null;
+                editable.Nodes.Add(new EditableCutNode { P = new PathPoint(p.Value.X, p.Value.Y), I = i == null ? null : new PathPoint(i.Value.X, i.Value.Y), O = o == null ? null : new PathPoint(o.Value.X, o.Value.Y) });
             }
             // Subpaths with no usable nodes are dropped, and a path left with no subpaths yields
             // null instead of an empty path.

@@ -18,7 +18,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.Windows.AppLifecycle;
 using BriroLia.Device;
 using BriroLia.Models;
-using BriroLia.Services;
 using BriroLia.Views;
 using UiColor = Windows.UI.Color;
 using MediaBrush = Microsoft.UI.Xaml.Media.Brush;
@@ -326,6 +325,16 @@ public sealed partial class MainWindow
         RenderPlacements();
     }
 
+    /// <summary>
+    /// The cut outline's box in the placement's own unrotated frame, in DIP from its top-left
+    /// corner; the whole placement when there is no cut line.
+    /// </summary>
+    private (double X, double Y, double W, double H) UprightPathBounds(PlacementItem placement)
+    {
+        double w = MmToDip(placement.WidthMm), h = MmToDip(placement.HeightMm);
+        return CutBoundsLocalPt(placement, w, h) ?? (0, 0, w, h);
+    }
+
     private void FitPlacementToSheet(PlacementItem placement)
     {
         // The extra half DIP keeps the fitted shape strictly inside the safety margin after
@@ -393,7 +402,7 @@ public sealed partial class MainWindow
 
     public void CmdDuplicateSelected() => DuplicateSelected_Click(this, new RoutedEventArgs());
 
-    public void CmdApplyMediaSelection() => ApplyMediaSelection(syncMedium: true);
+    public void CmdApplyMediaSelection() => ApplyMediaSelection(updatePrintOnly: true);
 
     public void CmdPlaceSelectedSticker()
     {
@@ -404,7 +413,7 @@ public sealed partial class MainWindow
 
     public void CmdRemoveBackground()
     {
-        if (State.ActiveSticker is { } s) RemoveBackgroundForSticker(s);
+        if (State.ActiveSticker is { } s) _ = RemoveStickerBackgroundAsync(s);
     }
 
     public void CmdRenameSelectedSticker() => RenameStickerContext_Click(this, new RoutedEventArgs());
@@ -487,7 +496,7 @@ public sealed partial class MainWindow
     public void CmdShowPrintJob(PrintQueueItem job)
     {
         State.ShowPrintJob(job);
-        LoadMiniSheetPreviewAsync(job);
+        _ = LoadMiniSheetPreview(job);
         CancelJobButton.Visibility = job.IsActive ? Visibility.Visible : Visibility.Collapsed;
         CancelJobButton.IsEnabled = job.IsActive;
         PrintAnotherButton.Visibility = job.CanReprint ? Visibility.Visible : Visibility.Collapsed;
@@ -506,7 +515,7 @@ public sealed partial class MainWindow
         CancelPrintJob(job);
     }
 
-    public void CmdPickSheetBackgroundImage() => SetBackground_Click(this, new RoutedEventArgs());
+    public void CmdPickSheetBackgroundImage() => PickSheetBackgroundImage();
 
     public void CmdSetSheetBackgroundColor(string hex)
     {
@@ -588,7 +597,7 @@ public sealed partial class MainWindow
                 AddTraceCutLayer_Click(this, new RoutedEventArgs());
                 break;
             case "svg":
-                AddSvgCutLayer_Click(this, new RoutedEventArgs());
+                ImportSvgCutLayer();
                 break;
             case "rect":
                 {
@@ -706,7 +715,7 @@ public sealed partial class MainWindow
         EnsureStickerForSelectedPlacement();
         var placement = State.SelectedPlacement;
         var sticker = State.SelectedSticker;
-        var layer = ResolveEditableCutLayer(interactive: true);
+        var layer = ResolveEditableCutLayer(updateSelection: true);
         // Leaving edit mode saves pending node edits before ending, so nothing is lost when the
         // mode switches.
         if (State.IsPathEditing)
@@ -737,7 +746,7 @@ public sealed partial class MainWindow
         EnsureStickerForSelectedPlacement();
         var placement = State.SelectedPlacement;
         var sticker = State.SelectedSticker;
-        var layer = ResolveEditableCutLayer(interactive: true);
+        var layer = ResolveEditableCutLayer(updateSelection: true);
         if (placement is null || sticker is null || layer is null)
         {
             return;
@@ -754,6 +763,41 @@ public sealed partial class MainWindow
     }
 
     public void CmdBakeCutLayerMargin() => BakeCutLayerMargin_Click(this, new RoutedEventArgs());
+
+    /// <summary>
+    /// Writes the selected layer's outline as it is cut (merged, rounded and offset by its margin)
+    /// into the layer itself, then zeroes the margin and corner radius so the line stays where it
+    /// was. A layer with no margin, or an offset the core cannot make, is left alone.
+    /// </summary>
+    private void BakeCutLayerMargin_Click(object sender, RoutedEventArgs e)
+    {
+        EnsureStickerForSelectedPlacement();
+        var sticker = State.SelectedSticker ?? State.ActiveSticker;
+        var layer = ResolveEditableCutLayer(updateSelection: true);
+        if (sticker is null || layer?.Path is null) return;
+        if (Math.Abs(layer.CutMarginMM ?? State.CutMarginMm) < 0.001) return;
+        var width = State.SelectedPlacement?.WidthMm ?? sticker.WidthMm;
+        var height = State.SelectedPlacement?.HeightMm ?? sticker.HeightMm;
+        if (ModifiedPathForLayer(layer, width, height) is not { } baked) return;
+
+        PushUndoSnapshot();
+        layer.Path = baked;
+        var svg = MacCutPathToSvg(baked);
+        layer.PathData = svg;
+        layer.SvgPathData = svg;
+        layer.CutMarginMM = 0;
+        layer.CornerRadiusMM = 0;
+        layer.MergeSingleOutline = false;
+        layer.MergedOutlinePath = null;
+        layer.NotifyDisplayChanged();
+        sticker.SvgPathData = FirstVisibleCutPath(sticker);
+        SyncStickerPlacements(sticker);
+        ClearCutPathCaches();
+        SaveAutoLibrary();
+        State.NotifyCutLayerSelection();
+        RefreshCutPathNodes();
+        RenderPlacements();
+    }
 
     public void CmdSmoothCutPath()
     {

@@ -24,9 +24,6 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
-    // Bridge radius for merged and unified outlines, as a fraction of the union bitmap's longer side
-    // (about 30 px on the 3072 px frame), so nearby pieces join into one outline.
-    private const double MergeBridgeFraction = 0.01;
     // Run counters: a trace that finishes after a newer run started is dropped.
     private int _unifiedRegenSeq;
     private int _mergeRegenSeq;

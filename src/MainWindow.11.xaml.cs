@@ -918,15 +918,15 @@ namespace BriroLia
             UpdateRulers();
         }
 
-        /// <summary>The zoom label shows the zoom in percent; the slider's value is that percent.</summary>
+        /// <summary>The zoom label shows the zoom in percent; the slider's value is the zoom itself.</summary>
         private void SyncZoomControls()
         {
             if (ZoomLabelText is not null)
                 ZoomLabelText.Text = $"{Math.Round(zoom * 100)}%";
-            if (ZoomSlider is not null && Math.Abs(ZoomSlider.Value - zoom * 100) > 0.5)
+            if (ZoomSlider is not null && Math.Abs(ZoomSlider.Value - zoom) > 0.005)
             {
                 _syncingZoomSlider = true;
-                ZoomSlider.Value = zoom * 100;
+                ZoomSlider.Value = zoom;
                 _syncingZoomSlider = false;
             }
         }
@@ -941,7 +941,7 @@ namespace BriroLia
         private void ZoomSlider_ValueChanged(object sender, RangeBaseValueChangedEventArgs e)
         {
             if (_syncingZoomSlider || CanvasHost is null) return;
-            SetZoom(e.NewValue / 100.0, CanvasHostCenter);
+            SetZoom(e.NewValue, CanvasHostCenter);
         }
 
         /// <summary>

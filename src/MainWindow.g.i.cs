@@ -295,13 +295,13 @@ namespace BriroLia
             var flyout = new global::Microsoft.UI.Xaml.Controls.MenuFlyout();
             flyout.Items.Add(ContextMenuItem(T("Menu.rename", "Rename"), RenameCutLayer_Click, true, "\uE82D"));
             var changeType = new global::Microsoft.UI.Xaml.Controls.MenuFlyoutSubItem { Text = T("Menu.changeCutType", "Change Cut Type"), Icon = MenuGlyph("\uE613") };
-            changeType.Items.Add(ContextMenuItem(T("CutKind.imageTrace", "Image Trace"), (_, _) => ApplyCutLayerKind("trace"), true, "\uF517"));
-            changeType.Items.Add(ContextMenuItem(T("CutKind.loadSVG", "Load SVG"), (_, _) => ApplyCutLayerKind("svg"), true, "\uE6E5"));
-            changeType.Items.Add(ContextMenuItem(T("CutKind.rectangle", "Rectangle"), (_, _) => ApplyCutLayerKind("rect"), true, "\uEF0D"));
-            changeType.Items.Add(ContextMenuItem(T("CutKind.ellipse", "Ellipse"), (_, _) => ApplyCutLayerKind("ellipse"), true, "\uECD2"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.imageTrace", "Image Trace"), (_, _) => CmdSetCutLayerKind("trace"), true, "\uF517"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.loadSVG", "Load SVG"), (_, _) => CmdSetCutLayerKind("svg"), true, "\uE6E5"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.rectangle", "Rectangle"), (_, _) => CmdSetCutLayerKind("rect"), true, "\uEF0D"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.ellipse", "Ellipse"), (_, _) => CmdSetCutLayerKind("ellipse"), true, "\uECD2"));
             // The layer's geometry becomes a design shape, as the inspector's Shape path type does.
             changeType.Items.Add(ContextMenuItem(T("Menu.designShape", "Design Shape"), (_, _) => CmdReplaceWithDesignShape(), true, "\uEF0D"));
-            changeType.Items.Add(ContextMenuItem(T("CutKind.drawPath", "Draw Path"), (_, _) => ApplyCutLayerKind("draw"), true, "\uED35"));
+            changeType.Items.Add(ContextMenuItem(T("CutKind.drawPath", "Draw Path"), (_, _) => CmdSetCutLayerKind("draw"), true, "\uED35"));
             flyout.Items.Add(changeType);
             var cutModeMenu = new global::Microsoft.UI.Xaml.Controls.MenuFlyoutSubItem { Text = T("Menu.cutMode", "Cut Mode"), Icon = MenuGlyph("\uE613") };
             cutModeMenu.Items.Add(ContextMenuItem(T("Menu.kissCut", "Kiss Cut"), (_, _) => State.SelectedCutLayerPerfCut = false, true, "\uE613"));

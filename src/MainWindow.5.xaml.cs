@@ -743,7 +743,7 @@ public sealed partial class MainWindow : Window
         {
             int first = (int)Math.Ceiling((band - origin) / stepPx);
             int last = (int)Math.Floor((length - origin) / stepPx);
-            for (int i = Math.Max(first, int.MinValue + 1); i <= last; i++)
+            for (int i = first; i <= last; i++)
             {
                 float p = (float)(origin + i * stepPx);
                 bool major = i % majorEvery == 0;

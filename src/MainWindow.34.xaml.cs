@@ -90,22 +90,6 @@ MiniSheetCanvas?.Invalidate();
 CompletionSheetCanvas?.Invalidate();
 }
 
-/// <summary>
-/// Draws the job's sheet preview, fitted into the canvas and centred; nothing until it has
-/// loaded.
-/// </summary>
-void MiniSheetCanvas_Draw(CanvasControl sender, CanvasDrawEventArgs args)
-{
-if (_miniSheetPreview is not { } preview) return;
-double width = sender.ActualWidth, height = sender.ActualHeight;
-var source = preview.Bounds;
-if (width <= 0 || height <= 0 || source.Width <= 0 || source.Height <= 0) return;
-double scale = Math.Min(width / source.Width, height / source.Height);
-var destination = new Rect((width - source.Width * scale) / 2, (height - source.Height * scale) / 2,
-source.Width * scale, source.Height * scale);
-args.DrawingSession.DrawImage(preview, destination, source);
-}
-
 async void ImportLibrary_Click(object sender, RoutedEventArgs e)
 {
 var picker = new FileOpenPicker();

@@ -100,7 +100,7 @@ public partial class App : Application
             // Distinct keeps a path that arrives both from a stash and from the activation from
             // opening twice.
             foreach (var opened in opens.Distinct())
-                _ = window.OpenPathAsync(opened);
+                _ = window.ActivateFromCommandLineAsync(opened);
             foreach (var request in activations)
                 window.HandleLicenseActivation(request.Key, request.Email);
         });

@@ -83,7 +83,7 @@ namespace BriroLia
             SaveAutoLibrary();
         }
 
-        private async void OnLibraryGroupDrop(object sender, global::Microsoft.UI.Xaml.DragEventArgs e)
+        private async void LibraryGroup_Drop(object sender, global::Microsoft.UI.Xaml.DragEventArgs e)
         {
             LibraryDropBar.Visibility = global::Microsoft.UI.Xaml.Visibility.Collapsed;
             if (sender is not global::Microsoft.UI.Xaml.Controls.StackPanel panel ||

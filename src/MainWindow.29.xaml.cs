@@ -18,6 +18,8 @@ namespace BriroLia
             State.RefreshLicenseStatus();
         }
 
+        private void ClearLibrary_Click(object sender, RoutedEventArgs e) => ClearLibrary();
+
         private async void ClearLibrary()
         {
             // Confirmation is asked only while the default library is in use; otherwise the

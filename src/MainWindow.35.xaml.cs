@@ -29,6 +29,8 @@ namespace BriroLia
 {
     public sealed partial class MainWindow : Window
     {
+        private void MoveStickerToGroupContext_Click(object sender, RoutedEventArgs e) => MoveStickerToGroupDialogAsync();
+
         private async void MoveStickerToGroupDialogAsync()
         {
             if (State.SelectedSticker is not { } sticker)

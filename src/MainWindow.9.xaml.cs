@@ -329,6 +329,30 @@ public sealed partial class MainWindow : Window
         State.NotifyLibraryChanged();
     }
 
+    private async void SaveGroupAsLibrary_Click(object sender, RoutedEventArgs e)
+    {
+        // The group alone, as a library file of its own; the active library stays as it is.
+        if (State.SelectedLibraryGroup is not { } group || group.Stickers.Count == 0) return;
+        var picker = new FileSavePicker();
+        WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
+        picker.FileTypeChoices.Add(T("Library.briroLiaLibrary", "BriroLia Library"), new List<string> { ".stixlib" });
+        picker.SuggestedFileName = group.Name;
+        if (await picker.PickSaveFileAsync() is not { } file) return;
+        var package = new StickerLibraryDto
+        {
+            Groups =
+            {
+                new StickerLibraryGroupDto
+                {
+                    Name = group.Name,
+                    Role = StickerGroupItem.RoleValue(group.Role),
+                    Stickers = group.Stickers.Select(BuildStickerDto).ToList()
+                }
+            }
+        };
+        await AtomicFile.WriteAllTextAsync(file, JsonSerializer.Serialize(package, JsonOptions()));
+    }
+
     private void RemoveGroupContext_Click(object sender, RoutedEventArgs e)
     {
         var group = State.SelectedLibraryGroup;

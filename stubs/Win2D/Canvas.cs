@@ -153,6 +153,7 @@ public sealed class CanvasDrawingSession : ICanvasResourceCreator, IDisposable
     public void DrawRectangle(Rect rect, Color color, float strokeWidth, CanvasStrokeStyle strokeStyle) { }
     public void DrawRectangle(float x, float y, float w, float h, Color color, float strokeWidth) { }
     public void DrawRectangle(float x, float y, float w, float h, Color color, float strokeWidth, CanvasStrokeStyle strokeStyle) { }
+    public void DrawRoundedRectangle(float x, float y, float w, float h, float radiusX, float radiusY, Color color, float strokeWidth) { }
     public void DrawRoundedRectangle(Rect rect, float radiusX, float radiusY, Color color, float strokeWidth, CanvasStrokeStyle strokeStyle) { }
     public void DrawSvg(CanvasSvgDocument svgDocument, Size viewportSize) { }
     public void DrawSvg(CanvasSvgDocument svgDocument, Size viewportSize, Vector2 destinationOffset) { }
@@ -160,6 +161,7 @@ public sealed class CanvasDrawingSession : ICanvasResourceCreator, IDisposable
     public void FillCircle(float x, float y, float radius, Color color) { }
     public void FillGeometry(CanvasGeometry geometry, Color color) { }
     public void FillRectangle(Rect rect, Color color) { }
+    public void FillRoundedRectangle(float x, float y, float w, float h, float radiusX, float radiusY, Color color) { }
     public void FillRectangle(float x, float y, float w, float h, Color color) { }
     public void FillRectangle(float x, float y, float w, float h, CanvasLinearGradientBrush brush) { }
     public void FillRoundedRectangle(Rect rect, float radiusX, float radiusY, Color color) { }

@@ -32,8 +32,11 @@ public sealed class AppState : INotifyPropertyChanged
         {
             MarkDirty();
             Notify(nameof(HasPrintablePlacements));
+            Notify(nameof(PlacementCountLabel));
+            Notify(nameof(SheetHasPlacementsVisibility));
         };
-        Stickers.CollectionChanged += (_, _) => Notify(nameof(LibraryStickerCount));
+        Stickers.CollectionChanged += (_, _) => NotifyLibraryCountsChanged();
+        LibraryGroups.CollectionChanged += (_, _) => NotifyLibraryCountsChanged();
         JobLogEvents.CollectionChanged += (_, _) => Notify(nameof(JobLogText));
     }
 
@@ -76,7 +79,10 @@ public sealed class AppState : INotifyPropertyChanged
     public bool IsTemplateSession { get => isTemplateSession; set => Set(ref isTemplateSession, value); }
 
     private bool layoutLocked;
-    public bool LayoutLocked { get => layoutLocked; set => SetDocument(ref layoutLocked, value); }
+    public bool LayoutLocked { get => layoutLocked; set { if (SetDocument(ref layoutLocked, value)) Notify(nameof(LayoutLockGlyph)); } }
+
+    /// <summary>The canvas toolbar's lock icon: locked or open.</summary>
+    public string LayoutLockGlyph => LayoutLocked ? Icons.TransformLock : Icons.TransformUnlock;
 
     private string? previewPngData;
     public string? PreviewPngData { get => previewPngData; set => Set(ref previewPngData, value); }
@@ -84,6 +90,12 @@ public sealed class AppState : INotifyPropertyChanged
     // MARK: - Library
 
     public int LibraryStickerCount => Stickers.Count;
+
+    /// <summary>The library panel shows its import prompt while it holds no sticker and no group.</summary>
+    private bool LibraryIsEmpty => Stickers.Count == 0 && LibraryGroups.Count == 0;
+    public Microsoft.UI.Xaml.Visibility LibraryEmptyVisibility => VisibleIf(LibraryIsEmpty);
+    public Microsoft.UI.Xaml.Visibility LibraryContentVisibility => VisibleIf(!LibraryIsEmpty);
+    public Microsoft.UI.Xaml.Visibility LibraryCountBadgeVisibility => VisibleIf(Stickers.Count > 0);
 
     private StickerGroupItem? selectedLibraryGroup;
     public StickerGroupItem? SelectedLibraryGroup { get => selectedLibraryGroup; set => Set(ref selectedLibraryGroup, value); }
@@ -95,11 +107,17 @@ public sealed class AppState : INotifyPropertyChanged
     public string? LibraryLocationPath { get => libraryLocationPath; set => Set(ref libraryLocationPath, value); }
 
     private bool isUsingDefaultLibrary = true;
-    public bool IsUsingDefaultLibrary { get => isUsingDefaultLibrary; set => Set(ref isUsingDefaultLibrary, value); }
+    public bool IsUsingDefaultLibrary { get => isUsingDefaultLibrary; set { if (Set(ref isUsingDefaultLibrary, value)) Notify(nameof(ClearOrCloseLibraryLabel)); } }
+
+    /// <summary>The default library is cleared (ClearLibrary asks first); an opened one is closed.</summary>
+    public string ClearOrCloseLibraryLabel => IsUsingDefaultLibrary
+        ? L10n.Text("Menu.clearLibrary", "Clear Library")
+        : L10n.Text("Menu.closeLibrary", "Close Library");
 
     public string VocabStickerLower => L10n.Text("Vocab.stickerLower", "sticker");
     public string VocabStickersLower => L10n.Text("Vocab.stickersLower", "stickers");
     public string VocabStickers => L10n.Text("Vocab.stickers", "Stickers");
+    public string VocabNoneYet => L10n.Text("Vocab.noneYet", "No stickers yet");
 
     /// <summary>
     /// Adds a sticker to the library and to its group: the group of that role, or for user groups
@@ -140,7 +158,13 @@ public sealed class AppState : INotifyPropertyChanged
         NotifyLibraryCountsChanged();
     }
 
-    public void NotifyLibraryCountsChanged() => Notify(nameof(LibraryStickerCount));
+    public void NotifyLibraryCountsChanged()
+    {
+        Notify(nameof(LibraryStickerCount));
+        Notify(nameof(LibraryEmptyVisibility));
+        Notify(nameof(LibraryContentVisibility));
+        Notify(nameof(LibraryCountBadgeVisibility));
+    }
 
     // MARK: - Selection
 
@@ -299,6 +323,13 @@ public sealed class AppState : INotifyPropertyChanged
     }
 
     public bool HasPrintablePlacements => Placements.Any(p => p.Visible);
+
+    /// <summary>The canvas toolbar's count of the stickers on the sheet, shown while there is one.</summary>
+    public string PlacementCountLabel => Placements.Count == 1
+        ? L10n.Text("Canvas.placementCountOne", "{count} sticker", ("count", Placements.Count))
+        : L10n.Text("Canvas.placementCountMany", "{count} stickers", ("count", Placements.Count));
+
+    public Microsoft.UI.Xaml.Visibility SheetHasPlacementsVisibility => VisibleIf(Placements.Count > 0);
 
     private bool imageLayerSelected;
     public bool ImageLayerSelected { get => imageLayerSelected; set => Set(ref imageLayerSelected, value); }
@@ -621,7 +652,19 @@ public sealed class AppState : INotifyPropertyChanged
     }
 
     private bool printOnly;
-    public bool PrintOnly { get => printOnly; set { if (SetDocument(ref printOnly, value)) Notify(nameof(EffectiveShowCutOverlays)); } }
+    public bool PrintOnly
+    {
+        get => printOnly;
+        set
+        {
+            if (!SetDocument(ref printOnly, value)) return;
+            Notify(nameof(EffectiveShowCutOverlays));
+            Notify(nameof(CutControlsVisibility));
+        }
+    }
+
+    /// <summary>Print-only sheets have no cut, so the cut preview toggle is hidden for them.</summary>
+    public Microsoft.UI.Xaml.Visibility CutControlsVisibility => VisibleIf(!PrintOnly);
 
     private Guid? customMediaTypeId;
     public Guid? CustomMediaTypeId { get => customMediaTypeId; set { if (SetDocument(ref customMediaTypeId, value)) Notify(nameof(ResolvedCutPressure)); } }
@@ -827,7 +870,10 @@ public sealed class AppState : INotifyPropertyChanged
     // MARK: - Import progress
 
     private bool isImportInProgress;
-    public bool IsImportInProgress { get => isImportInProgress; set => Set(ref isImportInProgress, value); }
+    public bool IsImportInProgress { get => isImportInProgress; set { if (Set(ref isImportInProgress, value)) Notify(nameof(ScanningVisibility)); } }
+
+    /// <summary>The library panel's spinner while a folder import runs.</summary>
+    public Microsoft.UI.Xaml.Visibility ScanningVisibility => VisibleIf(IsImportInProgress);
 
     private bool isLibraryOperationInProgress;
     public bool IsLibraryOperationInProgress { get => isLibraryOperationInProgress; set => Set(ref isLibraryOperationInProgress, value); }
@@ -1063,7 +1109,59 @@ public sealed class AppState : INotifyPropertyChanged
         JobPhase = VisiblePrintJob?.Phase ?? "";
         JobStatus = VisiblePrintJob?.StatusText ?? "";
         JobProgress = VisiblePrintJob?.Progress ?? 0;
+        Notify(nameof(JobStatusDisplay));
+        Notify(nameof(ProgressActiveVisibility));
+        Notify(nameof(ProgressDoneVisibility));
+        Notify(nameof(CompletionMessage));
+        Notify(nameof(CompletionDetail));
     }
+
+    /// <summary>The progress view shows the running view while its job is queued or running, the done view once it ended.</summary>
+    private bool VisibleJobEnded => VisiblePrintJob is { IsActive: false };
+    public Microsoft.UI.Xaml.Visibility ProgressActiveVisibility => VisibleIf(!VisibleJobEnded);
+    public Microsoft.UI.Xaml.Visibility ProgressDoneVisibility => VisibleIf(VisibleJobEnded);
+
+    /// <summary>The done view's heading, by how the shown job ended.</summary>
+    public string CompletionMessage => VisiblePrintJob?.Status switch
+    {
+        "Done" => L10n.Text("Progress.printComplete", "Print complete"),
+        "Error" => L10n.Text("Progress.printFailed", "Print failed"),
+        "Canceled" => L10n.Text("Progress.printJobCanceled", "Print job canceled"),
+        _ => "",
+    };
+
+    /// <summary>A finished job's summary (document, copies, printer); else the job's last message (the error).</summary>
+    public string CompletionDetail => VisiblePrintJob is { } job
+        ? (job.Status == "Done" ? job.HelpText : job.StatusText)
+        : "";
+
+    /// <summary>The running view's status line: the shown job's own message.</summary>
+    public string JobStatusDisplay => VisiblePrintJob?.StatusText ?? "";
+
+    public string JobPercentText => $"{(int)Math.Round(JobProgress * 100)}%";
+
+    /// <summary>The running view's large phase word, for the phases the printer reports (the phase track's steps).</summary>
+    public string JobPhaseHero => (JobPhase ?? "").ToLowerInvariant() switch
+    {
+        "prepare" => L10n.Text("Progress.heroPrepare", "PREPARING"),
+        "upload" => L10n.Text("Progress.heroUpload", "UPLOADING"),
+        "print" => L10n.Text("Progress.heroPrint", "PRINTING"),
+        "cut" => L10n.Text("Progress.heroCut", "CUTTING"),
+        "action" => L10n.Text("Progress.heroAction", "ACTION REQUIRED"),
+        "done" => L10n.Text("Progress.heroDone", "DONE"),
+        "error" => L10n.Text("Progress.heroError", "ERROR"),
+        "canceled" => L10n.Text("Progress.heroCanceled", "CANCELED"),
+        _ => L10n.Text("Progress.heroQueued", "QUEUED"),
+    };
+
+    /// <summary>The hero's accent colour, in the job log's tag colours (ok, warn, error, info). A new brush is created on each read.</summary>
+    public Microsoft.UI.Xaml.Media.Brush JobHeroAccentBrush => new Microsoft.UI.Xaml.Media.SolidColorBrush((JobPhase ?? "").ToLowerInvariant() switch
+    {
+        "done" => Windows.UI.Color.FromArgb(0xFF, 0x00, 0xE5, 0xFF),
+        "action" => Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x9F, 0x0A),
+        "error" => Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x00, 0x40),
+        _ => Windows.UI.Color.FromArgb(0xFF, 0xF6, 0x00, 0xC3),
+    });
 
     public ObservableCollection<JobLogEvent> JobLogEvents { get; } = new();
 
@@ -1071,17 +1169,28 @@ public sealed class AppState : INotifyPropertyChanged
     public string JobLogText => string.Join(Environment.NewLine, JobLogEvents.Select(e => e.ExportLine));
 
     private string jobPhase = "";
-    public string JobPhase { get => jobPhase; private set => Set(ref jobPhase, value); }
+    public string JobPhase
+    {
+        get => jobPhase;
+        private set
+        {
+            if (!Set(ref jobPhase, value)) return;
+            Notify(nameof(JobPhaseHero));
+            Notify(nameof(JobHeroAccentBrush));
+        }
+    }
 
     private string jobStatus = "";
     /// <summary>The status line: the shown job's message, or the result of the last action.</summary>
     public string JobStatus { get => jobStatus; set => Set(ref jobStatus, value); }
 
     private double jobProgress;
-    public double JobProgress { get => jobProgress; private set => Set(ref jobProgress, value); }
+    public double JobProgress { get => jobProgress; private set { if (Set(ref jobProgress, value)) Notify(nameof(JobPercentText)); } }
 
     private bool showProgress;
-    public bool ShowProgress { get => showProgress; set => Set(ref showProgress, value); }
+    public bool ShowProgress { get => showProgress; set { if (Set(ref showProgress, value)) Notify(nameof(ProgressVisibility)); } }
+
+    public Microsoft.UI.Xaml.Visibility ProgressVisibility => VisibleIf(ShowProgress);
 
     private bool showQueue;
     public bool ShowQueue { get => showQueue; set => Set(ref showQueue, value); }
@@ -1092,6 +1201,9 @@ public sealed class AppState : INotifyPropertyChanged
     private const double DipPerInch = 96.0;
 
     private static double DipToMm(double dip) => dip / DipPerInch * MmPerInch;
+
+    private static Microsoft.UI.Xaml.Visibility VisibleIf(bool shown) =>
+        shown ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
 
     private bool Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
     {

@@ -201,6 +201,17 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
     {
         {
             InitializeComponent();
+            // The Bind* helpers stand for the x:Bind of MainWindow.xaml; State is set by its
+            // initializer, so they bind to it here, once.
+            BindProgressOverlay(ProgressOverlay, ProgressConfetti, ProgressActiveBorder, ProgressDoneBorder,
+                CompletionMessageText, CompletionDetailText, JobLogList, CompletionJobLogList, JobStatusText,
+                PhaseTrackGrid, JobPercentText, PhaseHeroText, PhaseHeroAccentText, PhaseHeroSecondText, PhaseHeroThirdText);
+            BindCanvasToolbar(CutControlsDivider, CutOverlaysToggle, SheetBackgroundToggle, LayoutLockToggle,
+                LayoutLockIcon, DocNameText, PlacementCountText);
+            BindLibraryPanel(LibraryEmptyPanel, LibraryScroll, LibraryGroupsList, LibraryEmptyText, LibraryCountBadge,
+                LibraryLocationText, LibraryScanningRing, ClearOrCloseLibraryItem, LibraryStickerCountText);
+            BindViewMenu(MenuShowCutOverlays, MenuShowSheetBackground, MenuShowPrintColors, MenuShowRulers, MenuSnap,
+                MenuLandscape, MenuLayoutLock);
             // Key codes are Windows virtual keys with Ctrl: 188 is comma (settings), 221 is ']'
             // (move forward), 219 is '[' (move back).
             AddKeyboardAccelerator(188, delegate

@@ -1,5 +1,6 @@
 // Stands in for the XAML compiler's output where that compiler can't run (see DESIGN §2).
 // Kept in step with MainWindow.xaml. Connect is MainWindow.20.xaml.cs (the compiler's own Connect, checked in).
+// The elements named for the Bind* helpers (MainWindow.25) have fields here but no case in that Connect.
 namespace BriroLia
 {
     partial class MainWindow : global::Microsoft.UI.Xaml.Markup.IComponentConnector
@@ -38,6 +39,19 @@ namespace BriroLia
         private global::Microsoft.Graphics.Canvas.UI.Xaml.CanvasControl JobBarCanvas;
         private global::Microsoft.Graphics.Canvas.UI.Xaml.CanvasControl MiniSheetCanvas;
         private global::Microsoft.UI.Xaml.Controls.TextBlock ProgressElapsed;
+        private global::Microsoft.UI.Xaml.Controls.Border ProgressDoneBorder;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock CompletionMessageText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock CompletionDetailText;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl CompletionJobLogList;
+        private global::Microsoft.UI.Xaml.Controls.Border ProgressActiveBorder;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock PhaseHeroText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock PhaseHeroSecondText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock PhaseHeroThirdText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock PhaseHeroAccentText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock JobStatusText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock JobPercentText;
+        private global::Microsoft.UI.Xaml.Controls.Grid PhaseTrackGrid;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl JobLogList;
         private global::Microsoft.UI.Xaml.Controls.ColumnDefinition LibraryColumn;
         private global::Microsoft.UI.Xaml.Controls.ColumnDefinition InspectorColumn;
         private global::Microsoft.UI.Xaml.Controls.Grid EditRoot;
@@ -56,10 +70,16 @@ namespace BriroLia
         private global::Microsoft.UI.Xaml.Controls.TextBlock BgZoomLabel;
         private global::Microsoft.UI.Xaml.Controls.TextBlock CutZoomLabel;
         private global::Microsoft.UI.Xaml.Controls.TextBlock PanZoomLabel;
+        private global::Microsoft.UI.Xaml.Shapes.Rectangle CutControlsDivider;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton CutOverlaysToggle;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton SheetBackgroundToggle;
+        private global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton LayoutLockToggle;
+        private global::Microsoft.UI.Xaml.Controls.FontIcon LayoutLockIcon;
         private global::Microsoft.UI.Xaml.Controls.TextBlock ActualZoomLabel;
         private global::Microsoft.UI.Xaml.Controls.TextBlock FitSelZoomLabel;
         private global::Microsoft.UI.Xaml.Controls.TextBlock FitZoomLabel;
         private global::Microsoft.UI.Xaml.Controls.TextBlock DocNameText;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock PlacementCountText;
         private global::Microsoft.UI.Xaml.Shapes.Ellipse DirtyDot;
         private global::Microsoft.UI.Xaml.Controls.Button UndoToolButton;
         private global::Microsoft.UI.Xaml.Controls.Button RedoToolButton;
@@ -77,7 +97,22 @@ namespace BriroLia
         private global::Microsoft.UI.Xaml.Controls.Canvas NodeEditorLayer;
         private global::Microsoft.UI.Xaml.Controls.ScrollViewer LibraryScroll;
         private global::Microsoft.UI.Xaml.Controls.Border LibraryDropBar;
+        private global::Microsoft.UI.Xaml.Controls.Border LibraryCountBadge;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock LibraryStickerCountText;
+        private global::Microsoft.UI.Xaml.Controls.ProgressRing LibraryScanningRing;
+        private global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem ClearOrCloseLibraryItem;
+        private global::Microsoft.UI.Xaml.Controls.StackPanel LibraryEmptyPanel;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock LibraryEmptyText;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl LibraryGroupsList;
+        private global::Microsoft.UI.Xaml.Controls.TextBlock LibraryLocationText;
         private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem ShowToolbarLabelsMenuItem;
+        private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem MenuShowCutOverlays;
+        private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem MenuShowSheetBackground;
+        private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem MenuShowPrintColors;
+        private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem MenuShowRulers;
+        private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem MenuSnap;
+        private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem MenuLandscape;
+        private global::Microsoft.UI.Xaml.Controls.ToggleMenuFlyoutItem MenuLayoutLock;
         private global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem MenuUndo;
         private global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem MenuRedo;
         private global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem MenuCopy;

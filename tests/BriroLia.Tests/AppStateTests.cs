@@ -1,6 +1,7 @@
 using System.Text.Json;
 using BriroLia.Device;
 using BriroLia.Models;
+using Microsoft.UI.Xaml;
 
 namespace BriroLia.Tests;
 
@@ -123,6 +124,41 @@ public class AppStateTests
             Assert.Empty(state.PrintQueue);
             Assert.Null(state.VisiblePrintJob);
             Assert.Empty(PrintQueueStore.LoadAll());
+        }
+        finally
+        {
+            PrintQueueStore.DirectoryOverride = null;
+            PrintHistoryLog.DirectoryOverride = null;
+            Directory.Delete(dir, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void TheProgressViewShowsTheRunningViewUntilItsJobEndsThenTheDoneView()
+    {
+        string dir = Directory.CreateTempSubdirectory("brirolia-queue").FullName;
+        PrintQueueStore.DirectoryOverride = dir;
+        PrintHistoryLog.DirectoryOverride = dir;
+        try
+        {
+            var state = new AppState();
+            var job = state.BeginPrintJob(new PrintTarget("ble-1", "Printer", "ble", null));
+            Assert.Equal(Visibility.Collapsed, state.ProgressVisibility);
+            var changed = new List<string?>();
+            state.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
+            state.ShowPrintJob(job);
+            state.UpdatePrintJob(job, "upload", 0.25, "Uploading...");
+            Assert.Equal((Visibility.Visible, Visibility.Visible, Visibility.Collapsed),
+                (state.ProgressVisibility, state.ProgressActiveVisibility, state.ProgressDoneVisibility));
+            Assert.Equal(("UPLOADING", "25%", "Uploading..."), (state.JobPhaseHero, state.JobPercentText, state.JobStatusDisplay));
+
+            changed.Clear();
+            state.FinishPrintJob(job, "Error", "Paper jam");
+            Assert.Equal((Visibility.Collapsed, Visibility.Visible), (state.ProgressActiveVisibility, state.ProgressDoneVisibility));
+            Assert.Equal(("Print failed", "Paper jam"), (state.CompletionMessage, state.CompletionDetail));
+            Assert.Contains(nameof(AppState.ProgressDoneVisibility), changed);
+            Assert.Contains(nameof(AppState.CompletionMessage), changed);
         }
         finally
         {

@@ -8,6 +8,7 @@ namespace BriroLia.Views
         private global::Microsoft.UI.Xaml.Controls.Border SectionDropBar;
         private global::BriroLia.Controls.InspectorContextHeader ContextHeader;
         private global::Microsoft.UI.Xaml.Controls.StackPanel SinglePlacementPanel;
+        private global::BriroLia.Controls.CompactNumericField RotationField;
         private global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton LockAspectToggle;
         private global::Microsoft.UI.Xaml.Controls.Grid SingleOutlineHost;
         private global::Microsoft.UI.Xaml.Controls.StackPanel PeelTabHost;
@@ -26,10 +27,12 @@ namespace BriroLia.Views
         private global::Microsoft.UI.Xaml.Controls.Button PathTypeRect;
         private global::Microsoft.UI.Xaml.Controls.Button PathTypeEllipse;
         private global::Microsoft.UI.Xaml.Controls.Button PathTypeShape;
+        private global::BriroLia.Controls.FenralinToggleSwitch UnifiedOutlineToggle;
         private global::Microsoft.UI.Xaml.Controls.Button BorderAlignCentered;
         private global::Microsoft.UI.Xaml.Controls.Button BorderAlignOutside;
         private global::Microsoft.UI.Xaml.Controls.Button BorderAlignInside;
         private global::Microsoft.UI.Xaml.Controls.Button BorderAlignArtwork;
+        private global::BriroLia.Controls.FenralinToggleSwitch CropRasterToggle;
         private global::Microsoft.UI.Xaml.Controls.ListView LayerList;
         private global::Microsoft.UI.Xaml.Controls.ListView PlacementList;
         private global::Microsoft.UI.Xaml.Controls.Border PlacementDropBar;
@@ -55,6 +58,7 @@ namespace BriroLia.Views
         private global::Microsoft.UI.Xaml.Controls.Border BackgroundSwatch;
         private global::Microsoft.UI.Xaml.Controls.TextBlock BackgroundSummaryTitle;
         private global::Microsoft.UI.Xaml.Controls.TextBlock BackgroundSummarySubtitle;
+        private global::Microsoft.UI.Xaml.Controls.ComboBox MediaOptionSelector;
         private global::Microsoft.UI.Xaml.Controls.Button EditMediaButton;
         private global::Microsoft.UI.Xaml.Controls.ListView SheetStickerList;
         private global::Microsoft.UI.Xaml.Controls.TextBlock SheetStickerCountText;
@@ -65,6 +69,7 @@ namespace BriroLia.Views
         private global::Microsoft.UI.Xaml.Controls.Border PrintButtonHoverFill;
         private global::Microsoft.UI.Xaml.Controls.TextBlock CopiesValueText;
         private global::Microsoft.UI.Xaml.Controls.TextBox CopiesValueBox;
+        private global::Microsoft.UI.Xaml.Controls.ItemsControl PrintQueueList;
         private bool _contentLoaded;
 
         public void InitializeComponent()
@@ -119,10 +124,8 @@ namespace BriroLia.Views
                 }
                 break;
             case 10:
-                {
-                    global::BriroLia.Controls.CompactNumericField element10 = global::WinRT.CastExtensions.As<global::BriroLia.Controls.CompactNumericField>(target);
-                    element10.ValueCommitted += this.Rotation_ValueCommitted;
-                }
+                this.RotationField = global::WinRT.CastExtensions.As<global::BriroLia.Controls.CompactNumericField>(target);
+                this.RotationField.ValueCommitted += this.Rotation_ValueCommitted;
                 break;
             case 11:
                 this.LockAspectToggle = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton>(target);
@@ -304,10 +307,8 @@ namespace BriroLia.Views
                 }
                 break;
             case 48:
-                {
-                    global::BriroLia.Controls.FenralinToggleSwitch element48 = global::WinRT.CastExtensions.As<global::BriroLia.Controls.FenralinToggleSwitch>(target);
-                    element48.Toggled += this.UnifiedOutline_Toggled;
-                }
+                this.UnifiedOutlineToggle = global::WinRT.CastExtensions.As<global::BriroLia.Controls.FenralinToggleSwitch>(target);
+                this.UnifiedOutlineToggle.Toggled += this.UnifiedOutline_Toggled;
                 break;
             case 49:
                 {
@@ -356,10 +357,8 @@ namespace BriroLia.Views
                 }
                 break;
             case 58:
-                {
-                    global::BriroLia.Controls.FenralinToggleSwitch element58 = global::WinRT.CastExtensions.As<global::BriroLia.Controls.FenralinToggleSwitch>(target);
-                    element58.Toggled += this.CropRaster_Toggled;
-                }
+                this.CropRasterToggle = global::WinRT.CastExtensions.As<global::BriroLia.Controls.FenralinToggleSwitch>(target);
+                this.CropRasterToggle.Toggled += this.CropRaster_Toggled;
                 break;
             case 59:
                 {
@@ -688,10 +687,8 @@ namespace BriroLia.Views
                 }
                 break;
             case 122:
-                {
-                    global::Microsoft.UI.Xaml.Controls.ComboBox element122 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ComboBox>(target);
-                    element122.SelectionChanged += this.Media_SelectionChanged;
-                }
+                this.MediaOptionSelector = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ComboBox>(target);
+                this.MediaOptionSelector.SelectionChanged += this.Media_SelectionChanged;
                 break;
             case 123:
                 this.EditMediaButton = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
@@ -790,39 +787,42 @@ namespace BriroLia.Views
                 }
                 break;
             case 142:
-                {
-                    global::Microsoft.UI.Xaml.Controls.Button element142 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    element142.Click += this.PrintQueueJob_Click;
-                }
+                this.PrintQueueList = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.ItemsControl>(target);
                 break;
             case 143:
                 {
-                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element143 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    element143.Click += this.PrintQueueReprint_Click;
+                    global::Microsoft.UI.Xaml.Controls.Button element143 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    element143.Click += this.PrintQueueJob_Click;
                 }
                 break;
             case 144:
                 {
                     global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element144 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                    element144.Click += this.OpenPrintHistory_Click;
+                    element144.Click += this.PrintQueueReprint_Click;
                 }
                 break;
             case 145:
                 {
-                    global::Microsoft.UI.Xaml.Controls.Button element145 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    element145.Click += this.PrintQueueReprint_Click;
+                    global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element145 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
+                    element145.Click += this.OpenPrintHistory_Click;
                 }
                 break;
             case 146:
                 {
                     global::Microsoft.UI.Xaml.Controls.Button element146 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
-                    element146.Click += this.PrintQueueRemove_Click;
+                    element146.Click += this.PrintQueueReprint_Click;
                 }
                 break;
             case 147:
                 {
-                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element147 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
-                    element147.Click += this.ClearFinishedJobs_Click;
+                    global::Microsoft.UI.Xaml.Controls.Button element147 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.Button>(target);
+                    element147.Click += this.PrintQueueRemove_Click;
+                }
+                break;
+            case 148:
+                {
+                    global::Microsoft.UI.Xaml.Controls.HyperlinkButton element148 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
+                    element148.Click += this.ClearFinishedJobs_Click;
                 }
                 break;
             }

@@ -17,6 +17,98 @@ public sealed partial class InspectorView : UserControl
     public InspectorView()
     {
         InitializeComponent();
+        // The lists show the state's collections. Each placement list carries its drop bar in Tag,
+        // where Placement_DragOver looks for it.
+        LayerList.ItemsSource = State.SelectedCutLayers;
+        MediaOptionSelector.ItemsSource = State.MediaOptions;
+        BackgroundLibraryCombo.ItemsSource = State.BackgroundLibrary;
+        PrintQueueList.ItemsSource = State.PrintQueue;
+        PlacementList.Tag = PlacementDropBar;
+        SheetStickerList.Tag = SheetDropBar;
+        LockAspectToggle.Click += (_, _) => State.LockAspectRatio = LockAspectToggle.IsChecked == true;
+        Loaded += InspectorView_Loaded;
+        Unloaded += InspectorView_Unloaded;
+    }
+
+    private void InspectorView_Loaded(object sender, RoutedEventArgs e)
+    {
+        State.PropertyChanged += State_PropertyChanged;
+        State.Placements.CollectionChanged += StateCollection_Changed;
+        State.BackgroundLibrary.CollectionChanged += StateCollection_Changed;
+        ApplyAllSectionOrders();
+        RefreshFromState(null);
+    }
+
+    private void InspectorView_Unloaded(object sender, RoutedEventArgs e)
+    {
+        State.PropertyChanged -= State_PropertyChanged;
+        State.Placements.CollectionChanged -= StateCollection_Changed;
+        State.BackgroundLibrary.CollectionChanged -= StateCollection_Changed;
+    }
+
+    private void StateCollection_Changed(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        => State_PropertyChanged(State, new(ReferenceEquals(sender, State.Placements) ? nameof(AppState.Placements) : nameof(AppState.BackgroundLibrary)));
+
+    // State can change off the UI thread (device and job callbacks); the controls are set on it.
+    private void State_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        var name = e.PropertyName;
+        if (DispatcherQueue.HasThreadAccess) RefreshFromState(name);
+        else DispatcherQueue.TryEnqueue(() => RefreshFromState(name));
+    }
+
+    /// <summary>
+    /// Runs each refresher whose state property changed; a null name (on load) runs them all.
+    /// </summary>
+    private void RefreshFromState(string? name)
+    {
+        bool Is(params string[] names) => name is null || names.Contains(name);
+
+        if (Is(nameof(AppState.SheetBackgroundColor), nameof(AppState.SheetBackgroundImagePath), nameof(AppState.BackgroundUsesGlobalDefault),
+               nameof(AppState.DefaultBackgroundPath), nameof(AppState.BackgroundLibrary)))
+            RefreshBackgroundControls();
+        if (Is(nameof(AppState.SelectedStickerBorderAlignment), nameof(AppState.SelectedSticker), nameof(AppState.ActiveSticker)))
+            SyncBorderAlignment();
+        if (Is(nameof(AppState.SelectedSticker), nameof(AppState.ActiveSticker), nameof(AppState.SelectedCutLayers)))
+            RefreshLibrarySticker();
+        if (Is(nameof(AppState.SelectedSticker), nameof(AppState.ActiveSticker)))
+            CropRasterToggle.IsOn = (State.SelectedSticker ?? State.ActiveSticker)?.CropRasterToCutLine ?? false;
+        if (Is(nameof(AppState.SelectedCutLayer)))
+        {
+            HighlightPathType(State.SelectedCutLayer?.Kind ?? "");
+            _syncingLayerSelection = true;
+            LayerList.SelectedItem = State.SelectedCutLayer;
+            _syncingLayerSelection = false;
+        }
+        if (Is(nameof(AppState.SelectedCutLayerPerfCut), nameof(AppState.SelectedCutLayerDieCut), nameof(AppState.SelectedPeelTabEnabled), nameof(AppState.SelectedPlacement)))
+        {
+            PeelTabToggle.IsOn = State.SelectedPeelTabEnabled;
+            SyncCutControls();
+        }
+        if (Is(nameof(AppState.IsPathEditing)))
+            SyncEditPathControls();
+        if (Is(nameof(AppState.ResolvedCutPressure)))
+            RefreshCutPressureSummary();
+        if (Is(nameof(AppState.Placements)))
+        {
+            // Front row first: the placement lists show the model's bottom-to-top order reversed.
+            PlacementList.ItemsSource = State.Placements.Reverse().ToList();
+            SheetStickerList.ItemsSource = PlacementList.ItemsSource;
+        }
+        if (Is(nameof(AppState.SelectedPlacement), nameof(AppState.Placements)))
+        {
+            PlacementList.SelectedItem = State.SelectedPlacement;
+            SheetStickerList.SelectedItem = State.SelectedPlacement;
+            if (RotationField.Compact is { } rotation) rotation.Value = State.SelectedRotationDisplay;
+        }
+        if (Is(nameof(AppState.SelectedPlacement), nameof(AppState.ActiveSticker)))
+            UnifiedOutlineToggle.IsOn = State.SelectedPlacement?.UnifiedOutline ?? false;
+        if (Is(nameof(AppState.SelectedMediaOption)))
+            MediaOptionSelector.SelectedItem = State.SelectedMediaOption;
+        if (Is(nameof(AppState.LockAspectRatio)))
+            LockAspectToggle.IsChecked = State.LockAspectRatio;
+        if (Is(nameof(AppState.PrintCopies)))
+            CopiesValueText.Text = State.PrintCopies.ToString();
     }
 
     /// <summary>
@@ -86,6 +178,18 @@ public sealed partial class InspectorView : UserControl
             "{paths} cut paths - {points} pts",
             ("paths", sticker.CutLayers.Count),
             ("points", points));
+    }
+
+    /// <summary>
+    /// Shows the library sticker in the library panel: its preview, file name and cut paths.
+    /// </summary>
+    private void RefreshLibrarySticker()
+    {
+        var sticker = State.SelectedSticker;
+        LibraryStickerPreview.Source = sticker is null ? null : CreateLibraryPreviewSource(sticker.FilePath);
+        LibraryStickerFileName.Text = sticker is null ? "" : System.IO.Path.GetFileName(sticker.FilePath);
+        LibraryStickerCutIcon.Glyph = CutKindGlyph(sticker?.CutLayers.Count == 1 ? sticker.CutLayers[0].Kind : "");
+        LibraryStickerCutSummary.Text = sticker is null ? "" : CutSummary(sticker);
     }
 
     private void Rotation_ValueCommitted(NumberBox sender, NumberBoxValueChangedEventArgs args)

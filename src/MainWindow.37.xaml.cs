@@ -30,7 +30,6 @@ using Microsoft.Win32;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Svg;
-using OpenCvSharp;
 using Path = System.IO.Path;
 using Windows.Storage;
 using Windows.Storage.Pickers;
@@ -38,23 +37,10 @@ using Windows.Storage.Streams;
 using Windows.UI;
 using WinRT.Interop;
 using BriroLia.Controls;
-using BriroLia.Devices;
-using BriroLia.AI;
-using BriroLia.Design;
-using BriroLia.Dialogs;
-using BriroLia.Helpers;
-using BriroLia.Ink;
-using BriroLia.Licensing;
-using BriroLia.Localization;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Supplies;
-using BriroLia.Thumbnails;
-using BriroLia.RightPanel;
-using BriroLia.ViewModels;
 using BriroLia.Views;
-using BriroLia.Widgets;
-using PreferenceSettings = BriroLia.Models.AppPreferences;
+using PreferenceSettings = BriroLia.AppPreferences;
 using BriroLia.Device;
 using DependencyProperty = Microsoft.UI.Xaml.DependencyProperty;
 using Orientation = Microsoft.UI.Xaml.Controls.Orientation;
@@ -73,7 +59,10 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
-    private async void OnPrintFinished(PrintJob job)
+    // Set while a print job's sheet is being captured; a second print request is ignored meanwhile.
+    private bool _capturingPrintJob;
+
+    private async void OnPrintFinished(PrintQueueItem? job)
     {
         // Re-entry guard: a second print request is ignored while a capture is running, because
         // both would share the print render mode and the single capture flag.
@@ -186,7 +175,7 @@ public sealed partial class MainWindow : Window
             // is not awaited.
             if (State.VisiblePrintJob?.Id == queued.Id)
             {
-                _ = LoadMiniSheetPreviewAsync(queued);
+                _ = LoadMiniSheetPreview(queued);
             }
         }
         catch (Exception ex)
@@ -231,7 +220,7 @@ public sealed partial class MainWindow : Window
 
         // In Auto the app's resolved unit is used; otherwise the unit is picked from the sticker
         // width converted to inches.
-        var unit = State.DisplayUnitsPreference == DisplayUnitsChoice.Auto
+        var unit = State.DisplayUnitsPreference == DisplayUnits.Automatic
             ? State.ResolvedDimensionUnit
             : UnitDisplay.TransformUnit(stickerWidthMm / MmPerInch, State.DisplayUnitsPreference);
         // Box values are in display units. Multiplying by this factor gives millimetres, since
@@ -313,6 +302,10 @@ public sealed partial class MainWindow : Window
         layer.SvgPathData = svgPath;
         return true;
     }
+
+    /// <summary>The job's encoder log with one more entry on its own line.</summary>
+    private static string AppendFirmwareLog(string? log, string entry) =>
+        string.IsNullOrEmpty(log) ? entry : log + Environment.NewLine + entry;
 
     private async Task<string?> PromptTextValueAsync(string title, string currentValue)
     {

@@ -3,6 +3,7 @@ using BriroLia.NativeCore;
 
 namespace BriroLia.Tests;
 
+[Collection("Core")] // Core.LastLoadError is shared by every Core.Try* call
 public class SheetPackerTests
 {
     [Fact]
@@ -35,5 +36,17 @@ public class SheetPackerTests
         for (int i = 0; i < rects.Count; i++)
             for (int j = i + 1; j < rects.Count; j++)
                 Assert.False(rects[i].Intersects(rects[j]), $"{rects[i]} overlaps {rects[j]}");
+    }
+
+    [Fact]
+    public void ABadRequestGivesNullAndOnlyAThrowSetsLastLoadError()
+    {
+        // No "items": the packer itself answers null, which is no error.
+        Assert.Null(Core.TryPackSheet("""{"sheetWidthPt":288,"sheetHeightPt":432}"""));
+        Assert.Null(Core.LastLoadError);
+
+        // No sheet size: GetProperty throws, and the wrapper keeps the message.
+        Assert.Null(Core.TryPackSheet($$"""{"items":[{"stickerID":"{{Guid.NewGuid()}}","widthPt":72,"heightPt":72,"quantity":1}]}"""));
+        Assert.NotNull(Core.LastLoadError);
     }
 }

@@ -147,6 +147,7 @@ public sealed partial class MainWindow : Window
 
     private void UpdateInspectorPanels()
     {
+        InspectorViewHost?.UpdatePanels();
     }
     private FrameworkElement? CreatePeelMarker(PlacementItem placement, double widthDip, double heightDip)
     {

@@ -29,5 +29,21 @@ public sealed partial class InspectorView
 		LibrarySticker,
 		MultiSelect,
 	}
-	
+
+	/// <summary>
+	/// Shows the one panel for what is selected: several placements, one placement, a library
+	/// sticker, or else the sheet.
+	/// </summary>
+	internal void UpdatePanels()
+	{
+		InspectorMode mode = State.SelectionCount > 1 ? InspectorMode.MultiSelect
+			: State.SelectedPlacement is not null ? InspectorMode.SinglePlacement
+			: State.SelectedSticker is not null ? InspectorMode.LibrarySticker
+			: InspectorMode.Sheet;
+		SinglePlacementPanel.Visibility = mode == InspectorMode.SinglePlacement ? Visibility.Visible : Visibility.Collapsed;
+		MultiSelectPanel.Visibility = mode == InspectorMode.MultiSelect ? Visibility.Visible : Visibility.Collapsed;
+		LibraryStickerPanel.Visibility = mode == InspectorMode.LibrarySticker ? Visibility.Visible : Visibility.Collapsed;
+		SheetSettingsPanel.Visibility = mode == InspectorMode.Sheet ? Visibility.Visible : Visibility.Collapsed;
+	}
+
 }

@@ -262,6 +262,10 @@ namespace BriroLia
             set => SetBool("disableCutLinesOnImport", value);
         }
 
+        // Imports of more dropped items, or more files beneath them, than these ask first.
+        public const int MaxDroppedImportItems = 100;
+        public const int MaxDroppedImportFiles = 250;
+
         // App shell: main window geometry, restored on next launch.
         public static double MainWindowWidth
         {
@@ -734,6 +738,18 @@ namespace BriroLia
                 // getter returns an empty list.
                 Cache["recentDocuments"] = JsonSerializer.SerializeToElement(new List<string>());
                 Save();
+            }
+        }
+
+        /// <summary>Removes every printer's pressure offsets; the rest of each profile stays.</summary>
+        internal static void ClearPrinterPressureOffsets()
+        {
+            lock (Gate)
+            {
+                var keys = Cache.Keys.Where(k => k.StartsWith("printerProfile.", StringComparison.Ordinal)
+                    && (k.EndsWith(".KissPressureModifier", StringComparison.Ordinal) || k.EndsWith(".PerfPressureModifier", StringComparison.Ordinal))).ToList();
+                foreach (var key in keys) Cache.Remove(key);
+                if (keys.Count > 0) Save();
             }
         }
 

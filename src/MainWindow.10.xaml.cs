@@ -8,18 +8,13 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using BriroLia.Device;
-using BriroLia.Dialogs;
-using BriroLia.Logging;
 using BriroLia.Models;
 using BriroLia.NativeCore;
-using BriroLia.Rulers;
-using BriroLia.Services;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics.Imaging;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
-using BriroLia.Shapes;
 using System.Globalization;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.Cryptography;
@@ -29,6 +24,12 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
+    // Run counters: a trace that finishes after a newer run started is dropped.
+    private int _unifiedRegenSeq;
+    private int _mergeRegenSeq;
+    // The device picker is offered at most once per launch.
+    private bool _launchPickerShown;
+
     public async void CmdUnionVisibleCutLayers()
     {
         EnsureStickerForSelectedPlacement();
@@ -49,7 +50,7 @@ public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Marku
 
         // 3072 overrides the default 1536 cap so the union trace is done at higher resolution.
         var renderFrame = BuildUnionFrame(pathData, width, height, 3072);
-        byte[]? png = await RasterizeCutPathsForUnionAsync(pathData, renderFrame);
+        byte[]? png = await RenderUnionFramePngAsync(pathData, renderFrame);
         var unionJson = png is not null
             ? Tracer.TryUnionBytes(png, 0.55, 0.5, 0.0)
             : null;
@@ -187,7 +188,7 @@ public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Marku
         // dropped by the check below.
         var seq = ++_unifiedRegenSeq;
         var renderFrame = BuildUnionFrame(svgParts, width, height, 3072);
-        byte[]? png = await RasterizeCutPathsForUnionAsync(svgParts, renderFrame);
+        byte[]? png = await RenderUnionFramePngAsync(svgParts, renderFrame);
         var unionJson = png is not null
             ? Tracer.TryUnionBytes(png, 0.55, 0.5, MergeBridgeFraction)
             : null;
@@ -220,10 +221,10 @@ public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Marku
             var effective = CutSvgBuilder.EffectiveCutLayer(layer);
             var placement = new
             {
-                stickerId = Guid.Empty,
-                placementId = sticker.Id,
-                x = widthMm,
-                y = heightMm,
+                stickerID = Guid.Empty,
+                placementID = sticker.Id,
+                widthMM = widthMm,
+                heightMM = heightMm,
                 cutLayers = new[]
                 {
                     new
@@ -369,7 +370,7 @@ public sealed partial class MainWindow : Window, global::Microsoft.UI.Xaml.Marku
             return null;
 
         var renderFrame = BuildUnionFrame(pathData, width, height, 3072);
-        byte[]? png = await RasterizeCutPathsForUnionAsync(pathData, renderFrame);
+        byte[]? png = await RenderUnionFramePngAsync(pathData, renderFrame);
         var unionJson = png is not null
             ? Tracer.TryUnionBytes(png, 0.55, 0.5, MergeBridgeFraction)
             : null;

@@ -9,9 +9,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using BriroLia.Device;
-using BriroLia.Layout;
 using BriroLia.Models;
-using BriroLia.Print;
 using BriroLia.NativeCore;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
@@ -30,7 +28,7 @@ public sealed partial class MainWindow
         PushUndoSnapshot();
         // The native core is tried first, and the simple left-to-right row layout below is used
         // only when it declines or fails.
-        if (await TryPackWithCoreAsync())
+        if (await TryApplyPackingAsync())
         {
             RenderPlacements();
             return;
@@ -187,127 +185,6 @@ public sealed partial class MainWindow
         return normalized > 180.0 ? normalized - 360.0 : normalized;
     }
 
-    /// <summary>
-    /// This returns true only when the native core produced a usable layout. On false, placements
-    /// keep whatever coordinates they already had.
-    /// </summary>
-    private async Task<bool> TryPackWithCoreAsync()
-    {
-        if (!Core.IsAvailable || State.Placements.Count == 0) return false;
-        // Quantity is expanded into separate items, so the core receives one sticker per copy,
-        // each with quantity 1.
-        var placements = ExpandedPackPlacements();
-        const double dipPerInch = 96.0;
-        var payload = new
-        {
-            sheetWidthMm = State.SheetWidthMm,
-            sheetLengthMm = State.SheetLengthMm,
-            gapMm = State.StickerGapMm,
-            marginMm = State.SafetyMarginMm,
-            cutMarginMm = State.CutMarginMm,
-            packMaxStickerSizeMm = State.PackMaxStickerSizeMm,
-            scalePxPerMm = 96.0 / 25.4,
-            bins = new[]
-            {
-                new
-                {
-                    // A single bin with id 0 is sent, sized to the whole sheet.
-                    id = 0,
-                    widthMm = State.SheetWidthMm,
-                    lengthMm = State.SheetLengthMm,
-                },
-            },
-            stickers = placements.Select((p, index) =>
-            {
-                double w = MmToDip(p.WidthMm);
-                double h = MmToDip(p.HeightMm);
-                // In print-only mode the cut bounds are skipped and the full placement rectangle
-                // is packed.
-                var cb = State.PrintOnly ? null : CutBoundsLocalPt(p, w, h);
-                var (cbX, cbY, cbW, cbH) = cb ?? (0.0, 0.0, w, h);
-                var contours = PackingContours(p, w, h, (cbX, cbY, cbW, cbH));
-                return new
-                {
-                    id = index,
-                    widthMm = p.WidthMm,
-                    heightMm = p.HeightMm,
-                    quantity = 1,
-                    bounds = new { minX = cbX, minY = cbY, maxX = cbX + cbW, maxY = cbY + cbH },
-                    contours = contours.Select(c => c.Select(pt => new { x = pt.X, y = pt.Y }).ToList()).ToList(),
-                };
-            }).ToList(),
-        };
-        var result = await RunPackCoreAsync(JsonSerializer.Serialize(payload));
-        if (string.IsNullOrWhiteSpace(result)) return false;
-
-        try
-        {
-            // Every packed item is stamped with the first non-blank layout id found. This is null
-            // when none exists, even though the non-null assertion hides that.
-            string layoutId = placements.FirstOrDefault(p =>
-                p != null &&
-                !string.IsNullOrWhiteSpace(p.StickerLayoutId)
-            )?.StickerLayoutId!;
-
-            using var json = JsonDocument.Parse(result);
-
-            // A missing or false "success", or a missing "placements" array, counts as a failed
-            // pack so the caller can fall back. Malformed JSON lands in the catch for the same
-            // reason.
-            if (!json.RootElement.TryGetProperty("success", out var ok) ||
-                !ok.GetBoolean() ||
-                !json.RootElement.TryGetProperty("placements", out var corePlacements))
-                return false;
-
-            // Only the first min(sent, returned) placements are updated. Any extra items keep
-            // their previous X, Y and rotation.
-            for (int i = 0; i < Math.Min(placements.Count, corePlacements.GetArrayLength()); i++)
-            {
-                var cp = corePlacements[i];
-
-                // The core returns millimetres, which become DIP at 96 per inch, so 25.4 mm
-                // becomes 96 DIP. The result is the placement origin, not the cut-box corner.
-                double x = cp.GetProperty("x").GetDouble() * dipPerInch / 25.4;
-                double y = cp.GetProperty("y").GetDouble() * dipPerInch / 25.4;
-
-                double rotation =
-                    cp.TryGetProperty("rotation", out var rp) &&
-                    rp.ValueKind == JsonValueKind.Number
-                        ? rp.GetDouble()
-                        : 0.0;
-
-                var item = placements[i];
-                item.X = x;
-                item.Y = y;
-                item.RotationDegrees = rotation;
-                item.StickerLayoutId = layoutId;
-            }
-
-            // Legacy/fallback: when the core returns only floating-point rotations (no explicit overlap/off-page flags)
-            // and the coordinates coincide, nudge them slightly to ensure an easily recognizable outline.
-            for (int i = 0; i < placements.Count; i++)
-            {
-                var a = placements[i];
-                for (int j = i + 1; j < placements.Count; j++)
-                {
-                    var b = placements[j];
-                    const double epsPt = 0.2;
-                    if (Math.Abs(a.X - b.X) < epsPt && Math.Abs(a.Y - b.Y) < epsPt)
-                    {
-                        b.X += epsPt;
-                        b.Y += epsPt;
-                    }
-                }
-            }
-
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
-    }
-
     private List<PlacementItem> ExpandedPackPlacements()
     {
         var result = new List<PlacementItem>();
@@ -343,109 +220,12 @@ public sealed partial class MainWindow
             FillSheetWithSticker(sticker);
     }
 
-    private async void FillSheetWithSticker(StickerItem sticker)
-    {
-        if (State.LayoutLocked || State.IsPacking) return;
-        PushUndoSnapshot();
-        workspacePanel.Children.Clear();
-        State.Placements.Clear();
-
-        double gap =
-            MmToDip(State.StickerGapMm);
-
-        // Cut contours already include CutMarginMM +
-        // offset direction from CoreLogic.
-
-        int candidateCount = Math.Max(
-            3200,
-            (int)Math.Ceiling(
-                SheetView.Width *
-                SheetView.Height /
-                Math.Max(
-                    150.0,
-                    MmToDip(sticker.WidthMm) *
-                    MmToDip(sticker.HeightMm)
-                ) /
-                1.8
-            )
-        );
-
-        for (int i = 0; i < candidateCount; i++)
-        {
-            var pl = CreatePackedPlacement(sticker);
-            State.Placements.Add(pl);
-        }
-
-        if (!await TryPackWithCoreAsync())
-        {
-            State.Placements.Clear();
-
-            await ShowToastAsync(
-                "Could not fill the sheet from the current cut contour.",
-                "Check sticker size, sheet bounds, or SVG path.");
-
-            return;
-        }
-
-        for (int i = State.Placements.Count - 1; i >= 0; i--)
-        {
-            var pl = State.Placements[i];
-
-            double w = MmToDip(pl.WidthMm);
-            double h = MmToDip(pl.HeightMm);
-
-            // CutBoundsLocalPt already applies CutMarginMM +
-            // CutMarginDirection; do not apply margin again here.
-
-            var cb = CutBoundsLocalPt(pl, w, h);
-
-            var (minX, minY, maxX, maxY) =
-                cb ?? (
-                    0.0,
-                    0.0,
-                    w,
-                    h
-                );
-
-            var (_, _, rw, rh) =
-                RotatedCutAabb(
-                    minX,
-                    minY,
-                    maxX,
-                    maxY,
-                    w,
-                    h,
-                    pl.RotationDegrees
-                );
-
-            // Each item's X and Y are clamped so it starts no closer to the sheet edge than the
-            // safety margin and does not extend past the sheet.
-            pl.X = Math.Max(
-                MmToDip(State.SafetyMarginMm),
-                Math.Min(
-                    SheetView.Width - rw,
-                    pl.X
-                )
-            );
-
-            pl.Y = Math.Max(
-                MmToDip(State.SafetyMarginMm),
-                Math.Min(
-                    SheetView.Height - rh,
-                    pl.Y
-                )
-            );
-        }
-    }
-
     private async void PackLibrary(bool shuffle)
     {
-        if (State.ActiveBin is null) return;
         PushUndoSnapshot();
         // Library packing restarts from an empty sheet. Stickers with zero or negative quantity
         // are left out.
-        State.UsedBinLengthMm = 0;
-        workspacePanel.Children.Clear();
+        PlacementLayer.Children.Clear();
         State.Placements.Clear();
         var candidates = State.Stickers.ToList();
         if (shuffle)
@@ -464,7 +244,7 @@ public sealed partial class MainWindow
             State.Placements.Add(pl);
         }
 
-        if (!await TryPackWithCoreAsync())
+        if (!await TryApplyPackingAsync())
         {
             await ShowToastAsync(
                 "Could not pack the library into the sheet size.",
@@ -527,63 +307,12 @@ public sealed partial class MainWindow
         placement.HeightMm *= scale;
     }
 
-    private async void Print_Click(object sender, RoutedEventArgs e)
+    // The wired Print button (InspectorView → CmdStartPrint) takes the full print path, which
+    // passes the licence gate and records the print.
+    private void Print_Click(object sender, RoutedEventArgs e)
     {
-        if (State.ActiveBin is null) return;
-        var target = SelectPrintTargetForNextJob();
-        if (target == null)
-        {
-            await ShowToastAsync(
-                T("Toast.selectPrinterTitle", "Select a printer"),
-                T("Toast.selectPrinterMessage", "Connect and choose a printer before printing."));
-            return;
-        }
-        var copies = Math.Max(1, State.PrintCopies);
-        var mediaIndex = State.MediaIndex;
-        var customHeightInches = 0.0;
-        // Media index 2 is custom length, which must pass the legal range before conversion to
-        // inches.
-        if (mediaIndex == 2)
-        {
-            var customLengthMm = State.CustomMediaLengthMm;
-            if (!PrintLegalLimits.IsValidCustomLengthMm(customLengthMm))
-            {
-                await ShowToastAsync(
-                    T("Toast.invalidMediaTitle", "Invalid custom media"),
-                    PrintLegalLimits.FormatCustomLengthRangeMessage());
-                return;
-            }
-            customHeightInches = mmToInches(customLengthMm);
-        }
-        var ok = await BuildOutputStreamsAsync();
-        if (!ok) return;
-        SetPreferredPrintTarget(target);
-        // The job is queued only after the output streams build, and the preferred printer is
-        // remembered even when the queue limit then rejects it.
-        if (!State.TryAddPrintJob(new PrintQueueItem
-        {
-            Target = target,
-            PrinterName = target.Name,
-            Transport = target.Transport,
-            JpgBytes = ok.Jpg,
-            PltBytes = ok.Plt,
-            Copies = copies,
-            MediaIndex = mediaIndex,
-            CustomHeightInches = customHeightInches,
-            SourceFile = State.ActiveBin.Source,
-            DebugCutSvg = ok.DebugCutSvg,
-            DebugKissPressure = ok.DebugKissPressure,
-            DebugPerfPressure = ok.DebugPerfPressure,
-            DebugSettingsJson = ok.DebugSettingsJson,
-        }, out var jobLimitMessage))
-        {
-            await ShowToastAsync(
-                T("Toast.printJobLimitTitle", "Print job limit reached"),
-                jobLimitMessage);
-            return;
-        }
+        OnPrintFinished(null);
         State.ShowQueue = true;
-        StartNextPrintJob(target.Id);
     }
 
     private void StartNextPrintJob(string targetId)
@@ -710,6 +439,9 @@ public sealed partial class MainWindow
             StartNextPrintJob(job.Target.Id);
         }
     }
+
+    // Cancels the pending hide of the output reminder banner when a newer reminder replaces it.
+    private CancellationTokenSource? _outputReminderCts;
 
     private void ShowOutputReminder(int completedSheet, int totalSheets)
     {

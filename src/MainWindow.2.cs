@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using BriroLia.Models;
-using BriroLia.Services;
 using Microsoft.UI.Xaml.Media.Imaging;
 using System;
 using System.Collections.Generic;
@@ -19,7 +18,6 @@ using Windows.Graphics.Imaging;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Geometry;
 using Microsoft.Graphics.Canvas.Text;
-using Microsoft.UI.ApplicationSettings;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml.Input;
@@ -206,7 +204,7 @@ public sealed partial class MainWindow
         // The hash comes from the picked file before any preparation, so the stored source hash
         // matches what the user chose, not the processed copy.
         var originalHash = await FileHashAsync(file.Path);
-        var prepared = await PrepareImportedAssetAsync(file);
+        var prepared = await NormalizeImportedImagePathAsync(file);
         var sourceCopy = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "BriroLia",
@@ -223,7 +221,7 @@ public sealed partial class MainWindow
         if (!Path.GetExtension(copyPath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
         {
             var replaceFile = await StorageFile.GetFileFromPathAsync(copyPath);
-            (double wMm, double hMm, uint navW, uint navH) = await ReadImageSizeAsync(replaceFile);
+            (double wMm, double hMm, uint navW, uint navH) = await ReadRasterSizeAsync(replaceFile);
             newNaturalWidthPixels = (int)navW;
             newNaturalHeightPixels = (int)navH;
         }

@@ -29,8 +29,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics.Imaging;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Geometry;
-using Microsoft.ML.OnnxRuntime;
-using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
 using CPoint = OpenCvSharp.Point;
 
@@ -158,6 +156,5 @@ namespace BriroLia
         /// </summary>
         private sealed record PendingLicenseActivation(string Email, string Key);
 
-        private sealed partial record BulkImage(string Path, double PixelW, double PixelH, bool IsSvg);
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using BriroLia.Models;
 
@@ -17,6 +18,8 @@ namespace BriroLia
             // Runs only after the dialog closes, because ShowAsync completes on close.
             State.RefreshLicenseStatus();
         }
+
+        private void ClearLibrary_Click(object sender, RoutedEventArgs e) => ClearLibrary();
 
         private async void ClearLibrary()
         {
@@ -47,7 +50,7 @@ namespace BriroLia
         /// async void has no caller to observe failures, so every exception is caught and only
         /// logged.
         /// </summary>
-        private async void ApplyCutLayerKind(string kind)
+        public async void CmdSetCutLayerKind(string kind)
         {
             try
             {
@@ -100,7 +103,7 @@ namespace BriroLia
                             // An SVG that parses to blank path data leaves the layer unchanged.
                             if (!string.IsNullOrWhiteSpace(path))
                             {
-                                var imported = RuntimeCutLayer("SVG", "svg", path, 0);
+                                var imported = RuntimeCutLayer("SVG", "svg", path, 0, true);
                                 // The layer is replaced only if the size prompt returns true, so
                                 // cancelling it keeps the current layer.
                                 if (await PromptInitialLayerSizeAsync(imported, selected))

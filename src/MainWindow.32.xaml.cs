@@ -13,6 +13,9 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+    // Whether the "tracing unavailable" dialog has been shown in this window.
+    private bool _tracingWarningShown;
+
     private async Task<bool> EnsureTracingAvailableAsync()
     {
         if (Tracer.IsTracingAvailable())
@@ -53,6 +56,12 @@ public sealed partial class MainWindow : Window
 
         return false;
     }
+
+    // The export menu items and the progress view's log button run the exports below.
+    private void ExportPng_Click(object sender, RoutedEventArgs e) => ExportPng();
+    private void ExportPdf_Click(object sender, RoutedEventArgs e) => ExportPdf();
+    private void ExportDebug_Click(object sender, RoutedEventArgs e) => ExportDebugArtifacts();
+    private void ExportProgressLog_Click(object sender, RoutedEventArgs e) => SaveJobLog();
 
     private async void ExportDebugArtifacts()
     {
@@ -158,7 +167,7 @@ public sealed partial class MainWindow : Window
         try
         {
             SetPrintRenderMode(true);
-            await RenderSheetPngAsync(file);
+            await ExportSheetPngHighResolutionAsync(file);
             State.JobStatus = L10n.Text("Export.exportedFile", "Exported {file}.", ("file", (object)file.Name));
         }
         finally

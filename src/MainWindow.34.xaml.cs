@@ -16,7 +16,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using BriroLia.Models;
-using BriroLia.Views.Dialogs;
 using WASDKColor = Microsoft.UI.Colors;
 using System;
 using System.Collections.Generic;
@@ -32,7 +31,6 @@ using Microsoft.Graphics.Canvas.Brushes;
 using Microsoft.Graphics.Canvas.Effects;
 using Microsoft.Graphics.Canvas.UI;
 using Microsoft.Graphics.Canvas.Text;
-using Microsoft.ML.OnnxRuntime.Tensors;
 using Rect = Windows.Foundation.Rect;
 using Point = Windows.Foundation.Point;
 using Size = Windows.Foundation.Size;
@@ -40,6 +38,10 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
+// The print prep mini-sheet preview of the job on screen, and the job it was loaded for.
+private CanvasBitmap? _miniSheetPreview;
+private Guid _miniSheetPreviewJobId;
+
 static async Task<CanvasBitmap?> LoadBitmapFileAsync(string path, ICanvasResourceCreator rc)
 {
 try
@@ -113,7 +115,7 @@ async Task LoadLibraryPackageAsync(StorageFile file, bool replace, bool preserve
 StickerLibraryDto stickerLibraryDto;
 try
 {
-stickerLibraryDto = await Task.Run(() => JsonSerializer.Deserialize<StickerLibraryDto>(File.ReadAllBytes(file.Path), JsonPackageOptions.Default));
+stickerLibraryDto = await Task.Run(() => JsonSerializer.Deserialize<StickerLibraryDto>(File.ReadAllBytes(file.Path), JsonOptions()));
 }
 catch (Exception e)
 {

@@ -23,11 +23,14 @@ using BriroLia.Models;
 using WinRT.Interop;
 using Windows.System.Power;
 using Windows.UI;
+using Path = System.IO.Path;
 
 namespace BriroLia
 {
     public sealed partial class MainWindow : Window
     {
+        private void MoveStickerToGroupContext_Click(object sender, RoutedEventArgs e) => MoveStickerToGroupDialogAsync();
+
         private async void MoveStickerToGroupDialogAsync()
         {
             if (State.SelectedSticker is not { } sticker)
@@ -73,7 +76,7 @@ namespace BriroLia
             }
         }
 
-        private async Task ActivateFromCommandLineAsync(string path)
+        internal async Task ActivateFromCommandLineAsync(string path)
         {
             // The path is resolved before the existence check, and a missing file is ignored
             // without notice.

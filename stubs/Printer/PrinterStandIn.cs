@@ -27,11 +27,11 @@ public sealed class PrinterStandIn : IDevice
     // job-sub-state, cutting-progress, cut-contours.
     private static readonly (int State, int Sub, int JobState, int JobSub, int CutDone, int Contours)[] PrintSteps =
     {
-        (40, 3018, 3, 3018, 0, 0), (40, 3020, 3, 3020, 0, 0),
+        (40, 3018, 3, 3018, 0, 0),
     };
     private static readonly (int, int, int, int, int, int)[] CutSteps =
     {
-        (40, 3030, 3, 3030, 1, 2), (40, 3031, 3, 3031, 2, 2),
+        (40, 3030, 3, 3030, 1, 2),
     };
     private static readonly (int, int, int, int, int, int) Finished = (20, 2000, 9, 9000, 0, 0);
 

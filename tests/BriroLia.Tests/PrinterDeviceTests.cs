@@ -168,7 +168,7 @@ public class KnownPrinterStoreTests
 }
 
 [Collection("KnownPrinters")]
-public class CalibrationTests
+public class CalibrationCommandTests
 {
     /// <summary>A DeviceManager holding the stand-in as the USB poll leaves a printer that answered
     /// get-prop: an entry under its target id. The serial is trusted, so it is a print target.</summary>

@@ -218,16 +218,16 @@ public sealed partial class MainWindow : Window
                     Math.Clamp(placement.PeelTab.LateralOffsetMM, -250, 250)));
             if (string.IsNullOrWhiteSpace(outputJson)) { return null; }
             using var doc = JsonDocument.Parse(outputJson);
-            if (doc.RootElement.TryGetProperty("perfPathHandle", out var perfHandleEl))
+            if (doc.RootElement.TryGetProperty("perfPath", out var perfHandleEl))
             {
                 perfHandle = perfHandleEl.GetInt64();
             }
-            if (doc.RootElement.TryGetProperty("kissChordHandle", out var kissChordHandleEl))
+            if (doc.RootElement.TryGetProperty("kissChord", out var kissChordHandleEl))
             {
                 kissChordHandle = kissChordHandleEl.GetInt64();
             }
-            double centerX = doc.RootElement.GetProperty("contentCenterX").GetDouble();
-            double centerY = doc.RootElement.GetProperty("contentCenterY").GetDouble();
+            double centerX = doc.RootElement.GetProperty("contentCenterNormalizedX").GetDouble();
+            double centerY = doc.RootElement.GetProperty("contentCenterNormalizedY").GetDouble();
             double tangentRad = doc.RootElement.GetProperty("tangentAngle").GetDouble();
             // The core reports the tangent in radians; RotateTransform expects degrees, so for
             // example 1.5708 becomes about 90.

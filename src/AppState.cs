@@ -539,7 +539,18 @@ public sealed class AppState : INotifyPropertyChanged
         }
     }
 
-    public bool SelectedPeelTabEnabled => SelectedPlacement?.PeelTabEnabled ?? false;
+    /// <summary>The inspector's peel-tab switch: turns the selected placement's tab on (default tab) or off.</summary>
+    public bool SelectedPeelTabEnabled
+    {
+        get => SelectedPlacement?.PeelTabEnabled ?? false;
+        set
+        {
+            if (SelectedPlacement is not { } placement || placement.PeelTabEnabled == value) return;
+            placement.PeelTabEnabled = value;
+            if (value) placement.PeelTab ??= new PeelTabDto();
+            NotifyPlacementEdited();
+        }
+    }
 
     private void CutLayerEdited(CutLayerDto layer)
     {

@@ -234,6 +234,25 @@ public class AppStateTests
         Assert.False(placement.PeelTabEnabled);
         Assert.Equal(perforated.Id, AppState.PeelTabTargetLayerId(placement));
     }
+
+    [Fact]
+    public void TheInspectorsPeelTabSwitchPutsATabInTheSheetCut()
+    {
+        var square = JsonDocument.Parse("""{"subpaths":[{"n":[{"p":{"x":0.1,"y":0.1}},{"p":{"x":0.9,"y":0.1}},{"p":{"x":0.9,"y":0.9}},{"p":{"x":0.1,"y":0.9}}],"c":true}]}""").RootElement;
+        var placement = new PlacementItem { StickerId = Guid.NewGuid(), Name = "p", FilePath = "/art/p.png", WidthMm = 50, HeightMm = 30, X = 150, Y = 150 };
+        placement.CutLayers.Add(new CutLayerDto { Name = "Perf", PerfCut = true, Path = square });
+        var state = new AppState();
+        state.Placements.Add(placement);
+        state.SelectedPlacement = placement;
+        int Paths() => CutSvgBuilder.Build(state.Placements, 384, 672, 0).Split("<path").Length - 1;
+        Assert.Equal(1, Paths());
+
+        state.SelectedPeelTabEnabled = true;
+
+        Assert.True(placement.PeelTabEnabled);
+        Assert.NotNull(placement.PeelTab);
+        Assert.Equal(2, Paths()); // the tabbed perforation and the kiss chord that lifts the tab
+    }
 }
 
 /// <summary>The licence store is static and shared with the licensing tests, so this runs in their collection.</summary>

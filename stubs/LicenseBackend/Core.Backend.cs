@@ -1,3 +1,5 @@
+// Stand-in for the licence backend (device enrolment, grace completion) and the analytics service,
+// which are not in the tree: it refuses and grants nothing (README, "Stand-ins").
 namespace BriroLia.NativeCore;
 
 /// <summary>

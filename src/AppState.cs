@@ -200,6 +200,9 @@ public sealed class AppState : INotifyPropertyChanged
             if (!Set(ref selectedPlacement, value)) return;
             Notify(nameof(ActiveSticker));
             Notify(nameof(SelectionCount));
+            // The layer list follows the placement; its one layer is selected, as stepping up from the image layer does.
+            selectedCutLayer = value?.CutLayers.Count == 1 ? value.CutLayers[0] : null;
+            RefreshSelectedCutLayers();
         }
     }
 
@@ -322,6 +325,49 @@ public sealed class AppState : INotifyPropertyChanged
         }
     }
 
+    /// <summary>The selected placement's centre in inches, as the inspector's X field edits it.</summary>
+    public double SelectedPositionXInches
+    {
+        get => (SelectedPlacement?.X ?? 0) / DipPerInch;
+        set
+        {
+            if (SelectedPlacement is not { } placement || placement.X == value * DipPerInch) return;
+            placement.X = value * DipPerInch;
+            NotifyPlacementEdited();
+        }
+    }
+
+    /// <summary>The selected placement's centre in inches, as the inspector's Y field edits it.</summary>
+    public double SelectedPositionYInches
+    {
+        get => (SelectedPlacement?.Y ?? 0) / DipPerInch;
+        set
+        {
+            if (SelectedPlacement is not { } placement || placement.Y == value * DipPerInch) return;
+            placement.Y = value * DipPerInch;
+            NotifyPlacementEdited();
+        }
+    }
+
+    /// <summary>
+    /// The selected placement's width against its sticker's, in percent, as the inspector's %
+    /// field edits it; a new value scales both sides, so the placement keeps its aspect.
+    /// </summary>
+    public double SelectedScalePercent
+    {
+        get => SelectedPlacement is { } p && Stickers.FirstOrDefault(s => s.Id == p.StickerId) is { WidthMm: > 0 } sticker
+            ? p.WidthMm / sticker.WidthMm * 100
+            : 100;
+        set
+        {
+            double current = SelectedScalePercent;
+            if (SelectedPlacement is not { } placement || value <= 0 || value == current) return;
+            placement.WidthMm *= value / current;
+            placement.HeightMm *= value / current;
+            NotifyPlacementEdited();
+        }
+    }
+
     public bool HasPrintablePlacements => Placements.Any(p => p.Visible);
 
     /// <summary>The canvas toolbar's count of the stickers on the sheet, shown while there is one.</summary>
@@ -396,6 +442,19 @@ public sealed class AppState : INotifyPropertyChanged
         }
     }
 
+    /// <summary>The styled sticker's border width in DIP (as it is drawn), as the inspector's stroke width edits it.</summary>
+    public double SelectedStickerBorderPixels
+    {
+        get => MmToDip(StyledSticker?.BorderWidthMm ?? 0);
+        set
+        {
+            if (StyledSticker is not { } sticker || sticker.BorderWidthMm == DipToMm(value)) return;
+            StickerBorderEditing?.Invoke(nameof(SelectedStickerBorderPixels));
+            sticker.BorderWidthMm = DipToMm(value);
+            StickerStyleChanged();
+        }
+    }
+
     public string? SelectedStickerBackgroundFillColorHex
     {
         get => StyledSticker?.BackgroundFillColorHex;
@@ -420,6 +479,7 @@ public sealed class AppState : INotifyPropertyChanged
         Notify(nameof(SelectedStickerBorderAlignment));
         Notify(nameof(SelectedStickerBorderColorHex));
         Notify(nameof(SelectedStickerBackgroundFillColorHex));
+        Notify(nameof(SelectedStickerBorderPixels));
         NotifyActiveStickerChanged();
     }
 
@@ -461,7 +521,7 @@ public sealed class AppState : INotifyPropertyChanged
 
     public void RefreshSelectedCutLayers()
     {
-        var layers = (SelectedSticker ?? ActiveSticker)?.CutLayers ?? SelectedPlacement?.CutLayers;
+        var layers = ActiveSticker?.CutLayers ?? SelectedPlacement?.CutLayers;
         SelectedCutLayers.Clear();
         if (layers is not null)
             foreach (var layer in layers) SelectedCutLayers.Add(layer);
@@ -490,9 +550,18 @@ public sealed class AppState : INotifyPropertyChanged
         {
             if (SelectedCutLayer is not { } layer) return;
             if (layer.PerfCut == value && !layer.DieCut) return;
+            bool wasPerfCut = layer.PerfCut, wasDieCut = layer.DieCut;
             layer.PerfCut = value;
             layer.DieCut = false;
             CutLayerEdited(layer);
+            // Perforation cuts harder: the window warns, and its revert puts the previous cut back.
+            if (value && ConfirmKnifePressureChange is { } confirm)
+                confirm(() =>
+                {
+                    layer.PerfCut = wasPerfCut;
+                    layer.DieCut = wasDieCut;
+                    CutLayerEdited(layer);
+                });
         }
     }
 
@@ -953,10 +1022,30 @@ public sealed class AppState : INotifyPropertyChanged
     /// <summary>The licence status the core reports (trial, active, expired …), as of the last refresh.</summary>
     public string LicenseStatus { get => licenseStatus; private set => Set(ref licenseStatus, value); }
 
+    private int trialDaysRemaining, freePrintsRemaining;
+
+    /// <summary>
+    /// The inspector's licence banner: the trial days left, else today's free prints left, or that
+    /// the licence is no longer in force; empty (and the banner hidden) for a licence in force.
+    /// </summary>
+    public string LicenseBannerMessage => LicenseStatus switch
+    {
+        "trial" when trialDaysRemaining > 0 => L10n.Text("License.bannerTrialDays",
+            "Trial: {days} days of unlimited printing left", ("days", trialDaysRemaining)),
+        "trial" => L10n.Text("License.bannerDailyPrints",
+            "{prints} of {limit} free prints left today", ("prints", freePrintsRemaining), ("limit", NativeCore.ManagedLicense.DailyPrintLimit)),
+        "expired" or "renewalRequired" or "revoked" => L10n.Text("License.expiredSubtitle",
+            "Your license is no longer active. Re-enter your key to restore access."),
+        _ => "",
+    };
+
+    public Microsoft.UI.Xaml.Visibility LicenseBannerVisibility => VisibleIf(LicenseBannerMessage.Length > 0);
+
     /// <summary>Reads the licence status and the printing allowance from the core again.</summary>
     public void RefreshLicenseStatus()
     {
         string status = "";
+        trialDaysRemaining = freePrintsRemaining = 0;
         if (NativeCore.Core.TryLicenseStatus() is { } json)
         {
             try
@@ -964,11 +1053,15 @@ public sealed class AppState : INotifyPropertyChanged
                 using var doc = JsonDocument.Parse(json);
                 if (doc.RootElement.TryGetProperty("status", out var value) && value.ValueKind == JsonValueKind.String)
                     status = value.GetString() ?? "";
+                if (doc.RootElement.TryGetProperty("daysRemaining", out var days) && days.ValueKind == JsonValueKind.Number && days.TryGetInt32(out var d)) trialDaysRemaining = d;
+                if (doc.RootElement.TryGetProperty("printsRemaining", out var prints) && prints.ValueKind == JsonValueKind.Number && prints.TryGetInt32(out var n)) freePrintsRemaining = n;
             }
             catch (JsonException) { }
         }
         LicenseStatus = status;
         LicenseAllowsPrinting = NativeCore.Core.TryAllowsPrinting();
+        Notify(nameof(LicenseBannerMessage));
+        Notify(nameof(LicenseBannerVisibility));
     }
 
     // MARK: - Print queue
@@ -1212,6 +1305,7 @@ public sealed class AppState : INotifyPropertyChanged
     private const double DipPerInch = 96.0;
 
     private static double DipToMm(double dip) => dip / DipPerInch * MmPerInch;
+    private static double MmToDip(double mm) => mm / MmPerInch * DipPerInch;
 
     private static Microsoft.UI.Xaml.Visibility VisibleIf(bool shown) =>
         shown ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;

@@ -266,13 +266,13 @@ public sealed partial class MainWindow : Window
 
     public async void BeginStartupLoad(IReadOnlyList<string> openPaths)
     {
+        try { await LoadInitialLibraryAsync(preserveDocument: false); }
+        catch (Exception ex) { Diag($"[startup-lib] {ex}"); }
         foreach (var path in openPaths)
         {
             try { await ActivateFromCommandLineAsync(path); }
             catch (Exception ex) { Diag($"[startup-open] {ex}"); }
         }
-        try { await LoadInitialLibraryAsync(preserveDocument: openPaths.Count > 0); }
-        catch (Exception ex) { Diag($"[startup-lib] {ex}"); }
     }
 
     private static string ResolveActivationPath(string value)

@@ -487,14 +487,10 @@ public sealed partial class MainWindow
         // If a license is already unlocked, any earlier pending activation is dropped rather than
         // kept, so the license tab never pre-fills over a working license.
         pendingLicenseActivation = hasUnlockedLicense ? null : new PendingLicenseActivation(email, key);
-        var wasOpen = _settingsWindow is not null;
         // Index 4 is the license tab in the settings tab order. If tabs are reordered, this index
-        // has to follow.
+        // has to follow. An open settings window is rebuilt by ShowSettings, a new one is built
+        // there: either way the license tab reads the new pending activation.
         ShowSettings(4);
-        // An already-open settings window has built its tabs already. It is rebuilt so that the
-        // license tab reads the new pending activation. A newly opened window reads it while
-        // building.
-        if (wasOpen) RebuildSettingsContent();
     }
 
     // An activation link's email and key, waiting for the license tab to pre-fill them.

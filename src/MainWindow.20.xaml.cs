@@ -654,7 +654,7 @@ public sealed partial class MainWindow : Window
         case 145:
             {
                 global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element145 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element145).Click += this.LoadLibrary_Click;
+                ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element145).Click += this.ImportLibrary_Click;
             }
             break;
         case 146:
@@ -672,7 +672,7 @@ public sealed partial class MainWindow : Window
         case 148:
             {
                 global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem element148 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem>(target);
-                ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element148).Click += this.LoadLibrary_Click;
+                ((global::Microsoft.UI.Xaml.Controls.MenuFlyoutItem)element148).Click += this.ImportLibrary_Click;
             }
             break;
         case 149:

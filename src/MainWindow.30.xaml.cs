@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
                 Directory.CreateDirectory(processed);
                 string path = Path.Combine(processed, $"{id:N}.png");
 
-                await WriteCroppedPngAsync(data, pixelWidth, x, y, w, h, path);
+                await WriteCroppedPngAsync(data, pixelWidth * 4, x, y, w, h, path);
 
                 var layers = new List<CutLayerDto>();
                 for (int li = 0; li < visibleLayers.Count; li++)

@@ -310,9 +310,10 @@ public sealed partial class MainWindow : Window
 
     public void CmdSplitSelectedSticker()
     {
-        // Splitting needs at least two cut layers; with fewer there is nothing to separate.
-        if (State.SelectedPlacement is not { } placement) return;
-        if (placement.CutLayers.Count < 2)
+        // Splitting needs at least two separate pieces in the library sticker's visible cut layers;
+        // with fewer there is nothing to separate.
+        if (State.SelectedSticker is not { } sticker) return;
+        if (!StickerSplitter.CanSplit(sticker.CutLayers.Where(l => l.Visible).Select(l => l.Path).ToList()))
         {
             new Flyout {
                 Content = new TextBlock { Text = T("Sticker.cannotSplit", "This sticker cannot be split.") }

@@ -343,13 +343,13 @@ public sealed partial class MainWindow : Window
             .OrderBy(g => g.Key)
             .Select(g => new
             {
-                nodes = g.OrderBy(n => n.NodeIndex).Select(node => new
+                n = g.OrderBy(n => n.NodeIndex).Select(node => new
                 {
                     p = new { x = node.X, y = node.Y },
                     i = node.InX.HasValue && node.InY.HasValue ? new { x = node.InX.Value, y = node.InY.Value } : null,
                     o = node.OutX.HasValue && node.OutY.HasValue ? new { x = node.OutX.Value, y = node.OutY.Value } : null,
                 }),
-                closed = g.First().IsClosed,
+                c = g.First().IsClosed,
             });
 
         layer.Path = JsonSerializer.SerializeToElement(new { subpaths });

@@ -284,6 +284,7 @@ public sealed partial class MainWindow : Window
         if (await PickImageFilesAsync() is not { Count: > 0 } files) return;
         var requests = files.Select(file => new ImportRequest(file, State.SelectedLibraryGroup?.Name, StickerGroupRole.User)).ToList();
         await ImportFilesAsync(requests);
+        SaveAutoLibrary();
     }
 
     private async void ImportFolder_Click(object sender, RoutedEventArgs e)
@@ -391,6 +392,7 @@ public sealed partial class MainWindow : Window
                     if (Directory.Exists(path)) { await ImportFolderPathAsync(path); continue; }
                     await ImportFilePathAsync(path, null);
                 }
+                SaveAutoLibrary();
             }
             finally { _navigationGate.Release(); }
         }

@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
                 (float)(region.X + region.Width / 2 - w / 2),
                 (float)(region.Y + region.Height / 2 - h / 2));
             // Only placements that now point at the updated sticker are moved.
-            foreach (var p in State.Placements.Where(p => p.StickerId == updated.Id && p != placement))
+            foreach (var p in State.Placements.Where(p => p.StickerId == updated.Id))
             {
                 // The compensation is measured in the sticker's unrotated frame, so it is rotated
                 // by each placement's angle before being added to its layout position.

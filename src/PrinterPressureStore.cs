@@ -10,6 +10,9 @@ namespace BriroLia;
 /// </summary>
 public sealed class PrinterPressureStore(Action changed)
 {
+    // The global pressures (absolute), which AppPreferences.LegacyGlobalOffset reads.
+    private const string GlobalKissKey = "defaultKissCutPressure", GlobalPerfKey = "defaultPerfCutPressure";
+
     /// <summary>The pressures a job on this printer and the canonical media uses.</summary>
     public (double kissCutPressure, double perfPressure) GetValues(string? printerId, string? mediaKey)
     {
@@ -21,10 +24,19 @@ public sealed class PrinterPressureStore(Action changed)
     public (double Kiss, double Perf) CanonicalTarget(string? printerId) =>
         (PressureModel.BaseKissPressure, PressureModel.BasePerfPressure);
 
-    /// <summary>Stores the pressures as the printer's offsets; without a printer there is nowhere to keep them.</summary>
+    /// <summary>
+    /// Stores the pressures as the printer's offsets; without a printer, as the global pressures
+    /// that jobs for no printer (and printers without a profile) resolve from.
+    /// </summary>
     public void SetValues(string? printerId, string? mediaKey, double kissCutPressure, double perfPressure, (double Kiss, double Perf) canonical)
     {
-        if (string.IsNullOrEmpty(printerId)) return;
+        if (string.IsNullOrEmpty(printerId))
+        {
+            AppPreferences.SetDouble(GlobalKissKey, PressureModel.ClampPressure(kissCutPressure));
+            AppPreferences.SetDouble(GlobalPerfKey, PressureModel.ClampPressure(perfPressure));
+            changed();
+            return;
+        }
         var profile = AppPreferences.GetPrinterProfile(printerId);
         profile.KissPressureModifier = PressureModel.ClampPressure(kissCutPressure) - canonical.Kiss;
         profile.PerfPressureModifier = PressureModel.ClampPressure(perfPressure) - canonical.Perf;
@@ -43,10 +55,12 @@ public sealed class PrinterPressureStore(Action changed)
         changed();
     }
 
-    /// <summary>Every printer's pressure offsets are dropped.</summary>
+    /// <summary>Every printer's pressure offsets, and the global pressures, are dropped.</summary>
     public void ResetEverythingToDefaults()
     {
         AppPreferences.ClearPrinterPressureOffsets();
+        AppPreferences.RemoveKey(GlobalKissKey);
+        AppPreferences.RemoveKey(GlobalPerfKey);
         changed();
     }
 }

@@ -8,7 +8,11 @@ namespace BriroLia.Views
         private global::Microsoft.UI.Xaml.Controls.Border SectionDropBar;
         private global::BriroLia.Controls.InspectorContextHeader ContextHeader;
         private global::Microsoft.UI.Xaml.Controls.StackPanel SinglePlacementPanel;
+        private global::BriroLia.Controls.CompactNumericField PositionXField;
+        private global::BriroLia.Controls.CompactNumericField PositionYField;
         private global::BriroLia.Controls.CompactNumericField RotationField;
+        private global::BriroLia.Controls.CompactNumericField ScaleField;
+        private global::Microsoft.UI.Xaml.Controls.NumberBox StrokeWidthBox;
         private global::Microsoft.UI.Xaml.Controls.Primitives.ToggleButton LockAspectToggle;
         private global::Microsoft.UI.Xaml.Controls.Grid SingleOutlineHost;
         private global::Microsoft.UI.Xaml.Controls.StackPanel PeelTabHost;
@@ -824,6 +828,22 @@ namespace BriroLia.Views
                     global::Microsoft.UI.Xaml.Controls.HyperlinkButton element148 = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.HyperlinkButton>(target);
                     element148.Click += this.ClearFinishedJobs_Click;
                 }
+                break;
+            case 149:
+                this.PositionXField = global::WinRT.CastExtensions.As<global::BriroLia.Controls.CompactNumericField>(target);
+                this.PositionXField.ValueCommitted += this.PositionX_ValueCommitted;
+                break;
+            case 150:
+                this.PositionYField = global::WinRT.CastExtensions.As<global::BriroLia.Controls.CompactNumericField>(target);
+                this.PositionYField.ValueCommitted += this.PositionY_ValueCommitted;
+                break;
+            case 151:
+                this.ScaleField = global::WinRT.CastExtensions.As<global::BriroLia.Controls.CompactNumericField>(target);
+                this.ScaleField.ValueCommitted += this.Scale_ValueCommitted;
+                break;
+            case 152:
+                this.StrokeWidthBox = global::WinRT.CastExtensions.As<global::Microsoft.UI.Xaml.Controls.NumberBox>(target);
+                this.StrokeWidthBox.ValueChanged += this.StrokeWidth_ValueChanged;
                 break;
             }
         }

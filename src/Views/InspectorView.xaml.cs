@@ -100,6 +100,22 @@ public sealed partial class InspectorView : UserControl
             PlacementList.SelectedItem = State.SelectedPlacement;
             SheetStickerList.SelectedItem = State.SelectedPlacement;
             if (RotationField.Compact is { } rotation) rotation.Value = State.SelectedRotationDisplay;
+            _syncingFields = true;
+            if (PositionXField.Compact is { } x) x.Value = State.SelectedPositionXInches;
+            if (PositionYField.Compact is { } y) y.Value = State.SelectedPositionYInches;
+            if (ScaleField.Compact is { } scale) scale.Value = State.SelectedScalePercent;
+            _syncingFields = false;
+        }
+        if (Is(nameof(AppState.SelectedStickerBorderPixels), nameof(AppState.SelectedSticker), nameof(AppState.ActiveSticker)))
+        {
+            _syncingFields = true;
+            StrokeWidthBox.Value = State.SelectedStickerBorderPixels;
+            _syncingFields = false;
+        }
+        if (Is(nameof(AppState.LicenseBannerMessage)))
+        {
+            LicenseBanner.Visibility = State.LicenseBannerVisibility;
+            LicenseBannerMessage.Text = State.LicenseBannerMessage;
         }
         if (Is(nameof(AppState.SelectedPlacement), nameof(AppState.ActiveSticker)))
             UnifiedOutlineToggle.IsOn = State.SelectedPlacement?.UnifiedOutline ?? false;
@@ -124,6 +140,9 @@ public sealed partial class InspectorView : UserControl
 
     // Set while the code clears LayerList's selection, so Layer_SelectionChanged ignores it.
     private bool _syncingLayerSelection;
+
+    // Set while the refreshers show the state's values, so the field handlers don't commit them back.
+    private bool _syncingFields;
 
     // The placement row and the inspector section being dragged, between drag start and drop.
     private PlacementItem? _reorderItem;
@@ -202,6 +221,27 @@ public sealed partial class InspectorView : UserControl
         }
 
         State.SelectedRotationDisplay = args.NewValue;
+    }
+
+    // As for rotation, a cleared or unparsable value (NaN) is dropped and the last valid one kept.
+    private void PositionX_ValueCommitted(NumberBox sender, NumberBoxValueChangedEventArgs args)
+    {
+        if (!_syncingFields && double.IsFinite(args.NewValue)) State.SelectedPositionXInches = args.NewValue;
+    }
+
+    private void PositionY_ValueCommitted(NumberBox sender, NumberBoxValueChangedEventArgs args)
+    {
+        if (!_syncingFields && double.IsFinite(args.NewValue)) State.SelectedPositionYInches = args.NewValue;
+    }
+
+    private void Scale_ValueCommitted(NumberBox sender, NumberBoxValueChangedEventArgs args)
+    {
+        if (!_syncingFields && double.IsFinite(args.NewValue)) State.SelectedScalePercent = args.NewValue;
+    }
+
+    private void StrokeWidth_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args)
+    {
+        if (!_syncingFields && double.IsFinite(args.NewValue)) State.SelectedStickerBorderPixels = args.NewValue;
     }
 
     private static PlacementItem? PlacementOf(object sender)

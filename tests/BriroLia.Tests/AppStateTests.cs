@@ -214,6 +214,71 @@ public class AppStateTests
     }
 
     [Fact]
+    public void PerforationAsksTheWindowsKnifePressureWarningWhoseRevertRestoresTheKissCut()
+    {
+        var layer = Layer(perf: false);
+        var state = new AppState { SelectedCutLayer = layer };
+        Action? revert = null;
+        state.ConfirmKnifePressureChange = undo => revert = undo;
+
+        state.SelectedCutLayerPerfCut = true;
+        Assert.True(layer.PerfCut);
+
+        revert!();
+        Assert.False(layer.PerfCut);
+        Assert.False(layer.DieCut);
+        Assert.False(state.SelectedCutLayerPerfCut);
+    }
+
+    [Fact]
+    public void SelectingAnotherPlacementListsItsLayersAndThePerforationSwitchChangesItsLayer()
+    {
+        var state = new AppState();
+        var star = Sticker("star");
+        var moon = Sticker("moon");
+        star.CutLayers.Add(Layer(perf: false));
+        moon.CutLayers.Add(Layer(perf: false));
+        state.AddSticker(star);
+        state.AddSticker(moon);
+        var first = state.AddPlacement(star, 384, 672, 10)!;
+        var second = state.AddPlacement(moon, 384, 672, 10)!;
+        state.SelectPlacement(first);
+        state.SelectedSticker = star; // as a layer command on the first placement leaves it
+
+        state.SelectPlacement(second);
+
+        Assert.Equal(moon.CutLayers, state.SelectedCutLayers);
+        Assert.Same(moon.CutLayers[0], state.SelectedCutLayer);
+        state.SelectedCutLayerPerfCut = true;
+        Assert.True(moon.CutLayers[0].PerfCut);
+        Assert.False(star.CutLayers[0].PerfCut);
+    }
+
+    [Fact]
+    public void TheInspectorsPositionScaleAndStrokeFieldsEditTheSelection()
+    {
+        var state = new AppState();
+        var star = Sticker("star", widthMm: 40, heightMm: 20);
+        state.AddSticker(star);
+        var placement = state.AddPlacement(star, 384, 672, 10)!;
+        var undoSteps = new List<string>();
+        state.StickerBorderEditing += undoSteps.Add;
+
+        state.SelectedPositionXInches = 1.5;
+        state.SelectedPositionYInches = 2;
+        Assert.Equal((144, 192), (placement.X, placement.Y)); // DIP, 96 per inch
+        Assert.Equal(100, state.SelectedScalePercent, 6);
+
+        state.SelectedScalePercent = 50;
+        Assert.Equal((20, 10), (placement.WidthMm, placement.HeightMm));
+
+        state.SelectedStickerBorderPixels = 96; // one inch as drawn
+        Assert.Equal(25.4, star.BorderWidthMm, 6);
+        Assert.Equal([nameof(AppState.SelectedStickerBorderPixels)], undoSteps);
+        Assert.True(state.DocumentDirty);
+    }
+
+    [Fact]
     public void APeelTabSitsOnItsLinkedLayerElseOnTheFirstSingleContourPerforation()
     {
         var kiss = Layer(perf: false);
@@ -269,5 +334,30 @@ public class AppStateLicenceTests
 
         Assert.Equal("trial", state.LicenseStatus);
         Assert.True(state.LicenseAllowsPrinting);
+    }
+
+    [Fact]
+    public void TheLicenceBannerTellsOfTheTrialDaysTheDailyPrintsOrARefusedLicence()
+    {
+        foreach (var key in Enum.GetValues<BriroLia.NativeCore.StoreKey>()) BriroLia.NativeCore.LicenseStore.Delete(key);
+        var state = new AppState();
+
+        state.RefreshLicenseStatus();
+        Assert.Equal(Visibility.Visible, state.LicenseBannerVisibility);
+        Assert.Equal("Trial: 7 days of unlimited printing left", state.LicenseBannerMessage);
+
+        BriroLia.NativeCore.LicenseStore.Write(BriroLia.NativeCore.StoreKey.FirstLaunch,
+            DateTimeOffset.UtcNow.AddDays(-8).ToUnixTimeSeconds().ToString(System.Globalization.CultureInfo.InvariantCulture));
+        state.RefreshLicenseStatus();
+        Assert.Equal("3 of 3 free prints left today", state.LicenseBannerMessage);
+
+        // A stored licence whose token does not verify is refused.
+        BriroLia.NativeCore.LicenseStore.Write(BriroLia.NativeCore.StoreKey.LicenseEmail, "user@example.com");
+        BriroLia.NativeCore.LicenseStore.Write(BriroLia.NativeCore.StoreKey.LicenseToken, "not-a-token");
+        state.RefreshLicenseStatus();
+        Assert.Equal("expired", state.LicenseStatus);
+        Assert.Equal(Visibility.Visible, state.LicenseBannerVisibility);
+        Assert.Equal("Your license is no longer active. Re-enter your key to restore access.", state.LicenseBannerMessage);
+        foreach (var key in Enum.GetValues<BriroLia.NativeCore.StoreKey>()) BriroLia.NativeCore.LicenseStore.Delete(key);
     }
 }

@@ -35,4 +35,28 @@ public class MediaPressureTests
             AppPreferences.RemoveKey("defaultPerfCutPressure");
         }
     }
+
+    [Fact]
+    public void ThePrinterTabsPressureCardWithoutAPrinterSetsWhatJobsResolveUntilReset()
+    {
+        var state = new AppState();
+        var store = state.PrinterPressureStore;
+        string unprofiledPrinter = Guid.NewGuid().ToString();
+        try
+        {
+            store.SetValues(null, "Standard", 45, 57, store.CanonicalTarget(null));
+
+            Assert.Equal((45.0, 57.0), store.GetValues(null, "Standard"));
+            Assert.Equal((45.0, 57.0), state.ResolvedCutPressure);
+            Assert.Equal((45.0, 57.0), AppPreferences.ResolvedPressure(unprofiledPrinter, null));
+
+            store.ResetEverythingToDefaults();
+            Assert.Equal((PressureModel.BaseKissPressure, PressureModel.BasePerfPressure), store.GetValues(null, "Standard"));
+        }
+        finally
+        {
+            AppPreferences.RemoveKey("defaultKissCutPressure");
+            AppPreferences.RemoveKey("defaultPerfCutPressure");
+        }
+    }
 }

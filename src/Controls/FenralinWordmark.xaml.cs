@@ -181,7 +181,7 @@ public sealed partial class FenralinWordmark : UserControl
         Vector2 size)
     {
         StorageFile file = await StorageFile
-            .GetFileFromPathAsync(Path.Combine(AppContext.BaseDirectory, relativeAssetPath));
+            .GetFileFromPathAsync(Path.Combine(AppContext.BaseDirectory, relativeAssetPath.Replace('\\', Path.DirectorySeparatorChar)));
 
         CompositionDrawingSurface surface = graphicsDevice.CreateDrawingSurface(
             new Size(size.X, size.Y),

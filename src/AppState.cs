@@ -445,7 +445,7 @@ public sealed class AppState : INotifyPropertyChanged
     /// <summary>The styled sticker's border width in DIP (as it is drawn), as the inspector's stroke width edits it.</summary>
     public double SelectedStickerBorderPixels
     {
-        get => MmToDip(StyledSticker?.BorderWidthMm ?? 0);
+        get => DisplayMetrics.MmToDip(StyledSticker?.BorderWidthMm ?? 0);
         set
         {
             if (StyledSticker is not { } sticker || sticker.BorderWidthMm == DipToMm(value)) return;
@@ -1305,7 +1305,6 @@ public sealed class AppState : INotifyPropertyChanged
     private const double DipPerInch = 96.0;
 
     private static double DipToMm(double dip) => dip / DipPerInch * MmPerInch;
-    private static double MmToDip(double mm) => mm / MmPerInch * DipPerInch;
 
     private static Microsoft.UI.Xaml.Visibility VisibleIf(bool shown) =>
         shown ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;

@@ -173,7 +173,7 @@ public static class CalibrationSheetLayout
     /// Returns the horizontal gap together with the vertical-to-horizontal gap ratio,
     /// clamped to 1..3 (1 when the horizontal gap is not positive).
     /// </summary>
-    public static (double Ratio, double VerticalGapMm) PerfDashCalibration(double verticalGapMm, double horizontalGapMm)
+    public static (double HorizontalGapMm, double VerticalGapMultiplier) PerfDashCalibration(double verticalGapMm, double horizontalGapMm)
     {
         // A horizontal gap of zero or less gives a ratio of 1 instead of dividing by it.
         double ratio = horizontalGapMm > 0 ? verticalGapMm / horizontalGapMm : 1.0;

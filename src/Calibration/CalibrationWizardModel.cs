@@ -231,10 +231,13 @@ namespace BriroLia.Calibration
             catch (OperationCanceledException)
             {
                 // If the step has already moved on, for example after CancelPrinting set it to
-                // Intro, the late exception is ignored. The restore and step change are not
-                // repeated.
-                if (Step != CalibrationStep.Printing)
+                // Intro, or a newer run has replaced this one, the step change is not repeated.
+                // The restore only runs for the current run, and only if it is still needed.
+                bool isCurrentRun = _printCts is { } currentCts && currentCts.Token == ct;
+                if (Step != CalibrationStep.Printing || !isCurrentRun)
                 {
+                    if (isCurrentRun)
+                        await RestorePreviousCalibrationIfNeededAsync();
                     RaiseChanged();
                     return;
                 }

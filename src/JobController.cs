@@ -396,7 +396,7 @@ internal sealed class JobController
                     new[] { "printer-state", "printer-sub-state", "printer-state-alerts" }, ct);
                 missedPropPolls = 0;
             }
-            catch (Exception ex) when (IsTimeout(ex))
+            catch (Exception ex) when (IsTimeout(ex) && !ct.IsCancellationRequested)
             {
                 // Firmware occasionally stops answering get-prop briefly while
                 // still printing. Treat 1-2 misses as transient and keep polling,
@@ -536,7 +536,7 @@ internal sealed class JobController
                     new Dictionary<string, object> { ["job-id"] = jobId }, ct);
                 missedJobPolls = 0;
             }
-            catch (Exception ex) when (IsTimeout(ex))
+            catch (Exception ex) when (IsTimeout(ex) && !ct.IsCancellationRequested)
             {
                 // A missed get-job-info is forgiven while printer-state says busy. If the printer
                 // sits idle after being busy, the job fails as unconfirmed. Otherwise the third

@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         {
             if (string.IsNullOrWhiteSpace(asset.ImageData))
                 throw new InvalidDataException(L10n.Text("BulkPrint.missingEmbeddedImage", "{file} is missing embedded image data.", ("file", name)));
-            var ext = string.IsNullOrWhiteSpace(asset.ImageFileExtension) ? ".png" : "." + asset.ImageFileExtension.TrimStart('.');
+            var ext = AssetExtension(asset.ImageFileExtension);
             var assetPath = Path.Combine(tempDir, $"{asset.Id:N}{ext}");
             await File.WriteAllBytesAsync(assetPath, Convert.FromBase64String(asset.ImageData));
             assetPaths[asset.Id] = assetPath;
@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         string? embeddedBackground = null;
         if (!string.IsNullOrWhiteSpace(background.ImageData))
         {
-            var ext = string.IsNullOrWhiteSpace(background.ImageFileExtension) ? ".png" : "." + background.ImageFileExtension.TrimStart('.');
+            var ext = AssetExtension(background.ImageFileExtension);
             embeddedBackground = Path.Combine(tempDir, "background" + ext);
             await File.WriteAllBytesAsync(embeddedBackground, Convert.FromBase64String(background.ImageData));
         }

@@ -275,6 +275,7 @@ public sealed partial class MainWindow : Window
             double cx = 0, cy = 0, sx = 0, sy = 0;
             // 曲线镜像用的前一个三次锚控制点（S 命令）
             double ppx = 0, ppy = 0;
+            char prevC = ' ';
             string cmd = "";
             int i = 0;
 
@@ -345,9 +346,11 @@ public sealed partial class MainWindow : Window
                         // 第一控制点 = 当前点关于上一个三次控制点的镜像
                         double x2 = Num(), y2 = Num(), x = Num(), y = Num();
                         if (rel) { x2 += cx; y2 += cy; x += cx; y += cy; }
-                        // The first control point mirrors the previous cubic's second control
-                        // point about the current point. With cx=10 and ppx=6, x1=14.
-                        double x1 = 2 * cx - ppx, y1 = 2 * cy - ppy;
+                        // After a cubic, the first control point mirrors the previous cubic's
+                        // second control point about the current point (with cx=10 and ppx=6,
+                        // x1=14); after any other command it is the current point.
+                        bool afterCubic = prevC is 'C' or 'S';
+                        double x1 = afterCubic ? 2 * cx - ppx : cx, y1 = afterCubic ? 2 * cy - ppy : cy;
                         figure?.Segments.Add(new Microsoft.UI.Xaml.Media.BezierSegment
                         {
                             Point1 = new Windows.Foundation.Point(x1, y1),
@@ -363,10 +366,14 @@ public sealed partial class MainWindow : Window
                         // After a close, the current point returns to the subpath start, so a
                         // following relative command is measured from there.
                         cx = sx; cy = sy;
+                        // Numbers after Z need a new command letter; without one the path is
+                        // invalid.
+                        cmd = "";
                         break;
                     default:
                         return null; // Unsupported command
                 }
+                prevC = c;
             }
             if (figure != null) group.Figures.Add(figure);
             return group.Figures.Count > 0 ? group : null;

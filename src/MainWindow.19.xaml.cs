@@ -365,6 +365,9 @@ public sealed partial class MainWindow : Window
                         // is measured from there.
                         cx = sx; cy = sy;
                         lastWasCurve = lastWasQuadratic = false;
+                        // Numbers after Z need a new command letter; without one the path is
+                        // invalid.
+                        command = "";
                         break;
                     default:
                         return null;

@@ -70,6 +70,7 @@ public sealed partial class MainWindow : Window
     {
         var device = CanvasDevice.GetSharedDevice();
         if (await LoadSourceImageAsync(device, sourcePath) is not (var image, var width, var height)) return false;
+        using var sourceImage = image;
 
         // An empty result leaves content as the plain image, so the PNG is written uncropped
         // rather than fully transparent.
@@ -105,7 +106,7 @@ public sealed partial class MainWindow : Window
         }
         finally
         {
-            // Only the effect created here is disposed; the source image is left alone.
+            // Only the effect created here is disposed here; the source image is released when the method ends.
             if (!ReferenceEquals(content, image)) (content as IDisposable)?.Dispose();
             mask?.Dispose();
         }

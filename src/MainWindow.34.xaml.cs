@@ -99,6 +99,8 @@ var val = await picker.PickSingleFileAsync();
 if (val != null)
 {
 await LoadLibraryPackageAsync(val, replace: true);
+if (libraryLoadFailed)
+return;
 // The user's chosen library becomes the one that gets saved from now on.
 activeLibraryPath = val.Path;
 SaveActiveLibraryPath();

@@ -110,7 +110,15 @@ namespace BriroLia
         private async Task OpenSessionFileAsync(StorageFile file)
         {
             string json = await FileIO.ReadTextAsync(file);
-            SessionDto? session = JsonSerializer.Deserialize<SessionDto>(json, JsonOptions());
+            SessionDto? session;
+            try
+            {
+                session = JsonSerializer.Deserialize<SessionDto>(json, JsonOptions());
+            }
+            catch (JsonException)
+            {
+                return;
+            }
             if (session is null)
             {
                 return;

@@ -211,11 +211,13 @@ public sealed partial class MainWindow : Window
         Windows.Storage.StorageFile tempFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(path);
         using Windows.Storage.Streams.IRandomAccessStream output = await tempFile.OpenAsync(Windows.Storage.FileAccessMode.ReadWrite);
         Windows.Graphics.Imaging.BitmapEncoder encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, output);
+        // A 90 or 270 degree EXIF orientation swaps the sides of the decoded pixel buffer.
+        bool orientationSwapsSides = decoder.OrientedPixelWidth != decoder.PixelWidth;
         encoder.SetPixelData(
             Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
             Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied,
-            width,
-            height,
+            orientationSwapsSides ? height : width,
+            orientationSwapsSides ? width : height,
             300,
             300,
             pixels.DetachPixelData());

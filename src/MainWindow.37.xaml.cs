@@ -284,8 +284,8 @@ public sealed partial class MainWindow : Window
         // The entered size is converted back to a fraction of the sticker. For example, 20 mm on a
         // 40 mm sticker gives 0.5. It is floored again in case the box holds a value below the
         // minimum.
-        double newWidth = Math.Max(0.05, width.Value) * unitMmFactor / stickerWidthMm;
-        double newHeight = Math.Max(0.05, height.Value) * unitMmFactor / stickerHeightMm;
+        double newWidth = double.IsNaN(width.Value) ? oldBounds.Width : Math.Max(0.05, width.Value) * unitMmFactor / stickerWidthMm;
+        double newHeight = double.IsNaN(height.Value) ? oldBounds.Height : Math.Max(0.05, height.Value) * unitMmFactor / stickerHeightMm;
         // The new bounds keep the old centre, so resizing grows or shrinks the path around its
         // midpoint.
         var target = new NormalizedBounds(

@@ -358,10 +358,10 @@ public sealed partial class MainWindow : Window
             // The drag state is cleared before placing, so a later external file drop is not
             // mistaken for a library drag.
             draggedLibrarySticker = null;
-            Point dropXaml = e.GetPosition(SheetView);
-            // The pointer position is shifted by the pan offset so that it is relative to the
-            // sheet origin.
-            Point sheetDip = new(dropXaml.X - panX, dropXaml.Y - panY);
+            // SheetView is never moved or scaled; pan and zoom are applied when the canvas is drawn.
+            // The pointer in CanvasHost is therefore mapped back to the sheet (pan, zoom and the
+            // landscape mapping removed).
+            Point sheetDip = ScreenToWorld(e.GetPosition(CanvasHost));
             PlaceStickerOnSheet(sticker, sheetDip);
             return;
         }

@@ -256,8 +256,9 @@ public sealed partial class MainWindow : Window
         if (selected is null || path is null || selected.SubpathIndex >= path.Subpaths.Count) return;
         List<EditableCutNode> nodes = path.Subpaths[selected.SubpathIndex].Nodes;
         if (nodes.Count < 2 || selected.NodeIndex >= nodes.Count) return;
-        // nextIndex wraps to 0 for the last node, so the segment back to the first node can also
-        // be split.
+        if (!path.Subpaths[selected.SubpathIndex].Closed && selected.NodeIndex == nodes.Count - 1) return;
+        // nextIndex wraps to 0 for the last node, so on a closed subpath the segment back to the
+        // first node can also be split.
         int nextIndex = (selected.NodeIndex + 1) % nodes.Count;
         EditableCutNode start = nodes[selected.NodeIndex];
         EditableCutNode end = nodes[nextIndex];

@@ -251,7 +251,11 @@ public sealed partial class MainWindow
             colorRow.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = T("Settings.customMediaColor", "Color"), FontFamily = BodyFont(), FontSize = 11, Foreground = Res("AhInkMuteBrush"), VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center, Width = 60 });
             var swatchPanel = new Microsoft.UI.Xaml.Controls.StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 6 };
             foreach (var hex in new[] { "#FF6F00", "#2B6E9F", "#2E8B72", "#B85A8A", "#A8651E", "#7A4BA0", "#5C5A66", "#C0392B" })
-                swatchPanel.Children.Add(ColorSwatch(hex, color));
+            {
+                var swatch = ColorSwatch(hex, color);
+                swatch.Tapped += (_, _) => color = hex;
+                swatchPanel.Children.Add(swatch);
+            }
             colorRow.Children.Add(swatchPanel);
             card.Children.Add(colorRow);
 

@@ -553,8 +553,16 @@ namespace BriroLia
                 return;
             // The SVG is normalized against the sticker's aspect ratio. An SVG that yields no path
             // data is ignored without any message.
-            var d = BriroLia.NativeCore.SvgPathParser.ParseToNormalizedPathData(
-                await Windows.Storage.FileIO.ReadTextAsync(f), StickerAspect(sticker));
+            string d;
+            try
+            {
+                d = BriroLia.NativeCore.SvgPathParser.ParseToNormalizedPathData(
+                    await Windows.Storage.FileIO.ReadTextAsync(f), StickerAspect(sticker));
+            }
+            catch (Exception)
+            {
+                return;
+            }
             if (string.IsNullOrWhiteSpace(d))
                 return;
             CutLayerDto layer = RuntimeCutLayer(NextCutLayerName(sticker), "svg", d, 0d, true, false, null);

@@ -234,7 +234,8 @@ public sealed partial class MainWindow
             }
             // 與 svg 寫入同一 tick 移除 loading 標記，避免標記殘留後不再重新載入。
             _canvasBitmapsLoading.Remove(path);
-            SheetCanvasControl?.Invalidate();
+            if (svg != null)
+                SheetCanvasControl?.Invalidate();
         });
     }
 

@@ -85,6 +85,8 @@ public sealed partial class MainWindow
             parts.Add("M " + Fmt(subpath.Nodes[0].P.X) + " " + Fmt(subpath.Nodes[0].P.Y));
             for (var i = 1; i < subpath.Nodes.Count; i++)
             { var a = subpath.Nodes[i - 1]; var b = subpath.Nodes[i]; var c1 = a.O ?? a.P; var c2 = b.I ?? b.P; parts.Add($"C {Fmt(c1.X)} {Fmt(c1.Y)} {Fmt(c2.X)} {Fmt(c2.Y)} {Fmt(b.P.X)} {Fmt(b.P.Y)}"); }
+            if (subpath.Closed && (subpath.Nodes[subpath.Nodes.Count - 1].O != null || subpath.Nodes[0].I != null))
+            { var a = subpath.Nodes[subpath.Nodes.Count - 1]; var b = subpath.Nodes[0]; var c1 = a.O ?? a.P; var c2 = b.I ?? b.P; parts.Add($"C {Fmt(c1.X)} {Fmt(c1.Y)} {Fmt(c2.X)} {Fmt(c2.Y)} {Fmt(b.P.X)} {Fmt(b.P.Y)}"); }
             if (subpath.Closed) parts.Add("Z");
         }
         return string.Join(" ", parts);
@@ -99,6 +101,7 @@ public sealed partial class MainWindow
             var start = i;
             if (data[i] is '-' or '+') i++;
             while (i < data.Length && (char.IsDigit(data[i]) || data[i] == '.' || data[i] is 'e' or 'E' || ((data[i] is '-' or '+') && i > start && data[i - 1] is 'e' or 'E'))) i++;
+            if (i == start) i++;
             yield return data[start..i];
         }
     }

@@ -380,8 +380,8 @@ namespace BriroLia
                 var mediaKey = (string?)mediaCombo.SelectedItem ?? PressurePresetCatalog.CanonicalPrefix;
                 var prefix = PressurePresetCatalog.PressurePrefix(showsPrinterPicker ? printerId : null, mediaKey);
                 // Values are captured once per rebuild. Each slider writes both pressures and
-                // takes the other one from this capture, so the rows are rebuilt whenever the
-                // selection changes.
+                // reads the other one from the store at write time; the rows are rebuilt whenever
+                // the selection changes.
                 var values = State.PrinterPressureStore.GetValues(printerId, mediaKey);
                 var canonical = State.PrinterPressureStore.CanonicalTarget(printerId);
 
@@ -389,14 +389,14 @@ namespace BriroLia
                 rowsHost.Children.Add(PressureRow(
                     T("Settings.kissCut", "Kiss cut"),
                     () => values.kissCutPressure,
-                    v => State.PrinterPressureStore.SetValues(printerId, mediaKey, v, values.perfPressure, canonical),
+                    v => State.PrinterPressureStore.SetValues(printerId, mediaKey, v, State.PrinterPressureStore.GetValues(printerId, mediaKey).perfPressure, canonical),
                     Res("AhHighlightBrush"),
                     prefix,
                     warnOnChange: false));
                 rowsHost.Children.Add(PressureRow(
                     T("Settings.perfCut", "Perforation"),
                     () => values.perfPressure,
-                    v => State.PrinterPressureStore.SetValues(printerId, mediaKey, values.kissCutPressure, v, canonical),
+                    v => State.PrinterPressureStore.SetValues(printerId, mediaKey, State.PrinterPressureStore.GetValues(printerId, mediaKey).kissCutPressure, v, canonical),
                     Res("AhTangerineBrush"),
                     prefix,
                     warnOnChange: false));

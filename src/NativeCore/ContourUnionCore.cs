@@ -164,8 +164,21 @@ internal static class ContourUnionCore
         if (a.Degree == 1 && b.Degree == 1) LineLine(a, b, hits);
         else if (a.Degree == 1)             LineCurve(a, b, hits, swap: false);
         else if (b.Degree == 1)             LineCurve(b, a, hits, swap: true);
-        else CurveCurve(a, b, a, 0, 1, b, 0, 1, hits, 0);
+        else if (!SameCurve(a, b)) CurveCurve(a, b, a, 0, 1, b, 0, 1, hits, 0);
         return hits;
+    }
+
+    /// <summary>同じ次数で制御点が（順向きか逆向きに）一致する曲線か。</summary>
+    private static bool SameCurve(Seg a, Seg b)
+    {
+        if (a.Degree != b.Degree) return false;
+        bool fwd = true, rev = true;
+        for (int i = 0; i < a.P.Length; i++)
+        {
+            fwd &= Pt.Distance(a.P[i], b.P[i]) <= PointEps;
+            rev &= Pt.Distance(a.P[i], b.P[^(i + 1)]) <= PointEps;
+        }
+        return fwd || rev;
     }
     private static double Snap(double t) => t < ParamEps ? 0 : t > 1 - ParamEps ? 1 : t;   // 0,1 に吸う
     private static bool InRange(double t) => t >= -1e-9 && t <= 1 + 1e-9;

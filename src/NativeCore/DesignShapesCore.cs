@@ -53,6 +53,9 @@ internal static class DesignShapesCore
         var pxH = Math.Max(2, pixelSize / maxAspect);
         // Padding grows with stroke width so a thick stroke is not clipped by the SVG edge.
         var pad = Math.Max(36, config.StrokeWidthPx + 24);
+        // A short side under twice the padding would leave a negative inner area; the padding
+        // then shrinks to a quarter of that side.
+        if (pad * 2 >= Math.Min(pxW, pxH)) pad = Math.Min(pxW, pxH) / 4;
         var insetN = pad / pxW;
         // Fits the unit-space outline inside the padded area but keeps normalized coordinates in
         // 0..1 of the pixel frame.
@@ -138,7 +141,7 @@ internal static class DesignShapesCore
         var sb = new System.Text.StringBuilder();
         sb.Append($"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{N(pxW)}\" height=\"{N(pxH)}\" viewBox=\"0 0 {N(pxW)} {N(pxH)}\">");
         sb.Append(defs);
-        sb.Append($"<path d=\"{SvgPathData(path, pxW, pxH)}\" fill=\"{fill}\" fill-opacity=\"{N(config.FillOpacity)}\" fill-rule=\"{rule}\" stroke=\"{stroke}\" stroke-opacity=\"{N(config.StrokeOpacity)}\" stroke-width=\"{N(config.StrokeWidthPx)}\" stroke-linejoin=\"round\"/>");
+        sb.Append($"<path d=\"{SvgPathData(path, pxW, pxH)}\" fill=\"{fill}\" fill-opacity=\"{N(config.UsesGradientFill ? 1 : config.FillOpacity)}\" fill-rule=\"{rule}\" stroke=\"{stroke}\" stroke-opacity=\"{N(config.StrokeOpacity)}\" stroke-width=\"{N(config.StrokeWidthPx)}\" stroke-linejoin=\"round\"/>");
         sb.Append("</svg>");
         return sb.ToString();
     }

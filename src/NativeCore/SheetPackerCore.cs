@@ -310,8 +310,8 @@ internal static class SheetPackerCore
                     var center = originWorld - footprint.Mask.LocalOrigin; // translation only — no re-rasterization
                     // Clamp the placement so it stays inside the safe inner area.
                     center = new Pt(
-                        Math.Clamp(center.X, inner.MinX - footprint.Bounds.MinX, inner.MaxX - footprint.Bounds.MaxX),
-                        Math.Clamp(center.Y, inner.MinY - footprint.Bounds.MinY, inner.MaxY - footprint.Bounds.MaxY));
+                        Math.Max(inner.MinX - footprint.Bounds.MinX, Math.Min(center.X, inner.MaxX - footprint.Bounds.MaxX)),
+                        Math.Max(inner.MinY - footprint.Bounds.MinY, Math.Min(center.Y, inner.MaxY - footprint.Bounds.MaxY)));
                     var pixelOrigin = center + footprint.Mask.LocalOrigin;
                     var adjustedTopLeft = new GridPoint(
                         (int)Math.Round((pixelOrigin.X - grid.WorldOrigin.X) / cellSize),

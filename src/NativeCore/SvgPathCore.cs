@@ -448,8 +448,9 @@ internal static class SvgPathCore {
         }
 
         public List<CutNodeCore> Finish() {
-            // A closed path may end exactly on its start point; merge them.
-            if (Closed && Nodes.Count >= 2 && Pt.Distance(Nodes[^1].Point, Nodes[0].Point) < 1e-12) {
+            // A closed path may end exactly on its start point; merge them. A loop of one curve
+            // keeps both of its nodes, as one node alone is no subpath.
+            if (Closed && Nodes.Count > 2 && Pt.Distance(Nodes[^1].Point, Nodes[0].Point) < 1e-12) {
                 // The merged start node keeps its own in-handle if it has one. Otherwise it takes
                 // the handle of the duplicate it replaces, so a closing curve keeps its shape.
                 if (Nodes[0].InHandle == null) Nodes[0].InHandle = Nodes[^1].InHandle;
@@ -459,9 +460,9 @@ internal static class SvgPathCore {
         }
 
         private void AppendNode(Pt point, Pt? inHandle) {
-            // A point that repeats the last anchor is merged into it rather than added. Its
-            // in-handle is filled only when the anchor has none.
-            if (Nodes.Count > 0 && Pt.Distance(Nodes[^1].Point, point) < 1e-12 && Nodes[^1].InHandle == null) {
+            // A straight segment to a point that repeats the last anchor is merged into it rather
+            // than added. A curve always adds its own node, so a loop keeps its shape.
+            if (inHandle == null && Nodes.Count > 0 && Pt.Distance(Nodes[^1].Point, point) < 1e-12 && Nodes[^1].InHandle == null) {
                 Nodes[^1].InHandle = inHandle;
                 return;
             }

@@ -840,6 +840,15 @@ public static class SvgPathParser
                 char cmd = first;
                 i++;
 
+                // Drawing after a closepath without a moveto starts a new subpath at the closed
+                // subpath's start point.
+                if (state.IsClosed && cmd is not ('M' or 'm' or 'Z' or 'z'))
+                {
+                    var start = state.Cur;
+                    FlushCurrent();
+                    state.MoveTo(start);
+                }
+
                 switch (cmd)
                 {
                     case 'M' or 'm':

@@ -231,11 +231,16 @@ internal sealed class CalibrationWizardDialog : ContentDialog
         });
         var combo = new ComboBox { Width = 280 };
         combo.Items.Add(T("Calibration.mediaSelectNoneOption", "Default Sticker Media"));
+        var selectedIndex = 0;
         foreach (var m in _model.AvailableMediaTypes)
+        {
             combo.Items.Add(m.Name);
-        // Always opens on the default entry. The combo is not initialised from SelectedMediaId,
-        // and SelectionChanged writes the model on every change after this.
-        combo.SelectedIndex = 0;
+            if (m.Id == _model.SelectedMediaId)
+                selectedIndex = combo.Items.Count - 1;
+        }
+        // Opens on the entry matching SelectedMediaId, or the default entry when none is set.
+        // SelectionChanged writes the model on every change after this.
+        combo.SelectedIndex = selectedIndex;
         // Index 0 is the "Default Sticker Media" entry, which maps to a null media id. Every other
         // index is offset by one into AvailableMediaTypes, so item 3 maps to
         // AvailableMediaTypes[2].

@@ -133,6 +133,14 @@ internal static class SvgPathCore {
             char cmd = t[0];
             i++;
 
+            // Drawing after a closepath without a moveto starts a new subpath at the closed
+            // subpath's start point.
+            if (state.Closed && cmd is not ('M' or 'm' or 'Z' or 'z')) {
+                var start = state.Current;
+                FlushCurrent();
+                state.MoveTo(start);
+            }
+
             switch (cmd) {
                 case 'M':
                 case 'm': {

@@ -773,8 +773,9 @@ public static class SvgPathParser
             {
                 // A closed subpath whose last node repeats the first is trimmed so the closing
                 // segment is not doubled; the removed node's in-handle moves to the first node,
-                // keeping the curve that led back to the start.
-                if (IsClosed && Nodes.Count >= 2)
+                // keeping the curve that led back to the start. A loop of one curve keeps both of
+                // its nodes, as one node alone is no subpath.
+                if (IsClosed && Nodes.Count > 2)
                 {
                     var last = Nodes[^1];
                     if (last.Point.Equals(Nodes[0].Point))
@@ -793,10 +794,11 @@ public static class SvgPathParser
                 if (Nodes.Count > 0)
                 {
                     var last = Nodes[^1];
-                    // A node landing exactly on the previous point is merged into it rather than
-                    // added, but only when that node has no in-handle yet, so an incoming curve
-                    // handle is never overwritten.
-                    if (last.Point.Equals(point) && last.InHandle == null)
+                    // A straight segment landing exactly on the previous point is merged into it
+                    // rather than added, but only when that node has no in-handle yet, so an
+                    // incoming curve handle is never overwritten. A curve always adds its own
+                    // node, so a loop keeps its shape.
+                    if (inHandle == null && last.Point.Equals(point) && last.InHandle == null)
                     {
                         Nodes[^1] = last with { InHandle = inHandle };
                         return;

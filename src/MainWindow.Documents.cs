@@ -593,7 +593,18 @@ public sealed partial class MainWindow
             }
             // A subpath with no "c" property is treated as closed; only an explicit false leaves
             // it open. A non-boolean "c" makes GetBoolean throw.
-            if (!subpath.TryGetProperty("c", out var closed) || closed.GetBoolean()) commands.Add("Z");
+            if (!subpath.TryGetProperty("c", out var closed) || closed.GetBoolean())
+            {
+                // The closing segment is a curve when the last node's out-handle or the first
+                // node's in-handle is set, as EditableCutPathToSvg writes it; otherwise Z draws it
+                // straight.
+                var last = PointElement(list[^1], "p");
+                var c1 = PointElement(list[^1], "o");
+                var c2 = PointElement(list[0], "i");
+                if (list.Count > 1 && last != null && (c1 != null || c2 != null))
+                    commands.Add($"C {Fmt((c1 ?? last.Value).X)} {Fmt((c1 ?? last.Value).Y)} {Fmt((c2 ?? start.Value).X)} {Fmt((c2 ?? start.Value).Y)} {Fmt(start.Value.X)} {Fmt(start.Value.Y)}");
+                commands.Add("Z");
+            }
         }
         // Returns null rather than an empty string when no subpath yielded a start point, so
         // callers can treat "no usable path" with a single IsNullOrWhiteSpace check.

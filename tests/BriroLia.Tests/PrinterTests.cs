@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using BriroLia.Device;
 using BriroLia.Stubs.Printer;
 
 namespace BriroLia.Tests;
@@ -125,6 +126,47 @@ public class PrintJobEndingTests
         Assert.Equal("p.jpg", (string)PrintRun.Request(printer, "print_job")["params"]!["file_name"]!);
         Assert.Equal("cancel-job", printer.Methods.Last());
         Assert.Equal(101, (int)printer.Requests[^1]["params"]![0]!);
+    }
+
+    /// <summary>Forwards to the stand-in; once armed, the next request for the method is cut off
+    /// by the user's cancel, as a transport's request is when its token fires mid-flight.</summary>
+    private sealed class CancelledMidRequest(PrinterStandIn printer, string method, Action cancel) : IDevice
+    {
+        public bool Armed;
+        public string DisplayName => printer.DisplayName;
+        public string TransportType => printer.TransportType;
+        public string? Serial => printer.Serial;
+        public bool UsesCompactBluetoothJobs => printer.UsesCompactBluetoothJobs;
+
+        public Task<string> SendCommandAsync(string name, object? parameters, CancellationToken ct = default,
+            IReadOnlyDictionary<string, object>? extra = null)
+        {
+            if (!Armed || name != method) return printer.SendCommandAsync(name, parameters, ct, extra);
+            Armed = false;
+            cancel();
+            return Task.FromException<string>(new TaskCanceledException());
+        }
+
+        public Task UploadDataAsync(byte[] data, uint jobId, Action<double>? progress = null, CancellationToken ct = default) =>
+            printer.UploadDataAsync(data, jobId, progress, ct);
+
+        public ValueTask DisposeAsync() => printer.DisposeAsync();
+    }
+
+    [Theory]
+    [InlineData("get-prop")]
+    [InlineData("get-job-info")]
+    public async Task CancellingDuringAStatusRequestStillCancelsThePrinterJob(string method)
+    {
+        var printer = new PrinterStandIn("usb");
+        var run = new PrintRun();
+        var device = new CancelledMidRequest(printer, method, run.Controller.Cancel);
+        printer.JobReceived += _ => device.Armed = true;
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => run.Controller.PrintAsync(device, PrintRun.Bytes(10_000, 1), null!, 6.0));
+
+        Assert.Equal("cancel-job", printer.Methods.Last());
     }
 
     [Theory]

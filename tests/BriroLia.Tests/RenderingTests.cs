@@ -201,6 +201,16 @@ public class RenderingTests
     }
 
     [Fact]
+    public void AFrameThinnerThanTwiceThePaddingKeepsItsOutlineInside()
+    {
+        var asset = DesignShapesCore.MakeAsset(new DesignShapeConfig { Kind = DesignShapeKind.Rectangle, WidthMm = 100, HeightMm = 4 });
+
+        var ys = asset!.Value.Normalized.AllNodes.Select(n => n.Point.Y).ToList();
+        Assert.All(ys, y => Assert.InRange(y, 0, 1));
+        Assert.True(ys.Max() - ys.Min() > 0.25);
+    }
+
+    [Fact]
     public void DesignShapeSvgPathDrawsLinesCurvesAndClosesFigures()
     {
         var square = CutPathCore.BoundingBox();
@@ -221,5 +231,21 @@ public class RenderingTests
             fitted.AllNodes.Select(n => new Pt(Math.Round(n.Point.X, 9), Math.Round(n.Point.Y, 9))));
         var flat = CutPathCore.FromPoints(new List<Pt> { new(0.2, 0.1), new(0.6, 0.1) }, closed: false);
         Assert.Same(flat, DesignShapesCore.FitToRect(flat, 0, 0, 1, 1));
+    }
+
+    [Fact]
+    public void OutlinesSharingACurvedEdgeJoinIntoOne()
+    {
+        // Two glyph contours meeting along the same curve, the second running it backwards.
+        ContourUnionCore.Seg Line(double x0, double y0, double x1, double y1) => new(new Pt[] { new(x0, y0), new(x1, y1) });
+        var edge = new Pt[] { new(1, 0), new(1.5, 0.3), new(1.5, 0.7), new(1, 1) };
+        var left = new List<ContourUnionCore.Seg> { Line(0, 0, 1, 0), new(edge), Line(1, 1, 0, 1), Line(0, 1, 0, 0) };
+        var right = new List<ContourUnionCore.Seg> { Line(1, 0, 2, 0), Line(2, 0, 2, 1), Line(2, 1, 1, 1), new(edge.Reverse().ToArray()) };
+
+        var union = Task.Run(() => ContourUnionCore.Union(new() { left, right }));
+
+        Assert.True(union.Wait(TimeSpan.FromSeconds(20)), "the union did not finish");
+        var outline = Assert.Single(union.Result).SelectMany(seg => seg.P).ToList();
+        Assert.Equal((0, 2, 0, 1), (outline.Min(p => p.X), outline.Max(p => p.X), outline.Min(p => p.Y), outline.Max(p => p.Y)));
     }
 }

@@ -22,6 +22,12 @@ public class SvgPathParserTests
     [InlineData($"""<svg {Ns} viewBox="0 0 200 100"><path d="M0 0 H200 V100 H0 Z"/></svg>""", 1.0,
         "M 0 0.25 L 1 0.25 L 1 0.75 L 0 0.75 Z")]
     [InlineData($"""<svg {Ns}><text>no shape</text></svg>""", null, null)]
+    // Drawing on after Z without a moveto starts a second shape at the first one's start.
+    [InlineData($"""<svg {Ns} viewBox="-10 -10 20 20"><path d="M0 0 H10 V10 Z H-10 V-10 Z"/></svg>""", null,
+        "M 0.5 0.5 L 1 0.5 L 1 1 Z M 0.5 0.5 L 0 0.5 L 0 0 Z")]
+    // A teardrop drawn by one curve back to its start keeps its shape.
+    [InlineData($"""<svg {Ns} viewBox="0 0 10 10"><path d="M0 5 C10 0 10 10 0 5 Z"/></svg>""", null,
+        "M 0 0.5 C 1 0 1 1 0 0.5 Z")]
     public void ShapesAreTransformedAndNormalizedToTheBox(string svg, double? aspect, string? expected)
     {
         Assert.Equal(expected, SvgPathParser.ParseToNormalizedPathData(svg, aspect));
@@ -36,5 +42,17 @@ public class SvgPathParserTests
         Assert.StartsWith("M 0.5 0 C 0.776142 0 1 0.223858 1 0.5 C", d);
         Assert.Equal(4, d!.Count(c => c == 'C'));
         Assert.EndsWith("0.5 0 Z", d);
+    }
+
+    [Fact]
+    public void TheCutterReadsAShapeAfterZAndAOneCurveLoopAsTheImportDoes()
+    {
+        var shapes = SvgPathCore.FlattenPathData("M0 0 H10 V10 Z H-10 V-10 Z");
+        Assert.Equal(2, shapes.Count);
+        Assert.All(shapes, s => Assert.Equal(new Pt(0, 0), s.Points[0]));
+        Assert.Equal(new Pt(-10, -10), shapes[1].Points[2]);
+
+        var loop = Assert.Single(SvgPathCore.FlattenPathData("M0 5 C10 0 10 10 0 5 Z"));
+        Assert.Contains(loop.Points, p => p.X > 7);
     }
 }

@@ -95,14 +95,14 @@ async void ImportLibrary_Click(object sender, RoutedEventArgs e)
 var picker = new FileOpenPicker();
 InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(this));
 picker.FileTypeFilter.Add(".stixlib");
-var val = await picker.PickSingleFileAsync();
-if (val != null)
+var file = await picker.PickSingleFileAsync();
+if (file != null)
 {
-await LoadLibraryPackageAsync(val, replace: true);
+await LoadLibraryPackageAsync(file, replace: true);
 if (libraryLoadFailed)
 return;
 // The user's chosen library becomes the one that gets saved from now on.
-activeLibraryPath = val.Path;
+activeLibraryPath = file.Path;
 SaveActiveLibraryPath();
 // Drop the auto library only after the new one is loaded, so a failed
 // load never destroys the existing stickers.

@@ -209,9 +209,9 @@ internal static class PrintQueueStore
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string text = path + ".tmp";
-            File.WriteAllBytes(text, data);
-            File.Move(text, path, overwrite: true);
+            string tempPath = path + ".tmp";
+            File.WriteAllBytes(tempPath, data);
+            File.Move(tempPath, path, overwrite: true);
         }
         catch
         {

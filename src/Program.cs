@@ -62,15 +62,15 @@ public static class Program
         // The file or license URL is stashed before redirecting so the primary instance can pick
         // it up.
         string[] commandLineArgs = Environment.GetCommandLineArgs();
-        string text = App.FindOpenableFile(commandLineArgs);
-        if (text != null)
+        string openableFile = App.FindOpenableFile(commandLineArgs);
+        if (openableFile != null)
         {
-            App.StashPendingOpen(text);
+            App.StashPendingOpen(openableFile);
         }
-        string text2 = App.FindLicenseActivationUrl(commandLineArgs);
-        if (text2 != null)
+        string activationUrl = App.FindLicenseActivationUrl(commandLineArgs);
+        if (activationUrl != null)
         {
-            App.StashPendingLicenseActivation(text2);
+            App.StashPendingLicenseActivation(activationUrl);
         }
 
         // Blocks this STA thread until the redirect finishes. The async call runs on a pool thread

@@ -65,11 +65,11 @@ internal static class SheetRenderer
         }
         for (int row = 0; row < sourceH; row++)
         {
-            int num = row * sourceW * 4;
+            int sourceOffset = row * sourceW * 4;
             // Each source row lands 14 rows down and 8 pixels in from the left of the padded
             // image.
-            int num2 = ((row + 14) * paddedW + 8) * 4;
-            Buffer.BlockCopy(sourcePixels, num, pixels, num2, sourceW * 4);
+            int paddedOffset = ((row + 14) * paddedW + 8) * 4;
+            Buffer.BlockCopy(sourcePixels, sourceOffset, pixels, paddedOffset, sourceW * 4);
         }
         byte[] bytes = null;
         // Steps quality down from 0.92 by 0.05 until the JPEG fits in 1 MiB. Float accumulation

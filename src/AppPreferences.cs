@@ -409,8 +409,8 @@ namespace BriroLia
 
             // Legacy absolute pressures become offsets from fixed bases of 42 and 53. Worked
             // example: a stored kiss pressure of 45 gives a kiss offset of +3.
-            return (kiss.Value - 42.0,
-                perf.Value - 53.0);
+            return (kiss.Value - PressureModel.BaseKissPressure,
+                perf.Value - PressureModel.BasePerfPressure);
         }
 
         private static PrinterProfile LegacyFallbackProfile()

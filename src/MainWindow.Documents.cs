@@ -225,11 +225,11 @@ public sealed partial class MainWindow
         // already-migrated profile changes nothing.
         if (item.KissPressureModifierRaw is null && item.LegacyDefaultKissPressure is double rawKiss)
         {
-            item.KissPressureModifierRaw = rawKiss - 42.0 - legacyOffset.KissOffset;
+            item.KissPressureModifierRaw = rawKiss - PressureModel.BaseKissPressure - legacyOffset.KissOffset;
         }
         if (item.PerfPressureModifierRaw is null && item.LegacyDefaultPerfPressure is double rawPerf)
         {
-            item.PerfPressureModifierRaw = rawPerf - 53.0 - legacyOffset.PerfOffset;
+            item.PerfPressureModifierRaw = rawPerf - PressureModel.BasePerfPressure - legacyOffset.PerfOffset;
         }
     }
 

@@ -73,8 +73,8 @@ namespace BriroLia
             // The sliders show absolute pressure while the item stores an offset from the 42/53
             // baselines. A stored kiss modifier of -2 shows 40, and saving a kiss value of 47
             // stores +5.
-            double kiss = 42 + (existing?.KissPressureModifier ?? 0);
-            double perf = 53 + (existing?.PerfPressureModifier ?? 0);
+            double kiss = PressureModel.BaseKissPressure + (existing?.KissPressureModifier ?? 0);
+            double perf = PressureModel.BasePerfPressure + (existing?.PerfPressureModifier ?? 0);
 
             var pressureHost = new StackPanel { Spacing = 8 };
             // 6×4 counts as the same small size as 4×6, so rotated media gets the same caption.
@@ -103,7 +103,7 @@ namespace BriroLia
 
             // Restores the baselines, which saves as zero modifiers, then rebuilds so the sliders
             // show them.
-            var resetBtn = FenralinBtn(T("Common.resetToDefaults", "Reset to defaults"), (_, _) => { kiss = 42; perf = 53; RebuildPressure(); }, style: "FenralinButton", icon: "\uE0C5");
+            var resetBtn = FenralinBtn(T("Common.resetToDefaults", "Reset to defaults"), (_, _) => { kiss = PressureModel.BaseKissPressure; perf = PressureModel.BasePerfPressure; RebuildPressure(); }, style: "FenralinButton", icon: "\uE0C5");
             resetBtn.HorizontalAlignment = HorizontalAlignment.Left;
 
             stack.Children.Add(LabeledField(T("Inspector.name", "Name"), nameBox));
@@ -139,8 +139,8 @@ namespace BriroLia
                             WidthInches = width,
                             HeightInches = height,
                             SupportsCut = supportsCut.IsOn,
-                            KissPressureModifier = kiss - 42,
-                            PerfPressureModifier = perf - 53
+                            KissPressureModifier = kiss - PressureModel.BaseKissPressure,
+                            PerfPressureModifier = perf - PressureModel.BasePerfPressure
                         });
                     else
                         State.CustomMediaTypes.Add(new CustomMediaTypeItem
@@ -149,8 +149,8 @@ namespace BriroLia
                             WidthInches = width,
                             HeightInches = height,
                             SupportsCut = supportsCut.IsOn,
-                            KissPressureModifier = kiss - 42,
-                            PerfPressureModifier = perf - 53
+                            KissPressureModifier = kiss - PressureModel.BaseKissPressure,
+                            PerfPressureModifier = perf - PressureModel.BasePerfPressure
                         });
 
                     SaveCustomMediaTypes();

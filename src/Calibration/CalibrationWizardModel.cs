@@ -435,16 +435,16 @@ namespace BriroLia.Calibration
                     // and 53 are the base values subtracted.
                     if (ShowAxisChoice && !ForceRecalibratePrinter && SelectedMediaType is { } media)
                     {
-                        media.KissPressureModifier = ChosenKissPressure - 42.0 - (profile.KissPressureModifier ?? 0);
-                        media.PerfPressureModifier = ChosenPerfPressure - 53.0 - (profile.PerfPressureModifier ?? 0);
+                        media.KissPressureModifier = ChosenKissPressure - PressureModel.BaseKissPressure - (profile.KissPressureModifier ?? 0);
+                        media.PerfPressureModifier = ChosenPerfPressure - PressureModel.BasePerfPressure - (profile.PerfPressureModifier ?? 0);
                         _saveCustomMediaTypes();
                     }
                     else
                     {
                         double mediaKissOffset = SelectedMediaType?.KissPressureModifier ?? 0;
                         double mediaPerfOffset = SelectedMediaType?.PerfPressureModifier ?? 0;
-                        profile.KissPressureModifier = ChosenKissPressure - 42.0 - mediaKissOffset;
-                        profile.PerfPressureModifier = ChosenPerfPressure - 53.0 - mediaPerfOffset;
+                        profile.KissPressureModifier = ChosenKissPressure - PressureModel.BaseKissPressure - mediaKissOffset;
+                        profile.PerfPressureModifier = ChosenPerfPressure - PressureModel.BasePerfPressure - mediaPerfOffset;
                     }
                     var dash = CalibrationSheetLayout.PerfDashCalibration(ChosenPerfDashGapMm, ChosenPerfDashHorizontalGapMm);
                     AppPreferences.DefaultPerfCutDashSpacingMm = dash.Item1;

@@ -364,7 +364,7 @@ namespace BriroLia
 
             foreach (var (cx, cy) in new[] { (x, y), (x + width, y), (x + width, y + height), (x, y + height) })
             {
-                var q = new Microsoft.UI.Xaml.Shapes.Rectangle { Width = 9, Height = 9, Fill = new SolidColorBrush(Colors.White), Stroke = accent, StrokeThickness = PassDuration, IsHitTestVisible = false };
+                var q = new Microsoft.UI.Xaml.Shapes.Rectangle { Width = 9, Height = 9, Fill = new SolidColorBrush(Colors.White), Stroke = accent, StrokeThickness = 1.5, IsHitTestVisible = false };
                 Canvas.SetLeft(q, cx - 4.5);
                 Canvas.SetTop(q, cy - 4.5);
                 overlay.Children.Add(q);

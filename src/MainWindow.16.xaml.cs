@@ -36,8 +36,7 @@ namespace BriroLia;
 
 public sealed partial class MainWindow : Window
 {
-    // The print pass animation's loop time in seconds, also the thin stroke of unselected cut
-    // previews and edit handles (selected ones are 2).
+    // The print pass animation's loop time in seconds.
     private const double PassDuration = 1.5;
 
     private void RenderEditBoundingBox(double ox, double oy, double w, double h, IReadOnlyCollection<CutPathNodeItem> nodes)
@@ -154,9 +153,9 @@ public sealed partial class MainWindow : Window
         var text = new TextBlock
         {
             Text = T("Print.peelMarker", "PEEL"),
-            Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 14, LibraryPackCandidateLimit, 20)),
+            Foreground = new SolidColorBrush(ColorHelper.FromArgb(255, 14, 14, 20)),
             FontFamily = new FontFamily("Consolas"),
-            FontSize = CrtSweepDuration,
+            FontSize = 8,
             Padding = new Thickness(5, 2, 5, 2)
         };
         var border = new Border
@@ -214,7 +213,7 @@ public sealed partial class MainWindow : Window
                     baseHandle,
                     placement.WidthMm,
                     placement.HeightMm,
-                    Math.Clamp(placement.PeelTab.RadiusMM, 2, CrtSweepDuration),
+                    Math.Clamp(placement.PeelTab.RadiusMM, 2, 8),
                     Math.Clamp(placement.PeelTab.LateralOffsetMM, -250, 250)));
             if (string.IsNullOrWhiteSpace(outputJson)) { return null; }
             using var doc = JsonDocument.Parse(outputJson);
@@ -352,7 +351,7 @@ public sealed partial class MainWindow : Window
         {
             Data = geo,
             Stroke = new SolidColorBrush(stroke),
-            StrokeThickness = selected ? 2.0 : PassDuration,
+            StrokeThickness = selected ? 2.0 : 1.5,
             Fill = new SolidColorBrush(Colors.Transparent),
             Stretch = Stretch.Fill,
             StrokeDashArray = !layer.PerfCut || layer.DieCut ? null : new DoubleCollection { 4, 3 }
@@ -370,7 +369,7 @@ public sealed partial class MainWindow : Window
         var rect = new Microsoft.UI.Xaml.Shapes.Rectangle
         {
             Stroke = new SolidColorBrush(perfCut ? ColorHelper.FromArgb(255, 0, 218, 56) : ColorHelper.FromArgb(255, 246, 0, 195)),
-            StrokeThickness = selected ? 2.0 : PassDuration,
+            StrokeThickness = selected ? 2.0 : 1.5,
             Fill = new SolidColorBrush(Colors.Transparent),
             StrokeDashArray = perfCut ? new DoubleCollection { 4, 3 } : null
         };

@@ -540,10 +540,8 @@ public sealed partial class MainWindow : Window
                 && ehSel.NodeIndex == n.NodeIndex
                 || IsNodeMultiSelected(n);
 
-            // Unselected nodes take their diameter from CrtSweepDuration, so changing that
-            // constant resizes every unselected node on screen; selected nodes are always 12.5
-            // DIPs before zoom scaling.
-            float diameter = (float)((isThisNodeSelected ? 12.5 : CrtSweepDuration) * invZoom);
+            // Unselected nodes are 8 DIPs across and selected nodes 12.5, before zoom scaling.
+            float diameter = (float)((isThisNodeSelected ? 12.5 : 8) * invZoom);
             float radius = diameter / 2;
 
             var fillColor = isThisNodeSelected ? editColor : Colors.White;

@@ -146,11 +146,9 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
 
     /// <summary>96 DIPs make one inch (MmPerInch is in MainWindow.Assets.cs).</summary>
     internal const double DipPerInch = 96.0;
-    // One value serves the unselected node diameter, the CRT sweep period in seconds, the peel
-    // marker font size, the largest peel-tab radius in mm and the spacing of settings stacks.
+    // The CRT sweep period in seconds.
     private const double CrtSweepDuration = 8;
-    // Pack previews take at most this many library stickers; it is also the green channel of the
-    // near-black (#0E0E14) ink used on light chrome.
+    // Pack previews take at most this many library stickers.
     private const byte LibraryPackCandidateLimit = 14;
     private const int MinimumWindowWidth = 960;
     private const int MinimumWindowHeight = 640;

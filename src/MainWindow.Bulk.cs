@@ -76,9 +76,9 @@ public sealed partial class MainWindow
         feature.sourceBar.Items.Add(T("BulkPrint.sourceAutoLayout", "Folder + Auto-layout"));
         // Designs is the default source, matching the initial value of feature.source.
         feature.sourceBar.SelectedIndex = 0;
-        feature.designsList = new StackPanel { Spacing = CrtSweepDuration };
+        feature.designsList = new StackPanel { Spacing = 8 };
         var chooseDifferent = new Button { Content = T("BulkPrint.chooseDifferent", "Choose Different...") };
-        feature.designsPanel = new StackPanel { Spacing = CrtSweepDuration };
+        feature.designsPanel = new StackPanel { Spacing = 8 };
         feature.designsPanel.Children.Add(chooseDifferent);
         feature.designsPanel.Children.Add(new ScrollViewer
         {
@@ -134,19 +134,19 @@ public sealed partial class MainWindow
         };
         feature.summaryText = new TextBlock { FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
         feature.sheetsList = new StackPanel { Spacing = 8 };
-        feature.foldersPanel = new StackPanel { Spacing = CrtSweepDuration, Visibility = Visibility.Collapsed };
-        feature.templateRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = CrtSweepDuration };
+        feature.foldersPanel = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
+        feature.templateRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         feature.templateRow.Children.Add(new TextBlock { Text = T("BulkPrint.templateLabel", "Template"), MinWidth = 100, VerticalAlignment = VerticalAlignment.Center });
         feature.templateRow.Children.Add(feature.templateText);
         feature.templateRow.Children.Add(chooseTemplate);
-        var folderRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = CrtSweepDuration };
+        var folderRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         folderRow.Children.Add(new TextBlock { Text = T("BulkPrint.folderLabel", "Image folder"), MinWidth = 100, VerticalAlignment = VerticalAlignment.Center });
         folderRow.Children.Add(feature.folderText);
         folderRow.Children.Add(chooseFolder);
-        feature.templateOptions = new StackPanel { Spacing = CrtSweepDuration };
+        feature.templateOptions = new StackPanel { Spacing = 8 };
         feature.templateOptions.Children.Add(feature.layoutBox);
         feature.templateOptions.Children.Add(feature.fitBox);
-        feature.autoOptions = new StackPanel { Spacing = CrtSweepDuration };
+        feature.autoOptions = new StackPanel { Spacing = 8 };
         feature.autoOptions.Children.Add(feature.fillEachBox);
         feature.autoOptions.Children.Add(maxStickerSize);
         feature.foldersPanel.Children.Add(feature.templateRow);

@@ -364,7 +364,7 @@ namespace BriroLia
         /// </summary>
         private (FrameworkElement Element, Action Refresh) PrinterOffsetPressureCard(bool showsPrinterPicker)
         {
-            var host = new StackPanel { Spacing = CrtSweepDuration };
+            var host = new StackPanel { Spacing = 8 };
 
             var mediaCombo = new ComboBox { MinWidth = 200, DisplayMemberPath = "Key" };
             ComboBox? printerCombo = null;

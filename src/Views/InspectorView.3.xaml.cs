@@ -1,7 +1,0 @@
-using Microsoft.UI.Xaml.Controls;
-
-namespace BriroLia.Views;
-
-public sealed partial class InspectorView : UserControl
-{
-}

@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Window
 
         // The zoom is clamped to at least 0.1, so overlay strokes grow at most tenfold when zoomed
         // far out. Multiplying by invZoom keeps lines and handles the same on-screen size.
-        float invZoom = (float)(1.0 / Math.Max(0.1, zoom));
+        float invZoom = (float)(1.0 / Math.Max(MinZoom, zoom));
 
         // Rotate the context around the placement center so all overlay geometry is local-space.
         var canvasTransform = ds.Transform;
@@ -464,7 +464,7 @@ public sealed partial class MainWindow : Window
         var nodes = EditDisplayNodes();
         var editLayer = ResolveEditableCutLayer(updateSelection: false);
         var editColor = editLayer?.DieCut == true ? Colors.Red : (editLayer?.PerfCut == true ? CutPerfColor : CutKissColor);
-        float invZoom = (float)(1.0 / Math.Max(0.1, zoom));
+        float invZoom = (float)(1.0 / Math.Max(MinZoom, zoom));
 
         if (ResolveEditableCutLayer(updateSelection: false) is { Path: var origPath } drawl && origPath != null)
         {
@@ -645,7 +645,7 @@ public sealed partial class MainWindow : Window
             ? new Matrix3x2(0, 1, -1, 0, (float)sh, 0)
             : Matrix3x2.Identity;
         ds.Transform = view * Matrix3x2.CreateScale((float)zoom) * Matrix3x2.CreateTranslation((float)panX, (float)panY);
-        float invZoom = (float)(1.0 / Math.Max(0.1, zoom));
+        float invZoom = (float)(1.0 / Math.Max(MinZoom, zoom));
         var sheetRect = new Rect(0, 0, sw, sh);
 
         DrawSheetBackground(sender, ds, sheetRect);

@@ -90,7 +90,7 @@ namespace BriroLia
                     // The spacing threshold is 2.5 screen pixels turned into world units, so it
                     // tightens as you zoom in: at zoom 2 it is 1.25 world units. Zoom is floored
                     // at 0.1 so the division can't blow up.
-                    double thr = 2.5 / Math.Max(0.1, zoom);
+                    double thr = 2.5 / Math.Max(MinZoom, zoom);
                     // Squared distances are compared so no square root is needed.
                     if (ddx * ddx + ddy * ddy >= thr * thr)
                     {
@@ -279,7 +279,7 @@ namespace BriroLia
                             var startWorld = EditNormalizedToWorld(start.P.X, start.P.Y);
                             // The close radius is 12 screen pixels in world units. The subpath
                             // needs at least 4 nodes, so a tiny stroke doesn't fold into a loop.
-                            double closeRadius = 12.0 / Math.Max(0.1, zoom);
+                            double closeRadius = 12.0 / Math.Max(MinZoom, zoom);
                             double ddx = endWorld.X - startWorld.X;
                             double ddy = endWorld.Y - startWorld.Y;
                             if (ddx * ddx + ddy * ddy <= closeRadius * closeRadius)
@@ -757,7 +757,7 @@ namespace BriroLia
         {
             // At zoom 2 the slop is 2 world DIPs, so the felt threshold always stays at 4 screen
             // pixels.
-            double slopDips = 4.0 / Math.Max(0.1, zoom); // 4px client-pixel radius → content DIPs
+            double slopDips = 4.0 / Math.Max(MinZoom, zoom); // 4px client-pixel radius → content DIPs
             return (dx * dx + dy * dy) >= (slopDips * slopDips);
         }
 
@@ -886,7 +886,7 @@ namespace BriroLia
             RenderNodeEditor();
         }
 
-        // View limits: the rest of the canvas code floors zoom at 0.1 for its screen-constant sizes.
+        // View limits; the canvas code also floors zoom at MinZoom for its screen-constant sizes.
         private const double MinZoom = 0.1;
         private const double MaxZoom = 8.0;
         // Set while the zoom slider is moved to follow the zoom, so its ValueChanged is not a user zoom.

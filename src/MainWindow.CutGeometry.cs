@@ -248,8 +248,8 @@ public sealed partial class MainWindow : Window
         {
             Data = geo,
             Stroke = new SolidColorBrush(perfCut
-                ? Microsoft.UI.ColorHelper.FromArgb(255, 0, 218, 56)
-                : Microsoft.UI.ColorHelper.FromArgb(255, 246, 0, 195)),
+                ? CutPerfColor
+                : CutKissColor),
             StrokeThickness = selected ? 2.0 : 1.25,
             StrokeDashArray = perfCut ? new DoubleCollection { 4.0, 3.0 } : null,
             Fill = new SolidColorBrush(Colors.Transparent),

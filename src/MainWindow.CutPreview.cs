@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
             Width = w,
             Height = h,
             Data = geo,
-            Stroke = new SolidColorBrush(ColorHelper.FromArgb(255, 0, 229, 255)),
+            Stroke = new SolidColorBrush(EditNodeColor),
             StrokeThickness = 2.0,
             Fill = new SolidColorBrush(Colors.Transparent),
             Stretch = Stretch.Fill,
@@ -346,7 +346,7 @@ public sealed partial class MainWindow : Window
         }
         if (geo == null) { return null; }
         // Die cut wins over perf, so a layer flagged as both draws solid red with no dash.
-        var stroke = layer.DieCut ? Colors.Red : layer.PerfCut ? ColorHelper.FromArgb(255, 0, 218, 56) : ColorHelper.FromArgb(255, 246, 0, 195);
+        var stroke = layer.DieCut ? Colors.Red : layer.PerfCut ? CutPerfColor : CutKissColor;
         var path = new Path
         {
             Data = geo,
@@ -368,7 +368,7 @@ public sealed partial class MainWindow : Window
     {
         var rect = new Microsoft.UI.Xaml.Shapes.Rectangle
         {
-            Stroke = new SolidColorBrush(perfCut ? ColorHelper.FromArgb(255, 0, 218, 56) : ColorHelper.FromArgb(255, 246, 0, 195)),
+            Stroke = new SolidColorBrush(perfCut ? CutPerfColor : CutKissColor),
             StrokeThickness = selected ? 2.0 : 1.5,
             Fill = new SolidColorBrush(Colors.Transparent),
             StrokeDashArray = perfCut ? new DoubleCollection { 4, 3 } : null

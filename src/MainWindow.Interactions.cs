@@ -61,7 +61,7 @@ public sealed partial class MainWindow
         ds.FillRectangle(rect, Color.FromArgb(24, 246, 0, 195));
         // Stroke width and dashes are divided by zoom so the outline stays one screen pixel wide
         // at any zoom.
-        float s = (float)(1.0 / Math.Max(0.1, zoom));
+        float s = (float)(1.0 / Math.Max(MinZoom, zoom));
         ds.DrawRectangle(rect, CutKissColor, s, new CanvasStrokeStyle { CustomDashStyle = [4f * s, 3f * s] });
     }
 
@@ -198,7 +198,7 @@ public sealed partial class MainWindow
         if (!TryEditBoundsLocal(placement, out double l, out double t, out double r, out double b)) return -1;
         // Sizes divided by zoom stay constant in screen pixels. The 0.1 floor caps them at 10× in
         // DIP. Example: at zoom 2 the 10-pixel tolerance is 5 DIP.
-        double inv = 1 / Math.Max(0.1, zoom);
+        double inv = 1 / Math.Max(MinZoom, zoom);
         double outset = 6.0 * inv;
         double tol = 10.0 * inv;
         center = new Vector2((float)((l + r) / 2), (float)((t + b) / 2));
@@ -418,7 +418,7 @@ public sealed partial class MainWindow
     // neither the image nor the cut-layer transform target.
     private (BriroLia.Models.PlacementItem Placement, ResizeHandle Handle)? HitTestHandle(Point point)
     {
-        double pixelToDip = Math.Max(0.1, zoom);
+        double pixelToDip = Math.Max(MinZoom, zoom);
         double tolerance = 8 / pixelToDip;
         foreach (var placement in SelectedPlacements())
         {
@@ -499,7 +499,7 @@ public sealed partial class MainWindow
         BriroLia.Models.PlacementItem? placement = State.SelectedPlacement;
         if (placement is null || !IsImageTransformTarget(placement)) return null;
 
-        double pixelToDip = Math.Max(0.1, zoom);
+        double pixelToDip = Math.Max(MinZoom, zoom);
         double tolerance = 8 / pixelToDip;
         var (width, height) = ImageEffectiveSize(placement);
         // The box is centered on the origin because the point is mapped relative to the image

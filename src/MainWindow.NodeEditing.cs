@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
         // The 14-unit pick radius is meant to stay constant on screen, so it is divided by zoom.
         // At zoom 2 it becomes 7. The 0.1 floor keeps a zero or tiny zoom from dividing by zero or
         // making the radius huge.
-        var threshold = 14.0 / Math.Max(0.1, zoom);
+        var threshold = 14.0 / Math.Max(MinZoom, zoom);
         var best = double.MaxValue;
         var bestSi = -1;
         var bestNi = -1;

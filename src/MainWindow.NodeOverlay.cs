@@ -274,7 +274,7 @@ namespace BriroLia
                 {
                     Width = w,
                     Height = h,
-                    Stroke = new SolidColorBrush(ColorHelper.FromArgb(255, 0, 229, 255)),
+                    Stroke = new SolidColorBrush(EditNodeColor),
                     StrokeThickness = 2,
                     Fill = new SolidColorBrush(Colors.Transparent),
                     IsHitTestVisible = false
@@ -294,7 +294,7 @@ namespace BriroLia
                 Width = w,
                 Height = h,
                 Data = geom,
-                Stroke = new SolidColorBrush(ColorHelper.FromArgb(255, 0, 229, 255)),
+                Stroke = new SolidColorBrush(EditNodeColor),
                 StrokeThickness = 2,
                 Fill = new SolidColorBrush(Colors.Transparent),
                 Stretch = Microsoft.UI.Xaml.Media.Stretch.Fill,
@@ -324,7 +324,7 @@ namespace BriroLia
                 Width = size,
                 Height = size,
                 Fill = new SolidColorBrush(Colors.White),
-                Stroke = new SolidColorBrush(ColorHelper.FromArgb(255, 0, 229, 255)),
+                Stroke = new SolidColorBrush(EditNodeColor),
                 StrokeThickness = 1,
                 IsHitTestVisible = false
             };

@@ -365,7 +365,7 @@ public sealed partial class MainWindow
         double left = p.X - w / 2, top = p.Y - h / 2;
         // Hit radii are in screen-sized units divided by zoom so they stay constant on screen;
         // zoom is clamped to 0.1 so a zero or tiny zoom cannot blow the radius up without bound.
-        double nodeHit = 9 / Math.Max(0.1, zoom), hitHit = 5.5 / Math.Max(0.1, zoom);
+        double nodeHit = 9 / Math.Max(MinZoom, zoom), hitHit = 5.5 / Math.Max(MinZoom, zoom);
         (double x, double y) Pos(CutPathNodeItem n) => (left + n.X * w, top + n.Y * h);
         bool Near((double x, double y) anchor, double hit = 9) => Math.Abs(pt.X - anchor.x) <= hit && Math.Abs(pt.Y - anchor.y) <= hit;
         var all = EditDisplayNodes();

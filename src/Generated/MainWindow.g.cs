@@ -1,6 +1,6 @@
 // Stands in for the XAML compiler's output where that compiler can't run (see DESIGN §2).
-// Kept in step with MainWindow.xaml. Connect is MainWindow.20.xaml.cs (the compiler's own Connect, checked in).
-// The elements named for the Bind* helpers (MainWindow.25) have fields here but no case in that Connect.
+// Kept in step with MainWindow.xaml. Connect is MainWindow.Connect.cs (the compiler's own Connect, checked in).
+// The elements named for the Bind* helpers (MainWindow.StateBindings.cs) have fields here but no case in that Connect.
 namespace BriroLia
 {
     partial class MainWindow : global::Microsoft.UI.Xaml.Markup.IComponentConnector

@@ -651,7 +651,7 @@ public sealed partial class InspectorView : UserControl
 
     private void PeelTab_Toggled(object sender, RoutedEventArgs e)
     {
-        // The switch turns the selected placement's peel tab on or off (InspectorView.2.xaml binds it TwoWay).
+        // The switch turns the selected placement's peel tab on or off (InspectorView.XBind.xaml binds it TwoWay).
         if (sender is FenralinToggleSwitch toggle && toggle.IsOn != State.SelectedPeelTabEnabled)
             State.SelectedPeelTabEnabled = toggle.IsOn;
         // The peel-tab options show only when the tab is enabled and the layer is a perf cut. With

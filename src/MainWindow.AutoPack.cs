@@ -114,8 +114,7 @@ public sealed partial class MainWindow : Window
             double rectW = MmToDip(placement.WidthMm);
             double rectH = MmToDip(placement.HeightMm);
 
-            var cutBounds = CutBoundsLocalPt(placement, rectW, rectH);
-            var (cL, cT, cW, cH) = cutBounds ?? (0, 0, rectW, rectH);
+            var (cL, cT, cW, cH) = CutBoundsLocalPt(placement, rectW, rectH) ?? (0, 0, rectW, rectH);
             // Stacking uses the rotated cut bounds so rotated or custom-shaped stickers do not
             // overlap in the column; a missing cut outline falls back to the full rectangle.
             var (aabbX, aabbY, _, aabbH) = RotatedCutAabb(cL, cT, cW, cH, rectW, rectH, placement.RotationDegrees);

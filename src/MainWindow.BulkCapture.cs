@@ -357,9 +357,8 @@ public sealed partial class MainWindow : Window
 
     private async Task<SessionDto> BuildSessionDtoAsync()
     {
-        var state = State;
         var previewPng = await RenderSheetPreviewAsync();
-        return BuildSessionDto(state, previewPng, SaveBackground());
+        return BuildSessionDto(State, previewPng, SaveBackground());
     }
 
     internal static SessionDto BuildSessionDto(

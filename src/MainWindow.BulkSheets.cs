@@ -137,8 +137,8 @@ public sealed partial class MainWindow : Window
             TryReadSvgPhysicalSizeMM(markup, out var widthMm, out var heightMm);
             // Physical size is converted to pixels at 300 dpi, e.g. a 50.8 mm edge becomes 50.8 /
             // 25.4 * 300 = 600 px. A missing size falls back to 320 px on that axis.
-            double width = widthMm > 0 ? widthMm / 25.4 * DotsPerInch : SvgFallbackEdge;
-            double height = heightMm > 0 ? heightMm / 25.4 * DotsPerInch : SvgFallbackEdge;
+            double width = widthMm > 0 ? widthMm / MmPerInch * DotsPerInch : SvgFallbackEdge;
+            double height = heightMm > 0 ? heightMm / MmPerInch * DotsPerInch : SvgFallbackEdge;
             // The scale only shrinks and keeps the aspect ratio: a 12000 x 3000 px result gets
             // scale 0.5 and becomes 6000 x 1500.
             double scale = Math.Min(1, Math.Min(SvgMaxEdge / width, SvgMaxEdge / height));

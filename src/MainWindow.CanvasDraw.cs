@@ -466,9 +466,9 @@ public sealed partial class MainWindow : Window
         var editColor = editLayer?.DieCut == true ? Colors.Red : (editLayer?.PerfCut == true ? CutPerfColor : CutKissColor);
         float invZoom = (float)(1.0 / Math.Max(MinZoom, zoom));
 
-        if (ResolveEditableCutLayer(updateSelection: false) is { Path: var origPath } drawl && origPath != null)
+        if (editLayer is { Path: var origPath } && origPath != null)
         {
-            var modPath = ModifiedPathForLayer(drawl, placement.WidthMm, placement.HeightMm);
+            var modPath = ModifiedPathForLayer(editLayer, placement.WidthMm, placement.HeightMm);
             // The modified path is drawn only when it differs from the original, which avoids a
             // duplicate dashed line over the edited outline.
             if (modPath != null && modPath.Value.GetRawText() != origPath.Value.GetRawText())

@@ -161,7 +161,7 @@ namespace BriroLia
 
             if (isPanning)
             {
-                var currentPointer = e.GetCurrentPoint((UIElement)CanvasHost).Position;
+                var currentPointer = e.GetCurrentPoint(CanvasHost).Position;
 
                 // Panning works in CanvasHost pixels, not world points, so the offset follows the
                 // pointer one-to-one whatever the zoom. WorldPoint would itself shift as panX and
@@ -176,7 +176,7 @@ namespace BriroLia
 
             if (isMarqueeSelecting && marqueeRect != null)
             {
-                var current = e.GetCurrentPoint((UIElement)CanvasHost).Position;
+                var current = e.GetCurrentPoint(CanvasHost).Position;
                 Microsoft.UI.Xaml.Controls.Canvas.SetLeft(marqueeRect, Math.Min(marqueeStart.X, current.X));
                 // The marquee rectangle lives in CanvasHost pixel space, so min/abs keep it
                 // positive-sized whichever way the drag runs from its start point.
@@ -328,7 +328,7 @@ namespace BriroLia
                 // next gesture starts with no pending commit or undo state.
                 _editDragMoved = false;
                 _editUndoCaptured = false;
-                ((UIElement)CanvasHost).ReleasePointerCapture(e.Pointer);
+                (CanvasHost).ReleasePointerCapture(e.Pointer);
                 return;
             }
 
@@ -342,7 +342,7 @@ namespace BriroLia
                 _bboxLiveTransform = System.Numerics.Matrix3x2.Identity;
                 _editDragMoved = false;
                 _editUndoCaptured = false;
-                ((UIElement)CanvasHost).ReleasePointerCapture(e.Pointer);
+                (CanvasHost).ReleasePointerCapture(e.Pointer);
                 State.NotifyPlacementEdited();
                 RenderPlacements();
                 return;
@@ -354,7 +354,7 @@ namespace BriroLia
                 _resizePlacement = null;
                 State.MarkDirty();
                 State.NotifyPlacementEdited();
-                ((UIElement)CanvasHost).ReleasePointerCapture(e.Pointer);
+                (CanvasHost).ReleasePointerCapture(e.Pointer);
                 RenderPlacements();
                 return;
             }
@@ -368,7 +368,7 @@ namespace BriroLia
             if (imageMoveActive)
             {
                 ImageMove_PointerReleased();
-                ((UIElement)CanvasHost).ReleasePointerCapture(e.Pointer);
+                (CanvasHost).ReleasePointerCapture(e.Pointer);
                 return;
             }
 
@@ -378,7 +378,7 @@ namespace BriroLia
                 draggedPlacement = null;
                 State.MarkDirty();
                 State.NotifyPlacementEdited();
-                ((UIElement)CanvasHost).ReleasePointerCapture(e.Pointer);
+                (CanvasHost).ReleasePointerCapture(e.Pointer);
                 RenderPlacements();
                 return;
             }
@@ -398,7 +398,7 @@ namespace BriroLia
 
             if (isMarqueeSelecting)
             {
-                FinishMarqueeSelection(e.GetCurrentPoint((UIElement)CanvasHost).Position);
+                FinishMarqueeSelection(e.GetCurrentPoint(CanvasHost).Position);
             }
 
             isDragging = false;
@@ -409,7 +409,7 @@ namespace BriroLia
             dragStartPositions.Clear();
             ClearSnapGuides();
 
-            ((UIElement)CanvasHost).ReleasePointerCapture(e.Pointer);
+            (CanvasHost).ReleasePointerCapture(e.Pointer);
 
             // Only a real drag marks the document dirty. A bare click leaves the dirty flag alone.
             if (wasDragging)
@@ -429,7 +429,7 @@ namespace BriroLia
             // Pressing a handle pushes one undo snapshot per gesture. The moves that follow change
             // the placement with no further snapshots.
             e.Handled = true;
-            ((UIElement)CanvasHost).CapturePointer(e.Pointer);
+            (CanvasHost).CapturePointer(e.Pointer);
             _activeResizeHandle = handle;
             _resizePlacement = placement;
             _resizePointerStart = WorldPoint(e);
@@ -558,7 +558,7 @@ namespace BriroLia
         private void ImageHandle_PointerPressed(object sender, PointerRoutedEventArgs e, PlacementItem placement, ResizeHandle handle)
         {
             e.Handled = true;
-            ((UIElement)CanvasHost).CapturePointer(e.Pointer);
+            (CanvasHost).CapturePointer(e.Pointer);
             _activeImageHandle = handle;
             _imageResizePlacement = placement;
             _imageResizePointerStart = WorldPoint(e);
@@ -735,7 +735,7 @@ namespace BriroLia
 
             _activeImageHandle = ResizeHandle.None;
             _imageResizePlacement = null;
-            ((UIElement)CanvasHost).ReleasePointerCapture(e.Pointer);
+            (CanvasHost).ReleasePointerCapture(e.Pointer);
             State.MarkDirty();
             State.NotifyPlacementEdited();
             RenderPlacements();
@@ -1001,7 +1001,7 @@ namespace BriroLia
         /// </summary>
         private void CanvasHost_PointerWheelChanged(object sender, PointerRoutedEventArgs e)
         {
-            var point = e.GetCurrentPoint((UIElement)CanvasHost);
+            var point = e.GetCurrentPoint(CanvasHost);
             int delta = point.Properties.MouseWheelDelta;
             if (delta == 0) return;
             e.Handled = true;

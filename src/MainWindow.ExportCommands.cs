@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         ContentDialog contentDialog = new ContentDialog();
         contentDialog.XamlRoot = Content.XamlRoot;
         contentDialog.Title = T("Path.tracingUnavailableTitle", "Image tracing unavailable");
-        contentDialog.Content = L10n.Text("Path.tracingUnavailableMessage", "BriroLia couldn't load the image-tracing engine (OpenCV). This usually means the Microsoft Visual C++ Runtime is missing on this PC.\n\n{detail}\n\nInstall the x64 \"Visual C++ Redistributable\" from Microsoft, then restart BriroLia. You can still use Rectangle and Ellipse cut paths in the meantime.", ("detail", (object)(Tracer.LastLoadError ?? T("Path.tracingUnavailableNoDetail", "No native loader detail was reported."))));
+        contentDialog.Content = L10n.Text("Path.tracingUnavailableMessage", "BriroLia couldn't load the image-tracing engine (OpenCV). This usually means the Microsoft Visual C++ Runtime is missing on this PC.\n\n{detail}\n\nInstall the x64 \"Visual C++ Redistributable\" from Microsoft, then restart BriroLia. You can still use Rectangle and Ellipse cut paths in the meantime.", ("detail", Tracer.LastLoadError ?? T("Path.tracingUnavailableNoDetail", "No native loader detail was reported.")));
         contentDialog.PrimaryButtonText = T("Path.getRuntime", "Get the Runtime");
         contentDialog.CloseButtonText = T("Common.ok", "OK");
         contentDialog.DefaultButton = ContentDialogButton.Close;
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
                 }
             }
 
-            State.JobStatus = L10n.Text("Export.exportedDebugArtifacts", "Exported debug artifacts to {folder}.", ("folder", (object)folder.Name));
+            State.JobStatus = L10n.Text("Export.exportedDebugArtifacts", "Exported debug artifacts to {folder}.", ("folder", folder.Name));
         }
         finally
         {
@@ -144,7 +144,7 @@ public sealed partial class MainWindow : Window
             double pageHeightPt = SheetView.Height / DipPerInch * 72.0;
             byte[] bytes = BuildSingleImagePdf(jpeg, pageWidthPt, pageHeightPt);
             await FileIO.WriteBytesAsync(file, bytes);
-            State.JobStatus = L10n.Text("Export.exportedFile", "Exported {file}.", ("file", (object)file.Name));
+            State.JobStatus = L10n.Text("Export.exportedFile", "Exported {file}.", ("file", file.Name));
         }
         finally
         {
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window
         {
             SetPrintRenderMode(true);
             await ExportSheetPngHighResolutionAsync(file);
-            State.JobStatus = L10n.Text("Export.exportedFile", "Exported {file}.", ("file", (object)file.Name));
+            State.JobStatus = L10n.Text("Export.exportedFile", "Exported {file}.", ("file", file.Name));
         }
         finally
         {

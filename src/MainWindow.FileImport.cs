@@ -172,8 +172,7 @@ public sealed partial class MainWindow : Window
         // The result is a blend weighted by how much of the bar lies over the sheet. For example,
         // a quarter of the bar over a white sheet in the light theme gives 0.25 * 1.0 + 0.75 *
         // 0.92 = 0.94.
-        double lum = sheetFrac * sheetLum + (1 - sheetFrac) * offLum;
-        return lum;
+        return sheetFrac * sheetLum + (1 - sheetFrac) * offLum;
     }
 
     private static double RectIntersectArea(Rect a, Rect b)
@@ -541,7 +540,7 @@ public sealed partial class MainWindow : Window
             try { totalBytes += new FileInfo(path).Length; } catch (IOException) { }
         }
         var size = new StringBuilder(32);
-        var unused = StrFormatByteSizeEx((ulong)totalBytes, 1, size, (uint)size.Capacity);
+        _ = StrFormatByteSizeEx((ulong)totalBytes, 1, size, (uint)size.Capacity);
         var dialog = new ContentDialog
         {
             XamlRoot = Content.XamlRoot,

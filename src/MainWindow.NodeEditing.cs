@@ -718,8 +718,8 @@ public sealed partial class MainWindow : Window
         _groupSnap = State.SelectedCutPathNodes
             .Where(IsNodeMultiSelected)
             .ToDictionary(
-                n => ((int)n.SubpathIndex, (int)n.NodeIndex),
-                n => ((double)n.X, (double)n.Y, n.InX, n.InY, n.OutX, n.OutY));
+                n => (n.SubpathIndex, n.NodeIndex),
+                n => (n.X, n.Y, n.InX, n.InY, n.OutX, n.OutY));
     }
 
     private void DragGroup(Point pt)

@@ -629,15 +629,13 @@ public sealed partial class MainWindow : Window
     private CutLayerDto CreateRectangleCutLayer(StickerItem sticker, string name)
     {
         var path = CreateRectanglePath();
-        var layer = RuntimeCutLayer(name, "rectangle", path, 0, false, false, null);
-        return layer;
+        return RuntimeCutLayer(name, "rectangle", path, 0, false, false, null);
     }
 
     private CutLayerDto CreateEllipseCutLayer(StickerItem sticker, string name)
     {
         var path = CreateEllipsePath();
-        var layer = RuntimeCutLayer(name, "ellipse", path, 0, false, false, null);
-        return layer;
+        return RuntimeCutLayer(name, "ellipse", path, 0, false, false, null);
     }
 
     private CutLayerDto CreateShapeCutLayer(StickerItem sticker, CutShapeDto shape)

@@ -42,8 +42,7 @@ public sealed partial class MainWindow
         {
             double w = MmToDip(p.WidthMm);
             double h = MmToDip(p.HeightMm);
-            var cb = CutBoundsLocalPt(p, w, h);
-            var (cbX, cbY, cbW, cbH) = cb ?? (0.0, 0.0, w, h);
+            var (cbX, cbY, cbW, cbH) = CutBoundsLocalPt(p, w, h) ?? (0.0, 0.0, w, h);
             // The cut box is rotated about the placement centre. Each item's origin is then offset
             // so that the rotated box, not the raw rectangle, starts at the cursor.
             var (offX, offY, pw, ph) = RotatedCutAabb(cbX, cbY, cbW, cbH, w, h, p.RotationDegrees);

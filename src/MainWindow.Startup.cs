@@ -243,8 +243,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
             base.ExtendsContentIntoTitleBar = true;
             SetTitleBar(AppTitleBar);
             SetWindowIcon(this, force: true);
-            UIElement root = base.Content;
-            if (root is FrameworkElement rootEl)
+            if (Content is FrameworkElement rootEl)
             {
                 // handledEventsToo lets the root see keys that a focused child already handled,
                 // such as the spacebar pan.
@@ -573,7 +572,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
             // Marked handled so the key press doesn't also reach the focused control.
             args.Handled = true;
         };
-        ((UIElement)RootGrid).KeyboardAccelerators.Add(accelerator);
+        (RootGrid).KeyboardAccelerators.Add(accelerator);
     }
 
     // Reads the "TrialResetToken" assembly metadata; when present, applies a

@@ -332,14 +332,14 @@ namespace BriroLia
                 {
                     var box = new Border
                     {
-                        Width = Math.Max(1, slot.WidthMm * scale),
-                        Height = Math.Max(1, slot.HeightMm * scale),
+                        Width = Math.Max(1, slot.Width * scale),
+                        Height = Math.Max(1, slot.Height * scale),
                         BorderThickness = new Thickness(1),
                         BorderBrush = new SolidColorBrush(Microsoft.UI.Colors.Gray)
                     };
-                    ToolTipService.SetToolTip(box, slot.ViewBox);
-                    Canvas.SetLeft(box, slot.PageXmm * scale);
-                    Canvas.SetTop(box, slot.PageYmm * scale);
+                    ToolTipService.SetToolTip(box, slot.ImageName);
+                    Canvas.SetLeft(box, slot.X * scale);
+                    Canvas.SetTop(box, slot.Y * scale);
                     thumbnail.Children.Add(box);
                 }
                 var text = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };

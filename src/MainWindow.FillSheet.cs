@@ -23,7 +23,7 @@ namespace BriroLia
         // Upper bound on the copies one fill sends to the packer.
         private const int FillSheetQuantityCap = 3200;
         // Default height of the manual window (its width is fixed at 1100).
-        private const int DefaultSettingsHeightDip = 800;
+        private const int DefaultManualHeightDip = 800;
         private Window? _manualWindow;
 
         private async void FillSheetWithSticker(StickerItem sticker)
@@ -71,28 +71,28 @@ namespace BriroLia
             {
                 return;
             }
-            Dictionary<Guid, PlacementItem> dictionary = candidates.ToDictionary((PlacementItem p) => p.Id);
-            List<PlacementItem> list = new List<PlacementItem>();
+            Dictionary<Guid, PlacementItem> candidateById = candidates.ToDictionary((PlacementItem p) => p.Id);
+            List<PlacementItem> packed = new List<PlacementItem>();
             using (JsonDocument jsonDocument = JsonDocument.Parse(result, default(JsonDocumentOptions)))
             {
-                foreach (JsonElement item2 in jsonDocument.RootElement.EnumerateArray())
+                foreach (JsonElement entry in jsonDocument.RootElement.EnumerateArray())
                 {
                     // Entries with no placementID, or with an ID that is not among the candidates,
                     // are skipped. Copies the packer could not fit simply never come back.
-                    if (item2.TryGetProperty("placementID", out var value5) && dictionary.TryGetValue(value5.GetGuid(), out var value6))
+                    if (entry.TryGetProperty("placementID", out var placementId) && candidateById.TryGetValue(placementId.GetGuid(), out var placement))
                     {
                         // The packer reports the top-left of the rotated shape's box together
                         // with that corner relative to the shape's centre. Subtracting the two
                         // gives the centre, which is where the placement's X and Y sit.
-                        value6.X = item2.GetProperty("originX").GetDouble() - item2.GetProperty("relativeX").GetDouble();
-                        value6.Y = item2.GetProperty("originY").GetDouble() - item2.GetProperty("relativeY").GetDouble();
-                        value6.RotationDegrees = MainWindow.NormalizeSignedDeg(item2.GetProperty("rotationDeg").GetDouble());
-                        list.Add(value6);
+                        placement.X = entry.GetProperty("originX").GetDouble() - entry.GetProperty("relativeX").GetDouble();
+                        placement.Y = entry.GetProperty("originY").GetDouble() - entry.GetProperty("relativeY").GetDouble();
+                        placement.RotationDegrees = MainWindow.NormalizeSignedDeg(entry.GetProperty("rotationDeg").GetDouble());
+                        packed.Add(placement);
                     }
                 }
             }
             // If nothing fits, the sheet and undo history are left untouched.
-            if (list.Count == 0)
+            if (packed.Count == 0)
             {
                 return;
             }
@@ -101,17 +101,17 @@ namespace BriroLia
             PushUndoSnapshot();
             if (AppPreferences.DefaultCropRasterToCutLine)
             {
-                foreach (PlacementItem item3 in list)
+                foreach (PlacementItem placement in packed)
                 {
-                    item3.CropRasterToCutLine = true;
+                    placement.CropRasterToCutLine = true;
                 }
                 sticker.CropRasterToCutLine = true;
             }
             // Filling replaces every placement on the sheet, not only copies of this sticker.
             State.Placements.Clear();
-            foreach (PlacementItem item4 in list)
+            foreach (PlacementItem placement in packed)
             {
-                State.Placements.Add(item4);
+                State.Placements.Add(placement);
             }
             ApplyDefaultSingleOutlineAsync(sticker);
             State.SelectedPlacement = null;
@@ -167,7 +167,7 @@ namespace BriroLia
                     Title = T("AppMenu.userManual", "BriroLia User Manual"),
                     Content = webView
                 };
-                window.AppWindow.Resize(new SizeInt32(1100, DefaultSettingsHeightDip));
+                window.AppWindow.Resize(new SizeInt32(1100, DefaultManualHeightDip));
                 if (window.AppWindow.Presenter is OverlappedPresenter overlappedPresenter)
                 {
                     overlappedPresenter.IsResizable = true;
@@ -183,12 +183,12 @@ namespace BriroLia
                 await webView.EnsureCoreWebView2Async();
                 // Links that would open a new window are handed to the system browser rather than
                 // to a WebView2 popup.
-                webView.CoreWebView2.NewWindowRequested += delegate(CoreWebView2 sender2, CoreWebView2NewWindowRequestedEventArgs newWindowArgs)
+                webView.CoreWebView2.NewWindowRequested += delegate(CoreWebView2 source, CoreWebView2NewWindowRequestedEventArgs newWindowArgs)
                 {
                     newWindowArgs.Handled = true;
-                    if (Uri.TryCreate(newWindowArgs.Uri, UriKind.Absolute, out var result2))
+                    if (Uri.TryCreate(newWindowArgs.Uri, UriKind.Absolute, out var uri))
                     {
-                        _ = Launcher.LaunchUriAsync(result2);
+                        _ = Launcher.LaunchUriAsync(uri);
                     }
                 };
                 webView.CoreWebView2.Navigate(new Uri(manualPath).AbsoluteUri);

@@ -141,8 +141,8 @@ StickerGroupItem docGroup = State.LibraryGroups.FirstOrDefault((StickerGroupItem
 HashSet<StickerItem> keep = docGroup?.Stickers.ToHashSet() ?? new HashSet<StickerItem>();
 foreach (StickerItem item in State.Stickers.Where((StickerItem s) => !keep.Contains(s)).ToList())
 State.Stickers.Remove(item);
-foreach (StickerGroupItem item2 in State.LibraryGroups.Where((StickerGroupItem g) => g.Role != StickerGroupRole.DocumentAssets).ToList())
-State.LibraryGroups.Remove(item2);
+foreach (StickerGroupItem libraryGroup in State.LibraryGroups.Where((StickerGroupItem g) => g.Role != StickerGroupRole.DocumentAssets).ToList())
+State.LibraryGroups.Remove(libraryGroup);
 State.SelectedSticker = null;
 State.SelectedLibraryGroup = null;
 }
@@ -179,8 +179,8 @@ continue;
 string groupName = role == StickerGroupRole.User
 ? (string.IsNullOrWhiteSpace(group.Name) ? Path.GetFileNameWithoutExtension(file.Name) : group.Name)
 : StickerGroupItem.NameForRole(role);
-foreach (StickerDto sticker2 in group.Stickers)
-await RestoreAndAddStickerAsync(sticker2, groupName, role);
+foreach (StickerDto sticker in group.Stickers)
+await RestoreAndAddStickerAsync(sticker, groupName, role);
 }
 State.NotifyLibraryCountsChanged();
 State.NotifyLibraryChanged();

@@ -135,8 +135,8 @@ public sealed partial class MainWindow : Window
             // Reaching this line means at least one sticker was placed. The "already placed" set
             // is kept only while some candidate would still fit on an empty sheet by the shelf
             // check; if none fits, the set is cleared so the next ordered pack starts over.
-            bool allFit = stickers.Any(s => ShelfPackFits(SortedVerticesForShelfPack(s), gapPt, binW, binH));
-            if (!allFit) _autoPackedStickerIds.Clear();
+            bool anyFits = stickers.Any(s => ShelfPackFits(SortedVerticesForShelfPack(s), gapPt, binW, binH));
+            if (!anyFits) _autoPackedStickerIds.Clear();
         }
         RenderPlacements();
     }

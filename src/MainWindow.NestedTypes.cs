@@ -27,9 +27,10 @@ public sealed partial class MainWindow : Window
         public required int Copies { get; init; }
         public required double SheetWidthPt { get; init; }
         public required double SheetHeightPt { get; init; }
-        // (pageXmm, pageYmm, widthMm, heightMm, outputSvg, rawSvgViewBox)
-        public List<(double PageXmm, double PageYmm, double WidthMm, double HeightMm, string SvgText, string ViewBox)> Slots { get; } =
-            new List<(double PageXmm, double PageYmm, double WidthMm, double HeightMm, string SvgText, string ViewBox)>();
+        // Each image slot's top-left corner and size on the sheet, its number and the image's file
+        // name.
+        public List<(double X, double Y, double Width, double Height, string SlotNumber, string ImageName)> Slots { get; } =
+            new List<(double X, double Y, double Width, double Height, string SlotNumber, string ImageName)>();
         /// <summary>
         /// Starts empty for each sheet and is filled separately from Slots.
         /// </summary>

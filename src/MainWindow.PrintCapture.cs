@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
     // Set while a print job's sheet is being captured; a second print request is ignored meanwhile.
     private bool _capturingPrintJob;
 
-    private async void OnPrintFinished(PrintQueueItem? job)
+    private async void CaptureAndQueuePrintJob(PrintQueueItem? job)
     {
         // Re-entry guard: a second print request is ignored while a capture is running, because
         // both would share the print render mode and the single capture flag.
@@ -123,15 +123,15 @@ public sealed partial class MainWindow : Window
             {
                 // A non-null result is treated as a description of placements that break the cut
                 // or safety margins; it becomes a job error instead of being sent to the device.
-                var bounds = CutSvgBuilder.ValidateCutBounds(
+                var cutBoundsError = CutSvgBuilder.ValidateCutBounds(
                     State.Placements,
                     SheetView.Width,
                     SheetView.Height,
                     State.CutMarginMm,
                     State.SafetyMarginMm);
-                if (bounds is not null)
+                if (cutBoundsError is not null)
                 {
-                    throw new JobException(bounds);
+                    throw new JobException(cutBoundsError);
                 }
             }
 

@@ -310,7 +310,7 @@ public sealed partial class MainWindow
     // passes the licence gate and records the print.
     private void Print_Click(object sender, RoutedEventArgs e)
     {
-        OnPrintFinished(null);
+        CaptureAndQueuePrintJob(null);
         State.ShowQueue = true;
     }
 

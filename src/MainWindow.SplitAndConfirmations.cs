@@ -42,8 +42,8 @@ public sealed partial class MainWindow : Window
         try
         {
             var file = await Windows.Storage.StorageFile.GetFileFromPathAsync(sticker.FilePath);
-            using var str = await file.OpenReadAsync();
-            var decoder = await BitmapDecoder.CreateAsync(str);
+            using var stream = await file.OpenReadAsync();
+            var decoder = await BitmapDecoder.CreateAsync(stream);
             int pixelWidth = (int)decoder.OrientedPixelWidth;
             int pixelHeight = (int)decoder.OrientedPixelHeight;
             var pixels = await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, new BitmapTransform(), ExifOrientationMode.RespectExifOrientation, ColorManagementMode.ColorManageToSRgb);
@@ -56,8 +56,8 @@ public sealed partial class MainWindow : Window
             // Converts the padding from millimetres to pixels; the 0.1 mm floor avoids dividing by
             // zero for a sticker with no recorded size. Example: 4 mm on a 50 mm wide, 1000 px
             // image gives 80 px.
-            double scaleX = margin / Math.Max(0.1, sticker.WidthMm) * pixelWidth;
-            double scaleY = margin / Math.Max(0.1, sticker.HeightMm) * pixelHeight;
+            double padX = margin / Math.Max(0.1, sticker.WidthMm) * pixelWidth;
+            double padY = margin / Math.Max(0.1, sticker.HeightMm) * pixelHeight;
 
             // New pieces go into the same library group as the source sticker, when it belongs to
             // one.
@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
 
             for (int index = 0; index < pieces.Count; index++)
             {
-                var (x, y, w, h) = StickerSplitter.PixelCrop(pieces[index].Bounds, scaleX, scaleY, pixelWidth, pixelHeight);
+                var (x, y, w, h) = StickerSplitter.PixelCrop(pieces[index].Bounds, padX, padY, pixelWidth, pixelHeight);
                 // Crop rectangle as fractions of the full image; used both to renormalize the
                 // outline paths and to scale the physical size of the piece.
                 var rect = new RectD((double)x / pixelWidth, (double)y / pixelHeight, (double)w / pixelWidth, (double)h / pixelHeight);
@@ -287,7 +287,7 @@ public sealed partial class MainWindow : Window
     /// Warns before die-cut is selected. Cancel is the default button, so pressing Enter or
     /// dismissing the dialog reverts; only the explicit confirm button calls accept.
     /// </summary>
-    private static async void PickDieCutWarningAsync(XamlRoot root, Action accept, Action revert)
+    private static async void ConfirmDieCutWarningAsync(XamlRoot root, Action accept, Action revert)
     {
         var dialog = new Microsoft.UI.Xaml.Controls.ContentDialog
         {

@@ -428,7 +428,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
             };
             State.ConfirmDieCutChange = delegate (System.Action accept, System.Action revert)
             {
-                PickDieCutWarningAsync(base.Content.XamlRoot, accept, revert);
+                ConfirmDieCutWarningAsync(base.Content.XamlRoot, accept, revert);
             };
             State.SetSingleOutline = delegate (BriroLia.Models.CutLayerDto layer, bool enabled)
             {

@@ -88,9 +88,9 @@ namespace BriroLia
                     {
                         // Example: a 900×300 px SVG gives 45/900 = 0.05 mm per px, so it becomes
                         // 45×15 mm. Each edge is at least 1 mm.
-                        var dpi = 45.0 / Math.Max(svgPixelWidth, svgPixelHeight); // default: plot the largest edge at 45 mm
-                        widthMm = Math.Max(1, svgPixelWidth * dpi);
-                        heightMm = Math.Max(1, svgPixelHeight * dpi);
+                        var mmPerPixel = 45.0 / Math.Max(svgPixelWidth, svgPixelHeight); // default: plot the largest edge at 45 mm
+                        widthMm = Math.Max(1, svgPixelWidth * mmPerPixel);
+                        heightMm = Math.Max(1, svgPixelHeight * mmPerPixel);
                     }
                 }
             }

@@ -37,10 +37,10 @@ public sealed partial class MainWindow : Window
     /// </summary>
     async Task<bool> TryApplyPackingAsync()
     {
-        // 2. Expand active placements into an individual pool
-        List<PlacementItem> allPlaced = ExpandedPackPlacements();
+        // Expand active placements into an individual pool
+        List<PlacementItem> expandedPlacements = ExpandedPackPlacements();
 
-        // 3. Serialize sheet & items in SheetPackerCore's request form (sizes in DIPs)
+        // Serialize sheet & items in SheetPackerCore's request form (sizes in DIPs)
         string input = JsonSerializer.Serialize(new
         {
             sheetWidthPt = SheetView.Width,
@@ -48,22 +48,22 @@ public sealed partial class MainWindow : Window
             gapPt = MmToDip(State.StickerGapMm),
             marginPt = MmToDip(State.SafetyMarginMm),
             allowsRotation = State.PackAllowsRotation,
-            items = allPlaced.Select(ToPackItem).ToList()
+            items = expandedPlacements.Select(ToPackItem).ToList()
         });
 
-        // 4. Call native packer
+        // Call native packer
         string result = await RunPackCoreAsync(input);
         // An empty or whitespace reply means the packer produced nothing, so no placement is moved
         // and the caller can keep the current layout.
         if (string.IsNullOrWhiteSpace(result)) return false;
 
-        // 5. Apply packed positions by placement id, falling back to an unpacked placement of the same sticker.
+        // Apply packed positions by placement id, falling back to an unpacked placement of the same sticker.
         // Every packed item is stamped with the first layout id among the placements, if any.
-        string? layoutId = allPlaced.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p.StickerLayoutId))?.StickerLayoutId;
-        var sourceStickerPool = allPlaced.ToDictionary(p => p.Id);
+        string? layoutId = expandedPlacements.FirstOrDefault(p => !string.IsNullOrWhiteSpace(p.StickerLayoutId))?.StickerLayoutId;
+        var placementsById = expandedPlacements.ToDictionary(p => p.Id);
         // Starts with every id and loses one per applied result, so whatever remains after the
         // loop is what the packer left out.
-        var unpacked = new HashSet<Guid>(sourceStickerPool.Keys);
+        var unpacked = new HashSet<Guid>(placementsById.Keys);
         using var doc = JsonDocument.Parse(result);
         foreach (var element in doc.RootElement.EnumerateArray())
         {
@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
             if (element.TryGetProperty("placementID", out var pidElement))
             {
                 Guid id = pidElement.GetGuid();
-                sourceStickerPool.TryGetValue(id, out target);
+                placementsById.TryGetValue(id, out target);
             }
             
             if (target == null)
@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
                 Guid sid = element.GetProperty("stickerID").GetGuid();
                 // Only unpacked copies are eligible, so two results for the same sticker fill two
                 // different copies instead of moving one twice.
-                target = allPlaced.FirstOrDefault(p => p.StickerId == sid && unpacked.Contains(p.Id));
+                target = expandedPlacements.FirstOrDefault(p => p.StickerId == sid && unpacked.Contains(p.Id));
             }
 
             if (target != null)
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        // 6. Stack the remaining unpacked placements downward to the right of the sheet
+        // Stack the remaining unpacked placements downward to the right of the sheet
         double gapDip = MmToDip(State.StickerGapMm);
         double marginDip = MmToDip(State.SafetyMarginMm);
         
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
         double startX = SheetView.Width + 32;
         double cursorY = marginDip;
 
-        foreach (var placement in allPlaced.Where(p => unpacked.Contains(p.Id)))
+        foreach (var placement in expandedPlacements.Where(p => unpacked.Contains(p.Id)))
         {
             double rectW = MmToDip(placement.WidthMm);
             double rectH = MmToDip(placement.HeightMm);
@@ -130,11 +130,11 @@ public sealed partial class MainWindow : Window
             cursorY += aabbH + gapDip;
         }
 
-        // 7. Refresh layout state lists
+        // Refresh layout state lists
         State.Placements.Clear();
         // Replacing the whole list means the layout always holds the expanded single-quantity
         // placements after packing.
-        foreach (var finalItem in allPlaced) State.Placements.Add(finalItem);
+        foreach (var finalItem in expandedPlacements) State.Placements.Add(finalItem);
 
         return true;
     }

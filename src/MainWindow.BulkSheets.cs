@@ -60,8 +60,8 @@ public sealed partial class MainWindow : Window
         // A per-layer margin overrides the sheet-wide margin; a margin of zero, even when set on
         // the layer, disables the inset.
         var inset = cut.CutMarginMM ?? State.CutMarginMm;
-        if (Math.Abs(inset) > 0.001 && OffsetCutPathViaCore(json, inset, width, height) is { } inset2Path)
-            return inset2Path.GetRawText();
+        if (Math.Abs(inset) > 0.001 && OffsetCutPathViaCore(json, inset, width, height) is { } insetPath)
+            return insetPath.GetRawText();
         return json.GetRawText();
     }
 

@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window
                     ? new CanvasStrokeStyle { CustomDashStyle = new[] { 4f, 3f } }
                     : null;
 
-                var ltInvalidNow = invalidCutSeams || isDieCutLayer;
+                var drawAsInvalid = invalidCutSeams || isDieCutLayer;
                 var savedT = ds.Transform;
                 // The live bounding-box drag transform is applied only to the layer being dragged,
                 // and only once the pointer has moved. This previews the change without committing
@@ -223,7 +223,7 @@ public sealed partial class MainWindow : Window
                 Matrix3x2 bboxDrag = isSelectedCutLayer && _bboxHandle >= 0 && _editDragMoved
                     ? _bboxLiveTransform : Matrix3x2.Identity;
                 ds.Transform = Matrix3x2.CreateTranslation((float)left, (float)top) * bboxDrag * savedT;
-                var color = ltInvalidNow ? Colors.Red : (isPerforation ? CutPerfColor : CutKissColor);
+                var color = drawAsInvalid ? Colors.Red : (isPerforation ? CutPerfColor : CutKissColor);
                 var strokeThickness = (isSelectedCutLayer ? 2.5f : (selected ? 2.0f : 1.25f)) * invZoom;
                 // The overcut path draws the line itself when it returns true. The transform is
                 // restored before continue so the next layer does not inherit this one's
@@ -497,30 +497,30 @@ public sealed partial class MainWindow : Window
         if (nodes.Count == 0) return;
 
         // Draw control-handle lines for the primary selected node only.
-        var ehSel = State.SelectedCutPathNode;
-        if (ehSel != null)
+        var selectedNode = State.SelectedCutPathNode;
+        if (selectedNode != null)
         {
-            var ehNode = nodes.FirstOrDefault(n => n.SubpathIndex == ehSel.SubpathIndex && n.NodeIndex == ehSel.NodeIndex);
-            if (ehNode != null)
+            var selectedDisplayNode = nodes.FirstOrDefault(n => n.SubpathIndex == selectedNode.SubpathIndex && n.NodeIndex == selectedNode.NodeIndex);
+            if (selectedDisplayNode != null)
             {
-                float ax = (float)(left + ehNode.X * w);
-                float ay = (float)(top + ehNode.Y * h);
-                var ehColor = Color.FromArgb(115, editColor.R, editColor.G, editColor.B);
+                float ax = (float)(left + selectedDisplayNode.X * w);
+                float ay = (float)(top + selectedDisplayNode.Y * h);
+                var handleColor = Color.FromArgb(115, editColor.R, editColor.G, editColor.B);
                 const float ehMinDia = 7f;
                 float ehDia = ehMinDia * invZoom;
-                if (ehNode.InX != null && ehNode.InY != null)
+                if (selectedDisplayNode.InX != null && selectedDisplayNode.InY != null)
                 {
-                    float hx = (float)(left + ehNode.InX.Value * w);
-                    float hy = (float)(top + ehNode.InY.Value * h);
-                    ds.DrawLine(ax, ay, hx, hy, ehColor, (1f * invZoom));
+                    float hx = (float)(left + selectedDisplayNode.InX.Value * w);
+                    float hy = (float)(top + selectedDisplayNode.InY.Value * h);
+                    ds.DrawLine(ax, ay, hx, hy, handleColor, (1f * invZoom));
                     ds.FillCircle(hx, hy, ehDia / 2, Colors.White);
                     ds.DrawCircle(hx, hy, ehDia / 2, editColor, (1f * invZoom));
                 }
-                if (ehNode.OutX != null && ehNode.OutY != null)
+                if (selectedDisplayNode.OutX != null && selectedDisplayNode.OutY != null)
                 {
-                    float hx = (float)(left + ehNode.OutX.Value * w);
-                    float hy = (float)(top + ehNode.OutY.Value * h);
-                    ds.DrawLine(ax, ay, hx, hy, ehColor, (1f * invZoom));
+                    float hx = (float)(left + selectedDisplayNode.OutX.Value * w);
+                    float hy = (float)(top + selectedDisplayNode.OutY.Value * h);
+                    ds.DrawLine(ax, ay, hx, hy, handleColor, (1f * invZoom));
                     ds.FillCircle(hx, hy, ehDia / 2, Colors.White);
                     ds.DrawCircle(hx, hy, ehDia / 2, editColor, (1f * invZoom));
                 }
@@ -535,9 +535,9 @@ public sealed partial class MainWindow : Window
             bool isSharp = n.InX == null && n.OutX == null;
             // The && binds tighter than ||, so a node counts as selected when it matches the
             // primary selection or when it is in the multi-selection.
-            bool isThisNodeSelected = ehSel != null
-                && ehSel.SubpathIndex == n.SubpathIndex
-                && ehSel.NodeIndex == n.NodeIndex
+            bool isThisNodeSelected = selectedNode != null
+                && selectedNode.SubpathIndex == n.SubpathIndex
+                && selectedNode.NodeIndex == n.NodeIndex
                 || IsNodeMultiSelected(n);
 
             // Unselected nodes are 8 DIPs across and selected nodes 12.5, before zoom scaling.
@@ -605,8 +605,7 @@ public sealed partial class MainWindow : Window
             ds.DrawCircle((float)mx, (float)my, centerR, color, 1.25f * s);
         }
     }
-    // Row spread of the dot grid's colour wave (a fraction of the CMY cycle per row), and the
-    // shortest handle a node made smooth gets (a fraction of the sticker side).
+    // Row spread of the dot grid's colour wave (a fraction of the CMY cycle per row).
     private const double DotGridYSpread = 0.01;
 
     /// <summary>

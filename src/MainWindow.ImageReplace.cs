@@ -221,9 +221,9 @@ public sealed partial class MainWindow
         if (!Path.GetExtension(copyPath).Equals(".svg", StringComparison.OrdinalIgnoreCase))
         {
             var replaceFile = await StorageFile.GetFileFromPathAsync(copyPath);
-            (double wMm, double hMm, uint navW, uint navH) = await ReadRasterSizeAsync(replaceFile);
-            newNaturalWidthPixels = (int)navW;
-            newNaturalHeightPixels = (int)navH;
+            var (_, _, pixelWidth, pixelHeight) = await ReadRasterSizeAsync(replaceFile);
+            newNaturalWidthPixels = (int)pixelWidth;
+            newNaturalHeightPixels = (int)pixelHeight;
         }
 
         // Cut layers are cloned so the updated sticker does not share layer objects with the

@@ -187,18 +187,18 @@ public sealed partial class MainWindow : Window
             return false;
         }
 
-        var nodes2 = path.Subpaths[bestSi].Nodes;
-        var from = nodes2[bestNi];
-        var to = nodes2[(bestNi + 1) % nodes2.Count];
+        var segmentNodes = path.Subpaths[bestSi].Nodes;
+        var from = segmentNodes[bestNi];
+        var to = segmentNodes[(bestNi + 1) % segmentNodes.Count];
         // The two out values become the start node's out handle and the end node's in handle,
         // replacing the handles the segment had before.
-        var inserted = SplitSegment(from, to, bestT, out var a2, out var b2);
-        from.O = a2;
-        to.I = b2;
+        var inserted = SplitSegment(from, to, bestT, out var fromOut, out var toIn);
+        from.O = fromOut;
+        to.I = toIn;
         // The new node goes right after the segment's start node. For the closing segment of a
         // closed subpath (bestNi = n - 1) that is the end of the list, which is still between the
         // last and first nodes.
-        nodes2.Insert(bestNi + 1, inserted);
+        segmentNodes.Insert(bestNi + 1, inserted);
         CommitEditableCutPath(path, bestSi, bestNi + 1);
         return true;
     }

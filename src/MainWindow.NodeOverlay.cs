@@ -340,14 +340,14 @@ namespace BriroLia
             // The box spans every node and every present handle; a missing handle falls back to
             // the node itself so it never stretches the box. Throws on an empty collection, so
             // callers must pass at least one node.
-            double minN = nodes.Min(n => new[] { n.X, n.InX ?? n.X, n.OutX ?? n.X }.Min());
-            double minM = nodes.Min(n => new[] { n.Y, n.InY ?? n.Y, n.OutY ?? n.Y }.Min());
-            double maxN = nodes.Max(n => new[] { n.X, n.InX ?? n.X, n.OutX ?? n.X }.Max());
-            double maxM = nodes.Max(n => new[] { n.Y, n.InY ?? n.Y, n.OutY ?? n.Y }.Max());
-            double x = minN * w - 6, y = minM * h - 6;
+            double minX = nodes.Min(n => new[] { n.X, n.InX ?? n.X, n.OutX ?? n.X }.Min());
+            double minY = nodes.Min(n => new[] { n.Y, n.InY ?? n.Y, n.OutY ?? n.Y }.Min());
+            double maxX = nodes.Max(n => new[] { n.X, n.InX ?? n.X, n.OutX ?? n.X }.Max());
+            double maxY = nodes.Max(n => new[] { n.Y, n.InY ?? n.Y, n.OutY ?? n.Y }.Max());
+            double x = minX * w - 6, y = minY * h - 6;
             // Six pixels of padding on each side keep the box clear of the node dots; the minimum
             // of 1 keeps a single node, or nodes on one line, from giving a zero-size rectangle.
-            double width = Math.Max(1, (maxN - minN) * w + 12), height = Math.Max(1, (maxM - minM) * h + 12);
+            double width = Math.Max(1, (maxX - minX) * w + 12), height = Math.Max(1, (maxY - minY) * h + 12);
 
             var accent = new SolidColorBrush(HandleAccent);
             var rect = new Microsoft.UI.Xaml.Shapes.Rectangle

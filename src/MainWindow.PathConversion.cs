@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window
         var tokens = SvgTokens(pathData).ToList();
         int index = 0;
         double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
-        double cx = 0, cy = 0, sx = 0, sy = 0, quadX = 0, quadY = 0;
+        double cx = 0, cy = 0, sx = 0, sy = 0, lastControlX = 0, lastControlY = 0;
         bool lastWasCurve = false, lastWasQuadratic = false;
         string command = "";
         bool IsCommand(string token) => token.Length == 1 && char.IsLetter(token[0]);
@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
                         }
                         nodes.Add(new MacCutNode(new MacPoint(x, y), new MacPoint(c2x, c2y)));
                         Bounds(c1x, c1y); Bounds(c2x, c2y); Bounds(x, y);
-                        quadX = c2x; quadY = c2y; lastWasCurve = true; lastWasQuadratic = false;
+                        lastControlX = c2x; lastControlY = c2y; lastWasCurve = true; lastWasQuadratic = false;
                         cx = x; cy = y;
                         break;
                     }
@@ -283,8 +283,8 @@ public sealed partial class MainWindow : Window
                         // point, and falls back to the current point after any non-cubic segment.
                         // Example: current (4,4), previous control (3,2) gives first control
                         // (5,6).
-                        double c1x = lastWasCurve ? 2 * cx - quadX : cx;
-                        double c1y = lastWasCurve ? 2 * cy - quadY : cy;
+                        double c1x = lastWasCurve ? 2 * cx - lastControlX : cx;
+                        double c1y = lastWasCurve ? 2 * cy - lastControlY : cy;
                         if (nodes.Count > 0)
                         {
                             int last = nodes.Count - 1;
@@ -294,7 +294,7 @@ public sealed partial class MainWindow : Window
                         }
                         nodes.Add(new MacCutNode(new MacPoint(x, y), new MacPoint(c2x, c2y)));
                         Bounds(c1x, c1y); Bounds(c2x, c2y); Bounds(x, y);
-                        quadX = c2x; quadY = c2y; lastWasCurve = true; lastWasQuadratic = false;
+                        lastControlX = c2x; lastControlY = c2y; lastWasCurve = true; lastWasQuadratic = false;
                         cx = x; cy = y;
                         break;
                     }
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
                         }
                         nodes.Add(new MacCutNode(new MacPoint(x, y), inControl));
                         Bounds(q1x, q1y); Bounds(x, y);
-                        quadX = q1x; quadY = q1y; lastWasCurve = false; lastWasQuadratic = true;
+                        lastControlX = q1x; lastControlY = q1y; lastWasCurve = false; lastWasQuadratic = true;
                         cx = x; cy = y;
                         break;
                     }
@@ -326,9 +326,10 @@ public sealed partial class MainWindow : Window
                         double x = Number(), y = Number();
                         if (relative) { x += cx; y += cy; }
                         // T reflects the previous quadratic control, which is why Q and T keep it
-                        // in quadX/quadY while C and S keep their second control there instead.
-                        double qx = lastWasQuadratic ? 2 * cx - quadX : cx;
-                        double qy = lastWasQuadratic ? 2 * cy - quadY : cy;
+                        // in lastControlX/lastControlY while C and S keep their second control
+                        // there instead.
+                        double qx = lastWasQuadratic ? 2 * cx - lastControlX : cx;
+                        double qy = lastWasQuadratic ? 2 * cy - lastControlY : cy;
                         MacPoint outControl = new MacPoint(cx + 2.0 / 3.0 * (qx - cx), cy + 2.0 / 3.0 * (qy - cy));
                         MacPoint inControl = new MacPoint(x + 2.0 / 3.0 * (qx - x), y + 2.0 / 3.0 * (qy - y));
                         if (nodes.Count > 0)
@@ -340,7 +341,7 @@ public sealed partial class MainWindow : Window
                         }
                         nodes.Add(new MacCutNode(new MacPoint(x, y), inControl));
                         Bounds(qx, qy); Bounds(x, y);
-                        quadX = qx; quadY = qy; lastWasCurve = false; lastWasQuadratic = true;
+                        lastControlX = qx; lastControlY = qy; lastWasCurve = false; lastWasQuadratic = true;
                         cx = x; cy = y;
                         break;
                     }

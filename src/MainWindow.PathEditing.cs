@@ -704,14 +704,14 @@ public sealed partial class MainWindow : Window
         // The displayed ratio is capped at 1, so a wide sticker shows 1 while the linked boxes
         // still use the real ratio.
         var ratioBox = new NumberBox { Minimum = 0, Maximum = 1, Value = Math.Min(ratio, 1), SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact };
-        var unlock = new TextBlock { Text = "🔒", VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, Foreground = GetBrush("Accent"), FontSize = 16 };
+        var lockIcon = new TextBlock { Text = "🔒", VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, Foreground = GetBrush("Accent"), FontSize = 16 };
         AddSizePromptRow(grid, 0, L10n.Text("Label.Width", "Width"), widthBox);
         AddSizePromptRow(grid, 1, L10n.Text("Label.Height", "Height"), heightBox);
         AddSizePromptRow(grid, 2, L10n.Text("Label.AspectRatio", "Aspect Ratio"), ratioBox);
-        Grid.SetRow(unlock, 3);
-        Grid.SetColumn(unlock, 0);
-        Grid.SetColumnSpan(unlock, 2);
-        grid.Children.Add(unlock);
+        Grid.SetRow(lockIcon, 3);
+        Grid.SetColumn(lockIcon, 0);
+        Grid.SetColumnSpan(lockIcon, 2);
+        grid.Children.Add(lockIcon);
         void SyncRatio()
         {
             ratioBox.Value = Math.Min(widthBox.Value / Math.Max(heightBox.Value, 0.1), 1);

@@ -240,10 +240,9 @@ public sealed partial class MainWindow : Window
             if (len > 1e-6) { dx /= len; dy /= len; }
             double dPrev = Distance(node.P, prev);
             double dNext = Distance(node.P, next);
-            // Each handle is a third of the shorter neighbour distance, but never below
-            // DotGridYSpread. Example: dPrev=9 and dNext=12 give h=3 when DotGridYSpread is
-            // smaller.
-            double h = Math.Max(DotGridYSpread, Math.Min(dPrev, dNext) / 3);
+            // Each handle is a third of the shorter neighbour distance, but never below 0.01 of
+            // the sticker side. Example: dPrev=9 and dNext=12 give h=3.
+            double h = Math.Max(0.01, Math.Min(dPrev, dNext) / 3);
             node.I = new PathPoint(node.P.X - dx * h, node.P.Y - dy * h);
             node.O = new PathPoint(node.P.X + dx * h, node.P.Y + dy * h);
         });

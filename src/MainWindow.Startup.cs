@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Microsoft.UI.Xaml.Window, Microsoft.UI.
     private readonly Dictionary<Guid, (string Key, PeelInfo? Info)> _peelInfoCache = new();
     private readonly Dictionary<System.Guid, (string Fingerprint, string Key, BriroLia.NativeCore.ArtworkBorderCore.Halo Halo)> _artworkHaloCache = new();
     private readonly Dictionary<System.Guid, (string Key, System.DateTime Since)> _pendingArtworkHaloKeys = new();
-    private readonly HashSet<(int Layer, int Node)> _selectedNodeIds = new();
+    private readonly HashSet<(int Subpath, int Node)> _selectedNodeIds = new();
     // Handle for an open node selection; -1 = none.
     private int _bboxHandle = -1;
     // Last live transform pushed by a node drag; Identity = no live drag.

@@ -96,7 +96,7 @@ public sealed partial class InspectorView : UserControl
     {
         // The overlay bar is hidden before any early return, so it never stays visible after a
         // rejected drop.
-        if (sender is ListView hide && (hide.Tag as Border) is { } hideBar)
+        if (sender is ListView listView && (listView.Tag as Border) is { } hideBar)
             hideBar.Visibility = Visibility.Collapsed;
 
         var dragging = _reorderItem;
@@ -274,37 +274,37 @@ public sealed partial class InspectorView : UserControl
         // When no order has been saved for this context, the layout from XAML stays as it is.
         if (order.Length == 0) return;
 
-        var sections = new List<int>();
-        var items = new List<FenralinSection>();
+        var slotIndexes = new List<int>();
+        var sections = new List<FenralinSection>();
         for (var i = 0; i < panel.Children.Count; i++)
         {
             // A section with an empty key cannot be matched against the saved order, so it is left
             // where it is.
             if (panel.Children[i] is FenralinSection s && !string.IsNullOrEmpty(s.SectionKey))
             {
-                sections.Add(i);
-                items.Add(s);
+                slotIndexes.Add(i);
+                sections.Add(s);
             }
         }
-        if (items.Count == 0) return;
+        if (sections.Count == 0) return;
 
         // Sections whose key is not in the saved order sort to the end. OrderBy is stable, so
-        // unknown sections keep their relative order.
-        var ordered = items.OrderBy(s =>
+        // unknown slotIndexes keep their relative order.
+        var ordered = sections.OrderBy(s =>
         {
             var idx = Array.IndexOf(order, s.SectionKey);
             return idx >= 0 ? idx : int.MaxValue;
         }).ToList();
         // This skips the remove/insert churn when the order already matches. Removing and
         // re-adding children reloads them in the visual tree.
-        if (ordered.SequenceEqual(items)) return;
+        if (ordered.SequenceEqual(sections)) return;
 
-        // All sections are removed before any is reinserted. Because the slot indexes were
+        // All slotIndexes are removed before any is reinserted. Because the slot indexes were
         // captured in ascending order, each insert then lands back in a slot that a section held
         // before, and non-section children keep their positions.
-        foreach (var s in items) panel.Children.Remove(s);
+        foreach (var s in sections) panel.Children.Remove(s);
         for (var i = 0; i < ordered.Count; i++)
-            panel.Children.Insert(sections[i], ordered[i]);
+            panel.Children.Insert(slotIndexes[i], ordered[i]);
     }
 
     private void ApplyAllSectionOrders()
@@ -376,8 +376,8 @@ public sealed partial class InspectorView : UserControl
         // because Math.Round rounds to even.
         CutPressureSummaryText.Text = L10n.Text("Inspector.cutPressureSummary",
             "Kiss {kiss} · Perf {perf}",
-            ("kiss", (int)Math.Round(resolved.Item1)),
-            ("perf", (int)Math.Round(resolved.Item2)));
+            ("kiss", (int)Math.Round(resolved.Kiss)),
+            ("perf", (int)Math.Round(resolved.Perf)));
     }
 
     // ── Background controls refresh ──

@@ -42,8 +42,8 @@ internal static class SheetRenderer
 
         RenderTargetBitmap rendered = new RenderTargetBitmap();
         // For example, a 816x1056 DIP sheet renders at 2550x3300 pixels.
-        int pixelW = (int)((double)widthDip * 3.125);
-        int pixelH = (int)((double)heightDip * 3.125);
+        int pixelW = (int)((double)widthDip * Scale);
+        int pixelH = (int)((double)heightDip * Scale);
         await rendered.RenderAsync(element, pixelW, pixelH);
         byte[] pixels = (await rendered.GetPixelsAsync()).ToArray();
         return await EncodeWithMarginsAsync(pixels, rendered.PixelWidth, rendered.PixelHeight);
@@ -53,8 +53,8 @@ internal static class SheetRenderer
     {
         // Adds a white border of PrinterMarginX on the left and right and PrinterMarginY on the
         // top and bottom; sourcePixels must be tightly packed BGRA, sourceW*4 bytes per row.
-        int paddedW = sourceW + 16;
-        int paddedH = sourceH + 28;
+        int paddedW = sourceW + 2 * PrinterMarginX;
+        int paddedH = sourceH + 2 * PrinterMarginY;
         byte[] pixels = new byte[paddedW * paddedH * 4];
         for (int i = 0; i < pixels.Length; i += 4)
         {
@@ -68,23 +68,23 @@ internal static class SheetRenderer
             int sourceOffset = row * sourceW * 4;
             // Each source row lands 14 rows down and 8 pixels in from the left of the padded
             // image.
-            int paddedOffset = ((row + 14) * paddedW + 8) * 4;
+            int paddedOffset = ((row + PrinterMarginY) * paddedW + PrinterMarginX) * 4;
             Buffer.BlockCopy(sourcePixels, sourceOffset, pixels, paddedOffset, sourceW * 4);
         }
         byte[] bytes = null;
         // Steps quality down from 0.92 by 0.05 until the JPEG fits in 1 MiB. Float accumulation
         // means the last try is about 0.47, so 0.45 itself is never reached.
-        for (float quality = 0.92f; quality >= 0.45f; quality -= 0.05f)
+        for (float quality = InitialJpegQuality; quality >= MinimumJpegQuality; quality -= JpegQualityStep)
         {
             bytes = await EncodeJpegAsync(pixels, paddedW, paddedH, quality);
-            if (bytes.Length <= 1048576)
+            if (bytes.Length <= MaxJpegBytes)
             {
                 return bytes;
             }
         }
         // This check is redundant, because every attempt that fits has already returned; reaching
         // here means none fit.
-        if (bytes != null && bytes.Length <= 1048576)
+        if (bytes != null && bytes.Length <= MaxJpegBytes)
         {
             return bytes;
         }
@@ -97,7 +97,7 @@ internal static class SheetRenderer
         BitmapPropertySet encoding = new BitmapPropertySet { { "ImageQuality", new BitmapTypedValue(quality, Windows.Foundation.PropertyType.Single) } };
         BitmapEncoder encoder = await BitmapEncoder.CreateAsync(BitmapEncoder.JpegEncoderId, stream, encoding);
         // Alpha is ignored, and 300 dpi metadata matches the render scale.
-        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, (uint)width, (uint)height, 300.0, 300.0, pixels);
+        encoder.SetPixelData(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore, (uint)width, (uint)height, TargetDpi, TargetDpi, pixels);
         encoder.BitmapTransform.InterpolationMode = BitmapInterpolationMode.Fant;
         await encoder.FlushAsync();
         stream.Seek(0uL);

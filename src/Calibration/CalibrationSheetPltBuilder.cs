@@ -55,20 +55,20 @@ namespace BriroLia.Calibration
             }
 
             SetPressure(kissDefaultPressure);
-            // The corner insets are the sheet edges in mm: 101.6 across and 177.8 down. Each arm
+            // The edge values are the sheet edges in mm: 101.6 across and 177.8 down. Each arm
             // is cut from the end nearest its edge toward the inside.
-            foreach (var (arms, insetY, insetX) in new (CalibrationSheetLayout.CornerArms, double, double)[]
+            foreach (var (arms, edgeY, edgeX) in new (CalibrationSheetLayout.CornerArms, double, double)[]
             {
                 (CalibrationSheetLayout.CornerArmsA, 0, 0),
-                (CalibrationSheetLayout.CornerArmsB, 0, 101.6),
-                (CalibrationSheetLayout.CornerArmsC, 177.8, 0),
-                (CalibrationSheetLayout.CornerArmsD, 177.8, 101.6),
+                (CalibrationSheetLayout.CornerArmsB, 0, CalibrationSheetLayout.WidthMm),
+                (CalibrationSheetLayout.CornerArmsC, CalibrationSheetLayout.HeightMm, 0),
+                (CalibrationSheetLayout.CornerArmsD, CalibrationSheetLayout.HeightMm, CalibrationSheetLayout.WidthMm),
             })
             {
-                var (verticalLow, verticalHigh) = OrderedOutsideIn(arms.VerticalY0, arms.VerticalY1, insetY);
-                CutPolyline(new[] { new Point(arms.VerticalX, verticalLow), new Point(arms.VerticalX, verticalHigh) }, false);
-                var (horizontalLow, horizontalHigh) = OrderedOutsideIn(arms.HorizontalX0, arms.HorizontalX1, insetX);
-                CutPolyline(new[] { new Point(horizontalLow, arms.HorizontalY), new Point(horizontalHigh, arms.HorizontalY) }, false);
+                var (verticalNear, verticalFar) = OrderedOutsideIn(arms.VerticalY0, arms.VerticalY1, edgeY);
+                CutPolyline(new[] { new Point(arms.VerticalX, verticalNear), new Point(arms.VerticalX, verticalFar) }, false);
+                var (horizontalNear, horizontalFar) = OrderedOutsideIn(arms.HorizontalX0, arms.HorizontalX1, edgeX);
+                CutPolyline(new[] { new Point(horizontalNear, arms.HorizontalY), new Point(horizontalFar, arms.HorizontalY) }, false);
             }
 
             foreach (char letter in CalibrationSheetLayout.Letters)
@@ -77,7 +77,9 @@ namespace BriroLia.Calibration
                 // pressure is clamped to the range 1..100.
                 int delta = kissOnly ? 0 : CalibrationSheetLayout.LetterPressureDelta.GetValueOrDefault(letter);
                 SetPressure(Math.Clamp(kissDefaultPressure + delta, 1, 100));
-                CutPolyline(RoundedRectPoints(CalibrationSheetLayout.IconRectMm(17.604, letter), 4.7), true);
+                CutPolyline(RoundedRectPoints(
+                    CalibrationSheetLayout.IconRectMm(CalibrationSheetLayout.KissColumnCenterXMm, letter),
+                    CalibrationSheetLayout.IconCornerRadiusMm), true);
             }
 
             var dashGaps = CalibrationSheetLayout.PerfDashGapMm;
@@ -87,7 +89,9 @@ namespace BriroLia.Calibration
             double defaultGap = dashGaps.GetValueOrDefault('C', 50d / 1000d);
             foreach (char letter in CalibrationSheetLayout.Letters)
             {
-                var points = RoundedRectPoints(CalibrationSheetLayout.IconRectMm(51.243, letter), 4.7);
+                var points = RoundedRectPoints(
+                    CalibrationSheetLayout.IconRectMm(CalibrationSheetLayout.PerfColumnCenterXMm, letter),
+                    CalibrationSheetLayout.IconCornerRadiusMm);
                 if (kissOnly)
                 {
                     SetPressure(kissDefaultPressure);
@@ -109,7 +113,11 @@ namespace BriroLia.Calibration
             foreach (char letter in CalibrationSheetLayout.Letters)
             {
                 double x = CalibrationSheetLayout.PerfDashLineXMm.GetValueOrDefault(letter);
-                var points = new[] { new Point(x, 45.046), new Point(x, 145.046) };
+                var points = new[]
+                {
+                    new Point(x, CalibrationSheetLayout.PerfDashLineY0Mm),
+                    new Point(x, CalibrationSheetLayout.PerfDashLineY1Mm),
+                };
                 if (kissOnly)
                 {
                     SetPressure(kissDefaultPressure);
@@ -129,7 +137,11 @@ namespace BriroLia.Calibration
             foreach (char letter in CalibrationSheetLayout.Letters)
             {
                 double y = CalibrationSheetLayout.PerfDashHorizontalLineYMm.GetValueOrDefault(letter);
-                var points = new[] { new Point(25.706, y), new Point(75.706, y) };
+                var points = new[]
+                {
+                    new Point(CalibrationSheetLayout.PerfDashHorizontalLineX0Mm, y),
+                    new Point(CalibrationSheetLayout.PerfDashHorizontalLineX1Mm, y),
+                };
                 if (kissOnly)
                 {
                     SetPressure(kissDefaultPressure);
@@ -143,8 +155,8 @@ namespace BriroLia.Calibration
             }
 
             // Ends with the tool up at the far end of the sheet. 177.8 * 40 gives 7112.
-            int bottomDownMm = (int)Math.Round(177.8 * Scale);
-            tokens.Add($"U{bottomDownMm},0");
+            int bottomDownUnits = (int)Math.Round(CalibrationSheetLayout.HeightMm * Scale);
+            tokens.Add($"U{bottomDownUnits},0");
             tokens.Add("@");
 
             return string.Join(" ", tokens);
@@ -153,7 +165,7 @@ namespace BriroLia.Calibration
         /// <summary>
         /// Returns the two coordinates with the one nearer to edge first. On a tie, a comes first.
         /// </summary>
-        private static (double Low, double High) OrderedOutsideIn(double a, double b, double edge)
+        private static (double Near, double Far) OrderedOutsideIn(double a, double b, double edge)
         {
             return Math.Abs(a - edge) <= Math.Abs(b - edge) ? (a, b) : (b, a);
         }
@@ -164,7 +176,7 @@ namespace BriroLia.Calibration
         /// </summary>
         private static string PltToken(string prefix, Point mm)
         {
-            int y = (int)Math.Round((177.8 - mm.Y) * Scale);
+            int y = (int)Math.Round((CalibrationSheetLayout.HeightMm - mm.Y) * Scale);
             int x = (int)Math.Round(mm.X * Scale);
             return $"{prefix}{y},{x}";
         }

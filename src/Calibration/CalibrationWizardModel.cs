@@ -208,13 +208,13 @@ namespace BriroLia.Calibration
                         _ => { });
 
                     // This value is passed unchanged to PrintAsync.
-                    double sheetWidthMm = 7.000000000000001;
+                    double sheetHeightInches = 7.000000000000001;
                     byte[] pltBytes = Encoding.UTF8.GetBytes(plt);
                     await controller.PrintAsync(
                         device,
                         jpeg,
                         pltBytes,
-                        sheetWidthMm,
+                        sheetHeightInches,
                         ct,
                         null,
                         KissDefaultPressure,
@@ -447,8 +447,8 @@ namespace BriroLia.Calibration
                         profile.PerfPressureModifier = ChosenPerfPressure - PressureModel.BasePerfPressure - mediaPerfOffset;
                     }
                     var dash = CalibrationSheetLayout.PerfDashCalibration(ChosenPerfDashGapMm, ChosenPerfDashHorizontalGapMm);
-                    AppPreferences.DefaultPerfCutDashSpacingMm = dash.Item1;
-                    profile.VerticalGapMultiplier = dash.Item2;
+                    AppPreferences.DefaultPerfCutDashSpacingMm = dash.HorizontalGapMm;
+                    profile.VerticalGapMultiplier = dash.VerticalGapMultiplier;
                     AppPreferences.SetPrinterProfile(_target.Id, profile);
                 }
                 Step = CalibrationStep.Done;

@@ -6,7 +6,7 @@ internal static class DesignShapesCore
 {
     public static CutPathCore? ShapePath(DesignShapeConfig config) => config.Kind switch
     {
-        DesignShapeKind.Text => TextGeometryCore.BuildOutline(config.Text, config.FontFamily, config.TextArcDegrees, 700)?.Item1,
+        DesignShapeKind.Text => TextGeometryCore.BuildOutline(config.Text, config.FontFamily, config.TextArcDegrees, 700)?.Path,
         DesignShapeKind.Rectangle => CutPathCore.BoundingBox(),
         DesignShapeKind.Ellipse => UnitEllipsePath(),
         DesignShapeKind.Triangle => Polygon(new List<Pt> { new(0.5, 0.04), new(0.96, 0.92), new(0.04, 0.92) }),
@@ -36,8 +36,8 @@ internal static class DesignShapesCore
         {
             var outline = TextGeometryCore.BuildOutline(config.Text, config.FontFamily, config.TextArcDegrees, 700);
             if (outline == null) return null;
-            shapePath = outline.Value.Item1;
-            naturalAspect = outline.Value.Item2;
+            shapePath = outline.Value.Path;
+            naturalAspect = outline.Value.Aspect;
         }
         else shapePath = ShapePath(config);
         if (shapePath == null) return null;
@@ -322,16 +322,16 @@ internal static class DesignShapesCore
         var bottom = new Pt(center.X + intersectionX, center.Y + intersectionY);
         var startTop = Math.Atan2(top.Y - center.Y, top.X - center.X);
         var endBottom = Math.Atan2(bottom.Y - center.Y, bottom.X - center.X);
-        var endTop = Math.Atan2(bottom.Y - c2.Y, bottom.X - c2.X);
-        var startBottom = Math.Atan2(top.Y - c2.Y, top.X - c2.X);
+        var biteStartAngle = Math.Atan2(bottom.Y - c2.Y, bottom.X - c2.X);
+        var biteEndAngle = Math.Atan2(top.Y - c2.Y, top.X - c2.X);
         var builder = new ArcPathBuilder();
         // Goes clockwise round the outer circle from the top crossing to the bottom one, the long
         // way past the left side.
         builder.Arc(center, 0.46, startTop, endBottom - Math.PI * 2);
         // Makes the inner arc run forward from the bottom crossing back to the top one, so the
         // bite is traced along the second circle.
-        if (startBottom < endTop) startBottom += Math.PI * 2;
-        builder.Arc(c2, radius2, endTop, startBottom);
+        if (biteEndAngle < biteStartAngle) biteEndAngle += Math.PI * 2;
+        builder.Arc(c2, radius2, biteStartAngle, biteEndAngle);
         return builder.ClosedPath();
     }
 
@@ -345,17 +345,17 @@ internal static class DesignShapesCore
         var spacing = Math.PI * 2 / count;
         // Root gap half width; limited to 0.8 of half the spacing so root gaps stay narrower than
         // the tooth pitch.
-        var toothSpan = spacing / 2 * Math.Min(0.8, Math.Max(0.12, notchClearance * 2));
+        var rootGapHalfWidth = spacing / 2 * Math.Min(0.8, Math.Max(0.12, notchClearance * 2));
         // Half width of the tooth top, at least 4% of the spacing so teeth never become spikes.
-        var sideInset = Math.Max(spacing * 0.04, (spacing / 2 - toothSpan) * 0.55);
+        var sideInset = Math.Max(spacing * 0.04, (spacing / 2 - rootGapHalfWidth) * 0.55);
         var projected = new List<Pt>();
         for (var i = 0; i < count; i++)
         {
             var center = -Math.PI / 2 + i * spacing;
             projected.Add(OnCircle(center - sideInset, 0.47));
             projected.Add(OnCircle(center + sideInset, 0.47));
-            projected.Add(OnCircle(center + spacing / 2 - toothSpan, rootRadius));
-            projected.Add(OnCircle(center + spacing / 2 + toothSpan, rootRadius));
+            projected.Add(OnCircle(center + spacing / 2 - rootGapHalfWidth, rootRadius));
+            projected.Add(OnCircle(center + spacing / 2 + rootGapHalfWidth, rootRadius));
         }
         return Polygon(projected);
     }
@@ -488,15 +488,15 @@ internal static class DesignShapesCore
         {
             var at = i / (double)(count - 1);
             var arch = Arch(at);
-            var r = bulbR * (1 + 0.5 * arch);
+            var archRadius = bulbR * (1 + 0.5 * arch);
             var jitter = bulbR * (i % 2 == 0 ? 0.1 : -0.07);
-            var rr = r + jitter;
+            var radius = archRadius + jitter;
             var cx = 0.13 + at * 0.74;
             double cy;
             // End bulbs sit lower so their baseline crossings give a flat bottom edge.
-            if (i == 0 || i == count - 1) cy = 0.76 - rr * 0.42;
-            else cy = 0.76 - rr * 0.55 - (0.34 - bulbR * 1.3) * arch;
-            bulbList.Add(new CloudBulb(new Pt(cx, cy), rr));
+            if (i == 0 || i == count - 1) cy = 0.76 - radius * 0.42;
+            else cy = 0.76 - radius * 0.55 - (0.34 - bulbR * 1.3) * arch;
+            bulbList.Add(new CloudBulb(new Pt(cx, cy), radius));
         }
         var intersections = new List<Pt>();
         for (var i = 0; i < count - 1; i++)

@@ -28,9 +28,9 @@ internal static class PeelTabGeometryCore
             });
         if (largestPerf == null) return null;
 
-        var svgPath = new CutPathCore();
-        svgPath.Subpaths.Add(largestPerf);
-        var local = svgPath.FlattenedSubpaths(0.0015).FirstOrDefault();
+        var largestPerfPath = new CutPathCore();
+        largestPerfPath.Subpaths.Add(largestPerf);
+        var local = largestPerfPath.FlattenedSubpaths(0.0015).FirstOrDefault();
         List<Pt>? poly = local?.Select(p => new Pt(p.X * widthMm, p.Y * heightMm)).ToList();
         if (poly == null || poly.Count < 4) return null;
         // When the flattened ring repeats its first point at the end, that duplicate is dropped. A
@@ -81,13 +81,13 @@ internal static class PeelTabGeometryCore
         double tabDepth = radius * (1.65 + 0.55 * sharpness);
         Pt tabTipEstimate = chordMid + outward * outwardPush;
 
-        var tabLocal = SampleUTab(chordMid, chordDir, outward, chordLength, tabDepth, radius, outwardPush, 10);
+        var tabCurve = SampleUTab(chordMid, chordDir, outward, chordLength, tabDepth, radius, outwardPush, 10);
         // The interior points are walked from attachEnd forward to attachStart, around the rest of
         // the outline. This order closes the ring attachLeft, tab curve, attachRight, then back
         // along the sticker edge.
         var interior = InteriorPointsBetween(perimeter, attachEnd, attachStart);
         var tab = new List<Pt> { attachLeft };
-        tab.AddRange(tabLocal);
+        tab.AddRange(tabCurve);
         tab.Add(attachRight);
         tab.AddRange(interior);
 
@@ -129,10 +129,10 @@ internal static class PeelTabGeometryCore
         double Score,
         double OutwardPush);
 
-    private static AttachmentCandidate? BestAttachmentCandidate(Perimeter g, double chordHalf, double radius)
+    private static AttachmentCandidate? BestAttachmentCandidate(Perimeter perimeter, double chordHalf, double radius)
     {
-        if (g.Poly.Count < 3) return null;
-        double total = g.TotalLen;
+        if (perimeter.Poly.Count < 3) return null;
+        double total = perimeter.TotalLen;
         // The sample count is clamped to 56..160, with about one sample per max(1.1,
         // 0.45·chordHalf) mm of perimeter. For example, 200 mm with chordHalf 3.4 gives 200 / 1.53
         // ≈ 130 samples.
@@ -142,9 +142,9 @@ internal static class PeelTabGeometryCore
         for (int i = 0; i < samples; i++)
         {
             double d = total * i / samples;
-            if (g.PointAt(d) is not var (_, center)) continue;
-            if (g.PointAt(d - chordHalf) is not var (_, tangentWindowStart)) continue;
-            if (g.PointAt(d + chordHalf) is not var (_, tangentWindowEnd)) continue;
+            if (perimeter.PointAt(d) is not var (_, center)) continue;
+            if (perimeter.PointAt(d - chordHalf) is not var (_, tangentWindowStart)) continue;
+            if (perimeter.PointAt(d + chordHalf) is not var (_, tangentWindowEnd)) continue;
 
             Pt chord = tangentWindowEnd - tangentWindowStart;
             double chordLength = chord.Length;
@@ -156,31 +156,31 @@ internal static class PeelTabGeometryCore
             if (directnessRaw <= 0.42) continue;
 
             Pt chordMid = (tangentWindowStart + tangentWindowEnd) * 0.5;
-            Pt? outwardOpt = OutwardNormalForTab(chordMid, chordDir, radius, g);
+            Pt? outwardOpt = OutwardNormalForTab(chordMid, chordDir, radius, perimeter);
             if (outwardOpt == null) continue;
             Pt outward = outwardOpt.Value;
 
-            double localTurnDot = Pt.Dot(LocalTurnDirection(g, d, Math.Max(radius * 0.45, chordHalf * 0.35)), outward);
+            double localTurnDot = Pt.Dot(LocalTurnDirection(perimeter, d, Math.Max(radius * 0.45, chordHalf * 0.35)), outward);
             // A candidate is kept only where the outline bends away from the outward side, meaning
             // it is locally convex toward the tab, with a small -0.03 tolerance.
             if (localTurnDot >= -0.03) continue;
 
-            double sharpness = CandidateSharpness(g, d, chordHalf);
+            double sharpness = CandidateSharpness(perimeter, d, chordHalf);
             // Sharpness is 1 minus directness. For example, a limit of 0.56 means the chord must
             // be at least 44% of the arc length.
             if (sharpness > 0.56) continue;
 
             double outwardPushCandidate = radius * (0.15 + 0.65 * sharpness);
-            if (!TabHasSafeClearance(chordMid, chordDir, outward, chordLength, radius, sharpness, outwardPushCandidate, g)) continue;
-            if (TabLikelyCrossesCut(chordMid, chordDir, outward, chordLength, radius, sharpness, outwardPushCandidate, g)) continue;
-            if (TabEnvelopeCrowdsNearbyCut(g, d, chordHalf, chordMid, chordDir, outward, chordLength, radius, sharpness, outwardPushCandidate)) continue;
+            if (!TabHasSafeClearance(chordMid, chordDir, outward, chordLength, radius, sharpness, outwardPushCandidate, perimeter)) continue;
+            if (TabLikelyCrossesCut(chordMid, chordDir, outward, chordLength, radius, sharpness, outwardPushCandidate, perimeter)) continue;
+            if (TabEnvelopeCrowdsNearbyCut(perimeter, d, chordHalf, chordMid, chordDir, outward, chordLength, radius, sharpness, outwardPushCandidate)) continue;
 
-            double nearbyCutInsideFootprintPenalty = NearbyPathInsideTabFootprintScore(g, d, chordHalf, chordMid, chordDir, outward, chordLength, radius, sharpness, outwardPushCandidate);
+            double nearbyCutInsideFootprintPenalty = NearbyPathInsideTabFootprintScore(perimeter, d, chordHalf, chordMid, chordDir, outward, chordLength, radius, sharpness, outwardPushCandidate);
             double strongLocalClosure = Math.Min(1.0, Math.Max(0.0, -localTurnDot));
-            double broadExteriorSupport = BroadExteriorSupportScore(g, d, chordHalf, outward, radius);
-            // This bonus is subtracted in the score, so it penalises tight local curls that lack
-            // wide exterior support even though it is called a bonus.
-            double localnessBonus = Math.Max(0.0, strongLocalClosure - broadExteriorSupport) * 0.72;
+            double broadExteriorSupport = BroadExteriorSupportScore(perimeter, d, chordHalf, outward, radius);
+            // This penalty is subtracted in the score, so it penalises tight local curls that lack
+            // wide exterior support.
+            double localnessPenalty = Math.Max(0.0, strongLocalClosure - broadExteriorSupport) * 0.72;
 
             double sourceDistance = Pt.Distance(center, chordMid) / Math.Max(chordHalf, 0.001);
             double sharpnessPenalty = Math.Pow(Math.Abs(sharpness - 0.22), 1.2) * 0.42;
@@ -197,7 +197,7 @@ internal static class PeelTabGeometryCore
                          - overDirectPenalty
                          - festoonPenalty
                          - farSidePenalty
-                         - localnessBonus
+                         - localnessPenalty
                          - nearbyCutInsideFootprintPenalty * 1.35;
 
             // Tiebreak: if scores are nearly equal (within 0.0005), prefer the candidate
@@ -220,18 +220,18 @@ internal static class PeelTabGeometryCore
 
     // MARK: - Tab generation (UTab style)
 
-    private static Pt? OutwardNormalForTab(Pt chordMid, Pt chordDir, double radius, Perimeter g)
+    private static Pt? OutwardNormalForTab(Pt chordMid, Pt chordDir, double radius, Perimeter perimeter)
     {
         var left = new Pt(-chordDir.Y, chordDir.X);
         var right = new Pt(chordDir.Y, -chordDir.X);
-        double sLeft = OutsideScoreForTabSide(chordMid, chordDir, left, radius, g);
-        double sRight = OutsideScoreForTabSide(chordMid, chordDir, right, radius, g);
+        double sLeft = OutsideScoreForTabSide(chordMid, chordDir, left, radius, perimeter);
+        double sRight = OutsideScoreForTabSide(chordMid, chordDir, right, radius, perimeter);
         if (sLeft <= 0 && sRight <= 0) return null;
         // A tie goes to the left normal, because the comparison is >=.
         return sLeft >= sRight ? left : right;
     }
 
-    private static double OutsideScoreForTabSide(Pt chordMid, Pt chordDir, Pt normal, double radius, Perimeter g)
+    private static double OutsideScoreForTabSide(Pt chordMid, Pt chordDir, Pt normal, double radius, Perimeter perimeter)
     {
         double outside = 0, inside = 0;
         foreach (double wFactor in SideWidths)
@@ -242,7 +242,7 @@ internal static class PeelTabGeometryCore
                 // carry more weight, so a cut far from the chord counts for more than one right at
                 // it.
                 Pt probe = chordMid + chordDir * (radius * wFactor) + normal * (radius * dFactor);
-                if (PointInPolygon(probe, g.Poly, g.Bounds)) inside += dFactor;
+                if (PointInPolygon(probe, perimeter.Poly, perimeter.Bounds)) inside += dFactor;
                 else outside += dFactor;
             }
         // An inside hit is weighted 1.8 times an outside hit, so a side only scores above zero
@@ -251,11 +251,11 @@ internal static class PeelTabGeometryCore
         return outside - inside * 1.8;
     }
 
-    private static Pt LocalTurnDirection(Perimeter g, double distance, double probe)
+    private static Pt LocalTurnDirection(Perimeter perimeter, double distance, double probe)
     {
-        if (g.PointAt(distance - probe) is not var (_, a)) return Pt.Zero;
-        if (g.PointAt(distance) is not var (_, b)) return Pt.Zero;
-        if (g.PointAt(distance + probe) is not var (_, c)) return Pt.Zero;
+        if (perimeter.PointAt(distance - probe) is not var (_, a)) return Pt.Zero;
+        if (perimeter.PointAt(distance) is not var (_, b)) return Pt.Zero;
+        if (perimeter.PointAt(distance + probe) is not var (_, c)) return Pt.Zero;
         Pt previous = b - a;
         Pt next = c - b;
         double prevLen = previous.Length, nextLen = next.Length;
@@ -269,17 +269,17 @@ internal static class PeelTabGeometryCore
         return delta / deltaLen;
     }
 
-    private static double CandidateSharpness(Perimeter g, double distance, double chordHalf)
+    private static double CandidateSharpness(Perimeter perimeter, double distance, double chordHalf)
     {
-        if (g.PointAt(distance - chordHalf) is not var (_, a)) return 0;
-        if (g.PointAt(distance + chordHalf) is not var (_, b)) return 0;
+        if (perimeter.PointAt(distance - chordHalf) is not var (_, a)) return 0;
+        if (perimeter.PointAt(distance + chordHalf) is not var (_, b)) return 0;
         double directness = Pt.Distance(a, b) / Math.Max(chordHalf * 2.0, 0.001);
         // Sharpness is clamped to 0..1. A missing point yields 0, which reads as fully straight.
         return Math.Min(1, Math.Max(0, 1 - directness));
     }
 
     private static bool TabHasSafeClearance(Pt chordMid, Pt chordDir, Pt outward,
-        double chordLength, double radius, double sharpness, double outwardPush, Perimeter g)
+        double chordLength, double radius, double sharpness, double outwardPush, Perimeter perimeter)
     {
         // This depth formula is the same one Resolve uses for tabDepth. Change them together, or
         // the probes will test a different shape from the one that gets drawn.
@@ -298,12 +298,12 @@ internal static class PeelTabGeometryCore
         return probes.All(local =>
         {
             Pt p = chordMid + chordDir * local.X + outward * local.Y;
-            return !PointInPolygon(p, g.Poly, g.Bounds);
+            return !PointInPolygon(p, perimeter.Poly, perimeter.Bounds);
         });
     }
 
     private static bool TabLikelyCrossesCut(Pt chordMid, Pt chordDir, Pt outward,
-        double chordLength, double radius, double sharpness, double outwardPush, Perimeter g)
+        double chordLength, double radius, double sharpness, double outwardPush, Perimeter perimeter)
     {
         double depth = radius * (1.65 + 0.55 * sharpness);
         double half = chordLength / 2.0;
@@ -316,12 +316,12 @@ internal static class PeelTabGeometryCore
             foreach (double sourceX in new[] { -source, source })
             {
                 Pt probe = chordMid + chordDir * sourceX + outward * outwardY;
-                if (PointInPolygon(probe, g.Poly, g.Bounds)) return true;
+                if (PointInPolygon(probe, perimeter.Poly, perimeter.Bounds)) return true;
             }
         return false;
     }
 
-    private static bool TabEnvelopeCrowdsNearbyCut(Perimeter g, double centerDistance, double chordHalf,
+    private static bool TabEnvelopeCrowdsNearbyCut(Perimeter perimeter, double centerDistance, double chordHalf,
         Pt chordMid, Pt chordDir, Pt outward, double chordLength, double radius, double sharpness, double outwardPush)
     {
         double depth = radius * (1.65 + 0.55 * sharpness);
@@ -332,7 +332,7 @@ internal static class PeelTabGeometryCore
         double outwardMargin = Math.Max(radius * 0.16, 0.35);
         double start = centerDistance - chordHalf;
         double chordSpan = chordHalf * 2.0;
-        double total = g.TotalLen;
+        double total = perimeter.TotalLen;
         int sampleCount = Math.Max(72, Math.Min(220, (int)(total / Math.Max(radius * 0.45, 0.75))));
 
         for (int i = 0; i < sampleCount; i++)
@@ -342,7 +342,7 @@ internal static class PeelTabGeometryCore
             // Samples inside the tab's own attachment span are skipped. Points of the span itself
             // would otherwise always count as crowding.
             if (spanDistance >= -0.001 && spanDistance <= chordSpan + 0.001) continue;
-            if (g.PointAt(d) is not var (_, p)) continue;
+            if (perimeter.PointAt(d) is not var (_, p)) continue;
 
             Pt delta = p - chordMid;
             double along = Pt.Dot(delta, chordDir);
@@ -355,7 +355,7 @@ internal static class PeelTabGeometryCore
         return false;
     }
 
-    private static double NearbyPathInsideTabFootprintScore(Perimeter g, double centerDistance, double chordHalf,
+    private static double NearbyPathInsideTabFootprintScore(Perimeter perimeter, double centerDistance, double chordHalf,
         Pt chordMid, Pt chordDir, Pt outward, double chordLength, double radius, double sharpness, double outwardPush)
     {
         double depth = radius * (1.65 + 0.55 * sharpness);
@@ -364,7 +364,7 @@ internal static class PeelTabGeometryCore
         double source = Math.Max(half - bridgeAllowance, half * 0.54);
         double start = centerDistance - chordHalf;
         double chordSpan = chordHalf * 2.0;
-        double total = g.TotalLen;
+        double total = perimeter.TotalLen;
         double step = Math.Max(radius * 0.3, 0.5);
         int sampleCount = Math.Max(36, Math.Min(80, (int)(total / step)));
         double worstRisk = 0;
@@ -374,7 +374,7 @@ internal static class PeelTabGeometryCore
             double d = total * i / sampleCount;
             double spanDistance = ForwardDistance(start, d, total);
             if (spanDistance >= -0.001 && spanDistance <= chordSpan + 0.001) continue;
-            if (g.PointAt(d) is not var (_, p)) continue;
+            if (perimeter.PointAt(d) is not var (_, p)) continue;
 
             Pt delta = p - chordMid;
             double along = Pt.Dot(delta, chordDir);
@@ -392,7 +392,7 @@ internal static class PeelTabGeometryCore
         return Math.Min(1, worstRisk);
     }
 
-    private static double BroadExteriorSupportScore(Perimeter g, double centerDistance, double chordHalf, Pt outward, double radius)
+    private static double BroadExteriorSupportScore(Perimeter perimeter, double centerDistance, double chordHalf, Pt outward, double radius)
     {
         double lateralSpan = Math.Max(chordHalf * 0.92, radius * 0.95);
         double weightedSupport = 0, totalWeight = 0, bestSupport = 0;
@@ -402,7 +402,7 @@ internal static class PeelTabGeometryCore
             // from 1.0 at the center to 0.65 at the ends.
             double normalized = (i / 4.0 - 0.5) * 2.0;
             double distance = centerDistance + normalized * lateralSpan;
-            Pt localTurn = LocalTurnDirection(g, distance, Math.Max(radius * 0.3, chordHalf * 0.2));
+            Pt localTurn = LocalTurnDirection(perimeter, distance, Math.Max(radius * 0.3, chordHalf * 0.2));
             double support = Math.Max(0, -Pt.Dot(localTurn, outward));
             double weight = 1.0 - Math.Abs(normalized) * 0.35;
             weightedSupport += support * weight;
@@ -431,9 +431,9 @@ internal static class PeelTabGeometryCore
 
         var local = new List<Pt>();
 
-        // This is a cubic Bézier. It, Segment and Arc all start at i = 1, so each piece skips its
-        // start point and no point is duplicated at the joins.
-        void Polyline(Pt p0, Pt p1, Pt p2, Pt p3, int segs)
+        // CubicBezier, Segment and Arc all start at i = 1, so each piece skips its start point and
+        // no point is duplicated at the joins.
+        void CubicBezier(Pt p0, Pt p1, Pt p2, Pt p3, int segs)
         {
             for (int i = 1; i <= segs; i++)
             {
@@ -470,13 +470,13 @@ internal static class PeelTabGeometryCore
         var sourceRight = new Pt(half, 0);
 
         double shoulderRadius = Math.Max(radius * 0.18, outwardPush * 0.25);
-        Polyline(sourceLeft, new Pt(-half + bend * 0.42, shoulderRadius), new Pt(-source, shoulderY), leftBase, localSamples);
+        CubicBezier(sourceLeft, new Pt(-half + bend * 0.42, shoulderRadius), new Pt(-source, shoulderY), leftBase, localSamples);
         Segment(leftBase, leftCrown, Math.Max(1, localSamples / 2));
         // The arc sweeps from π to 0 around (0, crownY), from leftCrown over the top to rightCrown
         // in local coordinates, where Y is outward.
         Arc(new Pt(0, crownY), bend, Math.PI, 0, localSamples * 2);
         Segment(rightCrown, rightBase, Math.Max(1, localSamples / 2));
-        Polyline(rightBase, new Pt(source, shoulderY), new Pt(half - bend * 0.42, shoulderRadius), sourceRight, localSamples);
+        CubicBezier(rightBase, new Pt(source, shoulderY), new Pt(half - bend * 0.42, shoulderRadius), sourceRight, localSamples);
         // The final point equals sourceRight, which Resolve adds itself as attachRight, so it is
         // removed here to avoid a duplicate.
         if (local.Count > 0) local.RemoveAt(local.Count - 1);
@@ -490,32 +490,32 @@ internal static class PeelTabGeometryCore
 
     // MARK: - Geometry helpers
 
-    private static List<Pt> SegmentBetween(Perimeter g, double start, double end)
+    private static List<Pt> SegmentBetween(Perimeter perimeter, double start, double end)
     {
-        if (g.PointAt(start) is not var (_, s)) return new List<Pt>();
-        if (g.PointAt(end) is not var (_, e)) return new List<Pt>();
+        if (perimeter.PointAt(start) is not var (_, s)) return new List<Pt>();
+        if (perimeter.PointAt(end) is not var (_, e)) return new List<Pt>();
         var result = new List<Pt> { s };
-        result.AddRange(InteriorPointsBetween(g, start, end));
+        result.AddRange(InteriorPointsBetween(perimeter, start, end));
         result.Add(e);
         return result;
     }
 
-    private static List<Pt> InteriorPointsBetween(Perimeter g, double start, double end)
+    private static List<Pt> InteriorPointsBetween(Perimeter perimeter, double start, double end)
     {
-        double total = g.TotalLen;
+        double total = perimeter.TotalLen;
         double span = ForwardDistance(start, end, total);
         if (span <= 0.001) return new List<Pt>();
-        if (g.PointAt(start) is not var (startEdge, _)) return new List<Pt>();
+        if (perimeter.PointAt(start) is not var (startEdge, _)) return new List<Pt>();
 
-        int n = g.Poly.Count;
+        int n = perimeter.Poly.Count;
         var pts = new List<Pt>();
         int ei = (startEdge + 1) % n;
         for (int step = 0; step < n; step++)
         {
-            double d = ForwardDistance(start, g.Cumulative[ei], total);
+            double d = ForwardDistance(start, perimeter.Cumulative[ei], total);
             // Vertices within 0.001 of either end are left out, because the caller supplies the
             // exact endpoint points.
-            if (d > 0.001 && d < span - 0.001) pts.Add(g.Poly[ei]);
+            if (d > 0.001 && d < span - 0.001) pts.Add(perimeter.Poly[ei]);
             if (d >= span) break;
             ei = (ei + 1) % n;
         }

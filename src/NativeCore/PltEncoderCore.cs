@@ -279,7 +279,7 @@ internal static class PltEncoderCore
         }
 
         var m = kept.Count;
-        var area2 = area > 0 ? 1.0 : -1.0;
+        var areaSign = area > 0 ? 1.0 : -1.0;
         var turns = new double[m];
         for (var i = 0; i < m; i++)
         {
@@ -291,7 +291,7 @@ internal static class PltEncoderCore
             // Multiplying by the sign of the area makes turns toward the ring's inside positive
             // whatever the winding. Reflex corners therefore come out negative and are never
             // split.
-            turns[i] = area2 * Math.Atan2(Pt.Cross(d1, d2), Pt.Dot(d1, d2));
+            turns[i] = areaSign * Math.Atan2(Pt.Cross(d1, d2), Pt.Dot(d1, d2));
         }
 
         // An interior angle at or below 150 degrees means a turn of at least 30 degrees, which is
@@ -305,9 +305,9 @@ internal static class PltEncoderCore
             for (var i = 0; i < m; i++)
             {
                 var corner = kept[i];
-                var cornerIsEssEligible = cornerPoints is null || cornerPoints.Contains(ring[corner]);
+                var cornerIsEligible = cornerPoints is null || cornerPoints.Contains(ring[corner]);
                 // The negated less-than also lets a NaN turn pass this test.
-                if (cornerIsEssEligible && !(turns[i] < sharpThreshold) && IsIsolatedCorner(i))
+                if (cornerIsEligible && !(turns[i] < sharpThreshold) && IsIsolatedCorner(i))
                 {
                     isSplit[corner] = true;
                 }
@@ -563,7 +563,7 @@ internal static class PltEncoderCore
         var end = chordPoints[^1];
 
         // Only a perforation whose ends coincide is treated as closed.
-        if (Pt.Distance(closedPerfPoints[0], closedPerfPoints[^1]) >= VerticalSegmentToleranceMm)
+        if (Pt.Distance(closedPerfPoints[0], closedPerfPoints[^1]) >= 0.001)
         {
             return null;
         }
@@ -581,9 +581,9 @@ internal static class PltEncoderCore
                 var distance = Pt.Distance(ring[i], target);
                 if (distance < bestDistance) { bestDistance = distance; best = i; }
             }
-            // Chord ends more than OvercutMinSegmentMm from every ring sample are treated as not
-            // on the perforation.
-            return best >= 0 && bestDistance <= OvercutMinSegmentMm ? best : null;
+            // Chord ends more than 0.05 mm from every ring sample are treated as not on the
+            // perforation.
+            return best >= 0 && bestDistance <= 0.05 ? best : null;
         }
 
         int? startIdx = NearestIndex(start);
@@ -626,7 +626,7 @@ internal static class PltEncoderCore
         var perfEnd = perf[^1];
 
         // The chord starts where the perforation run ends.
-        var chord = Pt.Distance(start, perfEnd) <= OvercutMinSegmentMm
+        var chord = Pt.Distance(start, perfEnd) <= 0.05
             ? chordPoints
             : chordPoints.AsEnumerable().Reverse().ToList();
 

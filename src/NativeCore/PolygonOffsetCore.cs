@@ -58,7 +58,7 @@ internal static class PolygonOffsetCore
             double spanLength=Pt.Distance(next,previous);
             // Drop a vertex where the path doubles back over a sub-1e-6 stub, but only if its
             // neighbours are apart, so real spikes are still kept.
-            if (dot < 0 && Math.Min(incomingLength,outgoingLength) < CollapseAreaEpsilon && spanLength > CollapseAreaEpsilon)
+            if (dot < 0 && Math.Min(incomingLength,outgoingLength) < 1e-6 && spanLength > 1e-6)
                 continue;
             result.Add(current);
         }
@@ -180,13 +180,13 @@ internal static class PolygonOffsetCore
     private static bool HasInvertedEdge(List<Pt> loop, List<Pt> input, double distance)
     {
         const double orientationEpsilon=1e-3;
-        double spacingTolerance=distance*1e-3+CollapseAreaEpsilon;
+        double spacingTolerance=distance*1e-3+1e-6;
         for(int i=0;i<loop.Count;++i)
         {
             var start=loop[i];
             var end=loop[(i+1)%loop.Count];
             double edgeLength=Pt.Distance(start,end);
-            if(edgeLength<=CollapseAreaEpsilon)continue;
+            if(edgeLength<=1e-6)continue;
             var direction=(end-start)/edgeLength;
             bool matched=false,forward=false;
             for(int j=0;j<input.Count;++j)
@@ -209,7 +209,7 @@ internal static class PolygonOffsetCore
         }
         return false;
     }
-    private static (int A,int B)? FirstVertexTouch(List<Pt> ring)
+    private static (int Vertex,int EdgeStart)? FirstVertexTouch(List<Pt> ring)
     {
         int n=ring.Count; if(n<4)return null;
         for(int vertex=0;vertex<n;++vertex)
@@ -222,7 +222,7 @@ internal static class PolygonOffsetCore
                 double lengthSquared=Pt.Dot(segment,segment); if(lengthSquared<=1e-18)continue;
                 double t=Pt.Dot(ring[vertex]-segStart,segment)/lengthSquared;
                 if(t<0||t>1)continue;
-                if(Pt.Distance(ring[vertex],segStart+segment*t)<CollapseAreaEpsilon)return(vertex,start);
+                if(Pt.Distance(ring[vertex],segStart+segment*t)<1e-6)return(vertex,start);
             }
         }
         return null;
@@ -280,8 +280,8 @@ internal static class PolygonOffsetCore
         // Endpoint touches between adjacent boundary offsets are common and
         // should not erase a whole closed loop.  Only report a finite proper
         // crossing as a self-intersection.
-        if (t <= CollapseAreaEpsilon || t >= 0.999999 ||
-            u <= CollapseAreaEpsilon || u >= 0.999999) return null;
+        if (t <= 1e-6 || t >= 0.999999 ||
+            u <= 1e-6 || u >= 0.999999) return null;
         return p + r * t;
     }
 
@@ -290,10 +290,10 @@ internal static class PolygonOffsetCore
         var result = new List<Pt>(points.Count);
         foreach (var point in points)
         {
-            if (result.Count == 0 || Pt.Distance(result[^1], point) >= CollapseAreaEpsilon)
+            if (result.Count == 0 || Pt.Distance(result[^1], point) >= 1e-6)
                 result.Add(point);
         }
-        if (result.Count >= 2 && Pt.Distance(result[0], result[^1]) < CollapseAreaEpsilon)
+        if (result.Count >= 2 && Pt.Distance(result[0], result[^1]) < 1e-6)
             result.RemoveAt(result.Count - 1);
         return result;
     }
@@ -303,7 +303,7 @@ internal static class PolygonOffsetCore
     /// gives 0.12.
     /// </summary>
     private static double SimplifyTolerance(double distance)
-        => Math.Min(Math.Max(Math.Abs(distance) * RoundJoinTolerance, 0.025), 0.12);
+        => Math.Min(Math.Max(Math.Abs(distance) * 0.02, 0.025), 0.12);
 
     private static List<Pt> SimplifyJitter(List<Pt> polygon, double tolerance)
     {
@@ -333,7 +333,7 @@ internal static class PolygonOffsetCore
         var b = next - current;
         var chord = next - previous;
         double aLength = a.Length, bLength = b.Length, chordLength = chord.Length;
-        if (aLength <= CollapseAreaEpsilon || bLength <= CollapseAreaEpsilon || chordLength <= CollapseAreaEpsilon)
+        if (aLength <= 1e-6 || bLength <= 1e-6 || chordLength <= 1e-6)
             return true;
 
         double distance = Math.Abs(Pt.Cross(a, chord)) / chordLength;

@@ -23,8 +23,8 @@ internal static class PrintRasterCore
         // The frame is laid out with its top-left corner at the center minus half its size. A
         // frame centered at (50, 30) that is 20 × 10 starts at (40, 25). The rotation then turns
         // it about that same center, so rotating never moves the frame's middle.
-        var center = Matrix3x2.CreateTranslation((float)(p.CenterX - p.Width / 2), (float)(p.CenterY - p.Height / 2));
-        return center * Matrix3x2.CreateRotation((float)(p.RotationDegrees * Math.PI / 180), new Vector2((float)p.CenterX, (float)p.CenterY)) * prior;
+        var toTopLeft = Matrix3x2.CreateTranslation((float)(p.CenterX - p.Width / 2), (float)(p.CenterY - p.Height / 2));
+        return toTopLeft * Matrix3x2.CreateRotation((float)(p.RotationDegrees * Math.PI / 180), new Vector2((float)p.CenterX, (float)p.CenterY)) * prior;
     }
 
     public static void DrawPlacement(ICanvasResourceCreator rc, CanvasDrawingSession ds, Placement p, CanvasBitmap? bitmap, CanvasSvgDocument? svg)
@@ -69,14 +69,14 @@ internal static class PrintRasterCore
                 ds.Transform = Matrix3x2.CreateRotation((float)(p.Framing.RotationDegrees * Math.PI / 180), new Vector2((float)(fit.X + fit.Width / 2), (float)(fit.Y + fit.Height / 2))) * saved;
                 // Only the "artwork" alignment builds a halo here. ShapeGeometries returns nothing
                 // for that alignment, so the cut-path border at the end draws nothing extra.
-                if (p.BorderAlignment == "artwork" && p.BorderWidth > 0)
+                if (p.BorderAlignment == ArtworkBorderCore.Alignment && p.BorderWidth > 0)
                 {
                     // The border hugs the silhouette — the stroke is drawn from the artwork's
                     // alpha, at the stroke's real thickness (not a fraction of the frame), so
                     // widening it grows the ring rather than re-fitting an outline between two
                     // fixed sizes.
                     var scale = new Vector2(ds.Transform.M11, ds.Transform.M12).Length();
-                    var halo = ArtworkBorderCore.Build(rc, bitmap, ArtworkBorderCore.RadiusFraction(p.BorderWidth, fit.Width), ParseHex(p.BorderColorHex), 1024, Math.Max(fit.Width, fit.Height) * scale, p.BorderBleed, p.Adjust);
+                    var halo = ArtworkBorderCore.Build(rc, bitmap, ArtworkBorderCore.RadiusFraction(p.BorderWidth, fit.Width), ParseHex(p.BorderColorHex), ArtworkBorderCore.CanvasMaxDimension, Math.Max(fit.Width, fit.Height) * scale, p.BorderBleed, p.Adjust);
                     try
                     {
                         if (halo is not null)
@@ -130,7 +130,7 @@ internal static class PrintRasterCore
     {
         // Saturation matrix built from luma weights. At s = 1 each row reduces to the identity
         // (0.2125 + 0.7875 = 1). At s = 0 every row becomes the luma weights, giving grey.
-        double[,] Luma(double s) => new[,]
+        double[,] SaturationMatrix(double s) => new[,]
         {
             { 0.2125 + 0.7875 * s, 0.7154 - 0.7154 * s, 0.0721 - 0.0721 * s, 0, 0 },
             { 0.2125 - 0.2125 * s, 0.7154 + 0.2846 * s, 0.0721 - 0.0721 * s, 0, 0 },
@@ -166,7 +166,7 @@ internal static class PrintRasterCore
         }
         // Saturation and contrast are clamped to 0–4 and brightness to −1–1, so out-of-range
         // settings are capped rather than rejected.
-        var saturation = Luma(Math.Clamp(a.Saturation, 0, 4));
+        var saturation = SaturationMatrix(Math.Clamp(a.Saturation, 0, 4));
         var angle = a.HueDegrees * Math.PI / 180;
         var cos = Math.Cos(angle);
         var sin = Math.Sin(angle);
@@ -218,8 +218,8 @@ internal static class PrintRasterCore
         var scaleY = f.ScaleY <= 0 ? scaleX : f.ScaleY;
         var aspect = bw / bh;
         // A frame with no height takes the artwork's own aspect, so it counts as the same shape.
-        var frame = frameH > 0 ? frameW / frameH : aspect;
-        var same = Math.Abs(aspect - frame) / aspect < 0.001;
+        var frameAspect = frameH > 0 ? frameW / frameH : aspect;
+        var same = Math.Abs(aspect - frameAspect) / aspect < 0.001;
         var nonUniform = Math.Abs(scaleX - scaleY) > 0.001;
         double w, h;
         // Aspect-preserving "cover" fit: the larger ratio wins, so the artwork fills the frame and
@@ -363,7 +363,7 @@ internal static class PrintRasterCore
     private static IEnumerable<CanvasGeometry> ShapeGeometries(ICanvasResourceCreator rc, IEnumerable<string> cutPaths, double w, double h, bool fill, double width, string alignment)
     {
         // the artwork border is drawn from the artwork itself, not from the cut path
-        if (!fill && alignment == "artwork")
+        if (!fill && alignment == ArtworkBorderCore.Alignment)
         {
             // Nothing is produced for the artwork alignment when stroking.
             yield break;

@@ -411,26 +411,26 @@ internal static class SheetPackerCore
             // For each placed piece, the candidate is aligned top, middle and bottom on its right
             // and left sides, offset by the gap. The same is done left, middle and right above and
             // below it.
-            double[] topAligned =
+            double[] alignedCenterYs =
             {
                 existing.Bounds.MinY - footprint.Bounds.MinY,
                 (existing.Bounds.MinY + existing.Bounds.MaxY - footprint.Bounds.MinY -
                  footprint.Bounds.MaxY) / 2,
                 existing.Bounds.MaxY - footprint.Bounds.MaxY
             };
-            foreach (var y in topAligned)
+            foreach (var y in alignedCenterYs)
             {
                 AddNear(new Pt(existing.Bounds.MaxX + gap - footprint.Bounds.MinX, y));
                 AddNear(new Pt(existing.Bounds.MinX - gap - footprint.Bounds.MaxX, y));
             }
-            double[] leftAligned =
+            double[] alignedCenterXs =
             {
                 existing.Bounds.MinX - footprint.Bounds.MinX,
                 (existing.Bounds.MinX + existing.Bounds.MaxX - footprint.Bounds.MinX -
                  footprint.Bounds.MaxX) / 2,
                 existing.Bounds.MaxX - footprint.Bounds.MaxX
             };
-            foreach (var x in leftAligned)
+            foreach (var x in alignedCenterXs)
             {
                 AddNear(new Pt(x, existing.Bounds.MaxY + gap - footprint.Bounds.MinY));
                 AddNear(new Pt(x, existing.Bounds.MinY - gap - footprint.Bounds.MaxY));
@@ -685,9 +685,9 @@ internal static class SheetPackerCore
                 {
                     // Pixel center (origin + (col + 0.5) * cellSize) inside [x0, x1].
                     int startCol = Math.Max(0, (int)Math.Ceiling((crossings[k] - origin.X) / cellSize - 0.5));
-                    int endColExclusive = Math.Min(width - 1,
+                    int endCol = Math.Min(width - 1,
                         (int)Math.Floor((crossings[k + 1] - origin.X) / cellSize - 0.5));
-                    for (int col = startCol; col <= endColExclusive; col++)
+                    for (int col = startCol; col <= endCol; col++)
                         pixels[row * width + col] = 1;
                 }
             }

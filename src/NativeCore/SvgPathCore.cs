@@ -85,13 +85,13 @@ internal static class SvgPathCore {
             // absent.
             var inDir = cur.InHandle is { } inH && Pt.Distance(inH, cur.Point) > 1e-9
                 ? cur.Point - inH
-                : prev.OutHandle is { } outH2 && Pt.Distance(outH2, cur.Point) > 1e-9
-                    ? cur.Point - outH2
+                : prev.OutHandle is { } prevOut && Pt.Distance(prevOut, cur.Point) > 1e-9
+                    ? cur.Point - prevOut
                     : cur.Point - prev.Point;
             var outDir = cur.OutHandle is { } outH && Pt.Distance(outH, cur.Point) > 1e-9
                 ? outH - cur.Point
-                : next.InHandle is { } inH2 && Pt.Distance(inH2, cur.Point) > 1e-9
-                    ? inH2 - cur.Point
+                : next.InHandle is { } nextIn && Pt.Distance(nextIn, cur.Point) > 1e-9
+                    ? nextIn - cur.Point
                     : next.Point - cur.Point;
 
             double lenIn = inDir.Length, lenOut = outDir.Length;

@@ -43,7 +43,7 @@ public static class SvgPathParser
         // A zero-width or zero-height box would divide by zero in Normalize, so a purely straight
         // horizontal or vertical drawing with no viewBox yields null.
         if (box.Width <= 0 || box.Height <= 0) return null;
-        var fit = AspectFitScale(box.Width, box.Height, targetAspect);
+        var fit = AspectFitRect(box.Width, box.Height, targetAspect);
 
         // Maps the box to 0..1 and then into the fitted rectangle, keeping Y pointing down.
         PointD Normalize(PointD at) => new(
@@ -100,7 +100,7 @@ public static class SvgPathParser
     }
 
     /// <summary>Fits the source box into the unit square at the target aspect, centered on the shorter side.</summary>
-    private static RectD AspectFitScale(double sourceWidth, double sourceHeight, double? targetAspect)
+    private static RectD AspectFitRect(double sourceWidth, double sourceHeight, double? targetAspect)
     {
         // Without a usable target ratio the box is stretched to fill the whole unit square.
         if (targetAspect is null or <= 0 || sourceWidth <= 0 || sourceHeight <= 0)
@@ -898,9 +898,9 @@ public static class SvgPathParser
                     case 'V' or 'v':
                     {
                         bool rel = cmd == 'v';
-                        while (i < tokens.Count && double.TryParse(tokens[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var yy))
+                        while (i < tokens.Count && double.TryParse(tokens[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
                         {
-                            state.LineTo(rel ? new PointD(state.Cur.X, state.Cur.Y + yy) : new PointD(state.Cur.X, yy));
+                            state.LineTo(rel ? new PointD(state.Cur.X, state.Cur.Y + y) : new PointD(state.Cur.X, y));
                             i++;
                         }
                         break;

@@ -128,20 +128,20 @@ internal static class TextGeometryCore
         var result = new List<List<Node>>();
         // Orders the outlines top-down by highest start Y, then left to right. Rounding to 3
         // decimals lets near-equal heights fall through to the X order.
-        foreach (var seg in ContourUnionCore.Union(segsList)
+        foreach (var loop in ContourUnionCore.Union(segsList)
                      .OrderByDescending(l => Math.Round(l.Max(s => s.Start.Y), 3))
                      .ThenBy(l => l.Min(s => s.Start.X)))
         {
             // Rotates the loop so it ends on its first straight segment. That segment is then
             // skipped below, because the subpath is marked closed and the closing edge is implied.
-            var start = seg.FindIndex(s => s.Degree == 1);
-            if (start >= 0) seg.AddRange(seg.Take(start + 1).ToList());
-            if (start >= 0) seg.RemoveRange(0, start + 1);
-            var nodes = new List<Node> { new() { Point = V(seg[0].Start) } };
-            for (var i = 0; i < seg.Count; i++)
+            var start = loop.FindIndex(s => s.Degree == 1);
+            if (start >= 0) loop.AddRange(loop.Take(start + 1).ToList());
+            if (start >= 0) loop.RemoveRange(0, start + 1);
+            var nodes = new List<Node> { new() { Point = V(loop[0].Start) } };
+            for (var i = 0; i < loop.Count; i++)
             {
-                var s = seg[i];
-                if (i == seg.Count - 1 && s.Degree == 1) break;
+                var s = loop[i];
+                if (i == loop.Count - 1 && s.Degree == 1) break;
                 var node = new Node { Point = V(s.End) };
                 if (s.Degree == 2)
                 {

@@ -39,7 +39,8 @@ internal sealed class CalibrationWizardDialog : ContentDialog
     /// <summary>
     /// Keeps the mini-map at the sheet's aspect ratio: 96 × (177.8 / 101.6) = 168 px tall.
     /// </summary>
-    private static double MapHeight => MapWidth * (177.8 / 101.6);  // SheetSize in mm (width x height)
+    private static double MapHeight =>
+        MapWidth * (CalibrationSheetLayout.HeightMm / CalibrationSheetLayout.WidthMm);
     private const double ContentWidth = 480;
 
     /// <summary>
@@ -485,7 +486,7 @@ internal sealed class CalibrationWizardDialog : ContentDialog
     /// the same dimensions MapHeight uses, or the dots and fields drift off the map.
     /// </summary>
     internal static (double X, double Y) SheetFraction(CalibrationSheetLayout.CornerArms arms) =>
-        (arms.VerticalX / 101.6, arms.HorizontalY / 177.8);
+        (arms.VerticalX / CalibrationSheetLayout.WidthMm, arms.HorizontalY / CalibrationSheetLayout.HeightMm);
 
     private StackPanel BuildAlignmentInputStep()
     {
@@ -497,11 +498,11 @@ internal sealed class CalibrationWizardDialog : ContentDialog
         const double canvasWidth = 248;
         // Reserves a 50 px band above and below the map for the X fields: 168 + 100 = 268 px. The
         // map is placed at top 50 to sit between the bands.
-        double canvasHeight = MapHeight + 100;
+        double canvasHeight = MapHeight + 2 * MapTopBottomMargin;
         var canvas = new Canvas { Width = canvasWidth, Height = canvasHeight, HorizontalAlignment = HorizontalAlignment.Center };
         var map = BuildCornerMiniMap();
         Canvas.SetLeft(map, MapSideMargin);
-        Canvas.SetTop(map, 50);
+        Canvas.SetTop(map, MapTopBottomMargin);
         canvas.Children.Add(map);
 
         void PlaceField(double centerX, double centerY, string letter, Func<string> getValue, Action<string> setValue, bool labelBelow = false)
@@ -550,9 +551,9 @@ internal sealed class CalibrationWizardDialog : ContentDialog
             // Y fields are centred at 38 px from either canvas edge, which is half of the 76 px
             // side margin. A corner on the left half of the sheet gets its field on the left.
             double rowX = corner.XFrac < 0.5 ? 38 : canvasWidth - 38;
-            // The 50 matches the map's top offset, so each Y field lines up with its dot's height.
+            // The margin matches the map's top offset, so each Y field lines up with its dot's height.
             // With YFrac 0.9, the centre is 50 + 0.9 × 168 = 201.2 px.
-            double rowY = 50 + corner.YFrac * MapHeight;
+            double rowY = MapTopBottomMargin + corner.YFrac * MapHeight;
             PlaceField(rowX, rowY, corner.Id, rowField.GetValue, rowField.SetValue);
         }
         stack.Children.Add(canvas);

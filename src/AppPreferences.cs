@@ -660,27 +660,27 @@ namespace BriroLia
         {
             lock (Gate)
             {
-                Dictionary<string, string[]> dict;
+                Dictionary<string, string[]> ordersByContext;
                 if (Cache.TryGetValue("inspectorSectionOrder", out var existing) && existing.ValueKind == JsonValueKind.Object)
                 {
                     try
                     {
                         // The existing map is rebuilt so that other context keys survive. If it
                         // can't be parsed, it is replaced and orders for other contexts are lost.
-                        dict = JsonSerializer.Deserialize<Dictionary<string, string[]>>(existing.GetRawText()) ?? new();
+                        ordersByContext = JsonSerializer.Deserialize<Dictionary<string, string[]>>(existing.GetRawText()) ?? new();
                     }
                     catch
                     {
-                        dict = new();
+                        ordersByContext = new();
                     }
                 }
                 else
                 {
-                    dict = new();
+                    ordersByContext = new();
                 }
 
-                dict[contextKey] = order;
-                Cache["inspectorSectionOrder"] = JsonSerializer.SerializeToElement(dict);
+                ordersByContext[contextKey] = order;
+                Cache["inspectorSectionOrder"] = JsonSerializer.SerializeToElement(ordersByContext);
                 Save();
             }
         }
@@ -717,15 +717,15 @@ namespace BriroLia
             {
                 // A path already in the list is moved to the front instead of being duplicated.
                 // Matching ignores case, and the newest spelling wins.
-                var list = RecentDocuments.Where(p => !string.Equals(p, path, StringComparison.OrdinalIgnoreCase)).ToList();
-                list.Insert(0, path);
+                var recent = RecentDocuments.Where(p => !string.Equals(p, path, StringComparison.OrdinalIgnoreCase)).ToList();
+                recent.Insert(0, path);
                 // The list is capped at ten entries, and the oldest fall off the end.
-                if (list.Count > MaxRecentDocuments)
+                if (recent.Count > MaxRecentDocuments)
                 {
-                    list = list.Take(MaxRecentDocuments).ToList();
+                    recent = recent.Take(MaxRecentDocuments).ToList();
                 }
 
-                Cache["recentDocuments"] = JsonSerializer.SerializeToElement(list);
+                Cache["recentDocuments"] = JsonSerializer.SerializeToElement(recent);
                 Save();
             }
         }

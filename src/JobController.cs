@@ -725,7 +725,7 @@ internal sealed class JobController
         return L10n.Text("Print.unconfirmedCompletion", "Printer returned to idle without confirming job completion (job-id={jobID}).", ("jobID", jobId));
     }
 
-    private static (string MethodName, object Parameters, IReadOnlyDictionary<string, object>? Options) BuildJobRequest(IDevice device, bool printOnly, int jpgBytes, int pltBytes, int mediaSize, int mediaType, int jobType, int copies)
+    private static (string MethodName, object Parameters, IReadOnlyDictionary<string, object>? Options) BuildJobRequest(IDevice device, bool printOnly, int jpgLength, int pltLength, int mediaSize, int mediaType, int jobType, int copies)
     {
         if (device.UsesCompactBluetoothJobs)
         {
@@ -733,7 +733,7 @@ internal sealed class JobController
             {
                 var printParams = new Dictionary<string, object>
                 {
-                    ["file_size"] = jpgBytes,
+                    ["file_size"] = jpgLength,
                     ["file_name"] = "p.jpg",
                     ["copies"] = copies,
                     ["file_type"] = 11,
@@ -741,14 +741,14 @@ internal sealed class JobController
                     ["channel"] = 528,
                     ["media_type"] = mediaType,
                     ["media_size"] = mediaSize,
-                    ["picture_size"] = jpgBytes,
+                    ["picture_size"] = jpgLength,
                     ["send_time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                     ["os"] = "m_",
                 };
                 return ("print_job", printParams, null);
             }
 
-            var combo = new Dictionary<string, object>
+            var printPart = new Dictionary<string, object>
             {
                 ["id"] = 0,
                 ["method"] = "print-job",
@@ -759,7 +759,7 @@ internal sealed class JobController
                     ["copies"] = copies,
                     ["document-format"] = 9,
                     ["document-name"] = "p.jpg",
-                    ["file-size"] = jpgBytes,
+                    ["file-size"] = jpgLength,
                     ["job-type"] = jobType,
                     ["media-size"] = mediaSize,
                     ["media-type"] = mediaType,
@@ -776,27 +776,27 @@ internal sealed class JobController
                     ["copies"] = 1,
                     ["document-format"] = 18,
                     ["document-name"] = "c.plt",
-                    ["file-size"] = pltBytes,
+                    ["file-size"] = pltLength,
                     ["job-type"] = jobType,
                     ["media-size"] = mediaSize,
                     ["media-type"] = mediaType,
                 },
             };
-            return ("combo-job", new object[] { combo, cut }, new Dictionary<string, object> { ["spec-type"] = 1 });
+            return ("combo-job", new object[] { printPart, cut }, new Dictionary<string, object> { ["spec-type"] = 1 });
         }
 
         const string uuid = "f45d69a1da22727c26aa863ea657de8b32a501f2";
         const string hashValue = "26b8714aea78792854637621ad5cf1c4ed31ad1f";
         var docName = Guid.NewGuid().ToString("N").ToLowerInvariant();
 
-        var printParamsLan = new Dictionary<string, object>
+        var usbPrintParams = new Dictionary<string, object>
         {
             ["uuid"] = uuid,
             ["job-url"] = "",
             ["print-quality"] = 4,
             ["copies"] = copies,
             ["document-name"] = docName + ".jpg",
-            ["file-size"] = jpgBytes,
+            ["file-size"] = jpgLength,
             ["document-format"] = 9,
             ["hash-method"] = 1,
             ["hash-value"] = hashValue,
@@ -811,12 +811,12 @@ internal sealed class JobController
         var comboParams = new Dictionary<string, object>
         {
             ["method"] = "print-job",
-            ["params"] = printParamsLan
+            ["params"] = usbPrintParams
         };
 
         if (printOnly)
         {
-            return ("print-job", printParamsLan, null);
+            return ("print-job", usbPrintParams, null);
         }
 
         var cutParams = new Dictionary<string, object>
@@ -824,7 +824,7 @@ internal sealed class JobController
             ["method"] = "cut-job",
             ["params"] = new Dictionary<string, object>
             {
-                ["file-size"] = pltBytes,
+                ["file-size"] = pltLength,
                 ["document-format"] = 18,
                 ["document-name"] = docName + ".plt",
                 ["job-url"] = "",
@@ -868,7 +868,7 @@ internal sealed class JobController
             return copyProgress.Apply(result);
         }
 
-        var result2 = subState switch
+        var printPhase = subState switch
         {
             1000 => ("print", T("Print.initializing", "Initializing..."), 0.57),
             1001 => ("print", T("Print.warmingUp", "Warming up..."), 0.57),
@@ -906,7 +906,7 @@ internal sealed class JobController
             6000 => ("print", T("Print.printerErrorStatus", "Printer error..."), 0.60),
             _ => ("print", T("Print.printingProgress", "Printing..."), 0.60),
         };
-        return copyProgress.Apply(result2);
+        return copyProgress.Apply(printPhase);
     }
 
     private readonly struct CopyProgress
@@ -1033,10 +1033,10 @@ internal sealed class JobController
         if (obj.TryGetProperty("info", out var wrapped) && wrapped.ValueKind == JsonValueKind.Object)
             obj = wrapped;
 
-        var dict = new Dictionary<string, JsonElement>();
+        var info = new Dictionary<string, JsonElement>();
         foreach (var prop in obj.EnumerateObject())
-            dict[prop.Name] = prop.Value;
-        return dict;
+            info[prop.Name] = prop.Value;
+        return info;
     }
 
     private static bool TryExtractJobId(string json, out uint jobId)
@@ -1111,7 +1111,7 @@ internal sealed class JobController
 
             var code = errProp.ValueKind == JsonValueKind.Number
                 ? errProp.GetInt32()
-                : errProp.ValueKind == JsonValueKind.String && int.TryParse(errProp.GetString(), out var s) ? s : -1;
+                : errProp.ValueKind == JsonValueKind.String && int.TryParse(errProp.GetString(), out var parsedCode) ? parsedCode : -1;
             message = ErrorCodeMap.TryGetValue(code, out var info)
                 ? L10n.Text("Job.rejectedCodeWithMessage", "Printer rejected job (code {code}): {message}", ("code", code), ("message", T(info.Key, info.Fallback)))
                 : L10n.Text("Job.rejectedCode", "Printer rejected job (code {code}).", ("code", code));

@@ -130,10 +130,10 @@ internal static class PrintQueueStore
     /// </summary>
     public static List<PrintQueueItem> LoadAll()
     {
-        List<PrintQueueItem> list = new List<PrintQueueItem>();
+        List<PrintQueueItem> jobs = new List<PrintQueueItem>();
         if (!Directory.Exists(Root))
         {
-            return list;
+            return jobs;
         }
 
         // Taking a snapshot with ToArray keeps the loop off the live enumeration while other code
@@ -170,7 +170,7 @@ internal static class PrintQueueStore
                 item.Phase = entry.Phase;
                 item.StatusText = entry.StatusText;
                 item.Progress = entry.Progress;
-                list.Add(item);
+                jobs.Add(item);
             }
             catch
             {
@@ -179,7 +179,7 @@ internal static class PrintQueueStore
 
         // Folder enumeration order is unspecified, so the result is sorted by CreatedAt to restore
         // queue order.
-        return list.OrderBy((PrintQueueItem job) => job.CreatedAt).ToList();
+        return jobs.OrderBy((PrintQueueItem job) => job.CreatedAt).ToList();
     }
 
     /// <summary>

@@ -16,8 +16,7 @@ public sealed class PrinterPressureStore(Action changed)
     /// <summary>The pressures a job on this printer and the canonical media uses.</summary>
     public (double kissCutPressure, double perfPressure) GetValues(string? printerId, string? mediaKey)
     {
-        var (kiss, perf) = AppPreferences.ResolvedPressure(printerId, null);
-        return (kiss, perf);
+        return AppPreferences.ResolvedPressure(printerId, null);
     }
 
     /// <summary>The canonical kiss and perforation pressures the stored offsets are measured from.</summary>

@@ -27,7 +27,7 @@ public static class Program
     {
         // Must run before any WinRT call, including the AppInstance calls in DecideRedirection.
         ComWrappersSupport.InitializeComWrappers();
-        if (args.Length == 1 && args[0] == "--register-printer-usb")
+        if (args.Length == 1 && args[0] == UsbInterfaceSetup.ElevatedArgument)
         {
             return UsbInterfaceSetup.RunRegistration();
         }

@@ -13,7 +13,7 @@ internal sealed class BleTransport : IAsyncDisposable
     private static readonly Guid ServiceUuid = GattUuid(0xFF00);
     private static readonly Guid WriteCharUuid = GattUuid(0xFF02);
     private static readonly Guid NotifyCharUuid = GattUuid(0xFF01);
-    private static readonly Guid NotifyCharUuid2 = GattUuid(0xFF03);
+    private static readonly Guid SecondaryNotifyCharUuid = GattUuid(0xFF03);
 
     private const byte FrameMarker = 0x7E;
     private const byte FrameVersion = 0x64;
@@ -29,7 +29,7 @@ internal sealed class BleTransport : IAsyncDisposable
     private readonly GattDeviceService _service;
     private readonly GattCharacteristic _writeChar;
     private readonly GattCharacteristic _notifyChar;
-    private readonly GattCharacteristic _notifyChar2;
+    private readonly GattCharacteristic _secondaryNotifyChar;
 
     private readonly GattSession? _session;
     private readonly SemaphoreSlim _lock = new(1, 1);
@@ -47,14 +47,14 @@ internal sealed class BleTransport : IAsyncDisposable
         GattDeviceService service,
         GattCharacteristic writeChar,
         GattCharacteristic notifyChar,
-        GattCharacteristic notifyChar2,
+        GattCharacteristic secondaryNotifyChar,
         GattSession? session)
     {
         _device = device;
         _service = service;
         _writeChar = writeChar;
         _notifyChar = notifyChar;
-        _notifyChar2 = notifyChar2;
+        _secondaryNotifyChar = secondaryNotifyChar;
         _session = session;
 
         if (_session is not null)
@@ -64,8 +64,8 @@ internal sealed class BleTransport : IAsyncDisposable
         }
 
         _notifyChar.ValueChanged += OnNotification;
-        if (_notifyChar2 is not null)
-            _notifyChar2.ValueChanged += OnNotification;
+        if (_secondaryNotifyChar is not null)
+            _secondaryNotifyChar.ValueChanged += OnNotification;
         device.ConnectionStatusChanged += OnConnectionChanged;
     }
 
@@ -487,7 +487,7 @@ internal sealed class BleTransport : IAsyncDisposable
     private static bool TryCloseJsonPrefix(string prefix, int responseId, out byte[] repaired)
     {
         repaired = [];
-        var closers = new Stack<char>();
+        var openers = new Stack<char>();
         bool inString = false;
         bool escaped = false;
         foreach (char c in prefix)
@@ -500,14 +500,14 @@ internal sealed class BleTransport : IAsyncDisposable
                 continue;
             }
             if (c == '"') inString = true;
-            else if (c is '{' or '[') closers.Push(c);
+            else if (c is '{' or '[') openers.Push(c);
             else if (c == '}')
             {
-                if (closers.Count == 0 || closers.Pop() != '{') return false;
+                if (openers.Count == 0 || openers.Pop() != '{') return false;
             }
             else if (c == ']')
             {
-                if (closers.Count == 0 || closers.Pop() != '[') return false;
+                if (openers.Count == 0 || openers.Pop() != '[') return false;
             }
         }
         // A cut inside a string cannot be closed without inventing text, so it is rejected.
@@ -516,7 +516,7 @@ internal sealed class BleTransport : IAsyncDisposable
         var candidate = new StringBuilder(prefix);
         // Stack enumeration is innermost first, so the closers are appended in the right nesting
         // order.
-        foreach (var opener in closers)
+        foreach (var opener in openers)
             candidate.Append(opener == '{' ? '}' : ']');
 
         try
@@ -676,12 +676,12 @@ internal sealed class BleTransport : IAsyncDisposable
             if (charResult.Status != GattCommunicationStatus.Success)
                 throw new BleTransportException("Failed to enumerate GATT characteristics");
 
-            GattCharacteristic? writeChar = null, notifyChar = null, notifyChar2 = null;
+            GattCharacteristic? writeChar = null, notifyChar = null, secondaryNotifyChar = null;
             foreach (var c in charResult.Characteristics)
             {
                 if (c.Uuid == WriteCharUuid) writeChar = c;
                 if (c.Uuid == NotifyCharUuid) notifyChar = c;
-                if (c.Uuid == NotifyCharUuid2) notifyChar2 = c;
+                if (c.Uuid == SecondaryNotifyCharUuid) secondaryNotifyChar = c;
             }
             // FF03 is optional; the transport works with only FF02 for writes and FF01 for
             // notifications.
@@ -689,8 +689,8 @@ internal sealed class BleTransport : IAsyncDisposable
                 throw new BleTransportException("Required GATT characteristics FF02/FF01 not found");
 
             await EnableNotifyAsync(notifyChar, ct);
-            if (notifyChar2 is not null)
-                await EnableNotifyAsync(notifyChar2, ct);
+            if (secondaryNotifyChar is not null)
+                await EnableNotifyAsync(secondaryNotifyChar, ct);
 
             GattSession? session = null;
             try
@@ -706,7 +706,7 @@ internal sealed class BleTransport : IAsyncDisposable
                 session = null;
             }
 
-            return new BleTransport(device, svc, writeChar, notifyChar, notifyChar2, session);
+            return new BleTransport(device, svc, writeChar, notifyChar, secondaryNotifyChar, session);
         }
         catch
         {
@@ -751,8 +751,8 @@ internal sealed class BleTransport : IAsyncDisposable
         if (_disposed) return ValueTask.CompletedTask;
         _disposed = true;
         _notifyChar.ValueChanged -= OnNotification;
-        if (_notifyChar2 is not null)
-            _notifyChar2.ValueChanged -= OnNotification;
+        if (_secondaryNotifyChar is not null)
+            _secondaryNotifyChar.ValueChanged -= OnNotification;
         _device.ConnectionStatusChanged -= OnConnectionChanged;
         if (_session is not null)
         {

@@ -175,7 +175,7 @@ public sealed class DeviceManager : IAsyncDisposable
                 entry.TargetId,
                 DisplayNameFor(entry.Device.Serial, entry.Device.DisplayName),
                 entry.Device.Serial,
-                LegacyUsbTargetId,
+                "usb",
                 entry.TargetId));
         }
 
@@ -207,7 +207,7 @@ public sealed class DeviceManager : IAsyncDisposable
             targets.Add(new PrintTarget(
                 entry.TargetId,
                 DisplayNameFor(entry.Device.Serial, entry.Device.DisplayName),
-                LegacyUsbTargetId,
+                "usb",
                 entry.Device.Serial));
         }
 
@@ -275,7 +275,7 @@ public sealed class DeviceManager : IAsyncDisposable
 
     public async Task<( IDevice Device, bool OwnsDevice )?> OpenDeviceForJobAsync(PrintTarget target, CancellationToken ct = default)
     {
-        if (target.Transport == LegacyUsbTargetId)
+        if (target.Transport == "usb")
         {
             var usbDevices = UsbEntries();
             UsbEntry? entry = usbDevices.FirstOrDefault(e => e.TargetId == target.Id)
@@ -487,7 +487,7 @@ public sealed class DeviceManager : IAsyncDisposable
 
     private void OnBleAdvertisement(string address, string name)
     {
-        bool forcePresence = IsBleAddressBusy(address);
+        bool addressBusy = IsBleAddressBusy(address);
         DateTimeOffset seen = DateTimeOffset.UtcNow;
         bool presenceChanged;
         bool shouldResolveSerial;
@@ -511,7 +511,7 @@ public sealed class DeviceManager : IAsyncDisposable
             // returns false for an address already in flight, at most one lookup per address runs
             // at a time.
             shouldResolveSerial = candidate.Serial is null
-                && !forcePresence
+                && !addressBusy
                 && seen - candidate.LastSerialLookup > BleSerialRetryInterval
                 && _bleSerialLookups.Add(address);
             // Stamped only when a lookup starts, so the 30-second retry spacing counts from the

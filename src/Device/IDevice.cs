@@ -36,41 +36,41 @@ internal sealed class UsbDevice : IDevice
     /// <summary>
     /// The device owns this transport and disposes it synchronously when the device is disposed.
     /// </summary>
-    private readonly UsbTransport _t;
-    public UsbDevice(UsbTransport t) => _t = t;
+    private readonly UsbTransport _transport;
+    public UsbDevice(UsbTransport t) => _transport = t;
     public string DisplayName => "PixCut S1 (USB)";
     public string TransportType => "usb";
     /// <summary>
     /// Always reports the transport's serial, so USB devices never leave it unknown the way
     /// Bluetooth ones can.
     /// </summary>
-    public string Serial => _t.SerialNumber;
+    public string Serial => _transport.SerialNumber;
     /// <summary>
     /// USB uploads use the full job format; only the Bluetooth path uses compact jobs.
     /// </summary>
     public bool UsesCompactBluetoothJobs => false;
     public Task<string> SendCommandAsync(string method, object? parameters, CancellationToken ct,
                                          IReadOnlyDictionary<string, object>? extra = null)
-        => _t.SendCommandAsync(method, parameters, ct, extra);
+        => _transport.SendCommandAsync(method, parameters, ct, extra);
     public Task UploadDataAsync(byte[] data, uint jobId, Action<double>? progress, CancellationToken ct)
-        => _t.UploadDataAsync(data, jobId, progress, ct);
+        => _transport.UploadDataAsync(data, jobId, progress, ct);
     /// <summary>
     /// The USB transport only offers synchronous disposal, so this completes at once.
     /// </summary>
-    public ValueTask DisposeAsync() { _t.Dispose(); return ValueTask.CompletedTask; }
+    public ValueTask DisposeAsync() { _transport.Dispose(); return ValueTask.CompletedTask; }
 }
 
 /// <summary>The Bluetooth data path, forwarding to <see cref="BleTransport"/>.</summary>
 internal sealed class BleDevice : IDevice
 {
-    private readonly BleTransport _t;
+    private readonly BleTransport _transport;
     /// <summary>
     /// The name and serial come from the caller, since the Bluetooth transport is not asked for
     /// them here; the serial may stay null.
     /// </summary>
     public BleDevice(BleTransport t, string name, string? serial = null)
     {
-        _t = t;
+        _transport = t;
         DisplayName = name;
         Serial = serial;
     }
@@ -82,14 +82,14 @@ internal sealed class BleDevice : IDevice
     /// Overrides the interface default of null so callers can size writes to what the Bluetooth
     /// link agreed on.
     /// </summary>
-    public int? NegotiatedWriteSize => _t.NegotiatedWriteSize;
+    public int? NegotiatedWriteSize => _transport.NegotiatedWriteSize;
     public Task<string> SendCommandAsync(string method, object? parameters, CancellationToken ct,
                                          IReadOnlyDictionary<string, object>? extra = null)
-        => _t.SendCommandAsync(method, parameters, ct, extra);
+        => _transport.SendCommandAsync(method, parameters, ct, extra);
     public Task UploadDataAsync(byte[] data, uint jobId, Action<double>? progress, CancellationToken ct)
-        => _t.UploadDataAsync(data, jobId, progress, ct);
+        => _transport.UploadDataAsync(data, jobId, progress, ct);
     /// <summary>
     /// Disposal is awaited through the transport, unlike the USB path.
     /// </summary>
-    public ValueTask DisposeAsync() => _t.DisposeAsync();
+    public ValueTask DisposeAsync() => _transport.DisposeAsync();
 }

@@ -445,7 +445,7 @@ internal sealed class DesignShapeDialog
             StepFrequency = (max - min) / 200.0,
             Value = get(),
         };
-        var value = new Controls.EditableValueText
+        var valueField = new Controls.EditableValueText
         {
             Value = get(),
             Minimum = min,
@@ -456,25 +456,25 @@ internal sealed class DesignShapeDialog
         slider.ValueChanged += (_, e) =>
         {
             set(e.NewValue);
-            value.Value = e.NewValue;
+            valueField.Value = e.NewValue;
             RefreshPreview();
         };
         // Setting the slider here fires ValueChanged, which writes the same value again. The two
         // controls agree, so the echo settles after one round.
-        value.RegisterPropertyChangedCallback(
+        valueField.RegisterPropertyChangedCallback(
             Controls.EditableValueText.ValueProperty,
             (_, _) =>
             {
-                set(value.Value);
-                slider.Value = value.Value;
+                set(valueField.Value);
+                slider.Value = valueField.Value;
                 RefreshPreview();
             });
         Grid.SetColumn(lbl, 0);
         Grid.SetColumn(slider, 1);
-        Grid.SetColumn(value, 2);
+        Grid.SetColumn(valueField, 2);
         row.Children.Add(lbl);
         row.Children.Add(slider);
-        row.Children.Add(value);
+        row.Children.Add(valueField);
         parameterPanel.Children.Add(row);
     }
 

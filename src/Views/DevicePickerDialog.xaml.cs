@@ -60,11 +60,11 @@ public sealed partial class DevicePickerDialog : ContentDialog
 
     private void UpdatePrinterIcon()
     {
-        var suffix = ActualTheme == ElementTheme.Dark
+        var iconFileName = ActualTheme == ElementTheme.Dark
             ? "brirolia-appicon-dark.png"
             : "brirolia-appicon.png";
         // Decoding at 160 px makes the 80 px image sharp at 2x display scaling.
-        PrinterIcon.Source = new BitmapImage(new Uri($"ms-appx:///Assets/Logo/{suffix}")) { DecodePixelWidth = 160 };
+        PrinterIcon.Source = new BitmapImage(new Uri($"ms-appx:///Assets/Logo/{iconFileName}")) { DecodePixelWidth = 160 };
     }
 
     private void DotGrid_Draw(CanvasControl sender, CanvasDrawEventArgs args)

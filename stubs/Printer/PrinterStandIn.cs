@@ -1,4 +1,4 @@
-// Stand-in for the printer-cutter (shared DESIGN §4): an IDevice that answers the JSON commands
+// Stand-in for the printer-cutter: an IDevice that answers the JSON commands
 // JobController, DeviceManager and CalibrationCommands send, in the reply shapes they parse, takes
 // the uploads, and steps a job through its states to completion, or to an error or a cancel when
 // told. It prints and cuts nothing. Compiled into the test project only.

@@ -18,7 +18,7 @@ namespace BriroLia.Features.Announcements
         /// Null when absent, unlike Messages, which defaults to empty.
         /// </summary>
         [JsonPropertyName("ext")]
-        public List<PrintGrant>? Ext { get; set; }
+        public List<PrintGrant>? Grants { get; set; }
 
         [JsonPropertyName("messages")]
         public List<Announcement> Messages { get; set; } = new();

@@ -22,7 +22,7 @@ namespace BriroLia.Features.Announcements
         {
             var feed = await FetchVerifiedFeedAsync();
             if (feed is null) return;
-            foreach (var grant in feed.Ext ?? new List<PrintGrant>())
+            foreach (var grant in feed.Grants ?? new List<PrintGrant>())
                 Core.TryApplyLicenseGrant(grant.Id, grant.Until);
             foreach (var message in Undismissed(feed, AppPreferences.AnnouncementDismissedIds))
             {

@@ -32,7 +32,7 @@ public sealed partial class MainWindow
         // closes is current.
         State.RefreshLicenseStatus();
         var xamlRoot = Content.XamlRoot;
-        var feature = new BulkPrintSession
+        var session = new BulkPrintSession
         {
             window = this,
             source = BulkSource.Designs,
@@ -53,7 +53,7 @@ public sealed partial class MainWindow
             buildVersion = 0,
             errorMessage = null
         };
-        feature.dialog = new ContentDialog
+        session.dialog = new ContentDialog
         {
             XamlRoot = xamlRoot,
             Title = T("BulkPrint.title", "Bulk Print"),
@@ -62,7 +62,7 @@ public sealed partial class MainWindow
         };
         // The dialog's default maximum width would squeeze the 720-wide content panel, so it is
         // raised to 800.
-        feature.dialog.Resources["ContentDialogMaxWidth"] = 800d;
+        session.dialog.Resources["ContentDialogMaxWidth"] = 800d;
 
         var description = new TextBlock
         {
@@ -70,135 +70,135 @@ public sealed partial class MainWindow
             Foreground = (Brush)Application.Current.Resources["AhInkMuteBrush"],
             TextWrapping = TextWrapping.Wrap
         };
-        feature.sourceBar = new RadioButtons { MaxColumns = 3 };
-        feature.sourceBar.Items.Add(T("BulkPrint.sourceDesigns", "Designs"));
-        feature.sourceBar.Items.Add(T("BulkPrint.sourceTemplate", "Folder + Template"));
-        feature.sourceBar.Items.Add(T("BulkPrint.sourceAutoLayout", "Folder + Auto-layout"));
-        // Designs is the default source, matching the initial value of feature.source.
-        feature.sourceBar.SelectedIndex = 0;
-        feature.designsList = new StackPanel { Spacing = 8 };
+        session.sourceBar = new RadioButtons { MaxColumns = 3 };
+        session.sourceBar.Items.Add(T("BulkPrint.sourceDesigns", "Designs"));
+        session.sourceBar.Items.Add(T("BulkPrint.sourceTemplate", "Folder + Template"));
+        session.sourceBar.Items.Add(T("BulkPrint.sourceAutoLayout", "Folder + Auto-layout"));
+        // Designs is the default source, matching the initial value of session.source.
+        session.sourceBar.SelectedIndex = 0;
+        session.designsList = new StackPanel { Spacing = 8 };
         var chooseDifferent = new Button { Content = T("BulkPrint.chooseDifferent", "Choose Different...") };
-        feature.designsPanel = new StackPanel { Spacing = 8 };
-        feature.designsPanel.Children.Add(chooseDifferent);
-        feature.designsPanel.Children.Add(new ScrollViewer
+        session.designsPanel = new StackPanel { Spacing = 8 };
+        session.designsPanel.Children.Add(chooseDifferent);
+        session.designsPanel.Children.Add(new ScrollViewer
         {
             MaxHeight = 360,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            Content = feature.designsList
+            Content = session.designsList
         });
 
-        feature.templateText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        session.templateText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         var chooseTemplate = new Button { Content = T("BulkPrint.chooseTemplate", "Choose Template...") };
-        feature.folderText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        session.folderText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         var chooseFolder = new Button { Content = T("BulkPrint.chooseFolder", "Choose Image Folder...") };
         var copies = new NumberBox
         {
             Header = T("BulkPrint.copiesPerSheet", "Copies per sheet"),
             Minimum = 1,
-            Maximum = 99,
+            Maximum = BulkPlannerCore.MaxCopies,
             Value = 1,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
             Width = 200,
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        feature.layoutBox = new ComboBox { Header = T("BulkPrint.layoutLabel", "Layout"), MinWidth = 280 };
-        feature.layoutBox.Items.Add(T("BulkPrint.layoutSequential", "One image per slot"));
-        feature.layoutBox.Items.Add(T("BulkPrint.layoutRepeat", "Repeat each image to fill its own sheet"));
-        feature.layoutBox.SelectedIndex = 0;
-        feature.fitBox = new ComboBox { Header = T("BulkPrint.fitLabel", "Image fit"), MinWidth = 160 };
-        feature.fitBox.Items.Add(T("BulkPrint.fitFill", "Fill"));
-        feature.fitBox.Items.Add(T("BulkPrint.fitFit", "Fit"));
-        feature.fitBox.SelectedIndex = 0;
-        feature.fillEachBox = new ToggleSwitch { Header = T("BulkPrint.fillEachSheet", "Fill each sheet with one image") };
+        session.layoutBox = new ComboBox { Header = T("BulkPrint.layoutLabel", "Layout"), MinWidth = 280 };
+        session.layoutBox.Items.Add(T("BulkPrint.layoutSequential", "One image per slot"));
+        session.layoutBox.Items.Add(T("BulkPrint.layoutRepeat", "Repeat each image to fill its own sheet"));
+        session.layoutBox.SelectedIndex = 0;
+        session.fitBox = new ComboBox { Header = T("BulkPrint.fitLabel", "Image fit"), MinWidth = 160 };
+        session.fitBox.Items.Add(T("BulkPrint.fitFill", "Fill"));
+        session.fitBox.Items.Add(T("BulkPrint.fitFit", "Fit"));
+        session.fitBox.SelectedIndex = 0;
+        session.fillEachBox = new ToggleSwitch { Header = T("BulkPrint.fillEachSheet", "Fill each sheet with one image") };
         var maxStickerSize = new NumberBox
         {
             Header = T("BulkPrint.maxStickerSize", "Max sticker size (mm)"),
             Minimum = 0,
             Maximum = 300,
             SmallChange = 5,
-            Value = feature.maxStickerMm,
+            Value = session.maxStickerMm,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
             Width = 200,
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        feature.imagesPanel = new StackPanel { Spacing = 2 };
-        feature.imagesExpander = new Expander
+        session.imagesPanel = new StackPanel { Spacing = 2 };
+        session.imagesExpander = new Expander
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Content = new ScrollViewer
             {
                 MaxHeight = 160,
-                Content = feature.imagesPanel
+                Content = session.imagesPanel
             },
             Visibility = Visibility.Collapsed
         };
-        feature.summaryText = new TextBlock { FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
-        feature.sheetsList = new StackPanel { Spacing = 8 };
-        feature.foldersPanel = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
-        feature.templateRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        feature.templateRow.Children.Add(new TextBlock { Text = T("BulkPrint.templateLabel", "Template"), MinWidth = 100, VerticalAlignment = VerticalAlignment.Center });
-        feature.templateRow.Children.Add(feature.templateText);
-        feature.templateRow.Children.Add(chooseTemplate);
+        session.summaryText = new TextBlock { FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
+        session.sheetsList = new StackPanel { Spacing = 8 };
+        session.foldersPanel = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
+        session.templateRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        session.templateRow.Children.Add(new TextBlock { Text = T("BulkPrint.templateLabel", "Template"), MinWidth = 100, VerticalAlignment = VerticalAlignment.Center });
+        session.templateRow.Children.Add(session.templateText);
+        session.templateRow.Children.Add(chooseTemplate);
         var folderRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         folderRow.Children.Add(new TextBlock { Text = T("BulkPrint.folderLabel", "Image folder"), MinWidth = 100, VerticalAlignment = VerticalAlignment.Center });
-        folderRow.Children.Add(feature.folderText);
+        folderRow.Children.Add(session.folderText);
         folderRow.Children.Add(chooseFolder);
-        feature.templateOptions = new StackPanel { Spacing = 8 };
-        feature.templateOptions.Children.Add(feature.layoutBox);
-        feature.templateOptions.Children.Add(feature.fitBox);
-        feature.autoOptions = new StackPanel { Spacing = 8 };
-        feature.autoOptions.Children.Add(feature.fillEachBox);
-        feature.autoOptions.Children.Add(maxStickerSize);
-        feature.foldersPanel.Children.Add(feature.templateRow);
-        feature.foldersPanel.Children.Add(folderRow);
-        feature.foldersPanel.Children.Add(copies);
-        feature.foldersPanel.Children.Add(feature.templateOptions);
-        feature.foldersPanel.Children.Add(feature.autoOptions);
-        feature.foldersPanel.Children.Add(feature.imagesExpander);
-        feature.foldersPanel.Children.Add(feature.summaryText);
-        feature.foldersPanel.Children.Add(new ScrollViewer
+        session.templateOptions = new StackPanel { Spacing = 8 };
+        session.templateOptions.Children.Add(session.layoutBox);
+        session.templateOptions.Children.Add(session.fitBox);
+        session.autoOptions = new StackPanel { Spacing = 8 };
+        session.autoOptions.Children.Add(session.fillEachBox);
+        session.autoOptions.Children.Add(maxStickerSize);
+        session.foldersPanel.Children.Add(session.templateRow);
+        session.foldersPanel.Children.Add(folderRow);
+        session.foldersPanel.Children.Add(copies);
+        session.foldersPanel.Children.Add(session.templateOptions);
+        session.foldersPanel.Children.Add(session.autoOptions);
+        session.foldersPanel.Children.Add(session.imagesExpander);
+        session.foldersPanel.Children.Add(session.summaryText);
+        session.foldersPanel.Children.Add(new ScrollViewer
         {
             MaxHeight = 240,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
-            Content = feature.sheetsList
+            Content = session.sheetsList
         });
-        feature.errorText = new TextBlock { Foreground = new SolidColorBrush(Colors.IndianRed), TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
-        feature.warningText = new TextBlock { Foreground = new SolidColorBrush(Colors.DarkOrange), TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
-        feature.totalText = new TextBlock { FontFamily = MonoFont(), FontSize = 11, HorizontalAlignment = HorizontalAlignment.Right, Foreground = (Brush)Application.Current.Resources["AhInkMuteBrush"] };
+        session.errorText = new TextBlock { Foreground = new SolidColorBrush(Colors.IndianRed), TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        session.warningText = new TextBlock { Foreground = new SolidColorBrush(Colors.DarkOrange), TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        session.totalText = new TextBlock { FontFamily = MonoFont(), FontSize = 11, HorizontalAlignment = HorizontalAlignment.Right, Foreground = (Brush)Application.Current.Resources["AhInkMuteBrush"] };
 
-        feature.dialog.Content = new StackPanel { Spacing = 12, Width = 720, Children = { description, feature.sourceBar, feature.errorText, feature.warningText, feature.designsPanel, feature.foldersPanel, feature.totalText } };
-        feature.sourceBar.SelectionChanged += feature.SourceChanged;
-        chooseDifferent.Click += feature.ChooseDifferentSessions;
-        chooseTemplate.Click += feature.ChooseTemplate;
-        chooseFolder.Click += feature.ChooseFolder;
+        session.dialog.Content = new StackPanel { Spacing = 12, Width = 720, Children = { description, session.sourceBar, session.errorText, session.warningText, session.designsPanel, session.foldersPanel, session.totalText } };
+        session.sourceBar.SelectionChanged += session.SourceChanged;
+        chooseDifferent.Click += session.ChooseDifferentSessions;
+        chooseTemplate.Click += session.ChooseTemplate;
+        chooseFolder.Click += session.ChooseFolder;
         copies.ValueChanged += (_, args) =>
         {
             // A cleared NumberBox reports NaN, which falls back to one copy; other values are
             // rounded and held to 1 to 99.
-            feature.copies = double.IsNaN(args.NewValue) ? 1 : (int)Math.Clamp(Math.Round(args.NewValue), 1, 99);
-            feature.BuildAndBind();
+            session.copies = double.IsNaN(args.NewValue) ? 1 : (int)Math.Clamp(Math.Round(args.NewValue), 1, BulkPlannerCore.MaxCopies);
+            session.BuildAndBind();
         };
-        feature.layoutBox.SelectionChanged += (_, _) => { feature.layout = feature.layoutBox.SelectedIndex == 1 ? BulkPlannerCore.Layout.Repeat : BulkPlannerCore.Layout.Sequential; feature.BuildAndBind(); };
-        feature.fitBox.SelectionChanged += (_, _) => { feature.fit = feature.fitBox.SelectedIndex == 1 ? BulkPlannerCore.Fit.FitWhole : BulkPlannerCore.Fit.Fill; feature.BuildAndBind(); };
-        feature.fillEachBox.Toggled += (_, _) => { feature.fillEach = feature.fillEachBox.IsOn; feature.BuildAndBind(); };
+        session.layoutBox.SelectionChanged += (_, _) => { session.layout = session.layoutBox.SelectedIndex == 1 ? BulkPlannerCore.Layout.Repeat : BulkPlannerCore.Layout.Sequential; session.BuildAndBind(); };
+        session.fitBox.SelectionChanged += (_, _) => { session.fit = session.fitBox.SelectedIndex == 1 ? BulkPlannerCore.Fit.FitWhole : BulkPlannerCore.Fit.Fill; session.BuildAndBind(); };
+        session.fillEachBox.Toggled += (_, _) => { session.fillEach = session.fillEachBox.IsOn; session.BuildAndBind(); };
         // A cleared field falls back to 0; values are rounded and held to 0 to 300 mm.
-        maxStickerSize.ValueChanged += (_, args) => { feature.maxStickerMm = double.IsNaN(args.NewValue) ? 0 : Math.Clamp(Math.Round(args.NewValue), 0, 300); feature.BuildAndBind(); };
+        maxStickerSize.ValueChanged += (_, args) => { session.maxStickerMm = double.IsNaN(args.NewValue) ? 0 : Math.Clamp(Math.Round(args.NewValue), 0, 300); session.BuildAndBind(); };
 
-        feature.templateText.Text = T("BulkPrint.notChosen", "Not chosen");
-        feature.folderText.Text = T("BulkPrint.notChosen", "Not chosen");
+        session.templateText.Text = T("BulkPrint.notChosen", "Not chosen");
+        session.folderText.Text = T("BulkPrint.notChosen", "Not chosen");
         // The panels are set up to match the default source before the first build, so only the
         // designs panel is visible when the dialog opens.
-        feature.RefreshSourceSelection();
-        feature.UpdateView();
+        session.RefreshSourceSelection();
+        session.UpdateView();
 
-        if (await feature.dialog.ShowAsync() != ContentDialogResult.Primary)
+        if (await session.dialog.ShowAsync() != ContentDialogResult.Primary)
         {
             return;
         }
 
         // Plans are built from the dialog's final state; an empty result means nothing was chosen,
         // and the dialog closes without any print.
-        var saves = feature.BuildPlans();
+        var saves = session.BuildPlans();
         if (saves.Count == 0)
         {
             return;
@@ -206,8 +206,8 @@ public sealed partial class MainWindow
         // Each plan is split into chunks of at most 99 copies, the NumberBox ceiling; the ceiling
         // division gives the chunk count and a plan with zero or negative copies yields no chunks.
         // Example: 250 copies becomes 99, 99 and 52, three jobs.
-        var expandedSaves = saves.SelectMany(item => Enumerable.Range(0, (Math.Max(0, item.Copies) + 99 - 1) / 99)
-            .Select(index => (item.Name, item.Session, Copies: Math.Min(99, item.Copies - (index * 99))))).ToList();
+        var expandedSaves = saves.SelectMany(item => Enumerable.Range(0, (Math.Max(0, item.Copies) + BulkPlannerCore.MaxCopies - 1) / BulkPlannerCore.MaxCopies)
+            .Select(index => (item.Name, item.Session, Copies: Math.Min(BulkPlannerCore.MaxCopies, item.Copies - (index * BulkPlannerCore.MaxCopies))))).ToList();
         // The free-print allowance is counted per chunk, not per design, so one design with 250
         // copies uses three prints.
         var allowance = BulkPlannerCore.FreeTierAllowance(TryFreePrintsRemaining(), expandedSaves.Count);
@@ -280,12 +280,12 @@ public sealed partial class MainWindow
                 printJob.DebugCutSvg = document.CutSvg;
                 printJob.DebugSettingsJson = debugSettingsJson
                     ?? JsonSerializer.Serialize(new { widthMm = BulkSheetSizePt(document.Settings).Width / DipPerInch * MmPerInch, heightMm = BulkSheetSizePt(document.Settings).Height / DipPerInch * MmPerInch, material = document.MediaIndex });
-                var pressureArt = target.Id;
+                var printerId = target.Id;
                 var mediaId = document.Settings.CustomMediaTypeID;
                 // Custom media is looked up by id; when the id is unset or no longer exists,
                 // pressure is resolved without a media type.
                 var media = mediaId is Guid id ? State.CustomMediaTypes.FirstOrDefault(mediaType => mediaType.Id == id) : null;
-                var (kiss, perf) = AppPreferences.ResolvedPressure(pressureArt, media);
+                var (kiss, perf) = AppPreferences.ResolvedPressure(printerId, media);
                 printJob.DebugKissPressure = (int)Math.Round(kiss);
                 printJob.DebugPerfPressure = (int)Math.Round(perf);
                 // The job is saved, the print is counted and the payload is persisted before the

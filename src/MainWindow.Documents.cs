@@ -38,7 +38,7 @@ public sealed partial class MainWindow
         byte[]? imageBytes = File.Exists(sticker.FilePath) ? File.ReadAllBytes(sticker.FilePath) : null;
         var imageBase64 = imageBytes == null ? null : Convert.ToBase64String(imageBytes);
 
-        var asset = new StickerDto
+        return new StickerDto
         {
             Id = sticker.Id,
             Name = sticker.Name,
@@ -60,7 +60,7 @@ public sealed partial class MainWindow
             UnifiedOutline = sticker.UnifiedOutline,
             UnifiedOutlinePath = sticker.UnifiedOutlinePath is { } unified
                 ? ConvertCutPathPoints(unified, true)
-                : (System.Text.Json.JsonElement?)null,
+                : null,
             CropRasterToCutLine = sticker.CropRasterToCutLine,
             BorderWidthMm = sticker.BorderWidthMm,
             BorderColorHex = sticker.BorderColorHex,
@@ -74,12 +74,11 @@ public sealed partial class MainWindow
             RasterAdjustContrast = sticker.RasterAdjustContrast,
             RasterAdjustHue = sticker.RasterAdjustHue
         };
-        return asset;
     }
 
     private StickerLibraryDto BuildLibraryPackage()
     {
-        var package = new StickerLibraryDto
+        return new StickerLibraryDto
         {
             // .stixlib holds catalogue only — Document Assets groups are left out.
             Groups = State.LibraryGroups
@@ -93,7 +92,6 @@ public sealed partial class MainWindow
                 .Where(group => group.Stickers.Count > 0)
                 .ToList()
         };
-        return package;
     }
 
     private void SaveAutoLibrary()

@@ -418,8 +418,8 @@ public sealed partial class MainWindow
     // neither the image nor the cut-layer transform target.
     private (BriroLia.Models.PlacementItem Placement, ResizeHandle Handle)? HitTestHandle(Point point)
     {
-        double pixelToDip = Math.Max(MinZoom, zoom);
-        double tolerance = 8 / pixelToDip;
+        double clampedZoom = Math.Max(MinZoom, zoom);
+        double tolerance = 8 / clampedZoom;
         foreach (var placement in SelectedPlacements())
         {
             // Image and cut-layer targets are hit-tested by their own handle paths, so they are
@@ -428,7 +428,7 @@ public sealed partial class MainWindow
             Point lp = PlacementPointToLocal(placement, point);
             Rect box = SelectionBoundsLocal(placement);
             double l = box.Left, t = box.Top, r = box.Right, b = box.Bottom;
-            double midTopX = (l + r) / 2, midTopY = t - 24 / pixelToDip;
+            double midTopX = (l + r) / 2, midTopY = t - 24 / clampedZoom;
             if (Math.Abs(lp.X - midTopX) <= tolerance && Math.Abs(lp.Y - midTopY) <= tolerance)
                 return (placement, ResizeHandle.Rotate);
             foreach (var (handle, hx, hy) in HandlePositions(l, t, r, b))
@@ -499,8 +499,8 @@ public sealed partial class MainWindow
         BriroLia.Models.PlacementItem? placement = State.SelectedPlacement;
         if (placement is null || !IsImageTransformTarget(placement)) return null;
 
-        double pixelToDip = Math.Max(MinZoom, zoom);
-        double tolerance = 8 / pixelToDip;
+        double clampedZoom = Math.Max(MinZoom, zoom);
+        double tolerance = 8 / clampedZoom;
         var (width, height) = ImageEffectiveSize(placement);
         // The box is centered on the origin because the point is mapped relative to the image
         // center.
@@ -509,7 +509,7 @@ public sealed partial class MainWindow
         // Hit-test in rotated local space so handles match the spun drawn box
         // and drag locals (the drag handler uses the same local mapping).
         Point lp = ImagePointToLocal(placement, ImageCenterWorld(placement), point);
-        double midTopX = (l + r) / 2, midTopY = t - 24 / pixelToDip;
+        double midTopX = (l + r) / 2, midTopY = t - 24 / clampedZoom;
         if (Math.Abs(lp.X - midTopX) <= tolerance && Math.Abs(lp.Y - midTopY) <= tolerance)
             return (placement, ResizeHandle.Rotate);
         foreach (var (handle, hx, hy) in HandlePositions(l, t, r, b))

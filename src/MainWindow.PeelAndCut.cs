@@ -317,8 +317,8 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private List<(int SubpathIndex, int NodeIndex)> SelectedPathNodeIds()
         => _selectedNodeIds
-            .OrderBy(id => id.Item1)
-            .ThenBy(id => id.Item2)
+            .OrderBy(id => id.Subpath)
+            .ThenBy(id => id.Node)
             .ToList();
 
     private bool CanOpenSelectedCutPath(EditableCutPath? path)

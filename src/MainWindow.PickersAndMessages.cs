@@ -25,9 +25,9 @@ namespace BriroLia
             {
                 return;
             }
-            StickerLibraryDto value = BuildLibraryPackage();
-            string text = System.Text.Json.JsonSerializer.Serialize(value, JsonOptions());
-            await AtomicFile.WriteAllTextAsync(file, text);
+            StickerLibraryDto package = BuildLibraryPackage();
+            string json = System.Text.Json.JsonSerializer.Serialize(package, JsonOptions());
+            await AtomicFile.WriteAllTextAsync(file, json);
             activeLibraryPath = file.Path;
             SaveActiveLibraryPath();
             if (File.Exists(AutoLibraryPath()))
@@ -69,18 +69,18 @@ namespace BriroLia
             InitializeWithWindow.Initialize(fileSavePicker, WindowNative.GetWindowHandle(this));
             fileSavePicker.FileTypeChoices.Add(T("Library.briroLiaSticker", "BriroLia Sticker"), new List<string>(1) { ".fenralin" });
             fileSavePicker.SuggestedFileName = sticker.Name;
-            StorageFile result = await fileSavePicker.PickSaveFileAsync();
-            if (result == null)
+            StorageFile file = await fileSavePicker.PickSaveFileAsync();
+            if (file == null)
             {
                 return;
             }
-            StickerPackageDto value = new StickerPackageDto
+            StickerPackageDto package = new StickerPackageDto
             {
                 Sticker = BuildStickerDto(sticker),
                 PreviewPngData = (sticker.PreviewPngData ?? "")
             };
-            string text = System.Text.Json.JsonSerializer.Serialize(value, JsonOptions());
-            await AtomicFile.WriteAllTextAsync(result, text);
+            string json = System.Text.Json.JsonSerializer.Serialize(package, JsonOptions());
+            await AtomicFile.WriteAllTextAsync(file, json);
         }
 
         private async void PickSheetBackgroundImage()
@@ -90,15 +90,15 @@ namespace BriroLia
             fileOpenPicker.FileTypeFilter.Add(".png");
             fileOpenPicker.FileTypeFilter.Add(".jpg");
             fileOpenPicker.FileTypeFilter.Add(".jpeg");
-            StorageFile result = await fileOpenPicker.PickSingleFileAsync();
-            if (result == null)
+            StorageFile file = await fileOpenPicker.PickSingleFileAsync();
+            if (file == null)
             {
                 return;
             }
-            State.SheetBackgroundImagePath = CacheSessionBackground(result.Path);
+            State.SheetBackgroundImagePath = CacheSessionBackground(file.Path);
             State.SheetBackgroundColor = "#FFFFFF";
             State.BackgroundUsesGlobalDefault = false;
-            AddBackgroundLibraryPath(result.Path);
+            AddBackgroundLibraryPath(file.Path);
             SaveBackgroundLibrary();
             ApplySheetBackground();
         }
@@ -106,7 +106,7 @@ namespace BriroLia
         private async Task ShowBackgroundRemovalUnavailableAsync(string message)
         {
             ContentDialog contentDialog = new ContentDialog();
-            contentDialog.XamlRoot = ((FrameworkElement)Content).XamlRoot;
+            contentDialog.XamlRoot = Content.XamlRoot;
             contentDialog.Title = T("Library.backgroundRemovalUnavailableTitle", "Background Removal Unavailable");
             contentDialog.Content = message;
             contentDialog.CloseButtonText = T("Common.ok", "OK");
@@ -120,7 +120,7 @@ namespace BriroLia
                 return;
             }
             ContentDialog contentDialog = new ContentDialog();
-            contentDialog.XamlRoot = ((FrameworkElement)Content).XamlRoot;
+            contentDialog.XamlRoot = Content.XamlRoot;
             contentDialog.Title = T("BulkPrint.someFilesFailed", "Some bulk print files could not be queued");
             contentDialog.Content = string.Join(Environment.NewLine, errors);
             contentDialog.CloseButtonText = T("Common.close", "Close");
@@ -130,7 +130,7 @@ namespace BriroLia
         private async Task ShowDevicePickerAsync()
         {
             DevicePickerDialog devicePickerDialog = new DevicePickerDialog(deviceManager, dispatcher);
-            devicePickerDialog.XamlRoot = ((FrameworkElement)Content).XamlRoot;
+            devicePickerDialog.XamlRoot = Content.XamlRoot;
             await devicePickerDialog.ShowAsync();
         }
 
@@ -147,7 +147,7 @@ namespace BriroLia
         private async Task ShowUnionNoOverlapAsync()
         {
             ContentDialog contentDialog = new ContentDialog();
-            contentDialog.XamlRoot = ((FrameworkElement)Content).XamlRoot;
+            contentDialog.XamlRoot = Content.XamlRoot;
             contentDialog.Title = T("Inspector.unionNoOverlapTitle", "No Overlapping Paths");
             contentDialog.Content = T("Inspector.unionNoOverlapMessage", "The visible cut paths don't overlap, so there's nothing to union. If a margin is making them appear to touch, click Bake to fold the margin into the path, then try again.");
             contentDialog.CloseButtonText = T("Common.ok", "OK");

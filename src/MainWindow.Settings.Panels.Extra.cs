@@ -32,17 +32,17 @@ public sealed partial class MainWindow
             T("Settings.bladeDefaultsDescription", "Seeds new sheets. Per-sticker cut type lives in the inspector.")));
 
         root.Children.Add(SectionHeader(T("Settings.newStickerDefaults", "New sticker defaults"), "\uE613"));
-        var kpThreshold = new EUC.ComboBox { MinWidth = 140, HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right };
-        kpThreshold.Items.Add(T("Menu.kissCut", "Kiss Cut"));
-        kpThreshold.Items.Add(T("Menu.perfCut", "Perf Cut"));
+        var cutTypeCombo = new EUC.ComboBox { MinWidth = 140, HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right };
+        cutTypeCombo.Items.Add(T("Menu.kissCut", "Kiss Cut"));
+        cutTypeCombo.Items.Add(T("Menu.perfCut", "Perf Cut"));
         // Index 0 is Kiss Cut and index 1 is Perf Cut, matching the order the items are added
         // above, so reordering the items would invert the saved preference.
-        kpThreshold.SelectedIndex = AppPreferences.DefaultPerfCut ? 1 : 0;
+        cutTypeCombo.SelectedIndex = AppPreferences.DefaultPerfCut ? 1 : 0;
         // This saves on every selection change with no confirm step; any index other than 1 is
         // stored as kiss cut.
-        kpThreshold.SelectionChanged += (s, _) => AppPreferences.DefaultPerfCut = ((EUC.ComboBox)s).SelectedIndex == 1;
+        cutTypeCombo.SelectionChanged += (s, _) => AppPreferences.DefaultPerfCut = ((EUC.ComboBox)s).SelectedIndex == 1;
         root.Children.Add(TwoCol(
-            CompactCard(T("Settings.defaultCutType", "Cut type"), T("Settings.defaultCutTypeDescription", "Cut type for newly added stickers"), kpThreshold),
+            CompactCard(T("Settings.defaultCutType", "Cut type"), T("Settings.defaultCutTypeDescription", "Cut type for newly added stickers"), cutTypeCombo),
             ToggleCard(T("Settings.defaultPeelTab", "Peel tab"), T("Settings.defaultPeelTabDescription", "Add a peel tab to new perf-cut stickers"),
                 AppPreferences.DefaultPeelTabEnabled, v => AppPreferences.DefaultPeelTabEnabled = v)));
         root.Children.Add(TwoCol(
@@ -110,7 +110,7 @@ public sealed partial class MainWindow
             Text = T("Common.changesApplyImmediately", "Changes apply immediately."),
             FontFamily = BodyFont(),
             FontSize = 11,
-            Foreground = (Brush)Res("AhInkMuteBrush"),
+            Foreground = Res("AhInkMuteBrush"),
             HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right,
             VerticalAlignment = VB.Center
         };
@@ -125,12 +125,10 @@ public sealed partial class MainWindow
     /// <summary>Helper: a full-width control-row pairing a right-aligned label with content (settings flat style).</summary>
     Microsoft.UI.Xaml.FrameworkElement PrinterControlRow(string label, EUC.TextBlock sub, UIElement content)
     {
-        // This width is also built into the hint's left margin below.
-        const double LabelWidth = 140;
         var row = new EUC.StackPanel { Spacing = 4, Padding = new Thickness(0, 8, 0, 8) };
 
         var grid = new EUC.Grid { ColumnSpacing = 14 };
-        grid.ColumnDefinitions.Add(new EUC.ColumnDefinition { Width = new GridLength(LabelWidth) });
+        grid.ColumnDefinitions.Add(new EUC.ColumnDefinition { Width = new GridLength(PrinterControlRowLabelWidth) });
         grid.ColumnDefinitions.Add(new EUC.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         var lbl = new EUC.TextBlock
@@ -139,7 +137,7 @@ public sealed partial class MainWindow
             FontFamily = BodyFont(),
             FontSize = 12,
             FontWeight = FontWeights.Medium,
-            Foreground = (Brush)Res("AhInkMuteBrush"),
+            Foreground = Res("AhInkMuteBrush"),
             TextAlignment = TextAlignment.Right,
             TextWrapping = TextWrapping.Wrap,
             VerticalAlignment = VB.Center
@@ -160,13 +158,13 @@ public sealed partial class MainWindow
         // set beforehand is replaced.
         sub.FontFamily = BodyFont();
         sub.FontSize = 10;
-        sub.Foreground = (Brush)Res("AhInkMuteBrush");
+        sub.Foreground = Res("AhInkMuteBrush");
         sub.Opacity = 0.7;
         sub.TextAlignment = TextAlignment.Left;
         sub.TextWrapping = TextWrapping.Wrap;
-        // The 154 left inset equals LabelWidth (140) plus ColumnSpacing (14), so the hint lines up
-        // under the content column rather than under the label; change it whenever either of those
-        // changes.
+        // The 154 left inset equals PrinterControlRowLabelWidth (140) plus ColumnSpacing (14), so
+        // the hint lines up under the content column rather than under the label; change it
+        // whenever either of those changes.
         sub.Margin = new Thickness(154, 0, 0, 0);
         row.Children.Add(sub);
 

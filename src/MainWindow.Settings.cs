@@ -39,7 +39,7 @@ public sealed partial class MainWindow
             // custom media rows.
             if (old != State.DisplayUnitsPreference) RebuildSettingsContent();
         };
-        var languageOptions = new[]
+        var languageOptions = new (string Code, string Label)[]
         {
             ("system", "🌐 System Default"),
             ("en", "🇺🇸 English"),
@@ -55,7 +55,7 @@ public sealed partial class MainWindow
         foreach (var (_, label) in languageOptions) language.Items.Add(label);
         // When no option matches the saved language code, FindIndex returns -1 and the box shows
         // "System Default".
-        language.SelectedIndex = Math.Max(0, Array.FindIndex(languageOptions, option => option.Item1 == AppPreferences.AppLanguage));
+        language.SelectedIndex = Math.Max(0, Array.FindIndex(languageOptions, option => option.Code == AppPreferences.AppLanguage));
         var languageNotice = new Microsoft.UI.Xaml.Controls.TextBlock
         {
             FontFamily = BodyFont(),
@@ -70,15 +70,15 @@ public sealed partial class MainWindow
             var selected = languageOptions[Math.Clamp(language.SelectedIndex, 0, languageOptions.Length - 1)];
             // Only the preference is stored here. The running UI keeps its current language, which
             // is why a restart notice is shown.
-            AppPreferences.AppLanguage = selected.Item1;
+            AppPreferences.AppLanguage = selected.Code;
             // The notice is rendered in the newly chosen locale, not the current one. For
             // "system", ResolvedLocale decides which locale that is.
-            var resolved = L10n.ResolvedLocale(selected.Item1);
+            var resolved = L10n.ResolvedLocale(selected.Code);
             languageNotice.Text = L10n.Text(
                 "Settings.languageRestart",
                 "Restart BriroLia to apply {language}.",
                 resolved,
-                ("language", selected.Item2));
+                ("language", selected.Label));
             languageNotice.Visibility = Visibility.Visible;
         };
         var languageCard = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 8 };
@@ -153,10 +153,10 @@ public sealed partial class MainWindow
             UpdateRulers(); UpdateToolbarLabels(); RebuildSettingsContent();
         }, "FenralinButton", "\uE0C5");
         Microsoft.UI.Xaml.Controls.Grid.SetColumn(reset, 0);
-        var restart = new Microsoft.UI.Xaml.Controls.TextBlock { Text = T("Common.changesApplyImmediately", "Changes apply immediately."), FontFamily = BodyFont(), FontSize = 11, Foreground = Res("AhInkMuteBrush"), HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right, VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center };
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(restart, 1);
+        var footerHint = new Microsoft.UI.Xaml.Controls.TextBlock { Text = T("Common.changesApplyImmediately", "Changes apply immediately."), FontFamily = BodyFont(), FontSize = 11, Foreground = Res("AhInkMuteBrush"), HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Right, VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center };
+        Microsoft.UI.Xaml.Controls.Grid.SetColumn(footerHint, 1);
         footer.Children.Add(reset);
-        footer.Children.Add(restart);
+        footer.Children.Add(footerHint);
         panel.Children.Add(footer);
         return panel;
     }
@@ -211,13 +211,13 @@ public sealed partial class MainWindow
         void OpenEdit(CustomMediaTypeItem type) => OpenForm(type, T("Settings.editMedia", "Edit media"), type.Name, type.WidthInches, type.HeightInches, type.Quantity, type.SupportsCut ? "printAndCut" : "printOnly", type.BadgeColor);
 
         // Only one form is open at a time. Opening one clears any form already in formHost.
-        void OpenForm(CustomMediaTypeItem existing, string tag, string name, double width, double height, int quantity, string media, string color)
+        void OpenForm(CustomMediaTypeItem existing, string title, string name, double width, double height, int quantity, string media, string color)
         {
             pendingId = existing?.Id;
             formHost.Children.Clear();
 
             var card = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 10 };
-            var head = new Microsoft.UI.Xaml.Controls.TextBlock { Text = tag, FontFamily = BodyFont(), FontSize = 11, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = Res("AhInkBrush") };
+            var head = new Microsoft.UI.Xaml.Controls.TextBlock { Text = title, FontFamily = BodyFont(), FontSize = 11, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, Foreground = Res("AhInkBrush") };
             card.Children.Add(head);
 
             var nameBox = new Microsoft.UI.Xaml.Controls.TextBox { Text = name, PlaceholderText = T("Settings.customMediaNamePlaceholder", "Custom media name"), Style = (Style)Application.Current.Resources["FieldTextBox"], FontSize = 12 };
@@ -239,12 +239,12 @@ public sealed partial class MainWindow
             // The quantity field allows 1 to 99. The cast to int drops any fraction, so 2.7
             // becomes 2.
             qty.Child = DimensionNumField(() => quantity, v => quantity = (int)v, 1, 99);
-            var media2 = new Microsoft.UI.Xaml.Controls.ComboBox();
-            media2.Items.Add($"{T("Print.cut", "Cut")} {T("Settings.printOnly", "Print only")}");
-            media2.Items.Add(T("Settings.printOnly", "Print only"));
-            media2.SelectedIndex = media == "printOnly" ? 1 : 0;
+            var mediaCombo = new Microsoft.UI.Xaml.Controls.ComboBox();
+            mediaCombo.Items.Add($"{T("Print.cut", "Cut")} {T("Settings.printOnly", "Print only")}");
+            mediaCombo.Items.Add(T("Settings.printOnly", "Print only"));
+            mediaCombo.SelectedIndex = media == "printOnly" ? 1 : 0;
             bottom.Children.Add(qty);
-            var mediaWrap = new Microsoft.UI.Xaml.Controls.Border(); Microsoft.UI.Xaml.Controls.Grid.SetColumn(mediaWrap, 1); mediaWrap.Child = media2;
+            var mediaWrap = new Microsoft.UI.Xaml.Controls.Border(); Microsoft.UI.Xaml.Controls.Grid.SetColumn(mediaWrap, 1); mediaWrap.Child = mediaCombo;
             bottom.Children.Add(mediaWrap);
 
             var colorRow = new Microsoft.UI.Xaml.Controls.StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
@@ -262,16 +262,16 @@ public sealed partial class MainWindow
             var formRow = new Microsoft.UI.Xaml.Controls.Grid { ColumnSpacing = 10 };
             formRow.ColumnDefinitions.Add(new Microsoft.UI.Xaml.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             formRow.ColumnDefinitions.Add(new Microsoft.UI.Xaml.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            var saveField = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 6 };
-            saveField.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = T("Settings.customMediaName", "Name"), FontFamily = BodyFont(), FontSize = 11, Foreground = Res("AhInkMuteBrush") });
-            saveField.Children.Add(nameBox);
-            var saveField2 = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 6 };
-            saveField2.Children.Add(saveField);
-            var saveField3 = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 6 };
-            saveField3.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = T("Settings.customMediaSize", "Sheet size"), FontFamily = BodyFont(), FontSize = 11, Foreground = Res("AhInkMuteBrush") });
-            saveField3.Children.Add(dims);
-            formRow.Children.Add(saveField2);
-            var dimWrap = new Microsoft.UI.Xaml.Controls.Border(); Microsoft.UI.Xaml.Controls.Grid.SetColumn(dimWrap, 1); dimWrap.Child = saveField3;
+            var nameField = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 6 };
+            nameField.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = T("Settings.customMediaName", "Name"), FontFamily = BodyFont(), FontSize = 11, Foreground = Res("AhInkMuteBrush") });
+            nameField.Children.Add(nameBox);
+            var nameColumn = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 6 };
+            nameColumn.Children.Add(nameField);
+            var sizeField = new Microsoft.UI.Xaml.Controls.StackPanel { Spacing = 6 };
+            sizeField.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = T("Settings.customMediaSize", "Sheet size"), FontFamily = BodyFont(), FontSize = 11, Foreground = Res("AhInkMuteBrush") });
+            sizeField.Children.Add(dims);
+            formRow.Children.Add(nameColumn);
+            var dimWrap = new Microsoft.UI.Xaml.Controls.Border(); Microsoft.UI.Xaml.Controls.Grid.SetColumn(dimWrap, 1); dimWrap.Child = sizeField;
             formRow.Children.Add(dimWrap);
             card.Children.Add(formRow);
             card.Children.Add(bottom);
@@ -287,7 +287,7 @@ public sealed partial class MainWindow
                 if (string.IsNullOrEmpty(label) || width <= 0 || height <= 0) return;
                 // Only index 1 means print-only. Any other index, including -1, means the media
                 // supports cuts.
-                var supportsCut = media2.SelectedIndex != 1;
+                var supportsCut = mediaCombo.SelectedIndex != 1;
                 // An edit changes the existing item in place, which keeps its Id and its position
                 // in the list.
                 if (existing != null)

@@ -165,7 +165,7 @@ public sealed partial class MainWindow
                     placement.X, placement.Y, wDip, hDip, placement.RotationDegrees,
                     hasBg
                         ? ResolveCutPathsCached(placement, false)
-                            .Select(cut => cut.Item1).ToList()
+                            .Select(cut => cut.Data).ToList()
                         : new List<string>(),
                     placement.CropRasterToCutLine && !State.PrintOnly
                         ? RasterCropPaths(placement, wDip, hDip) : null,
@@ -192,7 +192,7 @@ public sealed partial class MainWindow
                     {
                         // A cut path whose source layer is marked DieCut is drawn solid red. The
                         // perforation dash and the kiss/perf colours do not apply to it.
-                        var isSnapKissLayer = sourceLayerId is { } sourceId
+                        var isDieCutLayer = sourceLayerId is { } sourceId
                             && placement.CutLayers.Any(layer => layer.Id == sourceId && layer.DieCut);
 
                         CanvasGeometry cutGeo;
@@ -208,10 +208,10 @@ public sealed partial class MainWindow
 
                         if (cutGeo == null) continue;
 
-                        var style = isSnapKissLayer ? null : (isPerforation
+                        var style = isDieCutLayer ? null : (isPerforation
                             ? new CanvasStrokeStyle { CustomDashStyle = new[] { 4.0f, 3.0f } }
                             : null);
-                        ds.DrawGeometry(cutGeo, isSnapKissLayer ? Microsoft.UI.Colors.Red : (isPerforation ? CutPerfColor : CutKissColor), 1.0f, style);
+                        ds.DrawGeometry(cutGeo, isDieCutLayer ? Microsoft.UI.Colors.Red : (isPerforation ? CutPerfColor : CutKissColor), 1.0f, style);
                         cutGeo.Dispose();
                     }
                 }
@@ -228,8 +228,7 @@ public sealed partial class MainWindow
             bgSvg = null;
         }
 
-        var bgraPixels = rt.GetPixelBytes();
-        return (bgraPixels, tw, th);
+        return (rt.GetPixelBytes(), tw, th);
     }
 
     private static async Task<CanvasSvgDocument> LoadSvgDocumentAsync(ICanvasResourceCreator rc, string path)
@@ -503,7 +502,7 @@ public sealed partial class MainWindow
             "pc" => 16.0,
             "in" => 96.0,
             "cm" => 96.0 / 2.54,
-            "mm" => 96.0 / 25.4,
+            "mm" => 96.0 / MmPerInch,
             _ => 0.0
         };
         pixels = number * factor;
@@ -539,9 +538,9 @@ public sealed partial class MainWindow
         {
             "mm" => 1.0,
             "cm" => 10.0,
-            "in" => 25.4,
-            "pt" => 25.4 / 72.0,
-            "pc" => 25.4 / 6.0,
+            "in" => MmPerInch,
+            "pt" => MmPerInch / 72.0,
+            "pc" => MmPerInch / 6.0,
             _ => 0.0            // px or unitless — not authoritative for physical size
         };
         mm = number * factor;

@@ -20,13 +20,13 @@ public sealed partial class MainWindow : Window
         var device = CanvasDevice.GetSharedDevice();
         var source = await LoadSourceImageAsync(device, original.FilePath);
         // A missing or undecodable source ends the bake quietly, with no undo snapshot pushed.
-        if (source?.Item1 is not CanvasBitmap bitmap) return;
+        if (source?.Image is not CanvasBitmap bitmap) return;
         using (bitmap)
         {
             var w = MmToDip(placement.WidthMm);
             var h = MmToDip(placement.HeightMm);
             var bakePlacement = new PrintRasterCore.Placement(w / 2, h / 2, w, h, 0,
-                ResolveCutPathsCached(placement, false).Select(cut => cut.Item1).ToList(),
+                ResolveCutPathsCached(placement, false).Select(cut => cut.Data).ToList(),
                 placement.CropRasterToCutLine && original.HasCutPath ? RasterCropPaths(placement, w, h) : null,
                 original.BackgroundFillColorHex,
                 original.BorderWidthMm switch { > 0 => MmToDip(original.BorderWidthMm), _ => 0 },
@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
             }
             // The cut layers were drawn in the old w-by-h box as well, so each is remapped into the
             // baked region's coordinates like the outlines below.
-            CutLayerDto RotateCutLayer(CutLayerDto layer)
+            CutLayerDto RemapCutLayer(CutLayerDto layer)
             {
                 var copy = CloneCutLayer(layer);
                 copy.Path = layer.Path is { } path ? BakeStylingCore.RemapPath(path, w, h, region) : null;
@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
                 : ForkPlacementSticker(placement, original);
             // CloneStickerWith copies RasterAdjust* as-is, so it would double-apply the adjustments the bake just shipped
             var updated = CloneStickerWith(forked, output, DisplayMetrics.DipToMm(region.Width),
-                DisplayMetrics.DipToMm(region.Height), forked.CutLayers.Select(RotateCutLayer).ToList(), Path.GetFileName(output),
+                DisplayMetrics.DipToMm(region.Height), forked.CutLayers.Select(RemapCutLayer).ToList(), Path.GetFileName(output),
                 Sha256Hex(await File.ReadAllBytesAsync(output)), width, height);
             // The outlines were drawn in the old w-by-h box, so they are remapped into the baked
             // region's coordinates; null stays null.

@@ -58,12 +58,12 @@ public sealed partial class MainWindow
 
     private void RemoveDocumentAssetsFromLibrary()
     {
-        var doc = State.LibraryGroups.FirstOrDefault(g => g.Role == StickerGroupRole.DocumentAssets);
-        if (doc == null) return;
+        var documentAssetsGroup = State.LibraryGroups.FirstOrDefault(g => g.Role == StickerGroupRole.DocumentAssets);
+        if (documentAssetsGroup == null) return;
         // The sticker list is copied with ToList so that removing from State.Stickers cannot alter
         // the collection being looped over.
-        foreach (var s in doc.Stickers.ToList()) State.Stickers.Remove(s);
-        State.LibraryGroups.Remove(doc);
+        foreach (var s in documentAssetsGroup.Stickers.ToList()) State.Stickers.Remove(s);
+        State.LibraryGroups.Remove(documentAssetsGroup);
         // A selected sticker that came from the removed group is cleared so the selection never
         // points at a sticker that is gone.
         if (State.SelectedSticker != null && !State.Stickers.Contains(State.SelectedSticker))

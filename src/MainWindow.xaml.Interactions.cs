@@ -158,7 +158,7 @@ public sealed partial class MainWindow
                 // into a straight line.
                 var c1 = PointElement(n, "o") ?? (nx, ny);
                 var c2 = PointElement(next, "i") ?? (tx, ty);
-                b.AddCubicBezier(Local(c1.Item1, c1.Item2), Local(c2.Item1, c2.Item2), Local(tx, ty));
+                b.AddCubicBezier(Local(c1.X, c1.Y), Local(c2.X, c2.Y), Local(tx, ty));
             }
             b.EndFigure(closed ? CanvasFigureLoop.Closed : CanvasFigureLoop.Open);
             var sub = CanvasGeometry.CreatePath(b);
@@ -222,8 +222,7 @@ public sealed partial class MainWindow
         catch
         {
         }
-        var doc = await LoadSvgDocumentAsync(rc, path);
-        var svg = doc;
+        var svg = await LoadSvgDocumentAsync(rc, path);
         dispatcher.TryEnqueue(() =>
         {
             if (svg != null)

@@ -36,7 +36,7 @@ namespace BriroLia
             });
 
             var nameBox = new TextBox { PlaceholderText = T("Settings.myMedia", "My Media"), Text = existing?.Name ?? "", MaxWidth = 320, HorizontalAlignment = HorizontalAlignment.Left };
-            var sizeCombo = new ComboBox { MinWidth = PrinterControlRowLabelWidth, HorizontalAlignment = HorizontalAlignment.Left };
+            var sizeCombo = new ComboBox { MinWidth = 140, HorizontalAlignment = HorizontalAlignment.Left };
             sizeCombo.Items.Add(UnitDisplay.DimensionsText(4, 6, State.DisplayUnitsPreference));
             sizeCombo.Items.Add(UnitDisplay.DimensionsText(4, 7, State.DisplayUnitsPreference));
             // Only an exact 4×6 item preselects the first entry; new items and every other size

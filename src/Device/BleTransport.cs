@@ -24,6 +24,8 @@ internal sealed class BleTransport : IAsyncDisposable
 
     private const int CommandTimeoutMs = 15000;
     private const int WriteTimeoutMs = 8000;
+    // Quiet time after a notification before a still-short single-package reply is repaired.
+    private const int NotificationGapMs = 500;
 
     private readonly BluetoothLEDevice _device;
     private readonly GattDeviceService _service;
@@ -281,16 +283,22 @@ internal sealed class BleTransport : IAsyncDisposable
         // marker/checksum. Once BLE notifications stop, recover the complete JSON
         // body instead of waiting for the timeout and treating a printed job as failed.
         var tcs = _responseTcs;
+        int received = _responseBuffer.Count;
         // Only a lone package (1 of 1) that is still short of its declared length is repaired
-        // here; multi-package replies wait for all their fragments.
+        // here, once NotificationGapMs pass with no further notification for the same command;
+        // multi-package replies wait for all their fragments.
         if (tcs?.Task is { IsCompleted: false } &&
-            IsFinalSinglePackagePartialFrame(_responseBuffer) &&
-            TryRepairPartialJsonBody(_responseBuffer, _pendingResponseId, out var repaired))
-        {
-            _responseBuffer.Clear();
-            _multipart.Clear();
-            _responseTcs.TrySetResult(repaired);
-        }
+            IsFinalSinglePackagePartialFrame(_responseBuffer))
+            _ = Task.Delay(NotificationGapMs).ContinueWith(_ =>
+            {
+                if (_responseTcs == tcs && _responseBuffer.Count == received &&
+                    TryRepairPartialJsonBody(_responseBuffer, _pendingResponseId, out var repaired))
+                {
+                    _responseBuffer.Clear();
+                    _multipart.Clear();
+                    tcs.TrySetResult(repaired);
+                }
+            }, TaskScheduler.Default);
     }
 
     private void TryCompleteResponse()

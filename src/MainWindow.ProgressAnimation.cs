@@ -425,9 +425,9 @@ public sealed partial class MainWindow : Window
         var markup =
             $"<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"{pixelWidth}\" height=\"{pixelHeight}\" viewBox=\"0 0 {pixelWidth} {pixelHeight}\">"
             + $"<rect width=\"{pixelWidth}\" height=\"{pixelHeight}\" fill=\"#fff\"/>"
-            + $"<circle cx=\"{pixelWidth / 2.0}\" cy=\"{pixelHeight / 2.0}\" r=\"{Math.Max(pixelWidth, pixelHeight) / 2.0}\" fill=\"none\" stroke=\"#bbb\" stroke-width=\"{Math.Max(pixelWidth, pixelHeight) / 12.0}\"/>"
+            + FormattableString.Invariant($"<circle cx=\"{pixelWidth / 2.0}\" cy=\"{pixelHeight / 2.0}\" r=\"{Math.Max(pixelWidth, pixelHeight) / 2.0}\" fill=\"none\" stroke=\"#bbb\" stroke-width=\"{Math.Max(pixelWidth, pixelHeight) / 12.0}\"/>")
             +
-            $"<path d=\"M {pixelWidth * 0.2} {pixelHeight * 0.2} L {pixelWidth * 0.8} {pixelHeight * 0.8} M {pixelWidth * 0.8} {pixelHeight * 0.2} L {pixelWidth * 0.2} {pixelHeight * 0.8}\" fill=\"none\" stroke=\"#bbb\" stroke-width=\"{Math.Max(pixelWidth, pixelHeight) / 12.0}\"/></svg>";
+            FormattableString.Invariant($"<path d=\"M {pixelWidth * 0.2} {pixelHeight * 0.2} L {pixelWidth * 0.8} {pixelHeight * 0.8} M {pixelWidth * 0.8} {pixelHeight * 0.2} L {pixelWidth * 0.2} {pixelHeight * 0.8}\" fill=\"none\" stroke=\"#bbb\" stroke-width=\"{Math.Max(pixelWidth, pixelHeight) / 12.0}\"/></svg>");
         // The markup is drawn into a PNG, which the template stores as the image.
         var device = CanvasDevice.GetSharedDevice();
         using var svg = Microsoft.Graphics.Canvas.Svg.CanvasSvgDocument.LoadFromXml(device, markup);
